@@ -16,8 +16,6 @@ using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Attributes;
-using Grasshopper.Kernel.Parameters.Hints;
-using Grasshopper.Kernel.Special;
 
 // Export G-code from the GH_GCodeSettings component to a file. Passing the full
 // source path into this component also avoids the macOS Panel(True) bottleneck when

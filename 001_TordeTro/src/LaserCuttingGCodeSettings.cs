@@ -87,7 +87,7 @@ namespace TordeTro
             {
                 sb.AppendLine("G28 ; Home all axes");
             }
-            sb.AppendLine(Unit == UnitSelection.MM ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
+            sb.AppendLine(Unit == Units.Metric ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
             sb.AppendLine(CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             // Anything other than XY or ZX falls through to G19.
             sb.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : (Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane"));

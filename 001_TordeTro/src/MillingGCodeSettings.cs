@@ -31,7 +31,7 @@ namespace TordeTro
 
         // Indexing / toolpath transform
         public bool UseIndexingTransform { get; set; } = false;
-        public Plane IndexingPlane { get; set; } = Plane.WorldXY;
+        public Plane IndexingPlane { get; set; } = Rhino.Geometry.Plane.WorldXY;
 
         // Optional arc fitting
         public bool EnableArcFitting { get; set; } = false;
@@ -91,7 +91,7 @@ namespace TordeTro
         {
             StringBuilder setupCode = new StringBuilder();
             if (IncludeHoming) setupCode.AppendLine("G28 ; Home all axes");
-            setupCode.AppendLine(Unit == UnitSelection.MM ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
+            setupCode.AppendLine(Unit == Units.Metric ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
             setupCode.AppendLine(CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             setupCode.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : (Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane"));
             // Spindle and initial feed

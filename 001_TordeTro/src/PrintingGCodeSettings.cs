@@ -120,7 +120,7 @@ namespace TordeTro
                 startGCode.AppendLine("G28 ; Home all axes");
 
             // Units
-            startGCode.AppendLine(Unit == UnitSystem.Millimeters
+            startGCode.AppendLine(Unit == Units.Metric
                 ? "G21 ; Set units to millimeters"
                 : "G20 ; Set units to inches");
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Grasshopper.Kernel.Special;
 using Rhino;
 using Rhino.Geometry;
 
@@ -69,7 +68,7 @@ namespace TordeTro
                 prefix.AppendLine("G28 ; Home all axes");
             }
 
-            prefix.AppendLine(Unit == UnitSystem.Millimeters ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
+            prefix.AppendLine(Unit == Units.Metric ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
             prefix.AppendLine(CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             prefix.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : (Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane"));
             prefix.AppendLine($"F{FeedRate.ToString("F2")} ; Set feed rate");

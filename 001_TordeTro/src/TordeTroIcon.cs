@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
-using Grasshopper.Instances;
+using static Grasshopper.Instances;
 using Grasshopper.Kernel;
 using Rhino;
 

@@ -113,7 +113,7 @@ namespace TordeTro
         {
             var initialCommands = new System.Text.StringBuilder();
             if (IncludeHoming) initialCommands.AppendLine("G28 ; Home all axes");
-            initialCommands.AppendLine(Unit == UnitSelection.Millimeters ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
+            initialCommands.AppendLine(Unit == Units.Metric ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
             initialCommands.AppendLine(CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             initialCommands.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane");
             initialCommands.AppendLine($"{JetOnCommand} S{WaterPressure.ToString("F2")} ; Jet on, set pressure");

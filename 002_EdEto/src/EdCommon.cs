@@ -18,6 +18,19 @@ namespace Ed.Eto
 		public event EventHandler<EventArgs> EditorInitializing;
 		public event EventHandler<EventArgs> EditorInitialized;
 
+		/// <summary>
+		/// Creates the editor proxy over this WebView, takes the platform handler, follows the
+		/// page's loading events and loads the editor page.
+		/// </summary>
+		protected EdCommon()
+		{
+			m_ed = new EdProxy(this);
+			m_handler = (THandler)Handler;
+			DocumentLoading += OnEdLoading;
+			DocumentLoaded += OnEdLoaded;
+			SetEditorUrl();
+		}
+
 		public Task SetThemeAsync(bool isDark) =>
 			m_ed.SetThemeAsync(isDark);
 		public Task SetLanguageAsync(string language) =>

@@ -55,5 +55,7 @@ namespace Ed.Eto
 		bool IEdCommon.IsDisposed => IsDisposed;
 
 		#endregion
+
+		public new interface IHandler : EdCommon<IHandler>.IHandler { }
 	}
 }

@@ -64,8 +64,6 @@ namespace TordeTro.Tools
 
         /// <summary>
         /// Geometry and Profile are deep-copied so edits to the copy leave the source untouched.
-        /// The taper fields (TaperAngleDeg, TipType, TipRadius, TipDiameter) are not copied and
-        /// come back null.
         /// </summary>
         public EndmillTool Duplicate()
         {
@@ -85,6 +83,10 @@ namespace TordeTro.Tools
                 MaxFeed = MaxFeed,
                 ToolMaterial = ToolMaterial,
                 ToolCoating = ToolCoating,
+                TaperAngleDeg = TaperAngleDeg,
+                TipType = TipType,
+                TipRadius = TipRadius,
+                TipDiameter = TipDiameter,
                 Geometry = Geometry?.DuplicateBrep(),
                 Profile = Profile?.DuplicateCurve(),
                 TipPoint = new Rhino.Geometry.Point3d(TipPoint)

@@ -31,6 +31,10 @@ namespace Ed.Eto.Popups
         public Color HoverBorder { get; }
         public Color DescriptionForeground { get; }
         public bool IsDark { get; }
+        /// <summary>
+        /// Space between a popup's edge and its text: PopupView's border plus inset.
+        /// </summary>
+        public const int Padding = 5;
 
         public PopupTheme (PopupsTheme theme)
         {
