@@ -2,12 +2,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
 
 namespace Grasshopper.Kernel
 {
@@ -156,6 +158,16 @@ namespace Grasshopper.Kernel
         public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access, null);
         public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Brep>(name, nickname, description, access, null);
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_GenericObject>(name, nickname, description, access, null);
+        public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Vector>(name, nickname, description, access, null);
+        public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access, Vector3d @default) => Add<Param_Vector>(name, nickname, description, access, new object[] { @default });
+        public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Plane>(name, nickname, description, access, null);
+        public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access, Plane @default) => Add<Param_Plane>(name, nickname, description, access, new object[] { @default });
+        public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access, null);
+        public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Mesh>(name, nickname, description, access, null);
+        public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
+        public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access, null);
+        public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
+        public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access, Color @default) => Add<Param_Colour>(name, nickname, description, access, new object[] { @default });
     }
 
     public class GH_OutputParamManager : GH_ParamManager
@@ -170,6 +182,13 @@ namespace Grasshopper.Kernel
         public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access, null);
         public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Brep>(name, nickname, description, access, null);
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_GenericObject>(name, nickname, description, access, null);
+        public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Vector>(name, nickname, description, access, null);
+        public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Plane>(name, nickname, description, access, null);
+        public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access, null);
+        public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Mesh>(name, nickname, description, access, null);
+        public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
+        public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access, null);
+        public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
     }
 
     public interface IGH_DataAccess
@@ -183,6 +202,9 @@ namespace Grasshopper.Kernel
         bool SetData(string paramName, object data);
         bool SetDataList(int paramIndex, IEnumerable data);
         bool SetDataList(string paramName, IEnumerable data);
+        bool SetDataTree(int paramIndex, IGH_Structure tree);
+        bool SetDataTree(int paramIndex, IGH_DataTree tree);
+        bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo;
     }
 
     /// <summary>One iteration's view of the inputs, and the place its outputs go.</summary>
@@ -253,5 +275,32 @@ namespace Grasshopper.Kernel
         }
 
         public bool SetDataList(string paramName, IEnumerable data) => SetDataList(OutputIndex(paramName), data);
+
+        /// <summary>Puts a whole tree into an output, keeping its paths.</summary>
+        public bool SetDataTree(int paramIndex, IGH_Structure tree)
+        {
+            if (paramIndex < 0 || paramIndex >= m_component.Params.Output.Count || tree == null) return false;
+            var p = m_component.Params.Output[paramIndex];
+            foreach (var path in tree.Paths)
+                foreach (var item in tree.get_Branch(path)) p.AddVolatile(item, path);
+            return true;
+        }
+
+        public bool SetDataTree(int paramIndex, IGH_DataTree tree) => SetDataTree(paramIndex, tree?.ToStructure());
+
+        /// <summary>The whole tree of a tree-access input, each item cast to T.</summary>
+        public bool GetDataTree<T>(int index, out GH_Structure<T> tree) where T : IGH_Goo
+        {
+            tree = new GH_Structure<T>();
+            if (index < 0 || index >= m_component.Params.Input.Count) return false;
+            var data = m_component.Params.Input[index].VolatileData;
+            foreach (var path in data.Paths)
+            {
+                var branch = tree.EnsurePath(path);
+                foreach (IGH_Goo goo in data.get_Branch(path))
+                    branch.Add(GH_Convert.CastGoo(goo, out T value) ? value : default);
+            }
+            return true;
+        }
     }
 }

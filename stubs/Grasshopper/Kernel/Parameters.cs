@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Grasshopper.Kernel.Types;
+using Rhino.Geometry;
 
 namespace Grasshopper.Kernel.Parameters
 {
@@ -20,6 +21,17 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Point : Param_Builtin<GH_Point> { public Param_Point() : base("Point") { } }
     public class Param_Curve : Param_Builtin<GH_Curve> { public Param_Curve() : base("Curve") { } }
     public class Param_Brep : Param_Builtin<GH_Brep> { public Param_Brep() : base("Brep") { } }
+    public class Param_Vector : Param_Builtin<GH_Vector> { public Param_Vector() : base("Vector") { } }
+    public class Param_Plane : Param_Builtin<GH_Plane> { public Param_Plane() : base("Plane") { } }
+    public class Param_Line : Param_Builtin<GH_Line> { public Param_Line() : base("Line") { } }
+    public class Param_Mesh : Param_Builtin<GH_Mesh> { public Param_Mesh() : base("Mesh") { } }
+    public class Param_Surface : Param_Builtin<GH_Surface> { public Param_Surface() : base("Surface") { } }
+    public class Param_Colour : Param_Builtin<GH_Colour> { public Param_Colour() : base("Colour") { } }
+    public class Param_Geometry : Param_Builtin<GH_GeometryGoo>
+    {
+        public Param_Geometry() : base("Geometry") { }
+        protected override GH_GeometryGoo ConvertInput(IGH_Goo goo) => goo == null ? null : new GH_GeometryGoo(goo.ScriptVariable() as GeometryBase);
+    }
 
     /// <summary>Takes any goo as it comes and wraps plain values in their usual goo.</summary>
     public class Param_GenericObject : Param_Builtin<IGH_Goo>

@@ -1,6 +1,8 @@
 // Stand-in for the Grasshopper host: data wrappers (goo) and the casts between goo and plain values.
 using System;
+using System.Drawing;
 using System.Globalization;
+using System.Linq;
 using GH_IO.Serialization;
 using Rhino.Geometry;
 
@@ -185,6 +187,113 @@ namespace Grasshopper.Kernel.Types
         public override IGH_GeometricGoo Transform(Transform xform) { var b = m_value.DuplicateBrep(); b.Transform(xform); return new GH_Brep(b); }
     }
 
+    public class GH_Vector : GH_GeometricGoo<Vector3d>
+    {
+        public GH_Vector() { }
+        public GH_Vector(Vector3d value) { m_value = value; }
+        public override bool IsValid => m_value.IsValid;
+        public override string TypeName => "Vector";
+        public override IGH_Goo Duplicate() => new GH_Vector(m_value);
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo g) source = g.ScriptVariable();
+            if (source is Vector3d v) { m_value = v; return true; }
+            if (source is Point3d p) { m_value = new Vector3d(p); return true; }
+            return false;
+        }
+        public override BoundingBox Boundingbox => new BoundingBox(new Point3d(m_value), new Point3d(m_value));
+        public override IGH_GeometricGoo Transform(Transform xform) { var v = m_value; v.Transform(xform); return new GH_Vector(v); }
+    }
+
+    public class GH_Plane : GH_GeometricGoo<Plane>
+    {
+        public GH_Plane() { }
+        public GH_Plane(Plane value) { m_value = value; }
+        public override bool IsValid => m_value.IsValid;
+        public override string TypeName => "Plane";
+        public override IGH_Goo Duplicate() => new GH_Plane(m_value);
+        public override BoundingBox Boundingbox => new BoundingBox(m_value.Origin, m_value.Origin);
+        public override IGH_GeometricGoo Transform(Transform xform) { var p = m_value; p.Transform(xform); return new GH_Plane(p); }
+    }
+
+    public class GH_Line : GH_Goo<Line>
+    {
+        public GH_Line() { }
+        public GH_Line(Line value) { m_value = value; }
+        public override bool IsValid => m_value.IsValid;
+        public override string TypeName => "Line";
+        public override IGH_Goo Duplicate() => new GH_Line(m_value);
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo g) source = g.ScriptVariable();
+            if (source is Line l) { m_value = l; return true; }
+            return false;
+        }
+    }
+
+    public class GH_Mesh : GH_GeometricGoo<Mesh>
+    {
+        public GH_Mesh() { }
+        public GH_Mesh(Mesh value) { m_value = value; }
+        public override bool IsValid => m_value != null && m_value.IsValid;
+        public override string TypeName => "Mesh";
+        public override IGH_Goo Duplicate() => new GH_Mesh(m_value?.DuplicateMesh());
+        public override string ToString() => m_value == null ? "Null Mesh" : $"Mesh (V:{m_value.Vertices.Count} F:{m_value.Faces.Count})";
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo g) source = g.ScriptVariable();
+            if (source is Mesh m) { m_value = m; return true; }
+            return false;
+        }
+        public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
+        public override IGH_GeometricGoo Transform(Transform xform) { var m = m_value.DuplicateMesh(); m.Transform(xform); return new GH_Mesh(m); }
+    }
+
+    public class GH_Surface : GH_GeometricGoo<Brep>
+    {
+        public GH_Surface() { }
+        public GH_Surface(Brep value) { m_value = value; }
+        public override bool IsValid => m_value != null && m_value.IsValid;
+        public override string TypeName => "Surface";
+        public override IGH_Goo Duplicate() => new GH_Surface(m_value?.DuplicateBrep());
+        public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
+        public override IGH_GeometricGoo Transform(Transform xform) { var b = m_value.DuplicateBrep(); b.Transform(xform); return new GH_Surface(b); }
+    }
+
+    /// <summary>Any geometry: casts to the geometry type a component asks for.</summary>
+    public class GH_GeometryGoo : GH_GeometricGoo<GeometryBase>
+    {
+        public GH_GeometryGoo() { }
+        public GH_GeometryGoo(GeometryBase value) { m_value = value; }
+        public override string TypeName => "Geometry";
+        public override IGH_Goo Duplicate() => new GH_GeometryGoo(m_value?.Duplicate());
+        public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
+        public override IGH_GeometricGoo Transform(Transform xform) { var g = m_value.Duplicate(); g.Transform(xform); return new GH_GeometryGoo(g); }
+    }
+
+    public class GH_Colour : GH_Goo<Color>
+    {
+        public GH_Colour() { }
+        public GH_Colour(Color value) { m_value = value; }
+        public override bool IsValid => true;
+        public override string TypeName => "Colour";
+        public override IGH_Goo Duplicate() => new GH_Colour(m_value);
+        public override string ToString() => $"{m_value.R},{m_value.G},{m_value.B}";
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo g) source = g.ScriptVariable();
+            if (source is Color c) { m_value = c; return true; }
+            if (source is string s)
+            {
+                var parts = s.Split(',');
+                if (parts.Length == 3 && parts.All(x => int.TryParse(x.Trim(), out _))) { m_value = Color.FromArgb(int.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2])); return true; }
+                var named = Color.FromName(s.Trim());
+                if (named.IsKnownColor) { m_value = named; return true; }
+            }
+            return false;
+        }
+    }
+
     /// <summary>The host's conversions between goo and plain values.</summary>
     public static class GH_Convert
     {
@@ -238,6 +347,10 @@ namespace Grasshopper.Kernel.Types
                 case string s: return new GH_String(s);
                 case Point3d p: return new GH_Point(p);
                 case Brep b: return new GH_Brep(b);
+                case Vector3d v: return new GH_Vector(v);
+                case Plane pl: return new GH_Plane(pl);
+                case Mesh m: return new GH_Mesh(m);
+                case Color c: return new GH_Colour(c);
             }
             var curve = new GH_Curve();
             if (curve.CastFrom(value)) return curve;
