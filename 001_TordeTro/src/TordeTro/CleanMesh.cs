@@ -6,7 +6,7 @@ using Rhino.Geometry;
 using TordeTro.Utilities;
 using Newtonsoft.Json;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
     /// <summary>
     /// Thin component that reads mesh options and delegates all cleanup work to

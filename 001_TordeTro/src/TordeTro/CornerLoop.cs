@@ -6,7 +6,7 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Grasshopper.Kernel;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
     /// <summary>
     /// Class to generate corner loops in the input curves with an optional cutter tolerance.

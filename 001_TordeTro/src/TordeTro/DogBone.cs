@@ -5,7 +5,7 @@ using System.Drawing;
 using Rhino.Geometry;
 using Grasshopper.Kernel;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
     public class DogBone : GH_Component
     {

@@ -3,7 +3,7 @@ using System.Drawing;
 using Grasshopper.Kernel;
 using TordeTro.Helpers;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
     /// <summary>
     /// CNC hotwire foam-cutting calculator.

@@ -7,7 +7,7 @@ using Grasshopper.Kernel;
 using GH_IO.Serialization;
 using Rhino.Geometry;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
   /// <summary>
   /// Turns curves into one G-code program that starts with "%", then G21 and either G90 or G91,

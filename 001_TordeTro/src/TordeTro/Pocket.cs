@@ -5,7 +5,7 @@ using System;
 using System.Drawing;
 using System.Collections.Generic;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
     /// <summary>
     /// Grasshopper component that emits layered pocket-clearing rings at successive depths inside a

@@ -6,7 +6,7 @@ using Grasshopper.Kernel;
 using Rhino;
 using Rhino.Geometry;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
     /// <summary>
     /// Sweeps a closed tool silhouette along each toolpath, then subtracts each sweep from the

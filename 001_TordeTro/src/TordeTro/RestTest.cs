@@ -5,7 +5,7 @@ using Grasshopper.Kernel;
 using Rhino.Geometry;
 using Rhino;
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
     /// <summary>
     /// Grasshopper component for simulating rest machining by subtracting the cutting volume from the stock material.

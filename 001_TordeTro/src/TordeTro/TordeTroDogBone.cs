@@ -12,7 +12,7 @@ using System.Linq;
 using Grasshopper;
 
 
-namespace TordeTro.TordeTro
+namespace TordeTro
 {
   
     // COMPONENT FOR THE SINGLE DOG BONE
