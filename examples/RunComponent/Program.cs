@@ -164,7 +164,8 @@ namespace RunComponent
             if (obj is GH_ActiveObject a)
                 foreach (GH_RuntimeMessageLevel level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
                     foreach (var m in a.RuntimeMessages(level)) lines.Add($"[{level}] {m}");
-            if (obj.Attributes.Bounds.Width > 0) lines.Add($"(bounds {obj.Attributes.Bounds.X},{obj.Attributes.Bounds.Y},{obj.Attributes.Bounds.Width},{obj.Attributes.Bounds.Height})");
+            obj.Attributes.PerformLayout();
+            lines.Add($"(bounds {obj.Attributes.Bounds.X},{obj.Attributes.Bounds.Y},{obj.Attributes.Bounds.Width},{obj.Attributes.Bounds.Height})");
             return string.Join(Environment.NewLine, lines);
         }
     }
