@@ -111,6 +111,12 @@ namespace Rhino.Geometry
         }
     }
 
+    /// <summary>How finely a Brep is meshed; the stand-in's Breps are meshes already, so nothing is read.</summary>
+    public class MeshingParameters
+    {
+        public static MeshingParameters Default => new MeshingParameters();
+    }
+
     /// <summary>A boundary representation, held here as a triangle mesh of its surface.</summary>
     public class Brep : GeometryBase
     {

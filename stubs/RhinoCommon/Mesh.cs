@@ -20,11 +20,11 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A vertex and face list. Vertices are held in double precision.</summary>
-    public class Mesh : GeometryBase
+    public partial class Mesh : GeometryBase
     {
         public Mesh()
         {
-            Vertices = new MeshVertexList(new List<Point3d>());
+            Vertices = new MeshVertexList(new List<Point3d>()) { Owner = this };
             Faces = new MeshFaceList(new List<MeshFace>());
         }
 
@@ -57,11 +57,16 @@ namespace Rhino.Geometry
 
         internal override void DeepenCopy()
         {
-            Vertices = new MeshVertexList(new List<Point3d>(Vertices.Items));
+            Vertices = new MeshVertexList(new List<Point3d>(Vertices.Items)) { Owner = this };
             Faces = new MeshFaceList(new List<MeshFace>(Faces.Items));
+            m_faceNormals = null;
+            m_normals = null;
         }
 
         public Mesh DuplicateMesh() => (Mesh)Duplicate();
+
+        /// <summary>The triangles that back the Brep, as one mesh.</summary>
+        public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => brep == null ? null : new[] { brep.Shape.DuplicateMesh() };
 
         public override bool Transform(Transform xform)
         {
@@ -84,7 +89,7 @@ namespace Rhino.Geometry
 
 namespace Rhino.Geometry.Collections
 {
-    public class MeshVertexList : IEnumerable<Point3f>
+    public partial class MeshVertexList : IEnumerable<Point3f>
     {
         internal readonly List<Point3d> Items;
         internal MeshVertexList(List<Point3d> items) { Items = items; }

@@ -3,6 +3,10 @@ using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using RunComponent;
+using Xunit;
+
+// The host solves on one thread and its document, canvas and Rhino document are shared: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TordeTro.Tests
 {

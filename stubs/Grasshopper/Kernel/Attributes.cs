@@ -19,7 +19,9 @@ namespace Grasshopper.Kernel
     public static class GH_FontServer
     {
         private static Font s_standard;
+        private static Font s_small;
         public static Font Standard => s_standard ?? (s_standard = new Font(FontFamily.GenericSansSerif, 8f));
+        public static Font Small => s_small ?? (s_small = new Font(FontFamily.GenericSansSerif, 7f));
     }
 }
 

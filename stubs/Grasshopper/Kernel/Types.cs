@@ -243,6 +243,7 @@ namespace Grasshopper.Kernel.Types
         {
             if (source is IGH_Goo g) source = g.ScriptVariable();
             if (source is Mesh m) { m_value = m; return true; }
+            if (source is Brep b) { m_value = Mesh.CreateFromBrep(b, MeshingParameters.Default)[0]; return true; }
             return false;
         }
         public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
