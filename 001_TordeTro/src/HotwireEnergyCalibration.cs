@@ -30,6 +30,8 @@ namespace TordeTro
 
             p.AddNumberParameter("Distance (mm)", "D", "Optional distances for feed derivation (mm)", GH_ParamAccess.list);
             p.AddNumberParameter("Time (s)", "T", "Optional times for feed derivation (s)", GH_ParamAccess.list);
+            // Feeds, or distances and times, are given: each of the two workflows leaves the others empty.
+            p[0].Optional = p[2].Optional = p[3].Optional = true;
 
             p.AddNumberParameter("Target Power (W)", "Pt", "Optional target power to compute recommended feed", GH_ParamAccess.item, 0.0);
             p[p.ParamCount - 1].Optional = true;

@@ -27,6 +27,7 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Mesh : Param_Builtin<GH_Mesh> { public Param_Mesh() : base("Mesh") { } }
     public class Param_Surface : Param_Builtin<GH_Surface> { public Param_Surface() : base("Surface") { } }
     public class Param_Colour : Param_Builtin<GH_Colour> { public Param_Colour() : base("Colour") { } }
+    public class Param_Box : Param_Builtin<GH_Box> { public Param_Box() : base("Box") { } }
     public class Param_Geometry : Param_Builtin<GH_GeometryGoo>
     {
         public Param_Geometry() : base("Geometry") { }

@@ -272,6 +272,15 @@ namespace Grasshopper.Kernel.Types
         public override IGH_GeometricGoo Transform(Transform xform) { var g = m_value.Duplicate(); g.Transform(xform); return new GH_GeometryGoo(g); }
     }
 
+    public class GH_Box : GH_Goo<Box>
+    {
+        public GH_Box() { }
+        public GH_Box(Box value) { m_value = value; }
+        public override bool IsValid => m_value.IsValid;
+        public override string TypeName => "Box";
+        public override IGH_Goo Duplicate() => new GH_Box(m_value);
+    }
+
     public class GH_Colour : GH_Goo<Color>
     {
         public GH_Colour() { }
@@ -352,6 +361,7 @@ namespace Grasshopper.Kernel.Types
                 case Plane pl: return new GH_Plane(pl);
                 case Mesh m: return new GH_Mesh(m);
                 case Color c: return new GH_Colour(c);
+                case Box bx: return new GH_Box(bx);
             }
             var curve = new GH_Curve();
             if (curve.CastFrom(value)) return curve;
