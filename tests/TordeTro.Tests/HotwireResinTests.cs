@@ -95,5 +95,16 @@ namespace TordeTro.Tests
             var runner = Run(C("Set Resin Settings", "BX=120", "BY=68", "RX=1920", "RY=1080", "dz=0.025"), C("Resin Settings", "Resin=@1.Set"));
             Assert.Equal("1920x1080 px, 120x68 mm, dz=0.025 mm", Text(runner.Placed[1], "Resin Settings"));
         }
+
+        [Fact]
+        public void ZMotionWriterExposesBottomLayersLonger()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "tordetro-resin-" + Guid.NewGuid().ToString("N"));
+            var writer = Run(C("Set Resin Settings", "Out=" + folder, "BL=1", "BExp=25", "Exp=2", "dz=0.05"), C("Resin Z Motion Writer", "Set=@1.Set", "L1=1")).Placed[1];
+            var lines = File.ReadAllLines(Text(writer, "Path"));
+            Assert.Equal(new[] { "; Layer 0", "G1 Z0.05 F150", "G4 P500", "; EXPOSE 25 s", "G4 P25000" }, lines.Skip(3).Take(5));
+            Assert.Contains("; EXPOSE 2 s", lines);
+            Assert.Contains("G1 Z6.1 F120", lines); // layer 1 at 0.1 lifted by 6
+        }
     }
 }
