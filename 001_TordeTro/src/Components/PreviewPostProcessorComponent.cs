@@ -160,7 +160,7 @@ namespace TordeTro.Components
             // here, not what the posted output uses.
             if (post.AddLineNumbers) options.Add($"line numbers N{Math.Max(0, post.LineNumberStart)} step {Math.Max(1, post.LineNumberIncrement)}");
             if (post.ForceUppercase) options.Add("uppercase output");
-            if (post.CommentStyle != CommentStyle.Unchanged) options.Add($"comment style {post.CommentStyle}");
+            if (post.CommentStyle != PostCommentStyle.Semicolon) options.Add($"comment style {post.CommentStyle}");
             // The decimal-place entry is always added, so the "no structural post options" branch
             // is never taken.
             options.Add($"{Math.Max(0, post.DecimalPlaces)} decimal place(s), trim zeros {(post.TrimTrailingZeros ? "on" : "off")}");

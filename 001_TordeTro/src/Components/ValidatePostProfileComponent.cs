@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Grasshopper.Kernel;
 
@@ -124,7 +127,7 @@ public class ValidatePostProfileComponent : GH_Component
     {
         if (string.IsNullOrWhiteSpace(post.SpindleOnCommand))
             issues.Add(Warning("Spindle-on mapping is empty. M3/M4 lines may be removed."));
-        else if (!post.SpindleOnCommand.Contains("{S}", StringComparison.OrdinalIgnoreCase))
+        else if (post.SpindleOnCommand.IndexOf("{S}", StringComparison.OrdinalIgnoreCase) < 0)
             issues.Add(Warning("Spindle-on mapping does not include {S}; spindle speed values may be dropped."));
 
         if (string.IsNullOrWhiteSpace(post.SpindleOffCommand))

@@ -231,7 +231,7 @@ namespace TordeTro.Posts
                 string text = value.ToString("F" + decimals.ToString(), CultureInfo.InvariantCulture);
                 // With 0 decimal places there is no ".", so trimming is skipped and "10" keeps its
                 // zero.
-                if (post.TrimTrailingZeros && text.Contains(".", StringComparison.Ordinal))
+                if (post.TrimTrailingZeros && text.Contains("."))
                 {
                     text = text.TrimEnd('0').TrimEnd('.');
                     if (text == "-0") text = "0";

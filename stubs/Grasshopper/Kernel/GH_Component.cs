@@ -31,6 +31,10 @@ namespace Grasshopper.Kernel
         public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
         public string Message { get; set; }
 
+        /// <summary>The managers as callers also name them, nested in the component (GH_Component.GH_InputParamManager).</summary>
+        public class GH_InputParamManager : global::Grasshopper.Kernel.GH_InputParamManager { public GH_InputParamManager(GH_Component owner) : base(owner) { } }
+        public class GH_OutputParamManager : global::Grasshopper.Kernel.GH_OutputParamManager { public GH_OutputParamManager(GH_Component owner) : base(owner) { } }
+
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
         protected abstract void SolveInstance(IGH_DataAccess DA);

@@ -22,6 +22,7 @@ namespace Grasshopper.Kernel
             if (obj is GH_DocumentObject d) { d.Document = this; d.Expired = true; }
             if (obj is GH_Component c)
                 foreach (var p in c.Params.Input.Concat(c.Params.Output)) ((GH_DocumentObject)p).Document = this;
+            if (obj is GH_DocumentObject placed) placed.AddedToDocument(this);
             if (update) NewSolution(false);
             return true;
         }

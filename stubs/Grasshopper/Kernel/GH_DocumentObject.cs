@@ -57,6 +57,8 @@ namespace Grasshopper.Kernel
         internal GH_Document Document { get; set; }
         internal bool Expired { get; set; } = true;
         public virtual GH_Document OnPingDocument() => Document;
+        /// <summary>Called by the document once the object is placed in it.</summary>
+        public virtual void AddedToDocument(GH_Document document) { }
 
         public IGH_Attributes Attributes
         {
