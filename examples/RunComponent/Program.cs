@@ -1,7 +1,7 @@
 // The start: loads TordeTro.dll into the stand-in Grasshopper host, lists its components, or places,
 // wires and solves components given on the command line and prints their outputs and messages.
 //   RunComponent                                   list every registered component
-//   RunComponent NAME Input=value ... [menu=A>B] [click=x,y] [-- NAME2 Input=@1.Output ...] [doc=PATH]
+//   RunComponent NAME|SUBCATEGORY/NAME Input=value ... [menu=A>B] [click=x,y] [-- NAME2 Input=@1.Output ...] [doc=PATH]
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -41,7 +41,9 @@ namespace RunComponent
         /// <summary>Places an object by name or nickname and takes its Input=value, menu= and click= arguments.</summary>
         public IGH_DocumentObject Place(string name, params string[] args)
         {
-            var proxy = Load().FindObjectByName(name, true, true) ?? throw new ArgumentException("No component named " + name);
+            // "SubCategory/Name" picks one of two objects that share a name and nickname (a component and its parameter).
+            var proxy = Load().ObjectProxies.FirstOrDefault(p => p.Desc.SubCategory + "/" + p.Desc.Name == name)
+                ?? Load().FindObjectByName(name, true, true) ?? throw new ArgumentException("No component named " + name);
             var obj = proxy.CreateInstance();
             Document.AddObject(obj, false);
             Placed.Add(obj);

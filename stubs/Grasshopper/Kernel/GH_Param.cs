@@ -89,6 +89,8 @@ namespace Grasshopper.Kernel
             {
                 if (r is GH_DocumentObject d) d.ExpireDownStreamObjects();
             }
+            // An expired input expires its component, and so what lies downstream of it.
+            if (OwnerComponent != null && !OwnerComponent.Expired && OwnerComponent.Params.Input.Contains(this)) OwnerComponent.ExpireDownStreamObjects();
         }
 
         public void ClearData() => m_data.Clear();
