@@ -37,7 +37,7 @@ namespace TordeTro
       p.AddTextParameter("Material Name", "MN", "Material name (from materials.json)", GH_ParamAccess.item);
       p.AddNumberParameter("Tool Diameter", "TD", "Tool diameter (mm if Metric=true, inches if Metric=false). Optional override.", GH_ParamAccess.item);
       p.AddIntegerParameter("Tool Flutes", "TF", "Number of flutes. Optional override.", GH_ParamAccess.item);
-      p.AddTextParameter("Tool Material", "TM", "HSS | Carbide | Cobalt. Optional override.", GH_ParamAccess.item, "HSS");
+      p.AddTextParameter("Tool Material", "TM", "HSS | Carbide | Cobalt. Optional override.", GH_ParamAccess.item);
       p.AddBooleanParameter("Use Metric", "Metric", "True = inputs in metric; outputs include both", GH_ParamAccess.item, true);
       p.AddNumberParameter("SFM Adj 0..1", "AF", "0 = min SFM, 1 = max SFM", GH_ParamAccess.item, 0.5);
       p.AddNumberParameter("Max RPM", "MaxRPM", "Machine maximum spindle RPM (optional)", GH_ParamAccess.item);

@@ -254,6 +254,10 @@ namespace TordeTro.Tools
                 Length = zTop,            // record actual overall length used
                 FluteCount = flutes,
                 ToolType = EndmillToolType.Tapered,
+                TaperAngleDeg = angDeg,
+                TipType = _ballPointTip ? TaperedTipType.Ball : TaperedTipType.Flat,
+                TipRadius = rTipCenter,
+                TipDiameter = Dtip,
                 Geometry = solid,
                 Profile = profile,
                 TipPoint = tipPoint
