@@ -338,6 +338,47 @@ namespace TordeTro.Tests
             Assert.Contains("No valid tool selected.", Messages(runner.Placed[1], GH_RuntimeMessageLevel.Warning));
         }
 
+        [Fact]
+        public void ToolAndSetupMenuStatesSurviveWriteAndRead()
+        {
+            var runner = Run(
+                C("Ballnose", "menu=Set Default Name>Alu", "menu=Set Default Flutes>4", "menu=Set Default Tool #>T10", "menu=Set Default Coating>AlTiN"),
+                C("Tapered", "menu=Tip: Square"),
+                C("01 Stream/Fabrication Machine Setup", "N=F", "menu=Lift Between Paths", "menu=Lift At Sharp Turns"));
+            var ball = Value<EndmillTool>(Reopen(runner.Placed[0], "Ballnose"), "Tool");
+            Assert.Equal(("Alu", 4, 10, ToolCoating.AlTiN), (ball.Name, ball.FluteCount, ball.ToolNumber, ball.ToolCoating));
+            Assert.Equal(TaperedTipType.Flat, Value<EndmillTool>(Reopen(runner.Placed[1], "Tapered"), "T").TipType);
+            var setup = Value<FabricationMachineProfile>(Reopen(runner.Placed[2], "01 Stream/Fabrication Machine Setup", "N=F"), "Machine");
+            var fresh = Value<FabricationMachineProfile>(runner.Placed[2], "Machine");
+            Assert.Equal((fresh.KnifeLiftBetweenPaths, fresh.TangentialLiftAtSharpTurns), (setup.KnifeLiftBetweenPaths, setup.TangentialLiftAtSharpTurns));
+            Assert.NotEqual(new FabricationMachineProfile().KnifeLiftBetweenPaths, setup.KnifeLiftBetweenPaths);
+        }
+
+        [Fact]
+        public void ExportSaveButtonWritesAndOverwriteSurvivesWriteAndRead()
+        {
+            var file = Path.Combine(TempFolder(), "lib.json");
+            var runner = Run(C("Flat Endmill", "N=T1"), C("ExportTool", "Tool=@1.Tool", "Path=" + file, "menu=Overwrite if name exists"));
+            File.Delete(file);
+            Runner.Click(runner.Placed[1], "60,55"); // the Save button under the component
+            Assert.Equal("T1", (string)Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(file))[0]["name"]);
+            var copy = Reopen(runner.Placed[1], "ExportTool", "Tool=@1.Tool", "Path=" + file);
+            Assert.Contains("Tool 'T1' overwritten.", Messages(copy, GH_RuntimeMessageLevel.Remark));
+        }
+
+        /// <summary>Writes the object, places a new one with the given arguments, reads it back and solves.</summary>
+        private static IGH_DocumentObject Reopen(IGH_DocumentObject obj, string name, params string[] args)
+        {
+            var chunk = new GH_LooseChunk("component");
+            obj.Write(chunk);
+            var runner = new Runner();
+            if (args.Any(a => a.Contains("@1."))) runner.Place("Flat Endmill", "N=T1");
+            var copy = runner.Place(name, args);
+            copy.Read(chunk);
+            runner.Solve();
+            return copy;
+        }
+
         // ---- feeds and speeds ----
 
         [Fact]
