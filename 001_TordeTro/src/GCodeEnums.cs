@@ -15,4 +15,6 @@ namespace TordeTro
     public enum KerfCompSide { Center, Left, Right }
 
     public enum PrintingMaterial { PLA, PETG, ABS, ASA, Nylon, TPU }
+
+    public enum PostCommentStyle { Semicolon, Parentheses, Remove }
 }

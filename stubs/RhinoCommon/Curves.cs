@@ -437,6 +437,15 @@ namespace Rhino.Geometry
 
         internal IReadOnlyList<Curve> Segments => _segments;
 
+        /// <summary>Adds a copy of the curve as the last segment.</summary>
+        public bool Append(Curve curve)
+        {
+            if (curve == null || !curve.IsValid) return false;
+            _segments.Add(curve.DuplicateCurve());
+            Rebuild();
+            return true;
+        }
+
         // Concatenates the segments' samples; joints are kept points, and segment domains are shifted to follow each other.
         private void Rebuild()
         {

@@ -10,7 +10,7 @@ namespace Rhino
     }
 
     /// <summary>The model document: millimetres, absolute tolerance 0.001, angle tolerance 1 degree.</summary>
-    public class RhinoDoc
+    public class RhinoDoc : IDisposable
     {
         private static readonly RhinoDoc s_active = new RhinoDoc();
 
@@ -27,6 +27,25 @@ namespace Rhino
             get => RhinoMath.ToRadians(ModelAngleToleranceDegrees);
             set => ModelAngleToleranceDegrees = RhinoMath.ToDegrees(value);
         }
+
+        /// <summary>A document without a window, in millimetres; it holds layers and objects until disposed.</summary>
+        public static RhinoDoc CreateHeadless(string templateFileName) => new RhinoDoc();
+
+        private DocObjects.Tables.LayerTable _layers;
+        private DocObjects.Tables.ObjectTable _objects;
+        public DocObjects.Tables.LayerTable Layers => _layers ?? (_layers = new DocObjects.Tables.LayerTable());
+        public DocObjects.Tables.ObjectTable Objects => _objects ?? (_objects = new DocObjects.Tables.ObjectTable());
+
+        /// <summary>Writes the layers and objects to a .dxf file (the one format written here); false for any other extension.</summary>
+        public bool WriteFile(string path, FileIO.FileWriteOptions options)
+        {
+            if (string.IsNullOrWhiteSpace(path) || !string.Equals(System.IO.Path.GetExtension(path), ".dxf", StringComparison.OrdinalIgnoreCase)) return false;
+            using (var writer = new System.IO.StreamWriter(path, false, new System.Text.UTF8Encoding(false)))
+                DxfWriter.Write(writer, Layers, Objects, ModelUnitSystem);
+            return true;
+        }
+
+        public void Dispose() { }
     }
 
     public static class RhinoApp

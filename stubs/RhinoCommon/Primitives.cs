@@ -178,6 +178,27 @@ namespace Rhino.Geometry
         public Arc(Circle circle, Interval angleIntervalRadians)
         { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
 
+        /// <summary>The arc from start through interior to end; invalid (radius 0) when the points are collinear.</summary>
+        public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
+        {
+            Vector3d a = pointOnInterior - startPoint, b = endPoint - startPoint;
+            Vector3d n = Vector3d.CrossProduct(a, b);
+            if (n.Length <= 1e-12 * Math.Max(1e-300, a.Length * b.Length))
+            {
+                Plane = Plane.WorldXY; Radius = 0; AngleDomain = new Interval(0, 0);
+                return;
+            }
+            // Circumcentre of the three points.
+            Vector3d cen = (Vector3d.CrossProduct(n, a) * b.SquareLength + Vector3d.CrossProduct(b, n) * a.SquareLength) / (2 * n.SquareLength);
+            Point3d center = startPoint + cen;
+            Vector3d x = startPoint - center;
+            Vector3d y = Vector3d.CrossProduct(n, x);
+            var plane = new Plane(center, x, y);
+            double end = Math.Atan2((endPoint - center) * plane.YAxis, (endPoint - center) * plane.XAxis);
+            if (end <= 0) end += 2 * Math.PI;
+            Plane = plane; Radius = x.Length; AngleDomain = new Interval(0, end);
+        }
+
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Interval AngleDomain { get; set; }

@@ -113,6 +113,13 @@ namespace Rhino.Geometry
 
         public void Reverse() { X = -X; Y = -Y; Z = -Z; }
         public void Transform(Transform xform) { this = xform * this; }
+        /// <summary>Rotates about the axis through the origin, counter-clockwise seen from the axis tip.</summary>
+        public bool Rotate(double angleRadians, Vector3d rotationAxis)
+        {
+            if (rotationAxis.IsZero) return false;
+            this = Geometry.Transform.Rotation(angleRadians, rotationAxis, Point3d.Origin) * this;
+            return true;
+        }
 
         /// <summary>Makes this vector a unit vector perpendicular to <paramref name="other"/>.</summary>
         public bool PerpendicularTo(Vector3d other)

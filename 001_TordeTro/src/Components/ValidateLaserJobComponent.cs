@@ -6,7 +6,6 @@ using Rhino;
 using Rhino.Geometry;
 using GH = Grasshopper.Kernel;
 using TordeTro.Helpers;
-using TordeTro.DataTypes;
 
 namespace TordeTro.Components;
 

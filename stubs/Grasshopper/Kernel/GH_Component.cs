@@ -33,6 +33,17 @@ namespace Grasshopper.Kernel
 
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
+
+        /// <summary>The parameter managers as nested types too, for callers that write GH_Component.GH_InputParamManager.</summary>
+        public class GH_InputParamManager : global::Grasshopper.Kernel.GH_InputParamManager
+        {
+            public GH_InputParamManager(GH_Component owner) : base(owner) { }
+        }
+
+        public class GH_OutputParamManager : global::Grasshopper.Kernel.GH_OutputParamManager
+        {
+            public GH_OutputParamManager(GH_Component owner) : base(owner) { }
+        }
         protected abstract void SolveInstance(IGH_DataAccess DA);
         protected virtual void BeforeSolveInstance() { }
         protected virtual void AfterSolveInstance() { }
@@ -155,6 +166,7 @@ namespace Grasshopper.Kernel
         public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_String>(name, nickname, description, access, null);
         public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add<Param_String>(name, nickname, description, access, new object[] { @default });
         public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Point>(name, nickname, description, access, null);
+        public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default) => Add<Param_Point>(name, nickname, description, access, new object[] { @default });
         public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access, null);
         public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Brep>(name, nickname, description, access, null);
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_GenericObject>(name, nickname, description, access, null);
@@ -189,6 +201,7 @@ namespace Grasshopper.Kernel
         public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
         public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access, null);
         public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
+        public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
     }
 
     public interface IGH_DataAccess
