@@ -291,8 +291,9 @@ namespace TordeTro.Components
             {
                 double tOffset = minProj + i * spacing;
 
-                // Point on normal axis
-                Point2d p0 = new Point2d(n.X * tOffset, n.Y * tOffset);
+                // Point on the normal axis, moved along d to the box centre so the stripe crosses the box
+                double along = bb.Center.X * d.X + bb.Center.Y * d.Y;
+                Point2d p0 = new Point2d(n.X * tOffset + d.X * along, n.Y * tOffset + d.Y * along);
 
                 // Stripe along direction d through p0
                 Vector2d v = d * bigLen * 0.5;
