@@ -37,6 +37,8 @@ namespace TordeTro
             pManager.AddNumberParameter("Feed Rate", "FR", "Feed rate", GH_ParamAccess.item);
             pManager.AddNumberParameter("Knife Offset", "KO", "Knife offset", GH_ParamAccess.item);
             pManager.AddNumberParameter("Safe Height", "SH", "Safe height", GH_ParamAccess.item);
+            // Optional so that a machine setup alone can supply them; without one, SolveInstance stops when they are missing.
+            pManager[0].Optional = pManager[1].Optional = pManager[2].Optional = true;
             // Index 3; the optional inputs from here on are addressed by position in
             // SolveInstance, so reordering registrations breaks those lookups.
             pManager.AddNumberParameter("Cut Depth", "CD", "Cutting depth for knife-down moves. Typically 0 or a small negative value depending on your machine zero.", GH_ParamAccess.item, 0.0);
@@ -106,11 +108,11 @@ namespace TordeTro
             // earlier value in place rather than aborting the solve.
             if (machineProfile == null || Params.Input[3].SourceCount > 0)
                 DA.GetData(3, ref cutDepth);
-            // Oscillation inputs yield to the post profile, not the machine profile, so their
-            // override test checks postProfile.
-            if (postProfile == null || Params.Input[4].SourceCount > 0)
+            // Oscillation inputs yield to a post or machine profile: unwired, they are read only
+            // when neither is connected.
+            if ((postProfile == null && machineProfile == null) || Params.Input[4].SourceCount > 0)
                 DA.GetData(4, ref oscillationOnCommand);
-            if (postProfile == null || Params.Input[5].SourceCount > 0)
+            if ((postProfile == null && machineProfile == null) || Params.Input[5].SourceCount > 0)
                 DA.GetData(5, ref oscillationOffCommand);
 
             // Clamping runs after the inputs are read, so a wired feed rate is also held to the

@@ -114,18 +114,17 @@ namespace TordeTro
             if ((machine == null || Params.Input[0].SourceCount > 0) && !DA.GetData(0, ref feedRate)) return;
             if ((machine == null || Params.Input[1].SourceCount > 0) && !DA.GetData(1, ref safeHeight)) return;
             if ((machine == null || Params.Input[2].SourceCount > 0) && !DA.GetData(2, ref cutDepth)) return;
-            // The axis letter and angle offset yield to the post, not the machine. If only a
-            // machine is connected, the input is still read, and its default replaces the machine
-            // value.
-            if ((post == null || Params.Input[3].SourceCount > 0) && !DA.GetData(3, ref axisLetter)) return;
-            if ((post == null || Params.Input[4].SourceCount > 0) && !DA.GetData(4, ref angleOffsetDegrees)) return;
+            // The axis letter and angle offset yield to the post or the machine: unwired, they are
+            // read only when neither is connected.
+            if (((post == null && machine == null) || Params.Input[3].SourceCount > 0) && !DA.GetData(3, ref axisLetter)) return;
+            if (((post == null && machine == null) || Params.Input[4].SourceCount > 0) && !DA.GetData(4, ref angleOffsetDegrees)) return;
             // The sharp-turn threshold is gated by the machine, like the feeds, even though the
             // post also shapes knife behaviour.
             if ((machine == null || Params.Input[5].SourceCount > 0) && !DA.GetData(5, ref sharpTurnAngleDegrees)) return;
             // Oscillation commands are optional inputs, so a failed read keeps the profile value
             // instead of aborting the solve.
-            if (post == null || Params.Input[6].SourceCount > 0) DA.GetData(6, ref oscillationOnCommand);
-            if (post == null || Params.Input[7].SourceCount > 0) DA.GetData(7, ref oscillationOffCommand);
+            if ((post == null && machine == null) || Params.Input[6].SourceCount > 0) DA.GetData(6, ref oscillationOnCommand);
+            if ((post == null && machine == null) || Params.Input[7].SourceCount > 0) DA.GetData(7, ref oscillationOffCommand);
 
             if (machine != null)
             {

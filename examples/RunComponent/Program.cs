@@ -2,6 +2,7 @@
 // wires and solves components given on the command line and prints their outputs and messages.
 //   RunComponent                                   list every registered component
 //   RunComponent NAME Input=value ... [menu=A>B] [click=x,y] [-- NAME2 Input=@1.Output ...] [doc=PATH]
+//   (NAME may be "Subcategory>Name" where a component and a parameter share a name)
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -41,7 +42,10 @@ namespace RunComponent
         /// <summary>Places an object by name or nickname and takes its Input=value, menu= and click= arguments.</summary>
         public IGH_DocumentObject Place(string name, params string[] args)
         {
-            var proxy = Load().FindObjectByName(name, true, true) ?? throw new ArgumentException("No component named " + name);
+            // "Subcategory>Name" picks one of several objects that share a name (a component and a parameter).
+            int gt = name.IndexOf('>');
+            var proxy = (gt > 0 ? Load().ObjectProxies.FirstOrDefault(p => p.Desc.SubCategory == name.Substring(0, gt) && p.Desc.Name == name.Substring(gt + 1))
+                                : Load().FindObjectByName(name, true, true)) ?? throw new ArgumentException("No component named " + name);
             var obj = proxy.CreateInstance();
             Document.AddObject(obj, false);
             Placed.Add(obj);

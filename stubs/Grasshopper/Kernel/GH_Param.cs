@@ -83,6 +83,8 @@ namespace Grasshopper.Kernel
 
         internal override void ExpireDownStreamObjects()
         {
+            // An input of a component expires the component, and so everything downstream of it.
+            if (OwnerComponent != null && OwnerComponent.Params.Input.Contains(this)) { OwnerComponent.ExpireDownStreamObjects(); return; }
             if (Expired && OwnerComponent == null) return;
             Expired = true;
             foreach (var r in m_recipients)
