@@ -437,10 +437,10 @@ namespace Rhino.Geometry
 
         internal IReadOnlyList<Curve> Segments => _segments;
 
-        /// <summary>Adds a copy of the curve as the next segment.</summary>
+        /// <summary>Adds a copy of the curve as the last segment.</summary>
         public bool Append(Curve curve)
         {
-            if (curve == null) return false;
+            if (curve == null || !curve.IsValid) return false;
             _segments.Add(curve.DuplicateCurve());
             Rebuild();
             return true;
