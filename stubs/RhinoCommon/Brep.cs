@@ -112,7 +112,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A boundary representation, held here as a triangle mesh of its surface.</summary>
-    public class Brep : GeometryBase
+    public partial class Brep : GeometryBase
     {
         internal Mesh Shape = new Mesh();
 

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
@@ -59,6 +60,53 @@ namespace Rhino.Geometry
         {
             Vertices = new MeshVertexList(new List<Point3d>(Vertices.Items));
             Faces = new MeshFaceList(new List<MeshFace>(Faces.Items));
+            m_normals = m_normals == null ? null : new MeshVertexNormalList(this, new List<Vector3d>(m_normals.Items));
+        }
+
+        private MeshVertexNormalList m_normals;
+
+        /// <summary>One normal per vertex once computed (empty before).</summary>
+        public MeshVertexNormalList Normals => m_normals ?? (m_normals = new MeshVertexNormalList(this, new List<Vector3d>()));
+
+        /// <summary>Adds a copy of another mesh's vertices and faces; vertex normals are kept only when both meshes have them.</summary>
+        public void Append(Mesh other)
+        {
+            if (other == null) return;
+            bool keepNormals = Normals.Count == Vertices.Count && other.Normals.Count == other.Vertices.Count;
+            int offset = Vertices.Count;
+            Vertices.Items.AddRange(other.Vertices.Items);
+            foreach (var f in other.Faces.Items) Faces.Items.Add(new MeshFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset));
+            if (keepNormals) Normals.Items.AddRange(other.Normals.Items); else Normals.Items.Clear();
+        }
+
+        /// <summary>Removes faces with a repeated corner (a quad with one repeat becomes a triangle) and vertices no face uses.</summary>
+        public bool Compact()
+        {
+            var faces = new List<MeshFace>();
+            foreach (var f in Faces.Items)
+            {
+                var corners = (f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D }).ToList();
+                for (int i = corners.Count - 1; i >= 0 && corners.Count > 2; i--)
+                    if (corners[i] == corners[(i + 1) % corners.Count]) corners.RemoveAt(i);
+                if (corners.Distinct().Count() < 3) continue;
+                faces.Add(corners.Count == 3 ? new MeshFace(corners[0], corners[1], corners[2]) : new MeshFace(corners[0], corners[1], corners[2], corners[3]));
+            }
+            var map = new int[Vertices.Count];
+            for (int i = 0; i < map.Length; i++) map[i] = -1;
+            var vertices = new List<Point3d>();
+            var normals = new List<Vector3d>();
+            bool hasNormals = Normals.Count == Vertices.Count;
+            int Use(int v)
+            {
+                if (map[v] < 0) { map[v] = vertices.Count; vertices.Add(Vertices.Items[v]); if (hasNormals) normals.Add(Normals.Items[v]); }
+                return map[v];
+            }
+            Faces.Items.Clear();
+            foreach (var f in faces)
+                Faces.Items.Add(f.IsTriangle ? new MeshFace(Use(f.A), Use(f.B), Use(f.C)) : new MeshFace(Use(f.A), Use(f.B), Use(f.C), Use(f.D)));
+            Vertices.Items.Clear(); Vertices.Items.AddRange(vertices);
+            Normals.Items.Clear(); Normals.Items.AddRange(normals);
+            return true;
         }
 
         public Mesh DuplicateMesh() => (Mesh)Duplicate();
@@ -105,6 +153,34 @@ namespace Rhino.Geometry.Collections
 
         public IEnumerator<Point3f> GetEnumerator() { for (int i = 0; i < Items.Count; i++) yield return this[i]; }
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class MeshVertexNormalList
+    {
+        private readonly Mesh m_mesh;
+        internal readonly List<Vector3d> Items;
+        internal MeshVertexNormalList(Mesh mesh, List<Vector3d> items) { m_mesh = mesh; Items = items; }
+
+        public int Count => Items.Count;
+        public Vector3d this[int index] => Items[index];
+
+        /// <summary>Each vertex normal is the unitized sum of the area-weighted normals of the faces using it.</summary>
+        public bool ComputeNormals()
+        {
+            var v = m_mesh.Vertices.Items;
+            var sums = new Vector3d[v.Count];
+            foreach (var f in m_mesh.Faces.Items)
+            {
+                int[] c = f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D };
+                Vector3d n = f.IsTriangle
+                    ? Vector3d.CrossProduct(v[c[1]] - v[c[0]], v[c[2]] - v[c[0]])
+                    : Vector3d.CrossProduct(v[c[2]] - v[c[0]], v[c[3]] - v[c[1]]);
+                foreach (int i in c.Distinct()) sums[i] += n;
+            }
+            Items.Clear();
+            foreach (var n in sums) { var u = n; if (!u.Unitize()) u = Vector3d.ZAxis; Items.Add(u); }
+            return true;
+        }
     }
 
     public class MeshFaceList : IEnumerable<MeshFace>

@@ -33,7 +33,7 @@ namespace TordeTro.Components
             p.AddBooleanParameter("Alternate Direction", "Alt", "Reverse every other output path for serpentine preview/order.", GH_ParamAccess.item, true);
             p.AddNumberParameter("Normal Offset", "Off", "Offset paths along the sampled surface normal.", GH_ParamAccess.item, 0.0);
             p.AddParameter(new Param_GCodeSettings(), "Milling Stream", "Stream", "Optional milling stream used for reporting tool context alongside surface-flow paths.", GH_ParamAccess.item);
-            p.Param(6).Optional = true;
+            p[6].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager p)

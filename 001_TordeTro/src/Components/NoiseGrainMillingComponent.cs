@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing;
 using Grasshopper.Kernel;
 using Rhino;
@@ -94,7 +96,7 @@ public class NoiseGrainMillingComponent : GH_Component
             101);
 
         p.AddParameter(
-            new TordeTro.Components.Param_GCodeSettings(),
+            new TordeTro.Param_GCodeSettings(),
             "Milling Stream",
             "Stream",
             "Optional milling stream. When connected, unwired spacing/step/depth inputs can inherit from tool diameter and current Z.",

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Linq;
 using Grasshopper.Kernel;
 using TordeTro.Helpers;
-using TordeTro.Types.Milling;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
@@ -40,7 +39,7 @@ namespace TordeTro.Components
             p.AddIntegerParameter("Seed", "Seed", "Deterministic random seed.", GH_ParamAccess.item, 1);
             p.AddParameter(new Param_GCodeSettings(), "Milling Stream", "Stream", "Optional milling stream providing tool-aware spacing/stroke defaults and current Z fallback.", GH_ParamAccess.item);
             // Index 10 is the milling stream input; the component still solves without it.
-            p.Param(10).Optional = true;
+            p[10].Optional = true;
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager p)

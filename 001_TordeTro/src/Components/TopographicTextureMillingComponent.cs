@@ -115,9 +115,7 @@ namespace TordeTro.Components
             for (double z = minZ; z <= maxZ + tolerance; z += heightStep)
             {
                 sampleCount++;
-                // The two points are one unit apart and the spacing is 1.0, so each call slices at
-                // z and possibly z + 1. Later levels can repeat those curves.
-                var contours = Brep.CreateContourCurves(geometry, new Point3d(bb.Center.X, bb.Center.Y, z), new Point3d(bb.Center.X, bb.Center.Y, z + 1), 1.0);
+                var contours = Brep.CreateContourCurves(geometry, new Plane(new Point3d(bb.Center.X, bb.Center.Y, z), Vector3d.ZAxis));
                 if (contours == null || contours.Length == 0)
                 {
                     emptySamples++;

@@ -19,7 +19,7 @@ namespace Grasshopper.Kernel
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
     }
 
-    public abstract class GH_Component : GH_ActiveObject
+    public abstract partial class GH_Component : GH_ActiveObject
     {
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
             : base(new GH_InstanceDescription(name, nickname, description, category, subCategory))
@@ -142,6 +142,8 @@ namespace Grasshopper.Kernel
         }
     }
 
+    // The parameter managers are nested in GH_Component (callers name GH_Component.GH_InputParamManager).
+    public abstract partial class GH_Component {
     public class GH_InputParamManager : GH_ParamManager
     {
         public GH_InputParamManager(GH_Component owner) : base(owner, true) { }
@@ -189,6 +191,9 @@ namespace Grasshopper.Kernel
         public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
         public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access, null);
         public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
+        public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
+    }
+
     }
 
     public interface IGH_DataAccess

@@ -271,6 +271,29 @@ namespace Grasshopper.Kernel.Types
         public override IGH_GeometricGoo Transform(Transform xform) { var g = m_value.Duplicate(); g.Transform(xform); return new GH_GeometryGoo(g); }
     }
 
+    public class GH_Rectangle : GH_GeometricGoo<Rectangle3d>
+    {
+        public GH_Rectangle() { }
+        public GH_Rectangle(Rectangle3d value) { m_value = value; }
+        public override bool IsValid => m_value.IsValid;
+        public override string TypeName => "Rectangle";
+        public override IGH_Goo Duplicate() => new GH_Rectangle(m_value);
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo g) source = g.ScriptVariable();
+            if (source is Rectangle3d r) { m_value = r; return true; }
+            return false;
+        }
+        public override BoundingBox Boundingbox => m_value.IsValid
+            ? new BoundingBox(new[] { m_value.Plane.PointAt(m_value.X.T0, m_value.Y.T0), m_value.Plane.PointAt(m_value.X.T1, m_value.Y.T1) })
+            : BoundingBox.Empty;
+        public override IGH_GeometricGoo Transform(Transform xform)
+        {
+            var pl = m_value.Plane; pl.Transform(xform);
+            return new GH_Rectangle(new Rectangle3d(pl, m_value.X, m_value.Y));
+        }
+    }
+
     public class GH_Colour : GH_Goo<Color>
     {
         public GH_Colour() { }

@@ -1,0 +1,146 @@
+// Part of a stand-in for RhinoCommon (Rhino 3D SDK), written for the callers in this project: curve/curve intersections.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Rhino.Geometry.Intersect
+{
+    /// <summary>One crossing (a point) or one shared stretch (an overlap) of two curves.</summary>
+    public class IntersectionEvent
+    {
+        public bool IsPoint { get; internal set; }
+        public bool IsOverlap => !IsPoint;
+        public Point3d PointA { get; internal set; }
+        public Point3d PointB { get; internal set; }
+        public double ParameterA { get; internal set; }
+        public double ParameterB { get; internal set; }
+        public Interval OverlapA { get; internal set; }
+        public Interval OverlapB { get; internal set; }
+    }
+
+    public class CurveIntersections : IEnumerable<IntersectionEvent>
+    {
+        private readonly List<IntersectionEvent> m_events;
+        internal CurveIntersections(List<IntersectionEvent> events) { m_events = events; }
+        public int Count => m_events.Count;
+        public IntersectionEvent this[int index] => m_events[index];
+        public IEnumerator<IntersectionEvent> GetEnumerator() => m_events.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public static class Intersection
+    {
+        /// <summary>
+        /// Intersects the sample polylines of two curves segment by segment. Segments that come within
+        /// tolerance give a point event (at their closest approach); segments lying along each other within
+        /// overlapTolerance give an overlap event, and touching overlaps are merged. Points repeated where a
+        /// crossing falls on a shared vertex are reported once. Events are sorted along curve A.
+        /// </summary>
+        public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
+        {
+            if (curveA == null || curveB == null) return null;
+            double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
+            double otol = Math.Max(overlapTolerance, tol);
+            Point3d[] pa = curveA.P, pb = curveB.P;
+            double[] ta = curveA.T, tb = curveB.T;
+            var points = new List<IntersectionEvent>();
+            var overlaps = new List<IntersectionEvent>();
+
+            for (int i = 0; i + 1 < pa.Length; i++)
+            {
+                var boxA = new BoundingBox(new[] { pa[i], pa[i + 1] });
+                for (int j = 0; j + 1 < pb.Length; j++)
+                {
+                    if (!Near(boxA, pb[j], pb[j + 1], otol)) continue;
+                    var a = new Line(pa[i], pa[i + 1]);
+                    var b = new Line(pb[j], pb[j + 1]);
+                    if (a.Length < RhinoMath.ZeroTolerance || b.Length < RhinoMath.ZeroTolerance) continue;
+
+                    // Overlap: both ends of the shorter part of one segment lie on the other.
+                    if (TryOverlap(a, b, otol, out double sa0, out double sa1, out double sb0, out double sb1))
+                    {
+                        overlaps.Add(new IntersectionEvent
+                        {
+                            IsPoint = false,
+                            PointA = a.PointAt(sa0), PointB = b.PointAt(sb0),
+                            OverlapA = new Interval(Lerp(ta, i, sa0), Lerp(ta, i, sa1)),
+                            OverlapB = new Interval(Math.Min(Lerp(tb, j, sb0), Lerp(tb, j, sb1)), Math.Max(Lerp(tb, j, sb0), Lerp(tb, j, sb1))),
+                        });
+                        continue;
+                    }
+
+                    SegmentClosest(a, b, out double s, out double t);
+                    Point3d qa = a.PointAt(s), qb = b.PointAt(t);
+                    if (qa.DistanceTo(qb) > tol) continue;
+                    points.Add(new IntersectionEvent
+                    {
+                        IsPoint = true, PointA = qa, PointB = qb,
+                        ParameterA = Lerp(ta, i, s), ParameterB = Lerp(tb, j, t),
+                        OverlapA = new Interval(Lerp(ta, i, s), Lerp(ta, i, s)),
+                        OverlapB = new Interval(Lerp(tb, j, t), Lerp(tb, j, t)),
+                    });
+                }
+            }
+
+            // Merge overlaps that touch along A.
+            overlaps.Sort((x, y) => x.OverlapA.T0.CompareTo(y.OverlapA.T0));
+            var merged = new List<IntersectionEvent>();
+            foreach (var o in overlaps)
+            {
+                var last = merged.Count > 0 ? merged[merged.Count - 1] : null;
+                if (last != null && curveA.PointAt(last.OverlapA.T1).DistanceTo(curveA.PointAt(o.OverlapA.T0)) <= tol)
+                {
+                    last.OverlapA = new Interval(last.OverlapA.T0, Math.Max(last.OverlapA.T1, o.OverlapA.T1));
+                    last.OverlapB = new Interval(Math.Min(last.OverlapB.T0, o.OverlapB.T0), Math.Max(last.OverlapB.T1, o.OverlapB.T1));
+                }
+                else merged.Add(o);
+            }
+
+            // Drop points inside an overlap, and repeated points.
+            var result = new List<IntersectionEvent>(merged);
+            foreach (var p in points.OrderBy(e => e.ParameterA))
+            {
+                if (merged.Any(o => p.ParameterA >= o.OverlapA.T0 - tol && p.ParameterA <= o.OverlapA.T1 + tol)) continue;
+                if (result.Any(e => e.IsPoint && e.PointA.DistanceTo(p.PointA) <= tol)) continue;
+                result.Add(p);
+            }
+            result.Sort((x, y) => (x.IsPoint ? x.ParameterA : x.OverlapA.T0).CompareTo(y.IsPoint ? y.ParameterA : y.OverlapA.T0));
+            return new CurveIntersections(result);
+        }
+
+        private static double Lerp(double[] t, int i, double s) => t[i] + (t[i + 1] - t[i]) * s;
+
+        private static bool Near(BoundingBox box, Point3d p, Point3d q, double tol) =>
+            Math.Max(p.X, q.X) >= box.Min.X - tol && Math.Min(p.X, q.X) <= box.Max.X + tol &&
+            Math.Max(p.Y, q.Y) >= box.Min.Y - tol && Math.Min(p.Y, q.Y) <= box.Max.Y + tol &&
+            Math.Max(p.Z, q.Z) >= box.Min.Z - tol && Math.Min(p.Z, q.Z) <= box.Max.Z + tol;
+
+        /// <summary>Parameters (0..1) of the closest points of two segments.</summary>
+        private static void SegmentClosest(Line a, Line b, out double s, out double t)
+        {
+            Vector3d d1 = a.Direction, d2 = b.Direction, r = a.From - b.From;
+            double aa = d1 * d1, ee = d2 * d2, f = d2 * r, c = d1 * r, bb = d1 * d2;
+            double denom = aa * ee - bb * bb;
+            s = denom > 1e-14 * aa * ee ? Clamp((bb * f - c * ee) / denom) : 0;
+            t = (bb * s + f) / ee;
+            if (t < 0) { t = 0; s = Clamp(-c / aa); }
+            else if (t > 1) { t = 1; s = Clamp((bb - c) / aa); }
+        }
+
+        private static double Clamp(double x) => Math.Max(0, Math.Min(1, x));
+
+        private static bool TryOverlap(Line a, Line b, double tol, out double sa0, out double sa1, out double sb0, out double sb1)
+        {
+            sa0 = sa1 = sb0 = sb1 = 0;
+            // Both lines must lie along each other: b's ends within tolerance of a's infinite line and vice versa.
+            if (a.DistanceTo(b.From, false) > tol || a.DistanceTo(b.To, false) > tol) return false;
+            double u0 = a.ClosestParameter(b.From), u1 = a.ClosestParameter(b.To);
+            double lo = Math.Max(0, Math.Min(u0, u1)), hi = Math.Min(1, Math.Max(u0, u1));
+            if ((hi - lo) * a.Length <= tol) return false;
+            sa0 = lo; sa1 = hi;
+            sb0 = b.ClosestParameter(a.PointAt(lo)); sb1 = b.ClosestParameter(a.PointAt(hi));
+            return true;
+        }
+    }
+}

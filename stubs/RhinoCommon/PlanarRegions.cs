@@ -1,0 +1,54 @@
+// Part of a stand-in for RhinoCommon (Rhino 3D SDK), written for the callers in this project: planar curve booleans (Clipper2) and areas.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Clipper2Lib;
+
+namespace Rhino.Geometry
+{
+    public abstract partial class Curve
+    {
+        /// <summary>
+        /// The region of closed curve A less closed curve B, both seen in A's plane (world XY when A is not
+        /// planar): every outer and hole boundary of the result as a closed polyline at A's height in its plane.
+        /// Empty when nothing is left; null when either curve is not closed.
+        /// </summary>
+        public static Curve[] CreateBooleanDifference(Curve curveA, Curve curveB, double tolerance)
+        {
+            if (curveA == null || curveB == null || !curveA.IsClosed || !curveB.IsClosed) return null;
+            if (!curveA.TryGetPlane(out Plane plane, Math.Max(tolerance, RhinoMath.ZeroTolerance))) plane = Plane.WorldXY;
+            double w = curveA.P.Average(p => plane.DistanceTo(p));
+            PathD Flat(Curve c) => new PathD(c.P.Take(c.P.Length - 1).Select(p => { plane.ClosestParameter(p, out double u, out double v); return new PointD(u, v); }));
+            int precision = Math.Max(0, Math.Min(8, (int)Math.Ceiling(-Math.Log10(Math.Max(tolerance, 1e-8)))));
+            var result = Clipper.Difference(new PathsD { Flat(curveA) }, new PathsD { Flat(curveB) }, FillRule.NonZero, precision);
+            var curves = new List<Curve>();
+            foreach (var path in result)
+            {
+                if (path.Count < 3) continue;
+                var pts = path.Select(q => plane.PointAt(q.x, q.y, w)).ToList();
+                pts.Add(pts[0]);
+                curves.Add(new PolylineCurve(pts));
+            }
+            return curves.ToArray();
+        }
+    }
+
+    /// <summary>Area properties of a closed planar curve.</summary>
+    public class AreaMassProperties
+    {
+        private AreaMassProperties(double area) { Area = area; }
+
+        public double Area { get; }
+
+        /// <summary>Area enclosed by a closed planar curve (in its plane, shoelace rule on its samples); null otherwise.</summary>
+        public static AreaMassProperties Compute(Curve closedPlanarCurve)
+        {
+            if (closedPlanarCurve == null || !closedPlanarCurve.IsClosed) return null;
+            if (!closedPlanarCurve.TryGetPlane(out Plane plane, 1e-6 * Math.Max(1.0, closedPlanarCurve.GetLength()))) return null;
+            var uv = closedPlanarCurve.P.Select(p => { plane.ClosestParameter(p, out double u, out double v); return (u, v); }).ToList();
+            double a = 0;
+            for (int i = 0; i + 1 < uv.Count; i++) a += uv[i].u * uv[i + 1].v - uv[i + 1].u * uv[i].v;
+            return new AreaMassProperties(Math.Abs(0.5 * a));
+        }
+    }
+}
