@@ -33,7 +33,7 @@ namespace Rhino.Geometry
         /// <summary>
         /// The part of the curve between two parameters, keeping the curve's own parameters (domain [t0, t1]).
         /// On a closed curve t0 greater than t1 gives the part across the seam. Line and polyline curves stay
-        /// their kind; others become a sampled curve. Null when the part is empty.
+        /// their kind; others become a sampled curve. User data is not carried over. Null when the part is empty.
         /// </summary>
         public Curve Trim(double t0, double t1)
         {
@@ -55,7 +55,6 @@ namespace Rhino.Geometry
             Curve result = this is LineCurve ? new LineCurve(pts[0], pts[pts.Count - 1])
                          : this is PolylineCurve ? new PolylineCurve() : (Curve)new NurbsCurve();
             result.SetSamples(pts, ts, ks);
-            CopyUserDataTo(result);
             return result;
         }
 

@@ -120,6 +120,8 @@ namespace TordeTro.Components
             DA.SetData(1, currentStep.Label);
             // Forces the viewport to redraw the tool and trail after each new position.
             ExpirePreview(true);
+            // While running, the next solve is scheduled, so playback advances until the program ends.
+            if (isRunning && playbackTime < totalTime) OnPingDocument()?.ScheduleSolution(20, d => ExpireSolution(false));
         }
 
         public override void DrawViewportWires(IGH_PreviewArgs args)
@@ -226,9 +228,9 @@ namespace TordeTro.Components
                 if (playBounds.Contains(e.CanvasLocation))
                 {
                     owner.TogglePlayPause();
-                    // Playback advances only when the component solves again, so a regeneration is
-                    // scheduled after the click.
-                    Grasshopper.Instances.ActiveCanvas.ScheduleRegen(0);
+                    // Playback advances only when the component solves again, so the click starts a
+                    // new solution.
+                    owner.ExpireSolution(true);
                     return Grasshopper.GUI.Canvas.GH_ObjectResponse.Handled;
                 }
 

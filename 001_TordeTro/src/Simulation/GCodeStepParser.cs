@@ -26,15 +26,16 @@ namespace TordeTro.Simulation
                 if (string.IsNullOrWhiteSpace(line)) continue;
 
                 double? x = null, y = null, z = null;
-                // Words are matched by prefix, so G01 is not coloured red and G10 would be
-                // coloured as G1.
+                // The number of a leading G word picks the colour, so G01 counts as G1 and G10 as
+                // neither.
                 Color color = Color.Gray;
+                if (!line.StartsWith("G") || !int.TryParse(line.Split(' ')[0].Substring(1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int g)) g = -1;
 
-                if (line.StartsWith("G0"))
+                if (g == 0)
                     color = Color.Blue;
-                else if (line.StartsWith("G1"))
+                else if (g == 1)
                     color = Color.Red;
-                else if (line.StartsWith("G2") || line.StartsWith("G3"))
+                else if (g == 2 || g == 3)
                     color = Color.Green;
 
                 var tokens = line.Split(' ');

@@ -45,6 +45,47 @@ namespace Grasshopper.Kernel
                 }
             }
             finally { m_solving = false; }
+            RunScheduledSolutions();
+        }
+
+        public delegate void GH_ScheduleDelegate(GH_Document doc);
+
+        private readonly List<GH_ScheduleDelegate> m_scheduled = new List<GH_ScheduleDelegate>();
+        private bool m_schedulePending;
+        private bool m_runningSchedule;
+        private DateTime m_scheduleDue;
+
+        /// <summary>Asks for a new solution after a delay; the callback runs first (to expire objects).</summary>
+        public void ScheduleSolution(int milliseconds, GH_ScheduleDelegate callback)
+        {
+            DateTime due = DateTime.Now.AddMilliseconds(Math.Max(0, milliseconds));
+            if (!m_schedulePending || due < m_scheduleDue) m_scheduleDue = due;
+            m_schedulePending = true;
+            if (callback != null) m_scheduled.Add(callback);
+        }
+
+        /// <summary>
+        /// There is no event loop here: once a solution ends, a scheduled solution waits out its delay, runs
+        /// its callbacks and solves, and so on while solutions keep scheduling more.
+        /// </summary>
+        private void RunScheduledSolutions()
+        {
+            if (m_runningSchedule) return;
+            m_runningSchedule = true;
+            try
+            {
+                while (m_schedulePending)
+                {
+                    TimeSpan wait = m_scheduleDue - DateTime.Now;
+                    if (wait > TimeSpan.Zero) System.Threading.Thread.Sleep(wait);
+                    var callbacks = m_scheduled.ToList();
+                    m_scheduled.Clear();
+                    m_schedulePending = false;
+                    foreach (var callback in callbacks) callback(this);
+                    NewSolution(false);
+                }
+            }
+            finally { m_runningSchedule = false; }
         }
 
         private void Solve(IGH_DocumentObject obj, HashSet<IGH_DocumentObject> done)
