@@ -17,10 +17,8 @@ namespace Rhino.Geometry
     public partial class Mesh
     {
         private MeshFaceNormalList m_faceNormals;
-        private MeshVertexNormalList m_normals;
 
         public MeshFaceNormalList FaceNormals => m_faceNormals ?? (m_faceNormals = new MeshFaceNormalList(this));
-        public MeshVertexNormalList Normals => m_normals ?? (m_normals = new MeshVertexNormalList(this));
 
         internal int[] FaceVertices(MeshFace f) => f.IsTriangle ? new[] { f.A, f.B, f.C } : new[] { f.A, f.B, f.C, f.D };
 
@@ -91,14 +89,6 @@ namespace Rhino.Geometry
                 }
             }
             return flipped;
-        }
-
-        /// <summary>Drops faces that use a vertex twice or a missing vertex, then the vertices no face uses.</summary>
-        public bool Compact()
-        {
-            Faces.Items.RemoveAll(f => FaceVertices(f).Distinct().Count() < 3 || FaceVertices(f).Any(i => i < 0 || i >= Vertices.Count));
-            Vertices.CullUnused();
-            return true;
         }
 
         public bool RebuildNormals()
@@ -228,29 +218,6 @@ namespace Rhino.Geometry.Collections
         {
             m_items.Clear();
             m_items.AddRange(m_mesh.Faces.Items.Select(m_mesh.FaceNormal));
-            return true;
-        }
-    }
-
-    public class MeshVertexNormalList
-    {
-        private readonly Mesh m_mesh;
-        private readonly List<Vector3d> m_items = new List<Vector3d>();
-        internal MeshVertexNormalList(Mesh mesh) { m_mesh = mesh; }
-        public int Count => m_items.Count;
-        public Vector3d this[int index] => m_items[index];
-
-        /// <summary>Each vertex normal is the mean of the normals of the faces round it.</summary>
-        public bool ComputeNormals()
-        {
-            m_items.Clear();
-            m_items.AddRange(Enumerable.Repeat(Vector3d.Zero, m_mesh.Vertices.Count));
-            foreach (var f in m_mesh.Faces.Items)
-            {
-                var n = m_mesh.FaceNormal(f);
-                foreach (int i in m_mesh.FaceVertices(f)) m_items[i] += n;
-            }
-            for (int i = 0; i < m_items.Count; i++) { var v = m_items[i]; v.Unitize(); m_items[i] = v; }
             return true;
         }
     }
