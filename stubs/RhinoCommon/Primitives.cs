@@ -178,6 +178,28 @@ namespace Rhino.Geometry
         public Arc(Circle circle, Interval angleIntervalRadians)
         { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
 
+        /// <summary>
+        /// The arc that leaves pointA along tangentA and ends at pointB. Invalid (unset plane) when
+        /// the tangent is zero, the points coincide or pointB lies on the tangent line.
+        /// </summary>
+        public Arc(Point3d pointA, Vector3d tangentA, Point3d pointB)
+        {
+            Plane = Plane.Unset; Radius = 0; AngleDomain = new Interval(0, 0);
+            Vector3d t = tangentA, chord = pointB - pointA;
+            if (!t.Unitize() || chord.Length <= RhinoMath.ZeroTolerance) return;
+            Vector3d n = Vector3d.CrossProduct(t, chord);
+            if (n.Length <= RhinoMath.ZeroTolerance * chord.Length) return;
+            Vector3d toCenter = Vector3d.CrossProduct(n, t); toCenter.Unitize();
+            double r = (chord * chord) / (2 * (toCenter * chord));
+            Point3d center = pointA + toCenter * r;
+            Plane = new Plane(center, pointA - center, t);
+            Radius = r;
+            Vector3d e = pointB - center;
+            double angle = Math.Atan2(e * Plane.YAxis, e * Plane.XAxis);
+            if (angle <= 0) angle += 2 * Math.PI;
+            AngleDomain = new Interval(0, angle);
+        }
+
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Interval AngleDomain { get; set; }

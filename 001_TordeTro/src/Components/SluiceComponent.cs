@@ -1,5 +1,6 @@
 using System;
 using GH_IO.Serialization;
+using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Attributes;

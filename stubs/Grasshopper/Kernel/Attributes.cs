@@ -20,6 +20,8 @@ namespace Grasshopper.Kernel
     {
         private static Font s_standard;
         public static Font Standard => s_standard ?? (s_standard = new Font(FontFamily.GenericSansSerif, 8f));
+        private static Font s_small;
+        public static Font Small => s_small ?? (s_small = new Font(FontFamily.GenericSansSerif, 7f));
     }
 }
 
