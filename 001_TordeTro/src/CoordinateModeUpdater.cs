@@ -41,9 +41,9 @@ namespace TordeTro
             if (!DA.GetData(0, ref ghSettings)) return;
             if (!DA.GetData(1, ref absoluteMode)) return;
 
-            // The object is changed in place, so upstream holders of the same stream see the new
-            // mode and text, and every recompute appends again.
-            BaseGCodeSettings settings = ghSettings.Value;
+            // The stream is duplicated, so the upstream stream keeps its mode and text and a
+            // recompute does not append again.
+            BaseGCodeSettings settings = ghSettings.Value?.Duplicate();
             if (settings == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid GCode Stream");

@@ -38,7 +38,7 @@ namespace TordeTro
             if (!DA.GetData(0, ref gcodeStreamInput)) return;
             if (!DA.GetData(1, ref dwellTime)) return;
 
-            var gcodeStream = gcodeStreamInput?.Value;
+            var gcodeStream = gcodeStreamInput?.Value?.Duplicate();
 
             if (gcodeStream == null)
             {
@@ -56,8 +56,6 @@ namespace TordeTro
 
             // S is seconds with three decimals, for example 1.5 becomes G4 S1.500.
             string dwellCommand = $"G4 S{dwellTime:F3}";
-            // The text is written straight to the shared builder, so any other output still
-            // holding this stream sees the dwell too.
             gcodeStream.GCode.AppendLine($"{dwellCommand} ; Dwell for {dwellTime} seconds");
 
             DA.SetData(0, new GH_GCodeSettings(gcodeStream));

@@ -30,15 +30,15 @@ namespace TordeTro
             GH_GCodeSettings wrapper = null;
             if (!DA.GetData(0, ref wrapper)) return;
 
-            var settings = wrapper.Value;
+            var settings = wrapper.Value?.Duplicate();
             if (settings == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid GCode Stream");
                 return;
             }
 
-            // There is no duplication and no check for an uninitialised builder here; this line
-            // assumes GCode is not null.
+            // There is no check for an uninitialised builder here; this line assumes GCode is not
+            // null.
             settings.GCode.AppendLine("G28 ; Home all axes");
 
             DA.SetData(0, new GH_GCodeSettings(settings));

@@ -35,7 +35,7 @@ namespace TordeTro
             // When there is no input, it returns and sets no outputs.
             if (!DA.GetData(0, ref gcodeInput)) return;
 
-            var gcode = gcodeInput?.Value;
+            var gcode = gcodeInput?.Value?.Duplicate();
             if (gcode == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid GCode Stream");

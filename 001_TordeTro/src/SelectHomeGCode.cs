@@ -43,7 +43,7 @@ namespace TordeTro
             if (!DA.GetData(0, ref ghStream)) return;
 
             // Extract base settings from the GH wrapper
-            BaseGCodeSettings gCodeSettings = ghStream.Value;
+            BaseGCodeSettings gCodeSettings = ghStream.Value?.Duplicate();
 
             if (gCodeSettings == null)
             {

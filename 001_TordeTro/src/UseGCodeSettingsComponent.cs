@@ -48,7 +48,7 @@ namespace TordeTro
                 return;
             }
 
-            var baseSettings = gcodeSettingsW.Value;
+            var baseSettings = gcodeSettingsW.Value.Duplicate();
             var sb = new System.Text.StringBuilder();
 
             sb.AppendLine($"Feed Rate: {baseSettings.FeedRate}");
@@ -207,8 +207,8 @@ namespace TordeTro
                     newLine = UpdateCoordinateInLine(newLine, 'Z', offset.Z);
                     updated.AppendLine(newLine);
                 }
-                // The shifted text is assigned back to the settings object taken from the input,
-                // so the output below reads the shifted stream.
+                // The shifted text is assigned to the duplicate of the input settings, so the output
+                // below reads the shifted stream and the upstream stream stays as it was.
                 baseSettings.GCode = updated;
             }
 

@@ -60,9 +60,9 @@ namespace TordeTro
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "G-code stream input is required.");
                 return;
             }
-            // This is the connected settings object itself, not a copy, so the append below
-            // changes the upstream stream and repeats with each recompute.
-            BaseGCodeSettings settings = ghSettings.Value;
+            // A copy of the connected settings, so the append below leaves the upstream stream as
+            // it was and does not repeat with each recompute.
+            BaseGCodeSettings settings = ghSettings.Value?.Duplicate();
 
             double safeHeight = settings.SafeHeight; // Use settings from the stream
 

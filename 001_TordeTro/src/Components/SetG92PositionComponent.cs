@@ -77,11 +77,12 @@ public class SetG92PositionComponent : GH_Component
                 return;
             }
 
-            // The incoming stream object itself is changed here, not a copy, and the same goo is
-            // passed on.
-            gcode!.Value!.GCode.AppendLine(sb.ToString());
+            // A copy of the incoming stream is changed and passed on, so the upstream stream keeps
+            // its text.
+            var updated = gcode!.Value!.Duplicate();
+            updated.GCode.AppendLine(sb.ToString());
 
-            DA.SetData(0, gcode);
+            DA.SetData(0, new GH_GCodeSettings(updated));
             DA.SetData(1, $"Set current position without motion. Appended: {sb}");
         }
 }

@@ -84,7 +84,7 @@ namespace TordeTro.Components
             // The stream is duplicated before changes so upstream consumers of the original stream
             // do not see the new counter, tool or log.
             MillingGCodeSettings updatedStream = stream.Duplicate() as MillingGCodeSettings;
-            var tool = toolGoo.Value;
+            var tool = toolGoo.Value.Duplicate();
 
             // Allocate a unique tool number from the stream's counter
             var toolNum = updatedStream.ToolNumberCounter;
@@ -92,7 +92,7 @@ namespace TordeTro.Components
             // same upstream stream both get the same number; only chained components get
             // increasing numbers.
             updatedStream.ToolNumberCounter++;
-            // This sets the number on the tool object from the input, not on a copy.
+            // The number is set on a copy of the input tool, so the upstream tool keeps its own.
             tool.ToolNumber = toolNum;
 
             // Update stream tool parameters from the new tool

@@ -85,6 +85,8 @@ namespace Grasshopper.Kernel
         {
             if (Expired && OwnerComponent == null) return;
             Expired = true;
+            // An input of a component expires the component, and so everything downstream of it.
+            if (OwnerComponent != null && OwnerComponent.Params.Input.Contains(this)) OwnerComponent.ExpireDownStreamObjects();
             foreach (var r in m_recipients)
             {
                 if (r is GH_DocumentObject d) d.ExpireDownStreamObjects();
