@@ -77,6 +77,7 @@ namespace TordeTro
         private List<GCodeCommand> ParseGCode(string gcodeText)
         {
             var commands = new List<GCodeCommand>();
+            var last = new GCodeCommand();
             // Split on both CR and LF and drop the empty entries, so Windows line endings give no
             // blank commands.
             var lines = gcodeText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -87,13 +88,13 @@ namespace TordeTro
                 if (string.IsNullOrWhiteSpace(codePortion)) continue;
 
                 var parts = codePortion.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                var command = new GCodeCommand();
+                var command = new GCodeCommand { X = last.X, Y = last.Y, Z = last.Z };
 
                 foreach (var part in parts)
                 {
                     // A G word replaces the previous one, so only the last G on a line counts. A
-                    // missing axis word stays 0; it does not carry over from earlier lines, so
-                    // each move is absolute and unmentioned axes drop to zero.
+                    // missing axis word carries over from the last move, so each move is absolute
+                    // and unmentioned axes keep their position.
                     if (part.StartsWith("G")) command.Movement = part.ToUpper();
                     else if (part.StartsWith("X") && TryParseValue(part, out var x)) command.X = x;
                     else if (part.StartsWith("Y") && TryParseValue(part, out var y)) command.Y = y;
@@ -104,7 +105,7 @@ namespace TordeTro
                 }
 
                 // Lines with no G word, such as bare coordinates or M codes, are dropped.
-                if (!string.IsNullOrEmpty(command.Movement)) commands.Add(command);
+                if (!string.IsNullOrEmpty(command.Movement)) commands.Add(last = command);
             }
 
             return commands;
