@@ -26,7 +26,8 @@ namespace RunComponent
         public GH_Document Document { get; } = new GH_Document();
         public List<IGH_DocumentObject> Placed { get; } = new List<IGH_DocumentObject>();
 
-        /// <summary>Loads the plug-in beside this program once, as the host does at start-up.</summary>
+        /// <summary>Loads the plug-in beside this program once, as the host does at start-up (one caller at a time).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static GH_ComponentServer Load()
         {
             if (!s_loaded)
