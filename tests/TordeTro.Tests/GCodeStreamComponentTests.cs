@@ -22,7 +22,7 @@ namespace TordeTro.Tests
 
         private static string[] Lines(string text) => text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-        /// <summary>Places a component fed by a milling stream (optionally with a stream of another kind) and solves.</summary>
+        /// <summary>Places a component whose stream input holds the given settings, and solves.</summary>
         private static IGH_DocumentObject OnStream(BaseGCodeSettings settings, string name, params string[] args)
         {
             var runner = new Runner();
@@ -268,7 +268,6 @@ namespace TordeTro.Tests
             var report = runner.Place("Job Report", "TP=" + Rectangle + "|5,5,0;10,5,0", "I=Error: feed is zero|Warning: no tool", "N= Bracket ", "Ready=false");
             ((Param_PostProfile)Runner.Input(report, "Post")).SetPersistentData(new GH_PostProfile(new PostProfile { Name = "Mach3", AddLineNumbers = true, LineNumberStart = 100, LineNumberIncrement = 5 }));
             runner.Solve();
-            var curves = ((Grasshopper.Kernel.Parameters.Param_Curve)Runner.Input(report, "TP")).PersistentData.AllData(true).Select(g => ((Grasshopper.Kernel.Types.GH_Curve)g).Value).ToList();
             Assert.Equal(2, Value<int>(report, "C"));
             Assert.Equal(125, Value<double>(report, "CL"), 6);
             Assert.Equal(new Interval(0, 40), Value<Rectangle3d>(report, "B").X);
@@ -280,7 +279,6 @@ namespace TordeTro.Tests
             Assert.Contains("- Ready: No", text);
             Assert.Contains("- Error: feed is zero", text);
             Assert.Contains("Export Ready: No", Lines(Text(report, "S")));
-            Assert.NotEmpty(curves);
         }
 
         [Fact]
