@@ -11,6 +11,7 @@ namespace Rhino.Display
     {
         public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) { }
         public void DrawBrepWires(Brep brep, Color color, int wireDensity) { }
+        public void DrawCurve(Curve curve, Color color, int thickness) { }
     }
 }
 
