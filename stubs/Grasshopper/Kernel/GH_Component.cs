@@ -110,8 +110,8 @@ namespace Grasshopper.Kernel
             }
             AfterSolveInstance();
         }
-    }
 
+    // The parameter managers are nested in GH_Component, as callers name them (GH_Component.GH_InputParamManager).
     public abstract class GH_ParamManager
     {
         protected readonly GH_Component m_owner;
@@ -189,6 +189,8 @@ namespace Grasshopper.Kernel
         public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
         public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access, null);
         public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
+        public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
+    }
     }
 
     public interface IGH_DataAccess
