@@ -129,8 +129,8 @@ namespace Rhino.Geometry
 
         /// <summary>
         /// Two closed planar curves: the regions both enclose (Clipper2, in the plane of curve A). A closed and an
-        /// open curve: the pieces of the open curve that lie inside the closed one (split at the crossings, each
-        /// piece kept when its middle is inside or on the boundary).
+        /// open curve: the pieces of the open curve, taken onto the closed curve's plane, that lie inside the closed
+        /// one (split at the crossings, each piece kept when its middle is inside; pieces along the boundary are not).
         /// </summary>
         public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance)
         {
@@ -138,8 +138,10 @@ namespace Rhino.Geometry
             double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
             if (curveA.IsClosed && curveB.IsClosed) return ClosedIntersection(curveA, curveB, tol);
             Curve region = curveA.IsClosed ? curveA : curveB.IsClosed ? curveB : null;
-            Curve open = region == curveA ? curveB : curveA;
             if (region == null || !region.TryGetPlane(out Plane plane, Math.Max(tol, 1e-6))) return new Curve[0];
+            // The open curve is taken onto the region's plane, so the pieces lie in that plane.
+            Curve open = (region == curveA ? curveB : curveA).DuplicateCurve();
+            for (int i = 0; i < open.P.Length; i++) open.P[i] = plane.ClosestPoint(open.P[i]);
             var cuts = new List<double> { open.Domain.T0, open.Domain.T1 };
             foreach (var e in Intersect.Intersection.CurveCurve(open, region, tol, tol))
             {
@@ -152,7 +154,7 @@ namespace Rhino.Geometry
             {
                 if (cuts[i + 1] - cuts[i] <= 1e-12) continue;
                 var c = region.Contains(open.PointAt(0.5 * (cuts[i] + cuts[i + 1])), plane, tol);
-                if (c != PointContainment.Inside && c != PointContainment.Coincident) continue;
+                if (c != PointContainment.Inside) continue;
                 var piece = open.Trim(cuts[i], cuts[i + 1]);
                 if (piece == null || piece.GetLength() <= tol) continue;
                 // Consecutive inside pieces (split at a touching point) are joined back into one.

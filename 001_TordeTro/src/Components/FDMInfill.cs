@@ -148,13 +148,15 @@ namespace TordeTro.Components
 			// range, so the outermost stripes still reach the bbox edges. For example, a 10 mm
 			// wide range at 3 mm spacing gives count = 4 + 2 = 6 and 8 lines.
 			int count = (int)Math.Ceiling((maxN - minN) / spacing) + 2;
+			// Stripes are centred on the bbox centre's position along the stripe direction.
+			double c = bb.Center.X * dir.X + bb.Center.Y * dir.Y;
 			for (int i = -1; i <= count; i++)
 			{
 				double t = minN + i * spacing;
 				// Long infinite-ish segment spanning bbox diagonal
-				var center = new Point2d(n.X * t, n.Y * t);
-				// Each line is twice the bbox diagonal long and centred on the stripe's own foot
-				// point, which keeps it crossing the whole box at any angle.
+				var center = new Point2d(n.X * t + dir.X * c, n.Y * t + dir.Y * c);
+				// Each line is twice the bbox diagonal long and centred where the stripe passes
+				// the bbox centre, which keeps it crossing the whole box at any angle.
 				var halfSpan = new Vector2d(dir.X, dir.Y) * (Math.Sqrt(bb.Diagonal.X * bb.Diagonal.X + bb.Diagonal.Y * bb.Diagonal.Y) * 2.0);
 				var p0 = new Point2d(center.X - halfSpan.X * 0.5, center.Y - halfSpan.Y * 0.5);
 				var p1 = new Point2d(center.X + halfSpan.X * 0.5, center.Y + halfSpan.Y * 0.5);

@@ -122,10 +122,12 @@ namespace TordeTro.Components
 			// There is one extra stripe beyond each side of the projected bbox range. For example,
 			// spacing 0.2 over a 20 mm span gives 100 + 2 = 102, so lines run from -1 to 102.
 			int count = (int)Math.Ceiling((maxN - minN) / spacing) + 2;
+			// Stripes are centred on the bbox centre's position along the stripe direction.
+			double c = bb.Center.X * dir.X + bb.Center.Y * dir.Y;
 			for (int i = -1; i <= count; i++)
 			{
 				double t = minN + i * spacing;
-				var center = new Point2d(n.X * t, n.Y * t);
+				var center = new Point2d(n.X * t + dir.X * c, n.Y * t + dir.Y * c);
 				// Each line is twice the bbox diagonal so that it spans the box at any angle.
 				var halfSpan = new Vector2d(dir.X, dir.Y) * (Math.Sqrt(bb.Diagonal.X * bb.Diagonal.X + bb.Diagonal.Y * bb.Diagonal.Y) * 2.0);
 				var p0 = new Point2d(center.X - halfSpan.X * 0.5, center.Y - halfSpan.Y * 0.5);
