@@ -85,6 +85,8 @@ namespace Grasshopper.Kernel
         {
             if (Expired && OwnerComponent == null) return;
             Expired = true;
+            // An input expires the component that owns it, and so everything downstream of that component.
+            if (OwnerComponent != null && OwnerComponent.Params.Input.Contains(this)) OwnerComponent.ExpireDownStreamObjects();
             foreach (var r in m_recipients)
             {
                 if (r is GH_DocumentObject d) d.ExpireDownStreamObjects();
