@@ -21,6 +21,7 @@ namespace RunComponent
     public class Runner
     {
         private static bool s_loaded;
+        private static readonly object s_lock = new object();
         private readonly List<Action> m_actions = new List<Action>();
 
         public GH_Document Document { get; } = new GH_Document();
@@ -29,11 +30,15 @@ namespace RunComponent
         /// <summary>Loads the plug-in beside this program once, as the host does at start-up.</summary>
         public static GH_ComponentServer Load()
         {
-            if (!s_loaded)
+            // Test classes run in parallel: the first caller loads, the others wait for it.
+            lock (s_lock)
             {
-                var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
-                Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
-                s_loaded = true;
+                if (!s_loaded)
+                {
+                    var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
+                    Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
+                    s_loaded = true;
+                }
             }
             return Instances.ComponentServer;
         }
