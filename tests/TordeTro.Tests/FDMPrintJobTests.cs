@@ -319,7 +319,7 @@ namespace TordeTro.Tests
             curve.UserDictionary.Set("LayerHeight", -1.0);
             SetCurve(metaRunner.Placed[1], "TP", curve);
             metaRunner.Document.NewSolution(true);
-            Assert.False(Value<bool>(metaRunner.Placed[1], "V"));
+            Assert.Contains("Error: 1 path metadata value(s) for LayerHeight, LineWidth, SpeedScale, or FlowScale are zero or negative.", Out(metaRunner.Placed[1], "I").Select(g => g.ToString()));
         }
     }
 }
