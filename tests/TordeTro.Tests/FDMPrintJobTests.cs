@@ -39,22 +39,26 @@ namespace TordeTro.Tests
                 C("Set Printing GCode Stream", "FR=1800"),
                 C("FDM Perimeters", "B=" + Rect, "W=0.45", "N=2"),
                 C("FDM Infill", "B=" + Rect, "P=Grid", "S=5", "A=0", "WO=0.9"),
-                C("Compose FDM Print Job", "Stream=@1.Stream", "TP=@2.P", "TP=@3.I"),
-                C("Validate FDM Print", "TP=@2.P", "TP=@3.I", "FS=@1.Stream", "BX=200", "BY=200", "BZ=200"));
-            var compose = runner.Placed[3];
+                C("FDM Perimeters", "B=" + Rect.Replace(",0.2", ",0.4"), "W=0.45", "N=2"),
+                C("FDM Infill", "B=" + Rect.Replace(",0.2", ",0.4"), "P=Grid", "S=5", "A=0", "WO=0.9"),
+                C("Compose FDM Print Job", "Stream=@1.Stream", "TP=@2.P", "TP=@3.I", "TP=@4.P", "TP=@5.I"),
+                C("Validate FDM Print", "TP=@2.P", "TP=@3.I", "TP=@4.P", "TP=@5.I", "FS=@1.Stream", "BX=200", "BY=200", "BZ=200"));
+            var compose = runner.Placed[5];
             var gcode = Text(compose, "G");
             Assert.StartsWith("G28 ; Home all axes", gcode);
             Assert.Contains("G1 X39.55 Y0.45 Z0.20 E1.46", gcode);
             Assert.EndsWith("M84 ; Disable motors (optional)", gcode.TrimEnd());
+            var moves = Lines(Text(compose, "TP")).Where(l => l.StartsWith("G1 X")).ToList();
+            Assert.Equal(new[] { 18, 18 }, new[] { "Z0.20", "Z0.40" }.Select(z => moves.Count(m => m.Contains(z))));
+            Assert.True(moves.FindLastIndex(m => m.Contains("Z0.20")) < moves.FindIndex(m => m.Contains("Z0.40")));
             var e = EValues(Text(compose, "TP"));
-            Assert.Equal(2 * 4 + 10, e.Count);
             Assert.True(e.Zip(e.Skip(1), (a, b) => b > a).All(x => x));
-            // Last E: perimeters (116.4 + 112.8 mm) at their 0.45 mm line width, infill (3 x 38.2 + 7 x 18.2 mm) at the
+            // Last E: two layers of perimeters (116.4 + 112.8 mm) at their 0.45 mm line width, infill (3 x 38.2 + 7 x 18.2 mm) at the
             // stream's 0.42 mm, 0.2 mm high, over the filament area.
             double area = Math.PI * 1.75 * 1.75 / 4;
-            Assert.Equal(((116.4 + 112.8) * 0.45 + (3 * 38.2 + 7 * 18.2) * 0.42) * 0.2 / area, e.Last(), 1);
-            Assert.Contains("Toolpaths Generated: 12", Text(compose, "S"));
-            var validate = runner.Placed[4];
+            Assert.Equal(2 * ((116.4 + 112.8) * 0.45 + (3 * 38.2 + 7 * 18.2) * 0.42) * 0.2 / area, e.Last(), 1);
+            Assert.Contains("Toolpaths Generated: 24", Text(compose, "S"));
+            var validate = runner.Placed[6];
             Assert.True(Value<bool>(validate, "V"));
             Assert.Contains("FDM validation passed.", Messages(validate, GH_RuntimeMessageLevel.Remark));
         }
