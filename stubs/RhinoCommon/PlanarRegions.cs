@@ -1,4 +1,4 @@
-// Part of a stand-in for RhinoCommon (Rhino 3D SDK), written for the callers in this project: planar curve booleans (Clipper2).
+// Part of a stand-in for RhinoCommon (Rhino 3D SDK), written for the callers in this project: planar curve booleans (Clipper2) and the pieces of an open curve inside a region.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,6 +30,70 @@ namespace Rhino.Geometry
                 curves.Add(new PolylineCurve(pts));
             }
             return curves.ToArray();
+        }
+
+        /// <summary>
+        /// Two closed planar curves: the regions both enclose (Clipper2, in the plane of curve A). A closed and an
+        /// open curve: the pieces of the open curve, taken onto the closed curve's plane, that lie inside the closed
+        /// one (split at the crossings, each piece kept when its middle is inside; pieces along the boundary are not).
+        /// </summary>
+        public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance)
+        {
+            if (curveA == null || curveB == null) return new Curve[0];
+            double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
+            if (curveA.IsClosed && curveB.IsClosed) return ClosedIntersection(curveA, curveB, tol);
+            Curve region = curveA.IsClosed ? curveA : curveB.IsClosed ? curveB : null;
+            if (region == null || !region.TryGetPlane(out Plane plane, Math.Max(tol, 1e-6))) return new Curve[0];
+            // The open curve is taken onto the region's plane, so the pieces lie in that plane.
+            Curve open = (region == curveA ? curveB : curveA).DuplicateCurve();
+            for (int i = 0; i < open.P.Length; i++) open.P[i] = plane.ClosestPoint(open.P[i]);
+            var cuts = new List<double> { open.Domain.T0, open.Domain.T1 };
+            foreach (var e in Intersect.Intersection.CurveCurve(open, region, tol, tol))
+            {
+                if (e.IsPoint) cuts.Add(e.ParameterA);
+                else { cuts.Add(e.OverlapA.T0); cuts.Add(e.OverlapA.T1); }
+            }
+            cuts.Sort();
+            var result = new List<Curve>();
+            for (int i = 0; i + 1 < cuts.Count; i++)
+            {
+                if (cuts[i + 1] - cuts[i] <= 1e-12) continue;
+                var c = region.Contains(open.PointAt(0.5 * (cuts[i] + cuts[i + 1])), plane, tol);
+                if (c != PointContainment.Inside) continue;
+                var piece = open.Trim(cuts[i], cuts[i + 1]);
+                if (piece == null || piece.GetLength() <= tol) continue;
+                // Consecutive inside pieces (split at a touching point) are joined back into one.
+                if (result.Count > 0 && result[result.Count - 1].PointAtEnd.DistanceTo(piece.PointAtStart) <= 1e-12)
+                    result[result.Count - 1] = open.Trim(result[result.Count - 1].Domain.T0, cuts[i + 1]);
+                else result.Add(piece);
+            }
+            return result.ToArray();
+        }
+
+        private static Curve[] ClosedIntersection(Curve a, Curve b, double tol)
+        {
+            if (!a.TryGetPlane(out Plane plane, Math.Max(tol, 1e-6))) return new Curve[0];
+            PathD Loop(Curve c)
+            {
+                var pl = c.ToPolyline(tol * 0.1, 0, 0, 0).P;
+                return new PathD(pl.Take(pl.Length - 1).Select(p => UV(plane, p)));
+            }
+            var solution = Clipper.Intersect(new PathsD { Loop(a) }, new PathsD { Loop(b) }, FillRule.NonZero, 6);
+            var result = new List<Curve>();
+            foreach (var loop in solution)
+            {
+                if (loop.Count < 3) continue;
+                var pts = loop.Select(p => plane.PointAt(p.x, p.y)).ToList();
+                pts.Add(pts[0]);
+                result.Add(new PolylineCurve(pts));
+            }
+            return result.ToArray();
+        }
+
+        private static PointD UV(Plane plane, Point3d p)
+        {
+            Vector3d d = p - plane.Origin;
+            return new PointD(d * plane.XAxis, d * plane.YAxis);
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.IO;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
-using Rhino.Input.Custom;
 using Rhino;
 using TordeTro.Helpers;
 
