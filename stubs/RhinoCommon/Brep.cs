@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry
 {
-    public abstract class Surface : GeometryBase
+    public abstract partial class Surface : GeometryBase
     {
     }
 
@@ -112,7 +112,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A boundary representation, held here as a triangle mesh of its surface.</summary>
-    public class Brep : GeometryBase
+    public partial class Brep : GeometryBase
     {
         internal Mesh Shape = new Mesh();
 
@@ -137,9 +137,9 @@ namespace Rhino.Geometry
 
         public Brep DuplicateBrep() => (Brep)Duplicate();
 
-        internal override void DeepenCopy() => Shape = Shape.DuplicateMesh();
+        internal override void DeepenCopy() { Shape = Shape.DuplicateMesh(); _cache = null; }
 
-        public override bool Transform(Transform xform) => Shape.Transform(xform);
+        public override bool Transform(Transform xform) { _cache = null; return Shape.Transform(xform); }
         public override BoundingBox GetBoundingBox(bool accurate) => Shape.GetBoundingBox(accurate);
         public override bool IsValid => Shape.Faces.Count > 0;
 

@@ -32,6 +32,7 @@ namespace Rhino.Geometry
 
         public abstract bool Transform(Transform xform);
         public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
+        public bool Translate(double x, double y, double z) => Transform(Geometry.Transform.Translation(x, y, z));
 
         /// <summary>World-aligned box; the stand-in's boxes are always computed from the sample points.</summary>
         public abstract BoundingBox GetBoundingBox(bool accurate);
@@ -394,7 +395,7 @@ namespace Rhino.Geometry
     /// Curves made from lines, arcs and polylines (and later interpolated or control point curves).
     /// Parameters are arc length from the start.
     /// </summary>
-    public class NurbsCurve : Curve
+    public partial class NurbsCurve : Curve
     {
         internal NurbsCurve() { }
 

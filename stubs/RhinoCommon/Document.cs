@@ -22,6 +22,8 @@ namespace Rhino
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceDegrees { get; set; } = 1.0;
+        /// <summary>The standard views; Top looks down world Z.</summary>
+        public Rhino.Display.ViewTable Views { get; } = new Rhino.Display.ViewTable();
         public double ModelAngleToleranceRadians
         {
             get => RhinoMath.ToRadians(ModelAngleToleranceDegrees);
@@ -37,6 +39,9 @@ namespace Rhino
 
         /// <summary>There is no separate UI thread here: the delegate runs at once.</summary>
         public static void InvokeOnUiThread(Delegate method, params object[] args) => method?.DynamicInvoke(args);
+
+        /// <summary>There is no keyboard here: the event is never raised.</summary>
+        public static event EventHandler EscapeKeyPressed { add { } remove { } }
     }
 }
 

@@ -20,7 +20,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A vertex and face list. Vertices are held in double precision.</summary>
-    public class Mesh : GeometryBase
+    public partial class Mesh : GeometryBase
     {
         public Mesh()
         {

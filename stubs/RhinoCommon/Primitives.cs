@@ -70,6 +70,15 @@ namespace Rhino.Geometry
 
         public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
 
+        /// <summary>The common part of two boxes; Empty when they do not overlap.</summary>
+        public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
+        {
+            if (!a.IsValid || !b.IsValid) return Empty;
+            var r = new BoundingBox(new Point3d(Math.Max(a.Min.X, b.Min.X), Math.Max(a.Min.Y, b.Min.Y), Math.Max(a.Min.Z, b.Min.Z)),
+                                    new Point3d(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
+            return r.IsValid ? r : Empty;
+        }
+
         public bool Contains(Point3d point) =>
             IsValid && point.X >= Min.X && point.X <= Max.X && point.Y >= Min.Y && point.Y <= Max.Y && point.Z >= Min.Z && point.Z <= Max.Z;
 
@@ -178,6 +187,22 @@ namespace Rhino.Geometry
         public Arc(Circle circle, Interval angleIntervalRadians)
         { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
 
+        /// <summary>The arc from startPoint through pointOnInterior to endPoint; invalid (radius 0) when the points are collinear.</summary>
+        public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
+        {
+            Vector3d ab = pointOnInterior - startPoint, ac = endPoint - startPoint;
+            Vector3d n = Vector3d.CrossProduct(ab, ac);
+            double n2 = n.SquareLength;
+            if (n2 < 1e-20) { Plane = Plane.Unset; Radius = 0; AngleDomain = new Interval(0, 0); return; }
+            Vector3d toCenter = (Vector3d.CrossProduct(n, ab) * ac.SquareLength + Vector3d.CrossProduct(ac, n) * ab.SquareLength) / (2 * n2);
+            Point3d center = startPoint + toCenter;
+            var plane = new Plane(center, startPoint - center, Vector3d.CrossProduct(n, startPoint - center));
+            plane.ClosestParameter(endPoint, out double ex, out double ey);
+            double end = Math.Atan2(ey, ex);
+            if (end <= 0) end += 2 * Math.PI;
+            Plane = plane; Radius = toCenter.Length; AngleDomain = new Interval(0, end);
+        }
+
         public Plane Plane { get; set; }
         public double Radius { get; set; }
         public Interval AngleDomain { get; set; }
@@ -239,6 +264,7 @@ namespace Rhino.Collections
 
         public Point3d First { get => this[0]; set => this[0] = value; }
         public Point3d Last { get => this[Count - 1]; set => this[Count - 1] = value; }
+        public void Add(double x, double y, double z) => Add(new Point3d(x, y, z));
         public BoundingBox BoundingBox => new BoundingBox(this);
 
         public void Transform(Transform xform)

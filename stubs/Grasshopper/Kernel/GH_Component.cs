@@ -110,7 +110,6 @@ namespace Grasshopper.Kernel
             }
             AfterSolveInstance();
         }
-    }
 
     public abstract class GH_ParamManager
     {
@@ -189,6 +188,8 @@ namespace Grasshopper.Kernel
         public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
         public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access, null);
         public int AddColourParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Colour>(name, nickname, description, access, null);
+    }
+    // The parameter managers above are nested in GH_Component, so that GH_Component.GH_InputParamManager names them too.
     }
 
     public interface IGH_DataAccess

@@ -258,6 +258,20 @@ namespace Grasshopper.Kernel.Types
         public override IGH_Goo Duplicate() => new GH_Surface(m_value?.DuplicateBrep());
         public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
         public override IGH_GeometricGoo Transform(Transform xform) { var b = m_value.DuplicateBrep(); b.Transform(xform); return new GH_Surface(b); }
+
+        /// <summary>A surface is the Brep's first face; a Surface given in is kept as its Brep.</summary>
+        public override bool CastTo<Q>(out Q target)
+        {
+            if (m_value != null && typeof(Q) == typeof(Surface) && m_value.Faces.Count > 0) { target = (Q)(object)m_value.Faces[0]; return true; }
+            return base.CastTo(out target);
+        }
+
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo) source = goo.ScriptVariable();
+            if (source is Surface srf) source = srf.ToBrep();
+            return base.CastFrom(source);
+        }
     }
 
     /// <summary>Any geometry: casts to the geometry type a component asks for.</summary>
