@@ -91,6 +91,7 @@ namespace TordeTro
 
                 // Generate the toolpaths
                 List<Curve> toolpaths = GenerateToolpaths(brep, toolDiameter, initialStepOver, stepDown, complexityThreshold, maxStepOver);
+                DA.SetDataList(0, toolpaths);
             }
         }
 
@@ -126,7 +127,7 @@ namespace TordeTro
             for (double z = maxZ; z >= minZ; z -= stepDown)
             {
                 // Create contour curves at this Z level
-                Curve[] contours = Brep.CreateContourCurves(brep, new Point3d(0, 0, z), new Point3d(0, 0, z - stepDown), stepDown);
+                Curve[] contours = Brep.CreateContourCurves(brep, new Plane(new Point3d(0, 0, z), Vector3d.ZAxis));
 
                 // Null or empty results are normal at levels above or below the Brep's faces.
                 if (contours == null || contours.Length == 0)
@@ -161,8 +162,8 @@ namespace TordeTro
                         // works on depends on the curve's orientation in XY.
                         Curve[] offsetCurves = currentCurve.Offset(Plane.WorldXY, currentOffsetDistance, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, CurveOffsetCornerStyle.None);
                         
-                        // Break when we have no more offset curves
-                        if (offsetCurves == null || offsetCurves.Length == 0)
+                        // Break when we have no more offset curves, or when the offset went outward
+                        if (offsetCurves == null || offsetCurves.Length == 0 || offsetCurves[0].GetLength() >= currentCurve.GetLength())
                             break;
                         
                         // All our stuffs in a big loop so we have to keep track of this element

@@ -414,6 +414,10 @@ namespace Rhino.Geometry
             return result.ToArray();
         }
 
+        /// <summary>The section with one plane.</summary>
+        public static Curve[] CreateContourCurves(Brep brepToContour, Plane sectionPlane) =>
+            brepToContour == null ? new Curve[0] : MeshGeo.PlaneSection(brepToContour.Shape, brepToContour.Tris, sectionPlane, 1e-6).Select(pl => (Curve)new PolylineCurve(pl)).ToArray();
+
         /// <summary>One planar Brep per closed planar curve (ear-clipped polygon).</summary>
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
 

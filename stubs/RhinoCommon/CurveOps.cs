@@ -231,14 +231,14 @@ namespace Rhino.Geometry
 
         public PointContainment Contains(Point3d testPoint) => Contains(testPoint, Plane.WorldXY, RhinoMath.ZeroTolerance);
 
-        /// <summary>Drops sample points lying on the line through their neighbours; null when nothing changes.</summary>
+        /// <summary>A copy without the sample points lying on the line through their neighbours (as straight segments); null for a curve of fewer than two points.</summary>
         public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians)
         {
             var keep = new List<int> { 0 };
             for (int i = 1; i + 1 < P.Length; i++)
                 if (new Line(P[keep[keep.Count - 1]], P[i + 1]).DistanceTo(P[i], true) > distanceTolerance) keep.Add(i);
+            if (P.Length < 2) return null;
             keep.Add(P.Length - 1);
-            if (keep.Count == P.Length) return null;
             return FromSamples(keep.Select(i => P[i]).ToList(), keep.Select(i => T[i]).ToList(), keep.Select(i => true).ToList());
         }
 

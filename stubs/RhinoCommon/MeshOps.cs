@@ -172,6 +172,7 @@ namespace Rhino.Geometry
         /// <summary>
         /// Section with a plane: each triangle that straddles it gives a segment, oriented along plane normal × triangle normal
         /// (counter-clockwise around the material seen from the normal side). Vertices on the plane count as above it.
+        /// Example: a box cut at its top height gives the top outline, and at its bottom height the bottom face's outline.
         /// </summary>
         public static List<Polyline> PlaneSection(Mesh m, List<Tri> tris, Plane plane, double tol)
         {
@@ -193,6 +194,17 @@ namespace Rhino.Geometry
                 if (cut.Count != 2 || cut[0].DistanceTo(cut[1]) < 1e-12) continue;
                 Vector3d dir = Vector3d.CrossProduct(plane.ZAxis, Normal(m, t));
                 segs.Add((cut[1] - cut[0]) * dir >= 0 ? new Line(cut[0], cut[1]) : new Line(cut[1], cut[0]));
+            }
+            // A plane that only touches faces lying in it (the bottom of a box) gives the outline of those faces.
+            if (segs.Count == 0)
+            {
+                var flat = tris.Where(t => new[] { t.A, t.B, t.C }.All(i => Math.Abs(plane.DistanceTo(P(m, i))) <= Math.Max(tol, 1e-9))).ToList();
+                if (flat.Count > 0)
+                {
+                    var loops = NakedEdges(m, flat);
+                    if (Normal(m, flat[0]) * plane.ZAxis < 0) foreach (var l in loops) l.Reverse();
+                    return loops;
+                }
             }
             return Chain(segs, Math.Max(tol, 1e-9));
         }
