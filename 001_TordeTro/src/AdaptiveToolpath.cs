@@ -324,10 +324,10 @@ namespace TordeTro
                 double xEnd = curveBBox.Max.X;
 
                 // Loop through X positions, stepping by stepOver
-                for (double currentX = xStart; currentX <= xEnd; currentX += (stepOver + toolDiameter))
+                for (double currentX = xStart; currentX <= xEnd; currentX += stepOver)
                 {
-                    // Create a plane at the current X position with the YAxis as its normal
-                    Plane currentXPlane = new Plane(new Point3d(currentX, 0, 0), Vector3d.YAxis);
+                    // Create a plane at the current X position with the XAxis as its normal
+                    Plane currentXPlane = new Plane(new Point3d(currentX, 0, 0), Vector3d.XAxis);
 
                     // Compute intersections between the Brep and the current X plane
                     Rhino.Geometry.Intersect.Intersection.BrepPlane(
