@@ -182,9 +182,9 @@ namespace TordeTro
                     Point3d end = toolpaths[i - 1].PointAtEnd;
                     Point3d start = toolpaths[i].PointAtStart;
                     double distanceBetween = (end.DistanceTo(start)) / 2;
-                    Point3d mid = new Point3d((end.X + start.X) / 2.0, (end.Y + start.Y) / 2.0, (end.Z + start.Z) / 2.0);
-                    // The chord midpoint lies on the straight line between the ends, so this
-                    // three-point arc is degenerate. distanceBetween is computed but never used.
+                    // The arc's middle lies half the chord beyond the chord midpoint, ahead of the
+                    // previous pass's end, so the three points make a half circle.
+                    Point3d mid = new Point3d((end.X + start.X) / 2.0, (end.Y + start.Y) / 2.0, (end.Z + start.Z) / 2.0) + toolpaths[i - 1].TangentAtEnd * distanceBetween;
                     var arc = new Arc(end, mid, start);
                     var hemi = new ArcCurve(arc);
                     toolpaths.Insert(i, hemi);

@@ -31,6 +31,9 @@ namespace Rhino.Geometry
             return c;
         }
 
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
+
         public bool IsPlanar() => IsPlanar(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
         public bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
         public bool TryGetPlane(out Plane plane) => TryGetPlane(out plane, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
@@ -284,11 +287,30 @@ namespace Rhino.Geometry
                     var layers = new List<List<Point3d>>();
                     int lastCount = -1;
                     var open = new List<List<Point3d>>();
+                    List<Point3d> HitsAt(Point3d p) => MeshGeo.LineHits(brep.Shape, brep.Tris, p, direction).Select(h => p + direction * h.t).ToList();
+                    Point3d prev = Point3d.Unset;
                     foreach (var s in samples)
                     {
-                        var hits = MeshGeo.LineHits(brep.Shape, brep.Tris, s, direction);
-                        if (hits.Count != lastCount) { layers.AddRange(open); open = hits.Select(_ => new List<Point3d>()).ToList(); lastCount = hits.Count; }
-                        for (int k = 0; k < hits.Count; k++) open[k].Add(s + direction * hits[k].t);
+                        var hits = HitsAt(s);
+                        if (hits.Count != lastCount)
+                        {
+                            // Where the number of hits changes, the layers end and start at the change (found by bisection).
+                            if (prev.IsValid)
+                            {
+                                Point3d lo = prev, hi = s;
+                                for (int it = 0; it < 40; it++) { Point3d mid = 0.5 * (lo + hi); if (HitsAt(mid).Count == lastCount) lo = mid; else hi = mid; }
+                                var end = HitsAt(lo);
+                                if (end.Count == open.Count) for (int k = 0; k < end.Count; k++) open[k].Add(end[k]);
+                                layers.AddRange(open);
+                                var start = HitsAt(hi);
+                                open = hits.Select(_ => new List<Point3d>()).ToList();
+                                if (start.Count == hits.Count) for (int k = 0; k < hits.Count; k++) open[k].Add(start[k]);
+                            }
+                            else open = hits.Select(_ => new List<Point3d>()).ToList();
+                            lastCount = hits.Count;
+                        }
+                        for (int k = 0; k < hits.Count; k++) open[k].Add(hits[k]);
+                        prev = s;
                     }
                     layers.AddRange(open);
                     foreach (var l in layers)
