@@ -440,7 +440,7 @@ namespace Rhino.Geometry
             var mesh = new Mesh();
             var uv = new List<Point2d>();
             foreach (var p in pts) { mesh.Vertices.Add(p); plane.ClosestParameter(p, out double u, out double v); uv.Add(new Point2d(u, v)); }
-            // Faces point along the plane normal for a counter-clockwise loop.
+            // Faces point along the plane normal whichever way the loop runs.
             var tris = MeshGeo.Triangulate(uv);
             double area = 0;
             for (int i = 0; i < uv.Count; i++) area += uv[i].X * uv[(i + 1) % uv.Count].Y - uv[(i + 1) % uv.Count].X * uv[i].Y;

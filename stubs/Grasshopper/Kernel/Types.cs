@@ -185,6 +185,15 @@ namespace Grasshopper.Kernel.Types
         public override string ToString() => m_value == null ? "Null Brep" : (m_value.IsSolid ? "Closed Brep" : "Open Brep");
         public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
         public override IGH_GeometricGoo Transform(Transform xform) { var b = m_value.DuplicateBrep(); b.Transform(xform); return new GH_Brep(b); }
+
+        /// <summary>A closed planar curve becomes the planar surface it bounds; a surface becomes its Brep.</summary>
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo) source = goo.ScriptVariable();
+            if (source is Curve c && c.IsClosed && c.IsPlanar()) source = Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?[0];
+            if (source is Surface srf) source = srf.ToBrep();
+            return base.CastFrom(source);
+        }
     }
 
     public class GH_Vector : GH_GeometricGoo<Vector3d>
@@ -269,6 +278,7 @@ namespace Grasshopper.Kernel.Types
         public override bool CastFrom(object source)
         {
             if (source is IGH_Goo goo) source = goo.ScriptVariable();
+            if (source is Curve c && c.IsClosed && c.IsPlanar()) source = Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?[0];
             if (source is Surface srf) source = srf.ToBrep();
             return base.CastFrom(source);
         }
