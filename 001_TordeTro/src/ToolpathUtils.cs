@@ -345,15 +345,13 @@ namespace TordeTro
 
             foreach (var curve in toolpaths)
             {
-                Curve[] insidePortions;
-                Point3d[] pts;
-                // Keeps only the portions of each toolpath that CurveBrep reports inside the
-                // cutter solid. Curves with no inside portion contribute nothing.
-                Intersection.CurveBrep(curve, cutter, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, out insidePortions, out pts);
+                // Keeps the pieces of each toolpath, split where it crosses the cutter, whose
+                // midpoint lies inside the cutter solid. Curves with no inside portion contribute nothing.
+                Curve[] pieces = curve.Split(cutter, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, RhinoDoc.ActiveDoc.ModelAngleToleranceRadians);
                 
-                if (insidePortions != null)
+                if (pieces != null)
                 {
-                    validPaths.AddRange(insidePortions);
+                    validPaths.AddRange(pieces.Where(piece => IsCurveInsideCutter(piece, cutter)));
                 }
             }
             return validPaths;
