@@ -81,8 +81,8 @@ namespace TordeTro
                 }
             }
 
-            // Project center onto surface
-            if (!surface.ClosestPoint(center, out Point3d spiralStart, out _, out double u0, out double v0, tol, out Vector3d _))
+            // Project center onto surface (no distance limit: a centroid of a curved or closed surface lies off it)
+            if (!surface.ClosestPoint(center, out Point3d spiralStart, out _, out double u0, out double v0, 0.0, out Vector3d _))
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to place center point on surface.");
                 return;
