@@ -210,9 +210,9 @@ namespace TordeTro.Components
                 {
                     if (stepdown <= 0)
                     {
-                        // ToInput with no stepdown gives one pass cutDepth above the reference,
-                        // not at the reference itself.
-                        double desiredZ = translationZ + cutDepth;
+                        // ToInput with no stepdown cuts the full depth in one pass, which ends at
+                        // the reference level, as the stepped passes do.
+                        double desiredZ = translationZ;
                         foreach (var crv in pathCurves)
                         {
                             var dup = crv.DuplicateCurve();
