@@ -223,6 +223,14 @@ namespace Grasshopper.Kernel.Types
         public override IGH_Goo Duplicate() => new GH_Plane(m_value);
         public override BoundingBox Boundingbox => new BoundingBox(m_value.Origin, m_value.Origin);
         public override IGH_GeometricGoo Transform(Transform xform) { var p = m_value; p.Transform(xform); return new GH_Plane(p); }
+
+        /// <summary>A point becomes the world XY plane through it.</summary>
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo) source = goo.ScriptVariable();
+            if (source is Point3d p) source = new Plane(p, Vector3d.XAxis, Vector3d.YAxis);
+            return base.CastFrom(source);
+        }
     }
 
     public class GH_Line : GH_Goo<Line>
