@@ -95,11 +95,12 @@ namespace TordeTro.Components
             {
                 breps.Add(brep);
             }
+            var index = -1;
             foreach (var pt in pathPoints)
             {
-                // IndexOf returns the first equal point. A duplicate sample, such as a closed
-                // curve's end matching its start, gets its retract goal on the earlier index.
-                var index = pathPoints.IndexOf(pt);
+                // A running index, so a duplicate sample (a closed curve's end matching its
+                // start) gets its retract goal on its own index.
+                index++;
                 if (pt.IsValid)
                 {
                     // The tool model is moved so its tip point sits on the sample before it is
