@@ -27,16 +27,21 @@ namespace RunComponent
         public List<IGH_DocumentObject> Placed { get; } = new List<IGH_DocumentObject>();
 
         /// <summary>Loads the plug-in beside this program once, as the host does at start-up.</summary>
+        /// <summary>Loads the plug-in once, also when tests of several classes start at the same time.</summary>
         public static GH_ComponentServer Load()
         {
-            if (!s_loaded)
+            lock (s_loadLock)
             {
-                var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
-                Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
-                s_loaded = true;
+                if (!s_loaded)
+                {
+                    var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
+                    Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
+                    s_loaded = true;
+                }
             }
             return Instances.ComponentServer;
         }
+        private static readonly object s_loadLock = new object();
 
         /// <summary>Places an object by name or nickname and takes its Input=value, menu= and click= arguments.</summary>
         public IGH_DocumentObject Place(string name, params string[] args)
