@@ -150,27 +150,4 @@ namespace Rhino.Geometry
         }
     }
 
-    /// <summary>Area and centroid of a closed planar curve (shoelace formula in the curve's plane).</summary>
-    public class AreaMassProperties
-    {
-        public double Area { get; private set; }
-        public Point3d Centroid { get; private set; }
-
-        public static AreaMassProperties Compute(Curve closedPlanarCurve)
-        {
-            if (closedPlanarCurve == null || !closedPlanarCurve.IsClosed || !closedPlanarCurve.TryGetPlane(out Plane plane, 1e-6)) return null;
-            var p = closedPlanarCurve.P;
-            double a = 0, cx = 0, cy = 0;
-            for (int i = 0; i + 1 < p.Length; i++)
-            {
-                Vector3d d0 = p[i] - plane.Origin, d1 = p[i + 1] - plane.Origin;
-                double x0 = d0 * plane.XAxis, y0 = d0 * plane.YAxis, x1 = d1 * plane.XAxis, y1 = d1 * plane.YAxis;
-                double cr = x0 * y1 - x1 * y0;
-                a += cr; cx += (x0 + x1) * cr; cy += (y0 + y1) * cr;
-            }
-            a *= 0.5;
-            if (Math.Abs(a) <= 1e-300) return null;
-            return new AreaMassProperties { Area = Math.Abs(a), Centroid = plane.PointAt(cx / (6 * a), cy / (6 * a)) };
-        }
-    }
 }

@@ -50,6 +50,15 @@ namespace Rhino.Geometry
 
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
         public static BoundingBox Unset => new BoundingBox(Point3d.Unset, Point3d.Unset);
+
+        /// <summary>The common part of two boxes; Empty when they do not overlap.</summary>
+        public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
+        {
+            if (!a.IsValid || !b.IsValid) return Empty;
+            var r = new BoundingBox(new Point3d(Math.Max(a.Min.X, b.Min.X), Math.Max(a.Min.Y, b.Min.Y), Math.Max(a.Min.Z, b.Min.Z)),
+                                    new Point3d(Math.Min(a.Max.X, b.Max.X), Math.Min(a.Max.Y, b.Max.Y), Math.Min(a.Max.Z, b.Max.Z)));
+            return r.IsValid ? r : Empty;
+        }
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => 0.5 * (Min + Max);
         public Vector3d Diagonal => Max - Min;
@@ -278,6 +287,7 @@ namespace Rhino.Collections
     {
         public Point3dList() { }
         public Point3dList(int initialCapacity) : base(initialCapacity) { }
+        public void Add(double x, double y, double z) => Add(new Point3d(x, y, z));
         public Point3dList(IEnumerable<Point3d> collection) : base(collection) { }
 
         public Point3d First { get => this[0]; set => this[0] = value; }

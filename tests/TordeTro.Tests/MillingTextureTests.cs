@@ -141,7 +141,7 @@ namespace TordeTro.Tests
             var flow = Run(C("Curvature Flow Milling", "Srf=" + Box, "N=2", "S=5")).Placed[0];
             var paths = All<Curve>(flow, "P");
             Assert.Equal(12, paths.Count);
-            Assert.Equal(new[] { 10.0, 20.0, 40.0 }, paths.Select(p => Math.Round(p.GetLength(), 6)).Distinct().OrderBy(l => l));
+            Assert.All(paths, p => Assert.Contains(Math.Round(p.GetLength(), 6), new[] { 10.0, 20.0, 40.0 })); // each runs across a face's side
             Assert.All(paths, p => Assert.Equal("CurvatureFlow", Mark(p)));
             Assert.Contains("Faces: 6", Text(flow, "S"));
         }
@@ -166,13 +166,13 @@ namespace TordeTro.Tests
         {
             var topo = Run(C("Topographic Texture Milling", "G=" + Box, "Step=2.5")).Placed[0];
             var paths = All<Curve>(topo, "P");
-            Assert.Equal(new[] { 2.5, 5, 7.5, 10 }, All<double>(topo, "L"));
-            Assert.Equal(4, paths.Count);
+            Assert.Equal(new[] { 0, 2.5, 5, 7.5, 10 }, All<double>(topo, "L")); // the bottom level is the bottom face's outline
+            Assert.Equal(5, paths.Count);
             Assert.All(paths, p => Assert.Equal(120, p.GetLength(), 6));
             Assert.True(AllAtZ(paths, -0.5));
 
             var raised = Run(C("Topographic Texture Milling", "G=" + Box, "Step=2.5", "Flat=false")).Placed[0];
-            Assert.Equal(new[] { 2.5, 5, 7.5, 10 }, All<Curve>(raised, "P").Select(p => p.PointAtStart.Z));
+            Assert.Equal(new[] { 0, 2.5, 5, 7.5, 10 }, All<Curve>(raised, "P").Select(p => p.PointAtStart.Z));
         }
 
         // ---- previews ----

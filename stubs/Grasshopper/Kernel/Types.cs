@@ -185,6 +185,15 @@ namespace Grasshopper.Kernel.Types
         public override string ToString() => m_value == null ? "Null Brep" : (m_value.IsSolid ? "Closed Brep" : "Open Brep");
         public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
         public override IGH_GeometricGoo Transform(Transform xform) { var b = m_value.DuplicateBrep(); b.Transform(xform); return new GH_Brep(b); }
+
+        /// <summary>A closed planar curve becomes the planar surface it bounds; a surface becomes its Brep.</summary>
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo) source = goo.ScriptVariable();
+            if (source is Curve c && c.IsClosed && c.IsPlanar()) source = Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?[0];
+            if (source is Surface srf) source = srf.ToBrep();
+            return base.CastFrom(source);
+        }
     }
 
     public class GH_Vector : GH_GeometricGoo<Vector3d>
@@ -214,6 +223,14 @@ namespace Grasshopper.Kernel.Types
         public override IGH_Goo Duplicate() => new GH_Plane(m_value);
         public override BoundingBox Boundingbox => new BoundingBox(m_value.Origin, m_value.Origin);
         public override IGH_GeometricGoo Transform(Transform xform) { var p = m_value; p.Transform(xform); return new GH_Plane(p); }
+
+        /// <summary>A point becomes the world XY plane through it.</summary>
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo) source = goo.ScriptVariable();
+            if (source is Point3d p) source = new Plane(p, Vector3d.XAxis, Vector3d.YAxis);
+            return base.CastFrom(source);
+        }
     }
 
     public class GH_Line : GH_Goo<Line>
@@ -259,6 +276,21 @@ namespace Grasshopper.Kernel.Types
         public override IGH_Goo Duplicate() => new GH_Surface(m_value?.DuplicateBrep());
         public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
         public override IGH_GeometricGoo Transform(Transform xform) { var b = m_value.DuplicateBrep(); b.Transform(xform); return new GH_Surface(b); }
+
+        /// <summary>A surface is the Brep's first face; a Surface given in is kept as its Brep.</summary>
+        public override bool CastTo<Q>(out Q target)
+        {
+            if (m_value != null && typeof(Q) == typeof(Surface) && m_value.Faces.Count > 0) { target = (Q)(object)m_value.Faces[0]; return true; }
+            return base.CastTo(out target);
+        }
+
+        public override bool CastFrom(object source)
+        {
+            if (source is IGH_Goo goo) source = goo.ScriptVariable();
+            if (source is Curve c && c.IsClosed && c.IsPlanar()) source = Brep.CreatePlanarBreps(c, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?[0];
+            if (source is Surface srf) source = srf.ToBrep();
+            return base.CastFrom(source);
+        }
     }
 
     /// <summary>Any geometry: casts to the geometry type a component asks for.</summary>
