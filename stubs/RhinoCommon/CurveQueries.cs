@@ -151,7 +151,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>Area and centroid of a closed planar curve (shoelace formula in the curve's plane).</summary>
-    public class AreaMassProperties
+    public class AreaMassProperties : IDisposable
     {
         public double Area { get; private set; }
         public Point3d Centroid { get; private set; }
@@ -172,5 +172,7 @@ namespace Rhino.Geometry
             if (Math.Abs(a) <= 1e-300) return null;
             return new AreaMassProperties { Area = Math.Abs(a), Centroid = plane.PointAt(cx / (6 * a), cy / (6 * a)) };
         }
+
+        public void Dispose() { }
     }
 }

@@ -81,6 +81,8 @@ namespace Rhino.Geometry
 
         public Point3d PointAtStart => P.Length > 0 ? P[0] : Point3d.Unset;
         public Point3d PointAtEnd => P.Length > 0 ? P[P.Length - 1] : Point3d.Unset;
+        public Vector3d TangentAtStart => TangentAt(Domain.T0);
+        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
         public bool IsClosed => P.Length >= 3 && P[0].DistanceTo(P[P.Length - 1]) <= RhinoMath.ZeroTolerance;
         public override bool IsValid => P.Length >= 2;
 
