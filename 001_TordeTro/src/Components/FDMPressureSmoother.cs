@@ -84,7 +84,7 @@ namespace TordeTro.Components
                 paths.Add(copy);
                 values.Add(new PathValues
                 {
-                    Flow = Math.Max(0.001, FDMCurveMetadata.ReadDouble(source, "FlowScale") ?? defaultFlow),
+                    Flow = Math.Max(0.001, FDMCurveMetadata.ReadDouble(source, "FlowScale") ?? 1.0),
                     Width = Math.Max(0.001, FDMCurveMetadata.ReadDouble(source, "LineWidth") ?? defaultWidth),
                     Height = Math.Max(0.001, FDMCurveMetadata.ReadDouble(source, "LayerHeight") ?? defaultHeight),
                     Speed = Math.Max(0.001, FDMCurveMetadata.ReadDouble(source, "SpeedScale") ?? 1.0),
@@ -137,8 +137,8 @@ namespace TordeTro.Components
             double maxBefore = 0, maxAfter = 0;
             for (int i = 0; i < paths.Count; i++)
             {
-                double b = Demand(values[i], defaultFeed);
-                double a = Demand(smoothed[i], defaultFeed);
+                double b = Demand(values[i], defaultFeed) * defaultFlow;
+                double a = Demand(smoothed[i], defaultFeed) * defaultFlow;
                 double e = Math.Abs(a - b) / Math.Max(0.001, b);
                 before.Add(b); after.Add(a); change.Add(e);
                 // Any relative demand change above 1e-6 counts the path as changed.
