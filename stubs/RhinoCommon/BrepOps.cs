@@ -563,7 +563,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>Area and centroid of a planar closed curve (its enclosed region) or of a Brep's surface.</summary>
-    public class AreaMassProperties
+    public class AreaMassProperties : IDisposable
     {
         public double Area { get; private set; }
         public Point3d Centroid { get; private set; }
@@ -601,6 +601,8 @@ namespace Rhino.Geometry
 
         public static AreaMassProperties Compute(Surface surface) => Compute(surface?.ToBrep());
         public static AreaMassProperties Compute(Mesh mesh) => Compute(mesh == null ? null : new Brep(mesh));
+
+        public void Dispose() { }
     }
 
     /// <summary>Volume and centroid of a closed Brep's mesh.</summary>
