@@ -111,10 +111,16 @@ namespace TordeTro
             //Perform the offset operation
             clipperOffset.Execute(-toolDiameter * 500, solution);
 
+            // If the offset removes everything, the tool does not fit inside the boundary.
+            if (solution.Count == 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Tool does not fit inside the boundary curve.");
+                return;
+            }
+
             //Do outline of offset and store into PathD variable
             var solutionPath64 = solution[0];
-            // Only the first result path feeds the bounding box. If the offset removes everything,
-            // the solution is empty and this throws.
+            // Only the first result path feeds the bounding box.
             PathD solutionPathD = ConvertPath64ToPathD(solution[0]);
 
             // Convert PathD to Polyline

@@ -32,6 +32,7 @@ namespace Rhino.Geometry
 
         public abstract bool Transform(Transform xform);
         public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
+        public bool Translate(double x, double y, double z) => Transform(Geometry.Transform.Translation(x, y, z));
 
         /// <summary>World-aligned box; the stand-in's boxes are always computed from the sample points.</summary>
         public abstract BoundingBox GetBoundingBox(bool accurate);

@@ -19,7 +19,7 @@ namespace Grasshopper.Kernel
         public List<IGH_Param> Output { get; } = new List<IGH_Param>();
     }
 
-    public abstract class GH_Component : GH_ActiveObject
+    public abstract partial class GH_Component : GH_ActiveObject
     {
         protected GH_Component(string name, string nickname, string description, string category, string subCategory)
             : base(new GH_InstanceDescription(name, nickname, description, category, subCategory))
