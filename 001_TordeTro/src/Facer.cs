@@ -158,12 +158,13 @@ namespace TordeTro
                 {
                     // Consecutive passes meet on the same side. An up pass and the next down pass
                     // share the top, and a down pass and the next up pass share the bottom. Both
-                    // meeting ends take the higher Y of the two.
+                    // meeting ends take the outer Y of the two: the higher at the top, the lower
+                    // at the bottom.
                     Line currentLine = new Line(currentCurve.PointAtStart, currentCurve.PointAtEnd);
                     Line nextLine = new Line(nextCurve.PointAtStart, nextCurve.PointAtEnd);
 
-                    // Find the maximum Y coordinate between the current and next line segments
-                    double maxY = Math.Max(currentLine.To.Y, nextLine.From.Y);
+                    // Find the outer Y coordinate between the current and next line segments
+                    double maxY = currentLine.To.Y > currentLine.From.Y ? Math.Max(currentLine.To.Y, nextLine.From.Y) : Math.Min(currentLine.To.Y, nextLine.From.Y);
 
                     // Create new points at the same X but maxY, keeping the original Z
                     Point3d newPoint1 = new Point3d(currentLine.To.X, maxY, currentLine.To.Z);

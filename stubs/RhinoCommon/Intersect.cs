@@ -9,7 +9,7 @@ namespace Rhino.Geometry.Intersect
     {
         /// <summary>
         /// Crossings of a curve's sample polyline with the finite line. Collinear stretches within
-        /// overlapTolerance give overlap events; crossings closer than tolerance to the last one are merged.
+        /// overlapTolerance give overlap events (crossings at their ends are dropped); crossings closer than tolerance to the last one are merged.
         /// </summary>
         public static CurveIntersections CurveLine(Curve curve, Line line, double tolerance, double overlapTolerance)
         {
@@ -45,6 +45,8 @@ namespace Rhino.Geometry.Intersect
                 if (events.Count > 0 && curve.IsClosed && i == p.Length - 2 && events[0].PointA.DistanceTo(q) <= tol) continue;
                 events.Add(new IntersectionEvent { PointA = q, PointB = onLine, ParameterA = t[i] + (t[i + 1] - t[i]) * f, ParameterB = s / len });
             }
+            // A crossing at the end of an overlap belongs to the overlap.
+            events.RemoveAll(e => e.IsPoint && events.Exists(o => o.IsOverlap && new Line(o.PointA, o.PointA2).DistanceTo(e.PointA, true) <= tol));
             return new CurveIntersections(events);
         }
     }
