@@ -95,6 +95,14 @@ namespace TordeTro
 
             List<Curve> toolpaths = new List<Curve>();
 
+            // The negative offsets below go inward only on a counter-clockwise boundary; a
+            // clockwise one would grow without end.
+            if (boundary.ClosedCurveOrientation(Plane.WorldXY) == CurveOrientation.Clockwise)
+            {
+                boundary = boundary.DuplicateCurve();
+                boundary.Reverse();
+            }
+
             // Step down level by level until the full depth is reached
             double currentDepth = 0;
             int depthLevels = 0;
@@ -116,9 +124,7 @@ namespace TordeTro
 
                 // Create tool paths for this level
                 Curve currentCurve = boundary;
-                // The negative distance is meant to go inward; the sign depends on the curve's
-                // orientation, and this relies on the boundary being oriented so negative points
-                // inside.
+                // The negative distance goes inward, as the boundary is counter-clockwise.
                 Curve[] offsetCurves = currentCurve.Offset(Plane.WorldXY, -offsetDistance, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, CurveOffsetCornerStyle.Round);
 
                 // No offset at all means the tool does not fit at this level; the level is counted
@@ -158,9 +164,7 @@ namespace TordeTro
                     currentCurve = ChooseLargestCurve(offsetCurves);
                     if (currentCurve == null)
                     {
-                        // With currentCurve now null, the next Offset call runs on a null curve
-                        // instead of retrying this one.
-                        continue;
+                        break; // No inward curve with an area is left
                     }
 
                     // Check if the offset curve area is less than the area of the square defined by the tool diameter
