@@ -60,6 +60,9 @@ namespace TordeTro.Components
                 // message.
                 if (b == null || !b.IsClosed) continue;
                 var current = new List<Curve> { b.DuplicateCurve() };
+                // The negative offsets below go inward only on a counter-clockwise loop; a
+                // clockwise one would grow without end.
+                if (b.ClosedCurveOrientation(plane) == CurveOrientation.Clockwise) current[0].Reverse();
 
                 // Each round offsets every loop from the previous round inward by one step, so a
                 // loop that splits into several islands keeps being cleared separately.
