@@ -51,9 +51,11 @@ namespace TordeTro.Components
                 // Open curves have no inside and are skipped.
                 if (b is null || !b.IsClosed) continue;
 
-                // Offsets by each tool radius
-                var offPrev = b.Offset(plane, -rPrev, tol, CurveOffsetCornerStyle.Sharp);
-                var offCurr = b.Offset(plane, -rCurr, tol, CurveOffsetCornerStyle.Sharp);
+                // Offsets by each tool radius; negative distances go inward on a counter-clockwise
+                // loop, positive ones on a clockwise loop.
+                double inward = b.ClosedCurveOrientation(plane) == CurveOrientation.Clockwise ? 1 : -1;
+                var offPrev = b.Offset(plane, inward * rPrev, tol, CurveOffsetCornerStyle.Sharp);
+                var offCurr = b.Offset(plane, inward * rCurr, tol, CurveOffsetCornerStyle.Sharp);
                 // If either offset fails the boundary gives no rest area, with no runtime message.
                 if (offPrev is null || offCurr is null) continue;
 
