@@ -113,10 +113,12 @@ namespace TordeTro.Components
 
                 var currentRegions = new List<Curve>();
                 var boundary = source.DuplicateCurve();
+                // The negative offsets below go inward only on a counter-clockwise region.
+                if (boundary.ClosedCurveOrientation(plane) == CurveOrientation.Clockwise) boundary.Reverse();
                 // The first inset by half the tool diameter keeps the tool edge on the boundary.
                 // When that offset fails entirely, the raw boundary is cleared instead and counted
                 // as a failure.
-                var insetRegions = source.Offset(plane, -toolDiameter * 0.5, tol, CurveOffsetCornerStyle.Round);
+                var insetRegions = boundary.Offset(plane, -toolDiameter * 0.5, tol, CurveOffsetCornerStyle.Round);
                 if (insetRegions != null && insetRegions.Length > 0)
                 {
                     foreach (var inset in insetRegions)
