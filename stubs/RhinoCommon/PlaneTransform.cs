@@ -159,6 +159,18 @@ namespace Rhino.Geometry
             return FixPoint(t, rotationCenter);
         }
 
+        /// <summary>Reflection across the plane: p goes to p - 2((p - origin)·n) n.</summary>
+        public static Transform Mirror(Plane mirrorPlane)
+        {
+            Vector3d n = mirrorPlane.ZAxis;
+            if (!n.Unitize()) return Identity;
+            var t = Identity;
+            t.M00 = 1 - 2 * n.X * n.X; t.M01 = -2 * n.X * n.Y; t.M02 = -2 * n.X * n.Z;
+            t.M10 = -2 * n.Y * n.X; t.M11 = 1 - 2 * n.Y * n.Y; t.M12 = -2 * n.Y * n.Z;
+            t.M20 = -2 * n.Z * n.X; t.M21 = -2 * n.Z * n.Y; t.M22 = 1 - 2 * n.Z * n.Z;
+            return FixPoint(t, mirrorPlane.Origin);
+        }
+
         /// <summary>Maps plane0 onto plane1: a point with coordinates (u,v,w) in plane0 goes to (u,v,w) in plane1.</summary>
         public static Transform PlaneToPlane(Plane plane0, Plane plane1)
         {
