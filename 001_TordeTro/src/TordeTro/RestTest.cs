@@ -253,6 +253,8 @@ namespace TordeTro
             {
                 // Duplicate the half profile curve
                 Curve rotatedCurve = halfProfileCurve.DuplicateCurve();
+                // Move the profile from tool space (tip point) to the path end.
+                rotatedCurve.Transform(Transform.Translation(targetPoint - cuttingTipPoint));
 
                 // Apply rotation around the Z axis through the target point
                 rotatedCurve.Transform(Transform.Rotation(angle, Vector3d.ZAxis, targetPoint));
