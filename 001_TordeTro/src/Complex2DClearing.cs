@@ -35,6 +35,7 @@ namespace TordeTro
         {
             pManager.AddCurveParameter("Boundary Curve", "C", "Boundary Curve", GH_ParamAccess.item);
             pManager.AddCurveParameter("Hole Curves", "H", "Curves representing holes, please note you may need to flip some curves if not working as expected.", GH_ParamAccess.list);
+            pManager[1].Optional = true;
             pManager.AddNumberParameter("toolDiameter", "TD", "Tool Diameter", GH_ParamAccess.item);
             // Stepover is a fraction of the tool diameter, not a percentage; SolveInstance rejects
             // values outside 0.1 to 1.0.

@@ -29,11 +29,14 @@ namespace RunComponent
         /// <summary>Loads the plug-in beside this program once, as the host does at start-up.</summary>
         public static GH_ComponentServer Load()
         {
-            if (!s_loaded)
+            lock (typeof(Runner)) // test classes run in parallel and must load the plug-in once
             {
-                var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
-                Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
-                s_loaded = true;
+                if (!s_loaded)
+                {
+                    var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
+                    Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
+                    s_loaded = true;
+                }
             }
             return Instances.ComponentServer;
         }
