@@ -9,7 +9,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A profile curve revolved about an axis line through an angle interval (radians).</summary>
-    public class RevSurface : Surface
+    public partial class RevSurface : Surface
     {
         private Curve _profile;
         private Line _axis;
