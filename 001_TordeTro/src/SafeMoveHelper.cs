@@ -32,7 +32,7 @@ namespace TordeTro
                     curvesIn.ToList(),
                     RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001,
                     ToolpathOptimizerClass.LayerOrder.DescendingZ,                                    // from ToolpathOptimizerClass
-                    startNearest: curvesIn[0].PointAtStart)                                           // optional "smart start"
+                    xySeed: curvesIn[0].PointAtStart)                                                 // optional "smart start"
                 : curvesIn.ToList();
 
             // 2) Optional initial lead-in rapid: [Above safety height, first start]

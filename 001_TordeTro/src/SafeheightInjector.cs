@@ -66,7 +66,7 @@ namespace TordeTro
             // Order handling
             List<Curve> ordered = curves;
             bool zPreSorted = false;
-            // With optimize on and Z-aware on, the curves pass through unchanged and preSortedByZ
+            // With optimize on and Z-aware on, the curves pass through unchanged and optimizeOrder
             // tells the helper to do the ordering. With optimize off, both stay as given and
             // zPreSorted stays false.
             if (_optimizeOrder)
@@ -90,7 +90,7 @@ namespace TordeTro
                 ordered,
                 safe,
                 _prependLeadIn,
-                preSortedByZ: zPreSorted
+                optimizeOrder: zPreSorted
             );
 
             DA.SetDataList(0, result.Combined);

@@ -4,7 +4,6 @@ using System.Linq;
 using Rhino.Geometry;
 using Rhino.Geometry.Collections;
 using Rhino.Geometry.Intersect;
-using Rhino.Geometry.RTree;
 using Rhino;
 
 namespace TordeTro

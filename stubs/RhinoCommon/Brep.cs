@@ -4,12 +4,12 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry
 {
-    public abstract class Surface : GeometryBase
+    public abstract partial class Surface : GeometryBase
     {
     }
 
     /// <summary>A profile curve revolved about an axis line through an angle interval (radians).</summary>
-    public class RevSurface : Surface
+    public partial class RevSurface : Surface
     {
         private Curve _profile;
         private Line _axis;
@@ -112,7 +112,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A boundary representation, held here as a triangle mesh of its surface.</summary>
-    public class Brep : GeometryBase
+    public partial class Brep : GeometryBase
     {
         internal Mesh Shape = new Mesh();
 

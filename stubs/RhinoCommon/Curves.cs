@@ -32,6 +32,7 @@ namespace Rhino.Geometry
 
         public abstract bool Transform(Transform xform);
         public bool Translate(Vector3d translationVector) => Transform(Geometry.Transform.Translation(translationVector));
+        public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
 
         /// <summary>World-aligned box; the stand-in's boxes are always computed from the sample points.</summary>
         public abstract BoundingBox GetBoundingBox(bool accurate);
@@ -296,6 +297,28 @@ namespace Rhino.Geometry
         /// Joins curves whose ends meet within tolerance, reversing pieces where needed. Each chain grows at
         /// its end first, then at its start. A chain of one curve is returned as a copy; longer chains as PolyCurves.
         /// </summary>
+        /// <summary>As JoinCurves; with preserveDirection no piece is reversed, so pieces join only end to start.</summary>
+        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance, bool preserveDirection)
+        {
+            if (!preserveDirection) return JoinCurves(inputCurves, joinTolerance);
+            var pool = (inputCurves ?? new Curve[0]).Where(c => c != null && c.P.Length >= 2).Select(c => c.DuplicateCurve()).ToList();
+            double tol = Math.Max(joinTolerance, RhinoMath.ZeroTolerance);
+            var result = new List<Curve>();
+            while (pool.Count > 0)
+            {
+                var chain = new List<Curve> { pool[0] };
+                pool.RemoveAt(0);
+                for (int i = 0; i < pool.Count; )
+                {
+                    if (pool[i].PointAtStart.DistanceTo(chain[chain.Count - 1].PointAtEnd) <= tol) { chain.Add(pool[i]); pool.RemoveAt(i); i = 0; }
+                    else if (pool[i].PointAtEnd.DistanceTo(chain[0].PointAtStart) <= tol) { chain.Insert(0, pool[i]); pool.RemoveAt(i); i = 0; }
+                    else i++;
+                }
+                result.Add(chain.Count == 1 ? chain[0] : new PolyCurve(chain));
+            }
+            return result.ToArray();
+        }
+
         public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves, double joinTolerance)
         {
             if (inputCurves == null) return new Curve[0];
@@ -394,7 +417,7 @@ namespace Rhino.Geometry
     /// Curves made from lines, arcs and polylines (and later interpolated or control point curves).
     /// Parameters are arc length from the start.
     /// </summary>
-    public class NurbsCurve : Curve
+    public partial class NurbsCurve : Curve
     {
         internal NurbsCurve() { }
 
@@ -423,7 +446,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A chain of curves joined end to end; each segment keeps its own parameter length.</summary>
-    public class PolyCurve : Curve
+    public partial class PolyCurve : Curve
     {
         private List<Curve> _segments = new List<Curve>();
 

@@ -67,6 +67,9 @@ namespace Rhino.Geometry
             return true;
         }
 
+        /// <summary>Rotates the plane about an axis through its origin.</summary>
+        public bool Rotate(double angle, Vector3d axis) => Transform(Geometry.Transform.Rotation(angle, axis, Origin));
+
         public static bool operator ==(Plane a, Plane b) => a.Origin == b.Origin && a.XAxis == b.XAxis && a.YAxis == b.YAxis && a.ZAxis == b.ZAxis;
         public static bool operator !=(Plane a, Plane b) => !(a == b);
         public bool Equals(Plane other) => this == other;

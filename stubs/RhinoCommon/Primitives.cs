@@ -134,6 +134,16 @@ namespace Rhino.Geometry
         public double DistanceTo(Point3d testPoint, bool limitToFiniteSegment) => ClosestPoint(testPoint, limitToFiniteSegment).DistanceTo(testPoint);
 
         public void Flip() { var f = From; From = To; To = f; }
+
+        /// <summary>Lengthens the line by the given distances before From and after To.</summary>
+        public bool Extend(double startLength, double endLength)
+        {
+            Vector3d d = UnitTangent;
+            if (d.IsZero || !d.IsValid) return false;
+            Point3d from = From - d * startLength, to = To + d * endLength;
+            From = from; To = to;
+            return true;
+        }
         public bool Transform(Transform xform) { From = xform * From; To = xform * To; return true; }
 
         public NurbsCurve ToNurbsCurve() => IsValid ? NurbsCurve.FromLine(this) : null;
@@ -152,6 +162,9 @@ namespace Rhino.Geometry
         public Circle(double radius) : this(Plane.WorldXY, radius) { }
         public Circle(Point3d center, double radius)
             : this(new Plane(center, Vector3d.XAxis, Vector3d.YAxis), radius) { }
+        /// <summary>The plane is moved to the center, keeping its axes.</summary>
+        public Circle(Plane plane, Point3d center, double radius)
+            : this(new Plane { Origin = center, XAxis = plane.XAxis, YAxis = plane.YAxis, ZAxis = plane.ZAxis }, radius) { }
 
         public Plane Plane { get; set; }
         public double Radius { get; set; }
@@ -162,6 +175,18 @@ namespace Rhino.Geometry
 
         /// <summary>Point at angle t (radians) from the plane's X axis.</summary>
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
+
+        /// <summary>Angle in [0, 2pi) of the point's projection on the circle's plane; false at the center.</summary>
+        public bool ClosestParameter(Point3d testPoint, out double t)
+        {
+            Plane.ClosestParameter(testPoint, out double u, out double v);
+            t = 0;
+            if (Math.Abs(u) < 1e-12 && Math.Abs(v) < 1e-12) return false;
+            t = Math.Atan2(v, u);
+            if (t < 0) t += 2 * Math.PI;
+            return true;
+        }
+
         public bool Transform(Transform xform) { var p = Plane; bool ok = p.Transform(xform); Plane = p; return ok; }
         public NurbsCurve ToNurbsCurve() => IsValid ? NurbsCurve.FromArc(new Arc(this, 2 * Math.PI)) : null;
     }
@@ -177,6 +202,35 @@ namespace Rhino.Geometry
 
         public Arc(Circle circle, Interval angleIntervalRadians)
         { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
+
+        /// <summary>Arc on the plane's axes moved to center, from angle 0 to angleRadians.</summary>
+        public Arc(Plane plane, Point3d center, double radius, double angleRadians)
+            : this(new Circle(plane, center, radius), angleRadians) { }
+
+        /// <summary>
+        /// Arc from startPoint through pointOnInterior to endPoint (on their circumcircle, turning from start
+        /// through the interior point). Collinear or coincident points give Arc.Unset, which is not valid.
+        /// </summary>
+        public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
+        {
+            this = Unset;
+            Vector3d ab = pointOnInterior - startPoint, ac = endPoint - startPoint;
+            Vector3d n = Vector3d.CrossProduct(ab, ac);
+            double n2 = n.SquareLength;
+            if (n2 <= 1e-20 * Math.Max(1.0, ab.SquareLength * ac.SquareLength)) return;
+            // Circumcenter of the triangle.
+            Vector3d toCenter = (Vector3d.CrossProduct(n, ab) * ac.SquareLength + Vector3d.CrossProduct(ac, n) * ab.SquareLength) / (2 * n2);
+            Point3d center = startPoint + toCenter;
+            Vector3d x = startPoint - center;
+            double r = x.Length;
+            var plane = new Plane(center, x, Vector3d.CrossProduct(n, x));
+            plane.ClosestParameter(endPoint, out double u, out double v);
+            double end = Math.Atan2(v, u);
+            if (end <= 0) end += 2 * Math.PI;
+            Plane = plane; Radius = r; AngleDomain = new Interval(0, end);
+        }
+
+        public static Arc Unset => new Arc { Plane = Plane.Unset, Radius = RhinoMath.UnsetValue, AngleDomain = Interval.Unset };
 
         public Plane Plane { get; set; }
         public double Radius { get; set; }
@@ -277,6 +331,15 @@ namespace Rhino.Collections
         public bool Set(string key, Guid val) => Put(key, val);
         public bool Set(string key, Point3d val) => Put(key, val);
         public bool Set(string key, Vector3d val) => Put(key, val);
+
+        /// <summary>True when the key holds a bool.</summary>
+        public bool TryGetBool(string key, out bool value)
+        {
+            value = false;
+            if (key == null || !_items.TryGetValue(key, out object o) || !(o is bool b)) return false;
+            value = b;
+            return true;
+        }
 
         private bool Put(string key, object value)
         {

@@ -114,6 +114,14 @@ namespace Rhino.Geometry
         public void Reverse() { X = -X; Y = -Y; Z = -Z; }
         public void Transform(Transform xform) { this = xform * this; }
 
+        /// <summary>Right-handed rotation about an axis through the origin; false for a zero axis.</summary>
+        public bool Rotate(double angleRadians, Vector3d rotationAxis)
+        {
+            if (rotationAxis.IsZero || !rotationAxis.IsValid) return false;
+            this = Geometry.Transform.Rotation(angleRadians, rotationAxis, Point3d.Origin) * this;
+            return true;
+        }
+
         /// <summary>Makes this vector a unit vector perpendicular to <paramref name="other"/>.</summary>
         public bool PerpendicularTo(Vector3d other)
         {

@@ -31,6 +31,15 @@ namespace Grasshopper.Kernel
         public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
         public string Message { get; set; }
 
+        /// <summary>The document's absolute tolerance (the stand-in Rhino document's).</summary>
+        public static double DocumentTolerance() => Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
+
+        /// <summary>Also reachable as GH_Component.GH_InputParamManager, as callers write it.</summary>
+        public class GH_InputParamManager : Kernel.GH_InputParamManager { public GH_InputParamManager(GH_Component owner) : base(owner) { } }
+
+        /// <summary>Also reachable as GH_Component.GH_OutputParamManager, as callers write it.</summary>
+        public class GH_OutputParamManager : Kernel.GH_OutputParamManager { public GH_OutputParamManager(GH_Component owner) : base(owner) { } }
+
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
         protected abstract void RegisterOutputParams(GH_OutputParamManager pManager);
         protected abstract void SolveInstance(IGH_DataAccess DA);
@@ -155,6 +164,7 @@ namespace Grasshopper.Kernel
         public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_String>(name, nickname, description, access, null);
         public int AddTextParameter(string name, string nickname, string description, GH_ParamAccess access, string @default) => Add<Param_String>(name, nickname, description, access, new object[] { @default });
         public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Point>(name, nickname, description, access, null);
+        public int AddPointParameter(string name, string nickname, string description, GH_ParamAccess access, Point3d @default) => Add<Param_Point>(name, nickname, description, access, new object[] { @default });
         public int AddCurveParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Curve>(name, nickname, description, access, null);
         public int AddBrepParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Brep>(name, nickname, description, access, null);
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_GenericObject>(name, nickname, description, access, null);
@@ -185,6 +195,7 @@ namespace Grasshopper.Kernel
         public int AddVectorParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Vector>(name, nickname, description, access, null);
         public int AddPlaneParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Plane>(name, nickname, description, access, null);
         public int AddLineParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Line>(name, nickname, description, access, null);
+        public int AddRectangleParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Rectangle>(name, nickname, description, access, null);
         public int AddMeshParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Mesh>(name, nickname, description, access, null);
         public int AddSurfaceParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Surface>(name, nickname, description, access, null);
         public int AddGeometryParameter(string name, string nickname, string description, GH_ParamAccess access) => Add<Param_Geometry>(name, nickname, description, access, null);

@@ -24,6 +24,7 @@ namespace Grasshopper.Kernel.Parameters
     public class Param_Vector : Param_Builtin<GH_Vector> { public Param_Vector() : base("Vector") { } }
     public class Param_Plane : Param_Builtin<GH_Plane> { public Param_Plane() : base("Plane") { } }
     public class Param_Line : Param_Builtin<GH_Line> { public Param_Line() : base("Line") { } }
+    public class Param_Rectangle : Param_Builtin<GH_Rectangle> { public Param_Rectangle() : base("Rectangle") { } }
     public class Param_Mesh : Param_Builtin<GH_Mesh> { public Param_Mesh() : base("Mesh") { } }
     public class Param_Surface : Param_Builtin<GH_Surface> { public Param_Surface() : base("Surface") { } }
     public class Param_Colour : Param_Builtin<GH_Colour> { public Param_Colour() : base("Colour") { } }

@@ -152,6 +152,17 @@ namespace Grasshopper.Kernel.Types
         public override IGH_GeometricGoo Transform(Transform xform) { var p = m_value; p.Transform(xform); return new GH_Point(p); }
     }
 
+    public class GH_Rectangle : GH_GeometricGoo<Rectangle3d>
+    {
+        public GH_Rectangle() { }
+        public GH_Rectangle(Rectangle3d value) { m_value = value; }
+        public override bool IsValid => m_value.IsValid;
+        public override string TypeName => "Rectangle";
+        public override IGH_Goo Duplicate() => new GH_Rectangle(m_value);
+        public override BoundingBox Boundingbox => m_value.IsValid ? new BoundingBox(new[] { m_value.Corner(0), m_value.Corner(2) }) : BoundingBox.Empty;
+        public override IGH_GeometricGoo Transform(Transform xform) { var r = m_value; var p = r.Plane; p.Transform(xform); r.Plane = p; return new GH_Rectangle(r); }
+    }
+
     public class GH_Curve : GH_GeometricGoo<Curve>
     {
         public GH_Curve() { }
@@ -256,6 +267,12 @@ namespace Grasshopper.Kernel.Types
         public override bool IsValid => m_value != null && m_value.IsValid;
         public override string TypeName => "Surface";
         public override IGH_Goo Duplicate() => new GH_Surface(m_value?.DuplicateBrep());
+        /// <summary>As a Surface: the Brep's first face.</summary>
+        public override bool CastTo<Q>(out Q target)
+        {
+            if (typeof(Q) == typeof(Surface) && m_value != null && m_value.Faces.Count > 0) { target = (Q)(object)m_value.Faces[0]; return true; }
+            return base.CastTo(out target);
+        }
         public override BoundingBox Boundingbox => m_value?.GetBoundingBox(true) ?? BoundingBox.Empty;
         public override IGH_GeometricGoo Transform(Transform xform) { var b = m_value.DuplicateBrep(); b.Transform(xform); return new GH_Surface(b); }
     }
