@@ -81,7 +81,7 @@ namespace TordeTro
             List<Curve> toolpaths = new List<Curve>();
 
             double stepDistance = toolDiameter * stepOver;
-            // Example: offset 10 with a 4 mm step gives 3 passes; the loop runs pass 0 to 3, so
+            // Example: offset 10 with a 4 mm step gives 3 passes; the loop runs pass 1 to 3, so
             // the outermost pass is at least the clearing offset.
             int passes = (int)Math.Ceiling(clearingOffset / stepDistance);
 
@@ -91,9 +91,10 @@ namespace TordeTro
                 : 0.0;                // Both directions: start at centerline
 
             // Generate all offset distances
-            for (int pass = 0; pass <= passes; pass++)
+            // Pass 0 (the centerline, or the tool-radius offset in single-direction mode) is added
+            // once below, so the loop starts at pass 1.
+            for (int pass = 1; pass <= passes; pass++)
             {
-                // In both-direction mode, pass 0 has zero offset.
                 double pathOffset = toolOffsetMargin + (pass * stepDistance);
 
                 // Negative offset
@@ -133,8 +134,6 @@ namespace TordeTro
             // Single-direction mode: add the initial tool-radius offset
             if (offsetDirection == 0 || offsetDirection == 1)
             {
-                // This repeats the pass-0 offset, so single-direction output includes the radius
-                // offset twice.
                 Curve[] initialOffset = centralCurve.Offset(
                     Plane.WorldXY,
                     ((offsetDirection == 1) ? 1 : -1) * toolDiameter / 2.0,

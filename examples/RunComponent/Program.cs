@@ -87,7 +87,7 @@ namespace RunComponent
             method.Invoke(param, new object[] { values });
         }
 
-        /// <summary>Numbers, true/false, points x,y,z, polylines x,y,z;x,y,z;..., box:x0,y0,z0,x1,y1,z1, else text.</summary>
+        /// <summary>Numbers, true/false, points x,y,z, polylines x,y,z;x,y,z;..., line:x,y,z;x,y,z, box:x0,y0,z0,x1,y1,z1, else text.</summary>
         public static object ParseValue(string text)
         {
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
@@ -96,6 +96,11 @@ namespace RunComponent
             {
                 var c = Numbers(text.Substring(4));
                 return Brep.CreateFromBox(new BoundingBox(new Point3d(c[0], c[1], c[2]), new Point3d(c[3], c[4], c[5])));
+            }
+            if (text.StartsWith("line:"))
+            {
+                var ends = text.Substring(5).Split(';').Select(Numbers).ToList();
+                return new LineCurve(new Point3d(ends[0][0], ends[0][1], ends[0][2]), new Point3d(ends[1][0], ends[1][1], ends[1][2]));
             }
             var points = text.Split(';').Select(Numbers).ToList();
             if (points.All(p => p != null && p.Length == 3))

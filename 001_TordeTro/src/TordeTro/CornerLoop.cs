@@ -582,8 +582,8 @@ namespace TordeTro
 
             bool wantsInside = m_offsetSideMode == OffsetSideMode.Inside;
             // For RhinoCommon offsets with this plane, a counter-clockwise curve goes inward at a
-            // positive distance; the sign flips for Outside or for clockwise curves.
-            return (wantsInside == isCounterClockwise) ? radiusOffset : -radiusOffset;
+            // negative distance; the sign flips for Outside or for clockwise curves.
+            return (wantsInside == isCounterClockwise) ? -radiusOffset : radiusOffset;
         }
 
         protected override void AppendAdditionalComponentMenuItems(System.Windows.Forms.ToolStripDropDown menu)
