@@ -247,6 +247,8 @@ namespace TordeTro
                     // Y, ready for Pushup.
                     ptsOffset.Add(new Point3d(pt.X / scale, pt.Y / scale, 0));
                 }
+                // Clipper paths are implicitly closed; repeating the first point keeps the loop closed.
+                ptsOffset.Add(ptsOffset[0]);
 
                 Curve uvOffsetCurve = new PolylineCurve(ptsOffset);
 
