@@ -86,11 +86,11 @@ namespace TordeTro
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Font Size must be > 0.");
                 return;
             }
-            if (!DA.GetData(3, ref engravingDepth))
+            if (!DA.GetData(5, ref engravingDepth))
                 engravingDepth = 5.0;
-            if (!DA.GetData(4, ref fontStyle))
+            if (!DA.GetData(3, ref fontStyle))
                 fontStyle = 0;
-            if (!DA.GetData(5, ref smallCapsScale))
+            if (!DA.GetData(4, ref smallCapsScale))
                 smallCapsScale = 100.0;
             if (!DA.GetData(6, ref targetSurface) || targetSurface == null)
             {
@@ -193,7 +193,9 @@ namespace TordeTro
 
                 foreach (Curve frag in group)
                 {
-                    Point3d fragPoint = AreaMassProperties.Compute(frag)?.Centroid ?? frag.PointAtNormalizedLength(0.5);
+                    // A point on the fragment itself, not its centroid: the centroid of an "o"'s outer
+                    // loop lies inside its counter.
+                    Point3d fragPoint = frag.PointAtStart;
                     bool isSubmerged = false;
                     foreach (Curve otherFrag in group)
                     {
@@ -201,8 +203,8 @@ namespace TordeTro
                         // the same place still counts as another fragment.
                         if (object.ReferenceEquals(otherFrag, frag))
                             continue;
-                        // A fragment whose centroid lies inside another fragment of the same group
-                        // is treated as a hole, such as the counter of an "o".
+                        // A fragment lying inside another fragment of the same group is treated as
+                        // a hole, such as the counter of an "o".
                         if (otherFrag.Contains(fragPoint, textPlane, tolerance) == PointContainment.Inside)
                         {
                             isSubmerged = true;
