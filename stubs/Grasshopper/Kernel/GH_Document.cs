@@ -18,7 +18,7 @@ namespace Grasshopper.Kernel
 
         public bool AddObject(IGH_DocumentObject obj, bool update, int index = -1)
         {
-            if (index < 0) m_objects.Add(obj); else m_objects.Insert(index, obj);
+            if (index < 0 || index >= m_objects.Count) m_objects.Add(obj); else m_objects.Insert(index, obj);
             if (obj is GH_DocumentObject d) { d.Document = this; d.Expired = true; }
             if (obj is GH_Component c)
                 foreach (var p in c.Params.Input.Concat(c.Params.Output)) ((GH_DocumentObject)p).Document = this;
@@ -40,7 +40,7 @@ namespace Grasshopper.Kernel
                 {
                     m_again = false;
                     var done = new HashSet<IGH_DocumentObject>();
-                    foreach (var o in m_objects) Solve(o, done);
+                    foreach (var o in m_objects.ToList()) Solve(o, done); // objects added while solving wait for the next pass
                     if (!m_again) break;
                 }
             }
