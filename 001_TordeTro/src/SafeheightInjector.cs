@@ -100,9 +100,9 @@ namespace TordeTro
 
             if (_writeToGCodeStream && incomingGH?.Value != null)
             {
-                var plc = incomingGH.Value;
-                // This changes the incoming settings object in place before the moves are
-                // appended. The same object is then wrapped and passed downstream.
+                // A copy of the incoming settings is changed before the moves are appended, so
+                // solving again does not append to the upstream stream. The copy is passed downstream.
+                var plc = incomingGH.Value.Duplicate();
                 plc.SafeHeight = safe; // keep settings in sync
                 
                 // Get model absolute tolerance

@@ -29,14 +29,19 @@ namespace RunComponent
         /// <summary>Loads the plug-in beside this program once, as the host does at start-up.</summary>
         public static GH_ComponentServer Load()
         {
-            if (!s_loaded)
+            lock (s_loadLock) // test classes run in parallel
             {
-                var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
-                Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
-                s_loaded = true;
+                if (!s_loaded)
+                {
+                    var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TordeTro.dll");
+                    Instances.ComponentServer.LoadAssembly(Assembly.LoadFrom(dll));
+                    s_loaded = true;
+                }
             }
             return Instances.ComponentServer;
         }
+
+        private static readonly object s_loadLock = new object();
 
         /// <summary>Places an object by name or nickname and takes its Input=value, menu= and click= arguments.</summary>
         public IGH_DocumentObject Place(string name, params string[] args)

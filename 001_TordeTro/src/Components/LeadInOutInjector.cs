@@ -78,7 +78,8 @@ namespace TordeTro.Components
             // curves that are output on the first output.
             if (streamGH?.Value != null)
             {
-                var s = streamGH.Value;
+                // A copy is written, so that solving again does not append to the upstream stream.
+                var s = streamGH.Value.Duplicate();
                 var writer = CreateWriter(s);
                 if (writer == null)
                 {
@@ -88,8 +89,8 @@ namespace TordeTro.Components
                 {
                     foreach (var crv in result) writer.AddToolpath(crv, tol);
                     var lines = writer.GetGCodeLines();
-                    // New lines are appended to the stream's existing G-code, not written in place
-                    // of it. Running the component again on the same stream adds the moves again.
+                    // New lines are appended to the copy's existing G-code, not written in place
+                    // of it.
                     foreach (var ln in lines) s.GCode.AppendLine(ln);
                     var text = s.GCode.ToString();
                     // Only on macOS/Unix is the preview cut to 20000 characters. The stream itself
