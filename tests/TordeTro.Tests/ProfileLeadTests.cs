@@ -11,6 +11,9 @@ using TordeTro.Parameters;
 using Xunit;
 using static TordeTro.Tests.Host;
 
+// The stand-in host, WinForms menus and System.Drawing (libgdiplus) are not safe to use from parallel test classes.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TordeTro.Tests
 {
     /// <summary>Area D2: 2D milling profiles, corners, engraving, linking and leads.</summary>
@@ -66,6 +69,8 @@ namespace TordeTro.Tests
             Assert.Equal(9, paths.Count);
             Assert.Equal(new[] { -2.0, -4.0, -5.0 }, new[] { paths[1], paths[4], paths[7] }.Select(c => c.PointAtStart.Z));
             Assert.Equal(30, paths[4].PointAtStart.X, 6); // the second pass runs back
+            slot.ExpireSolution(true);
+            Assert.Equal(0, Curves(slot, "T")[1].PointAtStart.X, 6); // a second solve starts where the first did
             var bad = Run(C("Slot Milling", "C=0,0,0;30,0,0", "S=0", "D=5")).Placed[0];
             Assert.Contains("Stepdown and depth must be positive numbers.", Messages(bad, GH_RuntimeMessageLevel.Error));
         }
