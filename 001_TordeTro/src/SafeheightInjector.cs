@@ -66,7 +66,7 @@ namespace TordeTro
             // Order handling
             List<Curve> ordered = curves;
             bool zPreSorted = false;
-            // With optimize on and Z-aware on, the curves pass through unchanged and preSortedByZ
+            // With optimize on and Z-aware on, the curves pass through unchanged and optimizeOrder
             // tells the helper to do the ordering. With optimize off, both stay as given and
             // zPreSorted stays false.
             if (_optimizeOrder)
@@ -90,7 +90,7 @@ namespace TordeTro
                 ordered,
                 safe,
                 _prependLeadIn,
-                preSortedByZ: zPreSorted
+                optimizeOrder: zPreSorted
             );
 
             DA.SetDataList(0, result.Combined);
@@ -100,9 +100,9 @@ namespace TordeTro
 
             if (_writeToGCodeStream && incomingGH?.Value != null)
             {
-                var plc = incomingGH.Value;
-                // This changes the incoming settings object in place before the moves are
-                // appended. The same object is then wrapped and passed downstream.
+                // A copy of the incoming settings is changed before the moves are appended, so
+                // solving again does not append to the upstream stream. The copy is passed downstream.
+                var plc = incomingGH.Value.Duplicate();
                 plc.SafeHeight = safe; // keep settings in sync
                 
                 // Get model absolute tolerance

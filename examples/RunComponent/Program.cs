@@ -93,11 +93,16 @@ namespace RunComponent
             method.Invoke(param, new object[] { values });
         }
 
-        /// <summary>Numbers, true/false, points x,y,z, polylines x,y,z;x,y,z;..., box:x0,y0,z0,x1,y1,z1, else text.</summary>
+        /// <summary>Numbers, true/false, points x,y,z, polylines x,y,z;x,y,z;..., line:x,y,z;x,y,z, box:x0,y0,z0,x1,y1,z1, else text.</summary>
         public static object ParseValue(string text)
         {
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
             if (bool.TryParse(text, out var b)) return b;
+            if (text.StartsWith("line:"))
+            {
+                var ends = text.Substring(5).Split(';').Select(Numbers).ToList();
+                return new LineCurve(new Point3d(ends[0][0], ends[0][1], ends[0][2]), new Point3d(ends[1][0], ends[1][1], ends[1][2]));
+            }
             if (text.StartsWith("box:"))
             {
                 var c = Numbers(text.Substring(4));

@@ -31,6 +31,41 @@ namespace Rhino.Geometry
         public virtual Vector3d NormalAt(double u, double v) => AsFace.NormalAt(u, v);
         public virtual bool ClosestPoint(Point3d testPoint, out double u, out double v) => AsFace.ClosestPoint(testPoint, out u, out v);
         public virtual Curve IsoCurve(int direction, double constantParameter) => AsFace.IsoCurve(direction, constantParameter);
+
+        /// <summary>Each (u, v) sample of the curve taken onto the surface.</summary>
+        public Curve Pushup(Curve curve2d, double tolerance)
+        {
+            if (curve2d == null) return null;
+            var c = curve2d.DuplicateCurve();
+            for (int i = 0; i < c.P.Length; i++) c.P[i] = PointAt(c.P[i].X, c.P[i].Y);
+            return c;
+        }
+
+        /// <summary>The curve swept along a vector: a ruled wall of two triangles between each pair of samples and their moved copies.</summary>
+        public static Surface CreateExtrusion(Curve profile, Vector3d direction)
+        {
+            if (profile == null || profile.P.Length < 2 || direction.IsZero) return null;
+            var mesh = new Mesh();
+            foreach (var p in profile.P) { mesh.Vertices.Add(p); mesh.Vertices.Add(p + direction); }
+            for (int i = 0; i + 1 < profile.P.Length; i++)
+            {
+                int a = 2 * i, b = 2 * i + 2;
+                mesh.Faces.AddFace(a, b, b + 1);
+                mesh.Faces.AddFace(a, b + 1, a + 1);
+            }
+            return new MeshSurface(mesh);
+        }
+    }
+
+    /// <summary>A surface held as a triangle mesh (extrusions).</summary>
+    internal class MeshSurface : Surface
+    {
+        internal Mesh Shape;
+        internal MeshSurface(Mesh shape) { Shape = shape; }
+        internal override void DeepenCopy() => Shape = Shape.DuplicateMesh();
+        public override bool Transform(Transform xform) => Shape.Transform(xform);
+        public override BoundingBox GetBoundingBox(bool accurate) => Shape.GetBoundingBox(accurate);
+        public override Brep ToBrep() => new Brep(Shape.DuplicateMesh());
     }
 
     /// <summary>
@@ -124,6 +159,21 @@ namespace Rhino.Geometry
         {
             ClosestOnFace(testPoint, out Point3d q, out _);
             return _frame.ClosestParameter(q, out u, out v);
+        }
+
+        public Surface UnderlyingSurface() => this;
+
+        /// <summary>The curve in (u, v) coordinates (z = 0) of its closest points on the face.</summary>
+        public Curve Pullback(Curve curve3d, double tolerance)
+        {
+            if (curve3d == null) return null;
+            var c = curve3d.DuplicateCurve();
+            for (int i = 0; i < c.P.Length; i++)
+            {
+                ClosestPoint(c.P[i], out double u, out double v);
+                c.P[i] = new Point3d(u, v, 0);
+            }
+            return c;
         }
 
         public PointFaceRelation IsPointOnFace(double u, double v) => Hit(u, v, out _, out _) ? PointFaceRelation.Interior : PointFaceRelation.Exterior;

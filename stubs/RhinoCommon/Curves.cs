@@ -424,7 +424,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A chain of curves joined end to end; each segment keeps its own parameter length.</summary>
-    public class PolyCurve : Curve
+    public partial class PolyCurve : Curve
     {
         private List<Curve> _segments = new List<Curve>();
 

@@ -34,6 +34,29 @@ namespace Rhino.Geometry.Intersect
 
     public static partial class Intersection
     {
+
+        /// <summary>
+        /// Closest points of two lines (parameters 0 at From, 1 at To). False for parallel lines; with
+        /// finiteSegments the parameters are clamped to the segments.
+        /// </summary>
+        public static bool LineLine(Line lineA, Line lineB, out double a, out double b, double tolerance, bool finiteSegments)
+        {
+            a = b = 0;
+            Vector3d u = lineA.Direction, v = lineB.Direction, w = lineA.From - lineB.From;
+            double uu = u * u, uv = u * v, vv = v * v, uw = u * w, vw = v * w;
+            double den = uu * vv - uv * uv;
+            if (uu <= 0 || vv <= 0 || Math.Abs(den) <= 1e-12 * uu * vv) return false;
+            a = (uv * vw - vv * uw) / den;
+            b = (uu * vw - uv * uw) / den;
+            if (finiteSegments)
+            {
+                a = Math.Max(0, Math.Min(1, a));
+                b = Math.Max(0, Math.Min(1, b));
+                return lineA.PointAt(a).DistanceTo(lineB.PointAt(b)) <= Math.Max(tolerance, RhinoMath.ZeroTolerance);
+            }
+            return true;
+        }
+
         /// <summary>
         /// Crossings of a curve's sample polyline with the finite line. Collinear stretches within
         /// overlapTolerance give overlap events (crossings at their ends are dropped); crossings closer than tolerance to the last one are merged.

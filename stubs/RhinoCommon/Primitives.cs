@@ -120,6 +120,15 @@ namespace Rhino.Geometry
         public double Length => From.DistanceTo(To);
         public Vector3d Direction => To - From;
         public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
+        /// <summary>Lengthens the line by the given distances before From and after To.</summary>
+        public bool Extend(double startLength, double endLength)
+        {
+            Vector3d d = UnitTangent;
+            if (d.IsZero || !d.IsValid) return false;
+            Point3d from = From - d * startLength, to = To + d * endLength;
+            From = from; To = to;
+            return true;
+        }
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public static Line Unset => new Line(Point3d.Unset, Point3d.Unset);
 
@@ -158,6 +167,21 @@ namespace Rhino.Geometry
     public struct Circle
     {
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
+        /// <summary>The plane is moved to the center, keeping its axes.</summary>
+        public Circle(Plane plane, Point3d center, double radius)
+            : this(new Plane { Origin = center, XAxis = plane.XAxis, YAxis = plane.YAxis, ZAxis = plane.ZAxis }, radius) { }
+
+        /// <summary>Angle in [0, 2pi) of the point's projection on the circle's plane; false at the center.</summary>
+        public bool ClosestParameter(Point3d testPoint, out double t)
+        {
+            Plane.ClosestParameter(testPoint, out double u, out double v);
+            t = 0;
+            if (Math.Abs(u) < 1e-12 && Math.Abs(v) < 1e-12) return false;
+            t = Math.Atan2(v, u);
+            if (t < 0) t += 2 * Math.PI;
+            return true;
+        }
+
         public Circle(double radius) : this(Plane.WorldXY, radius) { }
         public Circle(Point3d center, double radius)
             : this(new Plane(center, Vector3d.XAxis, Vector3d.YAxis), radius) { }
@@ -178,6 +202,12 @@ namespace Rhino.Geometry
     /// <summary>A circular arc: a plane, a radius and an angle interval in radians measured from the plane's X axis.</summary>
     public struct Arc
     {
+        /// <summary>Arc on the plane's axes moved to center, from angle 0 to angleRadians.</summary>
+        public Arc(Plane plane, Point3d center, double radius, double angleRadians)
+            : this(new Circle(plane, center, radius), angleRadians) { }
+
+        public static Arc Unset => new Arc { Plane = Plane.Unset, Radius = RhinoMath.UnsetValue, AngleDomain = Interval.Unset };
+
         public Arc(Plane plane, double radius, double angleRadians)
         { Plane = plane; Radius = radius; AngleDomain = new Interval(0, angleRadians); }
 
@@ -318,6 +348,14 @@ namespace Rhino.Collections
 
         public bool ContainsKey(string key) => key != null && _items.ContainsKey(key);
         public bool TryGetValue(string key, out object value) => _items.TryGetValue(key, out value);
+        /// <summary>True when the key holds a bool.</summary>
+        public bool TryGetBool(string key, out bool value)
+        {
+            value = false;
+            if (key == null || !_items.TryGetValue(key, out object o) || !(o is bool b)) return false;
+            value = b;
+            return true;
+        }
         public bool Remove(string key) => _items.Remove(key);
         public void Clear() => _items.Clear();
 

@@ -29,6 +29,9 @@ namespace Grasshopper.Kernel
         }
 
         public GH_ComponentParamServer Params { get; } = new GH_ComponentParamServer();
+
+        /// <summary>The document's absolute tolerance (the stand-in Rhino document's).</summary>
+        public static double DocumentTolerance() => Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
         public string Message { get; set; }
 
         protected abstract void RegisterInputParams(GH_InputParamManager pManager);
