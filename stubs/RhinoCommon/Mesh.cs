@@ -112,6 +112,10 @@ namespace Rhino.Geometry
 
         public Mesh DuplicateMesh() => (Mesh)Duplicate();
 
+        /// <summary>The section of the mesh with a plane, as polylines.</summary>
+        public static Curve[] CreateContourCurves(Mesh meshToContour, Plane sectionPlane, double tolerance) =>
+            meshToContour == null ? new Curve[0] : MeshGeo.PlaneSection(meshToContour, MeshGeo.Triangles(meshToContour), sectionPlane, Math.Max(tolerance, 1e-6)).Select(pl => (Curve)new PolylineCurve(pl)).ToArray();
+
         /// <summary>The triangles that back the Brep, as one mesh.</summary>
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters) => brep == null ? null : new[] { brep.Shape.DuplicateMesh() };
 

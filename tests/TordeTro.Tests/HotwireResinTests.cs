@@ -97,6 +97,37 @@ namespace TordeTro.Tests
         }
 
         [Fact]
+        public void SliceMasksLeaveHolesOpen()
+        {
+            // A square ring, 30 wide with a 10 wide hole, 3 high: its section has an inner loop.
+            var ring = new Rhino.Geometry.Mesh();
+            double[] outer = { 5, 35 }, inner = { 15, 25 };
+            foreach (var z in new[] { 0.0, 3.0 })
+                foreach (var s in new[] { outer, inner })
+                    foreach (var (x, y) in new[] { (0, 0), (1, 0), (1, 1), (0, 1) })
+                        ring.Vertices.Add(s[x], s[y], z);
+            for (int i = 0; i < 4; i++)
+            {
+                int j = (i + 1) % 4;
+                ring.Faces.AddFace(i, j, 4 + j, 4 + i);            // bottom
+                ring.Faces.AddFace(8 + i, 8 + j, 12 + j, 12 + i);  // top
+                ring.Faces.AddFace(i, j, 8 + j, 8 + i);            // outer wall
+                ring.Faces.AddFace(4 + i, 4 + j, 12 + j, 12 + i);  // inner wall
+            }
+            var folder = Path.Combine(Path.GetTempPath(), "tordetro-slices-" + Guid.NewGuid().ToString("N"));
+            var runner = Run(C("Set Resin Settings", "BX=40", "BY=40", "RX=40", "RY=40", "dz=1", "Out=" + folder), C("Resin Slice Generator", "Set=@1.Set", "L0=1", "L1=1"));
+            var slicer = runner.Placed[1];
+            ((Grasshopper.Kernel.Parameters.Param_Mesh)Runner.Input(slicer, "M")).SetPersistentData(ring);
+            runner.Document.NewSolution(true);
+            using (var mask = SkiaSharp.SKBitmap.Decode(Text(slicer, "Imgs")))
+            {
+                Assert.Equal(255, mask.GetPixel(10, 20).Red); // in the ring
+                Assert.Equal(0, mask.GetPixel(20, 20).Red);   // in the hole
+                Assert.Equal(0, mask.GetPixel(2, 20).Red);    // outside
+            }
+        }
+
+        [Fact]
         public void ZMotionWriterExposesBottomLayersLonger()
         {
             var folder = Path.Combine(Path.GetTempPath(), "tordetro-resin-" + Guid.NewGuid().ToString("N"));

@@ -27,6 +27,8 @@ namespace TordeTro.Components
             p.AddParameter(new Param_ResinSettings(), "Resin Settings", "Set", "Resin printing job settings", GH_ParamAccess.item);
             p.AddBrepParameter("Breps", "B", "Solid geometry to slice", GH_ParamAccess.list);
             p.AddMeshParameter("Meshes", "M", "Mesh geometry to slice", GH_ParamAccess.list);
+            // Breps, meshes or both are sliced.
+            p[1].Optional = p[2].Optional = true;
             p.AddIntegerParameter("Start Layer", "L0", "Start layer index (0-based)", GH_ParamAccess.item, 0);
             p.AddIntegerParameter("End Layer", "L1", "End layer index (inclusive). If <0, computed from bounding box.", GH_ParamAccess.item, -1);
         }
@@ -137,7 +139,8 @@ namespace TordeTro.Components
                     if (cs != null) allCurves.AddRange(cs);
                 }
 
-                // Fill each contour as a closed path. Convert curves to polylines without outlines dependency
+                // All contours of the layer form one path filled even-odd, so a contour inside another is a hole.
+                using var path = new SKPath { FillType = SKPathFillType.EvenOdd };
                 foreach (var curve in allCurves)
                 {
                     if (curve is null) continue;
@@ -151,7 +154,6 @@ namespace TordeTro.Components
                         continue;
                     }
 
-                    using var path = new SKPath();
                     bool first = true;
                     foreach (var pt in pl)
                     {
@@ -176,10 +178,8 @@ namespace TordeTro.Components
                         }
                     }
                     path.Close();
-                    // Each contour is filled separately with the default nonzero rule, so an inner
-                    // hole curve is filled white like its outer boundary.
-                    canvas.DrawPath(path, paint);
                 }
+                canvas.DrawPath(path, paint);
 
                 // ImagePattern is a composite format string and receives the layer index as
                 // argument 0.
