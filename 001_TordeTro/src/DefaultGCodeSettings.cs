@@ -40,7 +40,7 @@ namespace TordeTro
                 initialCommands.AppendLine("G28 ; Home all axes");
             }
 
-            initialCommands.AppendLine(this.Unit == LengthUnit.Millimeters ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
+            initialCommands.AppendLine(this.Unit == Units.Metric ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
             initialCommands.AppendLine(this.CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             // Any plane other than XY or ZX falls through to G19.
             initialCommands.AppendLine(this.Plane switch

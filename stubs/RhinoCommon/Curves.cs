@@ -14,6 +14,17 @@ namespace Rhino.Geometry
 
         /// <summary>Copies the user dictionary of this object into a fresh clone.</summary>
         internal void CopyUserDataTo(CommonObject clone) => clone._userDictionary = _userDictionary?.Clone();
+
+        private System.Collections.Generic.Dictionary<string, string> _userStrings;
+
+        /// <summary>Keeps a named text on the object; a null value removes it.</summary>
+        public bool SetUserString(string key, string value)
+        {
+            if (key == null) return false;
+            _userStrings = _userStrings ?? new System.Collections.Generic.Dictionary<string, string>();
+            if (value == null) _userStrings.Remove(key); else _userStrings[key] = value;
+            return true;
+        }
     }
 
     public abstract class GeometryBase : CommonObject
