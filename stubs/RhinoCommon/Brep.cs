@@ -115,6 +115,10 @@ namespace Rhino.Geometry
     public class MeshingParameters
     {
         public static MeshingParameters Default => new MeshingParameters();
+        public static MeshingParameters FastRenderMesh => new MeshingParameters();
+        public double Tolerance { get; set; }
+        public double MinimumTolerance { get; set; }
+        public double GridAngle { get; set; }
     }
 
     /// <summary>A boundary representation, held here as a triangle mesh of its surface.</summary>

@@ -26,7 +26,7 @@ namespace Rhino.Geometry
         public Mesh()
         {
             Vertices = new MeshVertexList(new List<Point3d>()) { Owner = this };
-            Faces = new MeshFaceList(new List<MeshFace>());
+            Faces = new MeshFaceList(new List<MeshFace>()) { Owner = this };
         }
 
         public MeshVertexList Vertices { get; private set; }
@@ -59,7 +59,7 @@ namespace Rhino.Geometry
         internal override void DeepenCopy()
         {
             Vertices = new MeshVertexList(new List<Point3d>(Vertices.Items)) { Owner = this };
-            Faces = new MeshFaceList(new List<MeshFace>(Faces.Items));
+            Faces = new MeshFaceList(new List<MeshFace>(Faces.Items)) { Owner = this };
             m_faceNormals = null;
             m_normals = m_normals == null ? null : new MeshVertexNormalList(this, new List<Vector3d>(m_normals.Items));
         }
@@ -198,6 +198,13 @@ namespace Rhino.Geometry.Collections
         public int AddFace(int vertex1, int vertex2, int vertex3) => AddFace(new MeshFace(vertex1, vertex2, vertex3));
         public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4) => AddFace(new MeshFace(vertex1, vertex2, vertex3, vertex4));
         public int AddFace(MeshFace face) { Items.Add(face); return Items.Count - 1; }
+
+        /// <summary>Removes faces with a repeated corner index or no area; returns how many went.</summary>
+        public int CullDegenerateFaces() =>
+            Owner == null ? 0 : Items.RemoveAll(f => Owner.FaceVertices(f).Distinct().Count() < 3 || Owner.FaceNormal(f).IsZero);
+
+        /// <summary>The mesh these faces belong to, for the operations that read their vertices.</summary>
+        internal Mesh Owner { get; set; }
 
         public IEnumerator<MeshFace> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -132,6 +132,12 @@ namespace Rhino.Geometry
             return true;
         }
 
+        /// <summary>True when every component is within RhinoMath.ZeroTolerance of zero.</summary>
+        public bool IsTiny() => Math.Abs(X) <= RhinoMath.ZeroTolerance && Math.Abs(Y) <= RhinoMath.ZeroTolerance && Math.Abs(Z) <= RhinoMath.ZeroTolerance;
+
+        /// <summary>The dot product.</summary>
+        public static double Multiply(Vector3d a, Vector3d b) => a * b;
+
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 

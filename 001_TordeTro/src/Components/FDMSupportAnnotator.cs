@@ -6,7 +6,6 @@ namespace TordeTro.Components
     using Grasshopper.Kernel.Types;
     using TordeTro.Analysis.Directionality.Models;
     using TordeTro.Analysis.Directionality.Services;
-    using TordeTro.Analysis.Directionality.Slicer;
     using TordeTro.Helpers;
     using Rhino;
     using Rhino.Geometry;
@@ -262,7 +261,7 @@ namespace TordeTro.Components
                     // A segment with no mapped samples still counts toward the support, overhang
                     // and angle ranges, contributing 0. Only the mapping-distance range excludes
                     // it.
-                    if (hitCount > 0 && double.IsFinite(averageMappingDistance))
+                    if (hitCount > 0 && !double.IsNaN(averageMappingDistance) && !double.IsInfinity(averageMappingDistance))
                     {
                         mappingMin = Math.Min(mappingMin, averageMappingDistance);
                         mappingMax = Math.Max(mappingMax, averageMappingDistance);
@@ -466,7 +465,7 @@ namespace TordeTro.Components
         /// Kept as a guard even though FormatRange already rejects non-finite bounds.
         /// </summary>
         private static double FormatSafe(double value) =>
-            double.IsFinite(value) ? value : 0.0;
+            !double.IsNaN(value) && !double.IsInfinity(value) ? value : 0.0;
 
         /// <summary>
         /// The count is checked as well as the bounds, because an empty set leaves min at infinity
@@ -474,7 +473,7 @@ namespace TordeTro.Components
         /// </summary>
         private static string FormatRange(double min, double max, int count, string units)
         {
-            if (count <= 0 || !double.IsFinite(min) || !double.IsFinite(max))
+            if (count <= 0 || double.IsNaN(min) || double.IsInfinity(min) || double.IsNaN(max) || double.IsInfinity(max))
                 return "None";
 
             string suffix = string.IsNullOrWhiteSpace(units) ? string.Empty : $" {units}";

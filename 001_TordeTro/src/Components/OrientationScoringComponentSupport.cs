@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Grasshopper.Kernel;
 using TordeTro.Analysis.Directionality.Models;
 using TordeTro.Analysis.Directionality.Services;

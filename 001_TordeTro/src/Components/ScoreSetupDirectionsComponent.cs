@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
 using Grasshopper.Kernel.Parameters;
 using TordeTro.Analysis.Directionality.Models;
 using TordeTro.Analysis.Directionality.Services;

@@ -178,10 +178,10 @@ namespace TordeTro.Components
                 var projectedRegions = RegionOutlineProjector.ProjectRegionMeshes(
                     regionMeshes,
                     setupDirection,
-                    relaxToPlanarBoundaries: true,
-                    minBoundaryLength: minBoundaryLength,
+                    anchorToMaximum: true,
+                    minimumBoundaryLength: minBoundaryLength,
                     tolerance: distanceTolerance,
-                    setupPlane: out var setupPlane);
+                    projectionPlane: out var setupPlane);
 
                 var allSetupOutlines = new List<Curve>();
                 var allOffsetClosedOutlines = new List<Curve>();

@@ -79,10 +79,10 @@ namespace TordeTro.Components
                 var projected = RegionOutlineProjector.ProjectRegionMeshes(
                     regionMeshes,
                     setupDirection,
-                    relaxToPlanarBoundaries: true,
-                    minBoundaryLength: minBoundaryLength,
+                    anchorToMaximum: true,
+                    minimumBoundaryLength: minBoundaryLength,
                     tolerance: tolerance,
-                    setupPlane: out var setupPlane);
+                    projectionPlane: out var setupPlane);
 
                 // The union is taken across all regions, so overlapping regions count only once in
                 // the combined area.
