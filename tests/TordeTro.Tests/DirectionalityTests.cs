@@ -58,9 +58,6 @@ namespace TordeTro.Tests
             return obj;
         }
 
-        private static List<T> All<T>(IGH_DocumentObject obj, string output) =>
-            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out T v); return v; }).ToList();
-
         private static System.Collections.IList Branch(IGH_DocumentObject obj, string output, int index)
         {
             var tree = Runner.Output(obj, output).VolatileData;

@@ -21,12 +21,6 @@ namespace TordeTro.Tests
         private const string Line10 = "0,0,0.2;10,0,0.2";
         private const string Strip = "0,0,0.2;10,0,0.2;10,2,0.2;0,2,0.2;0,0,0.2";
 
-        private static List<Curve> Curves(IGH_DocumentObject obj, string output) =>
-            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out Curve c); return c; }).ToList();
-
-        private static List<double> Numbers(IGH_DocumentObject obj, string output) =>
-            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out double d); return d; }).ToList();
-
         private static List<string> Texts(IGH_DocumentObject obj, string output) => Out(obj, output).Select(g => g.ToString()).ToList();
 
         private static object Meta(Curve c, string key) => c.UserDictionary[key];
@@ -72,8 +66,8 @@ namespace TordeTro.Tests
                 C("Set Printing GCode Stream", "FR=1800"),
                 C("FDM Pulse Extrusion", "P=" + Line8, "L=2", "Wave=8", "Pat=Square", "Stream=@1.Stream"));
             var pulse = runner.Placed[1];
-            Assert.Equal(new[] { 1.0, 1, 0, 0 }, Numbers(pulse, "V"));
-            Assert.Equal(new[] { 1.5, 1.5, 0.35, 0.35 }, Curves(pulse, "A").Select(c => (double)Meta(c, "FlowScale")));
+            Assert.Equal(new[] { 1.0, 1, 0, 0 }, All<double>(pulse, "V"));
+            Assert.Equal(new[] { 1.5, 1.5, 0.35, 0.35 }, All<Curve>(pulse, "A").Select(c => (double)Meta(c, "FlowScale")));
             var block = Text(pulse, "G");
             // Square pulses: flow 1.5 at speed 0.5 (F900), then flow 0.35 at full speed.
             Assert.Equal(new[] { "F900.00", "F1800.00" }, Lines(block).Where(l => l.StartsWith("F")));
@@ -90,7 +84,7 @@ namespace TordeTro.Tests
             ((Param_GCodeSettings)Runner.Input(pulse, "Stream")).SetPersistentData(new GH_GCodeSettings(new MillingGCodeSettings()));
             runner.Solve();
             Assert.Contains("FDM Pulse Extrusion requires a Printing/FDM GCode Stream.", Messages(pulse, GH_RuntimeMessageLevel.Error));
-            Assert.Equal(8, Curves(pulse, "A").Count);
+            Assert.Equal(8, All<Curve>(pulse, "A").Count);
             Assert.Empty(Out(pulse, "Stream"));
         }
 
@@ -102,7 +96,7 @@ namespace TordeTro.Tests
                 C("FDM Wobble Path", "G=@1.A", "Amp=1", "Wave=4", "Step=1", "P=Triangle", "ZA=0.1", "ClampZ=true"),
                 C("Set Printing GCode Stream", "FR=1800"),
                 C("Append FDM Toolpaths", "Stream=@3.Stream", "TP=@2.W"));
-            var wobble = Curves(runner.Placed[1], "W").Single();
+            var wobble = All<Curve>(runner.Placed[1], "W").Single();
             Assert.Equal("FDMWobble", Meta(wobble, "ModifierType"));
             var block = Text(runner.Placed[3], "G");
             // Ramp value 0.5 at the middle: flow 0.925, speed 0.75. Triangle: -1 at x = 0, 4, 8 and +1 at 2, 6, 10,
@@ -122,16 +116,16 @@ namespace TordeTro.Tests
                 C("FDM Fuzzy Skin", "P=@1.A", "Step=2", "Side=0.3", "Sm=0", "Alt=true", "Seed=3"),
                 C("FDM Fuzzy Skin", "P=" + Line10, "Step=2", "Side=0.3", "Sm=1"));
             var fuzzy = runner.Placed[1];
-            var d = Numbers(fuzzy, "D");
+            var d = All<double>(fuzzy, "D");
             Assert.Equal(6, d.Count);
             Assert.All(d.Select((v, i) => (v, i)), x => Assert.InRange(x.i % 2 == 0 ? x.v : -x.v, 0, 0.3));
-            var path = Curves(fuzzy, "T").Single();
+            var path = All<Curve>(fuzzy, "T").Single();
             Assert.True(path.TryGetPolyline(out Polyline pl));
             Assert.Equal(d, pl.Select(p => p.Y), new Near(1e-9));
             Assert.Equal(0.925, (double)Meta(path, "FlowScale"), 6);
             Assert.Equal("FDMFuzzySkin", Meta(path, "ModifierType"));
             // Full smoothness repeats the previous value, which starts at zero.
-            Assert.All(Numbers(runner.Placed[2], "D"), v => Assert.Equal(0, v));
+            Assert.All(All<double>(runner.Placed[2], "D"), v => Assert.Equal(0, v));
         }
 
         [Fact]
@@ -142,16 +136,16 @@ namespace TordeTro.Tests
                 C("FDM Pressure Smoother", "TP=@1.A", "R=1", "S=1"));
             var smoother = runner.Placed[1];
             // Triangular weights 1-2-1 inside the group Pulse-0: flow (1.5 + 3 + 0.35) / 4 at the second path.
-            Assert.Equal(new[] { 1.5, 1.2125, 0.6375, 0.35 }, Curves(smoother, "TP").Select(c => (double)Meta(c, "FlowScale")), new Near(1e-9));
-            Assert.Equal(new[] { 2.7, 2.7, 1.26, 1.26 }, Numbers(smoother, "DB"), new Near(1e-9));
+            Assert.Equal(new[] { 1.5, 1.2125, 0.6375, 0.35 }, All<Curve>(smoother, "TP").Select(c => (double)Meta(c, "FlowScale")), new Near(1e-9));
+            Assert.Equal(new[] { 2.7, 2.7, 1.26, 1.26 }, All<double>(smoother, "DB"), new Near(1e-9));
             Assert.Contains("Maximum Transition After: 37.3 %", Text(smoother, "Sum"));
 
             var chain = Run(
                 C("Set Printing GCode Stream", "FR=1800", "Flow=1.2"),
                 C("FDM Pressure Smoother", "TP=" + Line10, "Stream=@1.Stream"),
                 C("Append FDM Toolpaths", "Stream=@1.Stream", "TP=@2.TP"));
-            Assert.Equal(1.0, (double)Meta(Curves(chain.Placed[1], "TP").Single(), "FlowScale"));
-            Assert.Equal(0.42 * 0.2 * 1.2 * 1800 / 60, Numbers(chain.Placed[1], "DB").Single(), 9);
+            Assert.Equal(1.0, (double)Meta(All<Curve>(chain.Placed[1], "TP").Single(), "FlowScale"));
+            Assert.Equal(0.42 * 0.2 * 1.2 * 1800 / 60, All<double>(chain.Placed[1], "DB").Single(), 9);
             Assert.Equal(Math.Round(E(10, 0.42, 0.2, 1.2), 2), EValues(Text(chain.Placed[2], "G")).Single());
         }
 
@@ -162,8 +156,8 @@ namespace TordeTro.Tests
                 C("FDM Pulse Extrusion", "P=" + Line8, "L=2", "Wave=8", "Pat=Square"),
                 C("FDM Pressure Preview", "TP=@1.A")).Placed[1];
             Assert.False(Value<bool>(preview, "OK"));
-            Assert.Equal(new[] { 2.7, 2.7, 1.26, 1.26 }, Numbers(preview, "D"), new Near(1e-9));
-            Assert.Equal(1 - 1.26 / 2.7, Numbers(preview, "Sev").Single(), 9);
+            Assert.Equal(new[] { 2.7, 2.7, 1.26, 1.26 }, All<double>(preview, "D"), new Near(1e-9));
+            Assert.Equal(1 - 1.26 / 2.7, All<double>(preview, "Sev").Single(), 9);
             Assert.Equal(new Point3d(4, 0, 0.2), Value<Point3d>(preview, "P"));
             Assert.Contains("1 abrupt extrusion-demand transition(s) found.", Messages(preview, GH_RuntimeMessageLevel.Warning));
         }
@@ -192,7 +186,7 @@ namespace TordeTro.Tests
                 C("Set Printing GCode Stream", "FR=1800"),
                 C("Append FDM Toolpaths", "Stream=@2.Stream", "TP=@1.S"));
             var image = runner.Placed[0];
-            Assert.Equal(new[] { 1.0, 1, 0, 0 }, Numbers(image, "V"), new Near(1e-9));
+            Assert.Equal(new[] { 1.0, 1, 0, 0 }, All<double>(image, "V"), new Near(1e-9));
             Assert.Equal("Rectangle (W = 4, H = 2) from 0,0,0 to 4,2,0", Text(image, "B"));
             Assert.Contains("Skipped Outside: 2", Text(image, "Sum"));
             var block = Text(runner.Placed[2], "G");
@@ -208,15 +202,15 @@ namespace TordeTro.Tests
             const string box = "B=0,0.25,0.2;4,0.25,0.2;4,1.75,0.2;0,1.75,0.2;0,0.25,0.2";
             var weighted = Run(C("FDM Image Scanlines", "Path=" + png, box, "Px=1", "S=0.5", "Step=1", "M=Weighted")).Placed[0];
             // Three scanlines of four cells; every cell that is not white prints.
-            var cells = Curves(weighted, "TP");
+            var cells = All<Curve>(weighted, "TP");
             Assert.Equal(12, cells.Count);
             Assert.All(cells, c => Assert.Equal(1, c.GetLength(), 6));
             var grey = 1 - (0.2126 + 0.7152 + 0.0722) * 128 / 255.0;
-            Assert.Equal(new[] { 1, 1, grey, grey }, Numbers(weighted, "V").Take(4), new Near(1e-6));
+            Assert.Equal(new[] { 1, 1, grey, grey }, All<double>(weighted, "V").Take(4), new Near(1e-6));
             Assert.Equal(new[] { "ImageScanline-0", "ImageScanline-1", "ImageScanline-2" }, cells.Select(c => (string)Meta(c, "ContinuousGroup")).Distinct());
             // Density dithers the grey half through the Bayer matrix: only some of its cells print.
             var density = Run(C("FDM Image Scanlines", "Path=" + png, box, "Px=1", "S=0.5", "Step=1", "M=Density")).Placed[0];
-            var values = Numbers(density, "V");
+            var values = All<double>(density, "V");
             Assert.Equal(6, values.Count(v => v == 1));
             Assert.InRange(values.Count(v => v < 1), 1, 5);
         }
@@ -248,7 +242,7 @@ namespace TordeTro.Tests
         {
             var motif = Run(C("FDM Motif Along Path", "G=0,0,0.2;0,11,0.2", "M=0,0,0;0,1,0", "S=5", "Sc=2", "Alt=true", "End=true")).Placed[0];
             Assert.Equal(new[] { 0.0, 5, 10, 11 }, Out(motif, "F").Select(g => { GH_Convert.CastGoo(g, out Plane p); return p.Origin.Y; }));
-            var copies = Curves(motif, "M");
+            var copies = All<Curve>(motif, "M");
             // The motif's Y points to the left of the travel (-X here); every other copy is mirrored.
             Assert.Equal(new Point3d(-2, 0, 0.2), copies[0].PointAtEnd);
             Assert.Equal(new Point3d(2, 5, 0.2), copies[1].PointAtEnd);
@@ -259,13 +253,13 @@ namespace TordeTro.Tests
         public void PathPainterScalesFlowByDistanceToTheAttractor()
         {
             var painter = Run(C("FDM Path Painter", "P=" + Line10, "A=0,0,0.2", "L=2", "R=5")).Placed[0];
-            Assert.Equal(new[] { 0.8, 0.4, 0, 0, 0 }, Numbers(painter, "I"), new Near(1e-9));
-            var segments = Curves(painter, "S");
+            Assert.Equal(new[] { 0.8, 0.4, 0, 0, 0 }, All<double>(painter, "I"), new Near(1e-9));
+            var segments = All<Curve>(painter, "S");
             Assert.Equal(0.5 + 0.8, (double)Meta(segments[0], "FlowScale"), 9);
             Assert.Equal(1 - 0.8 * 0.5, (double)Meta(segments[0], "SpeedScale"), 9);
             Assert.Equal(1, (int)Meta(segments[4], "ContinuousGroupEnd"));
             var inverted = Run(C("FDM Path Painter", "P=" + Line10, "A=0,0,0.2", "L=2", "R=5", "Inv=true")).Placed[0];
-            Assert.Equal(new[] { 0.2, 0.6, 1, 1, 1 }, Numbers(inverted, "I"), new Near(1e-9));
+            Assert.Equal(new[] { 0.2, 0.6, 1, 1, 1 }, All<double>(inverted, "I"), new Near(1e-9));
         }
 
         [Fact]
@@ -273,7 +267,7 @@ namespace TordeTro.Tests
         {
             const string path = "P=0,0,1;4,0,1;5,0,2";
             var steep = Run(C("FDM Nonplanar Safety", path, "Step=1", "O=box:10,-2,0,20,2,8")).Placed[0];
-            Assert.Equal(new[] { 0.0, 0, 0, 0, 45, 45 }, Numbers(steep, "A"), new Near(1e-9));
+            Assert.Equal(new[] { 0.0, 0, 0, 0, 45, 45 }, All<double>(steep, "A"), new Near(1e-9));
             Assert.Equal(new[] { "Slope exceeds 25 degrees." }, Texts(steep, "I"));
             // The body probe 5 above the segment midpoint reaches a box 4.5 away, not one 5.5 away.
             var near = Run(C("FDM Nonplanar Safety", path, "Step=1", "Slope=60", "O=box:8,-2,0,20,2,8")).Placed[0];
@@ -288,7 +282,7 @@ namespace TordeTro.Tests
         public void NonplanarWarpSnapsToTheSurfaceWithinTheMaximumDistance()
         {
             var warp = Run(C("FDM Nonplanar Warp", "G=1,5,8;15,5,8", "S=box:0,0,0,10,10,5", "Step=1", "Off=0.2", "Max=5")).Placed[0];
-            var path = Curves(warp, "W").Single();
+            var path = All<Curve>(warp, "W").Single();
             Assert.Equal(new Point3d(1, 5, 5.2), path.PointAtStart);
             Assert.Equal(0.2, (double)Meta(path, "NormalOffset"));
             Assert.Equal(new Point3d(15, 5, 8), Value<Point3d>(warp, "R"));
@@ -299,13 +293,13 @@ namespace TordeTro.Tests
         public void VariableBeadFillWidensTheLastRingToTheResidualGap()
         {
             var fill = Run(C("FDM Variable Bead Fill", "R=" + Strip, "W=0.45", "Min=0.3", "Max=0.7")).Placed[0];
-            var rings = Curves(fill, "P");
+            var rings = All<Curve>(fill, "P");
             Assert.Equal(new[] { 22.2, 18.6 }, rings.Select(r => Math.Round(r.GetLength(), 6)));
             // The second ring sits 0.675 in; the strip collapses at 1.0, leaving 2 x 0.325.
-            Assert.Equal(new[] { 0.45, 0.65 }, Numbers(fill, "W"), new Near(1e-4));
+            Assert.Equal(new[] { 0.45, 0.65 }, All<double>(fill, "W"), new Near(1e-4));
             Assert.Equal(0.65, (double)Meta(rings[1], "LineWidth"), 4);
             var narrow = Run(C("FDM Variable Bead Fill", "R=" + Strip, "W=0.45", "Max=0.5")).Placed[0];
-            Assert.Equal(0.5, Numbers(narrow, "W").Last());
+            Assert.Equal(0.5, All<double>(narrow, "W").Last());
             Assert.Contains("Residuals Clamped Wide: 1", Text(narrow, "S"));
             var open = Run(C("FDM Variable Bead Fill", "R=" + Line10)).Placed[0];
             Assert.Contains("No variable-bead fill paths were generated.", Messages(open, GH_RuntimeMessageLevel.Warning));
@@ -323,7 +317,7 @@ namespace TordeTro.Tests
             Assert.Equal(8 * 6, Value<Mesh>(plain, "C").Faces.Count);
             Assert.Contains("Estimated Deposited Volume: 1.35", Text(plain, "S"));
             var fill = runner.Placed[2];
-            Assert.Equal(new[] { 0.45, 0.65 }, Numbers(fill, "W"), new Near(1e-4));
+            Assert.Equal(new[] { 0.45, 0.65 }, All<double>(fill, "W"), new Near(1e-4));
             Assert.Equal(2, Out(fill, "M").Count);
             Assert.Contains("Default Width: 0.42", Text(fill, "S"));
         }
@@ -334,7 +328,7 @@ namespace TordeTro.Tests
             var overlap = Run(C("FDM Deposition Overlap Preview", "TP=0,0,0.2;2,0,0.2|0,0.3,0.2;2,0.3,0.2|0,1,0.2;2,1,0.2")).Placed[0];
             Assert.False(Value<bool>(overlap, "OK"));
             // Bead radii 0.225 each less the 0.05 tolerance allow 0.4; the centres are 0.3 apart.
-            Assert.Equal(new[] { 0.1, 0.1 }, Numbers(overlap, "Sev"), new Near(1e-9));
+            Assert.Equal(new[] { 0.1, 0.1 }, All<double>(overlap, "Sev"), new Near(1e-9));
             Assert.Contains("2 deposition overlap risk(s) found.", Messages(overlap, GH_RuntimeMessageLevel.Warning));
             // Pulse pieces of one path touch end to end: neighbours in one group are exempt unless asked.
             var grouped = Run(C("FDM Pulse Extrusion", "P=" + Line8, "L=2"), C("FDM Deposition Overlap Preview", "TP=@1.A", "Step=0.3"),
@@ -353,9 +347,9 @@ namespace TordeTro.Tests
             var planner = runner.Placed[1];
             // Flat pieces: 0.85 x 6 mm3/s asks for speed 2.02, clamped to 2 (load 0.84); the 45 degree piece loses
             // 0.4 x (45/75)^1.5 of its capacity; the corner piece turns faster than 25 deg/mm and keeps 0.75.
-            Assert.Equal(new[] { 6, 6, 6, 6, 4.5, 6 * (1 - 0.4 * Math.Pow(45 / 75.0, 1.5)) }, Numbers(planner, "Cap"), new Near(1e-6));
+            Assert.Equal(new[] { 6, 6, 6, 6, 4.5, 6 * (1 - 0.4 * Math.Pow(45 / 75.0, 1.5)) }, All<double>(planner, "Cap"), new Near(1e-6));
             Assert.Equal(new[] { "Slope", "Slope", "Slope", "Slope", "Curvature", "Slope" }, Texts(planner, "Limit"));
-            Assert.Equal(new[] { 0.84, 0.84, 0.84, 0.84, 0.85, 0.85 }, Numbers(planner, "Load"), new Near(1e-9));
+            Assert.Equal(new[] { 0.84, 0.84, 0.84, 0.84, 0.85, 0.85 }, All<double>(planner, "Load"), new Near(1e-9));
             Assert.Contains("4 segment(s) hit speed-scale clamps.", Messages(planner, GH_RuntimeMessageLevel.Remark));
             var viz = runner.Placed[2];
             Assert.Equal(6, Value<double>(viz, "MaxA"));

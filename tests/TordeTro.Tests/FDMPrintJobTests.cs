@@ -18,9 +18,6 @@ namespace TordeTro.Tests
         private const string Rect = "0,0,0.2;40,0,0.2;40,20,0.2;0,20,0.2;0,0,0.2";
         private const string FarRect = "200,100,0.2;240,100,0.2;240,120,0.2;200,120,0.2;200,100,0.2";
 
-        private static List<Curve> Curves(IGH_DocumentObject obj, string output) =>
-            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out Curve c); return c; }).ToList();
-
         private static double Meta(Curve c, string key) => Convert.ToDouble(c.UserDictionary[key]);
 
         private static string[] Lines(string text) => text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
@@ -161,7 +158,7 @@ namespace TordeTro.Tests
         [Fact]
         public void PerimetersInsetByLineWidthAndStartAtTheSeam()
         {
-            var loops = Curves(Run(C("FDM Perimeters", "B=" + Rect, "W=0.5", "N=3", "Seam=40,20,0.2")).Placed[0], "P");
+            var loops = All<Curve>(Run(C("FDM Perimeters", "B=" + Rect, "W=0.5", "N=3", "Seam=40,20,0.2")).Placed[0], "P");
             Assert.Equal(new[] { 116.0, 112.0, 108.0 }, loops.Select(l => Math.Round(l.GetLength(), 6)));
             Assert.Equal(new[] { 0.0, 1.0, 2.0 }, loops.Select(l => Meta(l, "BeadIndex")));
             Assert.All(loops, l => Assert.Equal("Perimeter", l.UserDictionary["OperationType"]));
@@ -171,14 +168,14 @@ namespace TordeTro.Tests
         [Fact]
         public void InfillAndIroningFillRegionsAwayFromTheOrigin()
         {
-            var infill = Curves(Run(C("FDM Infill", "B=" + FarRect, "P=Grid", "S=5", "A=0")).Placed[0], "I");
+            var infill = All<Curve>(Run(C("FDM Infill", "B=" + FarRect, "P=Grid", "S=5", "A=0")).Placed[0], "I");
             // Stripes on the boundary are not inside: y = 105, 110, 115 and x = 205 .. 235.
             Assert.Equal(3 + 7, infill.Count);
             Assert.All(infill, c => Assert.True(c.GetBoundingBox(true).Min.X >= 200 && c.GetBoundingBox(true).Max.X <= 240 && c.PointAtStart.Z == 0.2));
             Assert.Equal(3 * 40 + 7 * 20, infill.Sum(c => c.GetLength()), 6);
             Assert.All(infill, c => Assert.Equal("Grid", c.UserDictionary["Pattern"]));
 
-            var ironing = Curves(Run(C("Ironing", "Top Regions=" + FarRect, "S=1", "Speed Scale=0.5")).Placed[0], "I");
+            var ironing = All<Curve>(Run(C("Ironing", "Top Regions=" + FarRect, "S=1", "Speed Scale=0.5")).Placed[0], "I");
             Assert.Equal(19, ironing.Count);
             Assert.All(ironing, c => { Assert.Equal(40, c.GetLength(), 6); Assert.Equal(1, Meta(c, "IsTop")); Assert.Equal(0.5, Meta(c, "SpeedScale")); });
         }
@@ -187,7 +184,7 @@ namespace TordeTro.Tests
         public void SpiralizeRampsZBetweenContours()
         {
             var spiral = Run(C("FDM Spiralize Contours", "C=0,0,0.2;10,0,0.2;10,10,0.2;0,10,0.2;0,0,0.2|0,0,0.4;10,0,0.4;10,10,0.4;0,10,0.4;0,0,0.4", "N=4")).Placed[0];
-            var path = Curves(spiral, "S").Single();
+            var path = All<Curve>(spiral, "S").Single();
             Assert.True(path.TryGetPolyline(out var pl));
             // At least 8 samples a loop: the first loop climbs to the second's height, the last stays flat.
             Assert.Equal(Enumerable.Range(0, 8).Select(i => 0.2 + 0.025 * i).Concat(Enumerable.Repeat(0.4, 8)).Select(z => Math.Round(z, 9)), pl.Select(p => Math.Round(p.Z, 9)));
@@ -208,7 +205,7 @@ namespace TordeTro.Tests
         public void LayerComposerOrdersGroupsAndLinksPaths()
         {
             var composer = Run(C("FDM Layer Composer", "P=0,0,0;10,0,0;10,10,0;0,10,0;0,0,0", "I=50,5,0;20,5,0|20,2,0;50,2,0", "S=60,0,0")).Placed[0];
-            var ordered = Curves(composer, "TP");
+            var ordered = All<Curve>(composer, "TP");
             Assert.Equal(new[] { "Perimeters", "Infill", "Infill" }, Out(composer, "G").Select(g => g.ToString()));
             // Perimeters first, even though the start point is near the infill; then the nearer infill end.
             Assert.True(ordered[0].IsClosed);
@@ -221,7 +218,7 @@ namespace TordeTro.Tests
         public void VariableLayerHeightFollowsTheTightestRadius()
         {
             var circle = string.Join(";", Enumerable.Range(0, 37).Select(i => $"{5 * Math.Cos(i * Math.PI / 18):0.######},{5 * Math.Sin(i * Math.PI / 18):0.######},0"));
-            var annotated = Curves(Run(C("Variable Layer Height", "P=" + circle + "|0,0,0;40,0,0;40,20,0", "Min=0.1", "Max=0.3", "R0=2", "R1=20")).Placed[0], "A");
+            var annotated = All<Curve>(Run(C("Variable Layer Height", "P=" + circle + "|0,0,0;40,0,0;40,20,0", "Min=0.1", "Max=0.3", "R0=2", "R1=20")).Placed[0], "A");
             Assert.Equal(0.1 + 0.2 * (5 - 2) / 18.0, Meta(annotated[0], "LayerHeight"), 3);
             Assert.Equal(0.3, Meta(annotated[1], "LayerHeight"), 9);
         }
@@ -229,7 +226,7 @@ namespace TordeTro.Tests
         [Fact]
         public void TravelOptimizerChainsNearestPathsAndReversesOpenOnes()
         {
-            var ordered = Curves(Run(C("Travel Optimizer", "P=50,0,0;60,0,0|10,0,0;0,0,0|20,0,0;30,0,0", "S=0,0,0")).Placed[0], "O");
+            var ordered = All<Curve>(Run(C("Travel Optimizer", "P=50,0,0;60,0,0|10,0,0;0,0,0|20,0,0;30,0,0", "S=0,0,0")).Placed[0], "O");
             Assert.Equal(new[] { 0.0, 20, 50 }, ordered.Select(c => c.PointAtStart.X));
             Assert.Equal(10, ordered[0].PointAtEnd.X);
         }
@@ -244,7 +241,7 @@ namespace TordeTro.Tests
             bridge.UserDictionary.Set("IsBridge", 1);
             ((Param_Curve)Runner.Input(cooling, "P")).SetPersistentData(slow, bridge);
             runner.Document.NewSolution(true);
-            var a = Curves(cooling, "A");
+            var a = All<Curve>(cooling, "A");
             // 40 mm at 2400 mm/min is 1 s, so the layer runs at 1/12 speed with the fan at full.
             Assert.Equal(1 / 12.0, Meta(a[0], "SpeedScale"), 9);
             Assert.Equal(255, Meta(a[0], "FanPWM"));
@@ -258,7 +255,7 @@ namespace TordeTro.Tests
         {
             var runner = Run(C("Set Printing GCode Stream", "FR=1800", "Mat=PETG"), C("Bridge Planner", "R=" + Rect, "S=4", "Stream=@1.Stream"));
             var bridge = runner.Placed[1];
-            var segments = Curves(bridge, "B");
+            var segments = All<Curve>(bridge, "B");
             Assert.Equal(6, segments.Count);
             Assert.All(segments, s => Assert.Equal(1, Meta(s, "IsBridge")));
             // Serpentine: every other segment runs back.

@@ -32,6 +32,10 @@ namespace TordeTro.Tests
             return value;
         }
 
+        /// <summary>Every item of an output, each cast to T.</summary>
+        public static List<T> All<T>(IGH_DocumentObject obj, string output) =>
+            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out T value); return value; }).ToList();
+
         public static string Text(IGH_DocumentObject obj, string output) => Out(obj, output).Single()?.ToString();
 
         public static IList<string> Messages(IGH_DocumentObject obj, GH_RuntimeMessageLevel level) => ((GH_ActiveObject)obj).RuntimeMessages(level);

@@ -17,9 +17,6 @@ namespace TordeTro.Tests
         private const string Region = "R=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0";
         private const string Box = "box:0,0,0,40,20,10";
 
-        private static List<T> All<T>(IGH_DocumentObject obj, string output) =>
-            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out T value); return value; }).ToList();
-
         private static string Mark(Curve c) => c.UserDictionary.ContainsKey("MillingMarkType") ? (string)c.UserDictionary["MillingMarkType"] : null;
 
         private static bool AllAtZ(IEnumerable<Curve> curves, double z) =>

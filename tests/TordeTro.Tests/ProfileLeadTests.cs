@@ -19,9 +19,6 @@ namespace TordeTro.Tests
         private const string Rectangle = "0,0,0;40,0,0;40,20,0;0,20,0;0,0,0";
         private const string Box = "box:0,0,0,50,50,10";
 
-        private static List<Curve> Curves(IGH_DocumentObject obj, string output) =>
-            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out Curve c); return c; }).ToList();
-
         private static double Length(IGH_DocumentObject obj, string output) => Value<Curve>(obj, output).GetLength();
 
         // ---- Dog bones and slots
@@ -62,12 +59,12 @@ namespace TordeTro.Tests
         public void SlotMillingStepsDownAndAlternates()
         {
             var slot = Run(C("Slot Milling", "C=0,0,0;30,0,0", "S=2", "D=5", "RH=5")).Placed[0];
-            var paths = Curves(slot, "T");
+            var paths = All<Curve>(slot, "T");
             Assert.Equal(9, paths.Count);
             Assert.Equal(new[] { -2.0, -4.0, -5.0 }, new[] { paths[1], paths[4], paths[7] }.Select(c => c.PointAtStart.Z));
             Assert.Equal(30, paths[4].PointAtStart.X, 6); // the second pass runs back
             slot.ExpireSolution(true);
-            Assert.Equal(0, Curves(slot, "T")[1].PointAtStart.X, 6); // a second solve starts where the first did
+            Assert.Equal(0, All<Curve>(slot, "T")[1].PointAtStart.X, 6); // a second solve starts where the first did
             var bad = Run(C("Slot Milling", "C=0,0,0;30,0,0", "S=0", "D=5")).Placed[0];
             Assert.Contains("Stepdown and depth must be positive numbers.", Messages(bad, GH_RuntimeMessageLevel.Error));
         }
@@ -116,7 +113,7 @@ namespace TordeTro.Tests
         public void EngravingCutsLetterRingsAtEachDepth()
         {
             var engrave = Run(C("EngravingToolpath", "T=O", "S=" + Box, "FS=20", "ED=5", "SD=2")).Placed[0];
-            var paths = Curves(engrave, "ETP");
+            var paths = All<Curve>(engrave, "ETP");
             // Depth 5 in steps of 2: passes at 2, 4 and 5, each with the same rings.
             Assert.Equal(new[] { -2.0, -4.0, -5.0 }, paths.Select(p => Math.Round(p.PointAtStart.Z, 6)).Distinct());
             Assert.Equal(0, paths.Count % 3);
@@ -131,7 +128,7 @@ namespace TordeTro.Tests
         public void EngravingStyleAndSmallCapsComeFromTheirOwnInputs()
         {
             double Width(params string[] extra) =>
-                Curves(Run(C(new[] { "EngravingToolpath", "T=Ox", "S=" + Box, "FS=20", "ED=1" }.Concat(extra).ToArray())).Placed[0], "ETP")
+                All<Curve>(Run(C(new[] { "EngravingToolpath", "T=Ox", "S=" + Box, "FS=20", "ED=1" }.Concat(extra).ToArray())).Placed[0], "ETP")
                     .Select(c => c.GetBoundingBox(true)).Aggregate((a, b) => BoundingBox.Union(a, b)).Max.Y;
             double regular = Width();
             Assert.True(Width("SCS=50") < regular + 1e-6);
@@ -155,10 +152,10 @@ namespace TordeTro.Tests
         [Fact]
         public void PencilOffsetsEachPassOnceAndProjectsOntoTheSurface()
         {
-            var both = Curves(Run(C("Pencil Toolpath", "S=box:-10,-10,-3,60,30,5", "C=0,0,5;50,0,5", "TD=4", "SO=0.5", "CO=4", "OD=2")).Placed[0], "TP");
+            var both = All<Curve>(Run(C("Pencil Toolpath", "S=box:-10,-10,-3,60,30,5", "C=0,0,5;50,0,5", "TD=4", "SO=0.5", "CO=4", "OD=2")).Placed[0], "TP");
             Assert.Equal(new[] { -4.0, -2.0, 0.0, 2.0, 4.0 }, both.Select(c => Math.Round(c.PointAtStart.Y, 6)).OrderBy(y => y));
             Assert.True(both.All(c => Math.Abs(c.PointAtStart.Z + 3) < 1e-6)); // onto the first face, the box bottom
-            var one = Curves(Run(C("Pencil Toolpath", "S=box:-10,-10,-3,60,30,5", "C=0,0,5;50,0,5", "TD=4", "SO=0.5", "CO=4", "OD=1")).Placed[0], "TP");
+            var one = All<Curve>(Run(C("Pencil Toolpath", "S=box:-10,-10,-3,60,30,5", "C=0,0,5;50,0,5", "TD=4", "SO=0.5", "CO=4", "OD=1")).Placed[0], "TP");
             Assert.Equal(new[] { -6.0, -4.0, -2.0 }, one.Select(c => Math.Round(c.PointAtStart.Y, 6)).OrderBy(y => y));
             var bad = Run(C("Pencil Toolpath", "S=" + Box, "C=0,0,5;50,0,5", "TD=4", "SO=2")).Placed[0];
             Assert.Contains("Step over must be between 0.1 and 1.0", Messages(bad, GH_RuntimeMessageLevel.Error));
@@ -168,7 +165,7 @@ namespace TordeTro.Tests
         public void ConcentricSeedGrowsClosedLoops()
         {
             var seed = Run(C("Concentric Seed Toolpath", "Srf=" + Box, "Seed=20,20,0;30,20,0;30,30,0;20,30,0;20,20,0", "D=4", "SO=0.5", "Max=4")).Placed[0];
-            var loops = Curves(seed, "TP");
+            var loops = All<Curve>(seed, "TP");
             Assert.True(loops.All(c => c.IsClosed));
             Assert.Equal(new[] { 40.0, 56, 72, 88, 104 }, loops.Select(c => Math.Round(c.GetLength(), 3)));
         }
@@ -179,7 +176,7 @@ namespace TordeTro.Tests
         public void LowHighSplitterCutsABoxAtItsDraftRims()
         {
             var split = Run(C("Low High Splitter", "Br=box:0,0,0,40,20,10", "A.Th=45")).Placed[0];
-            var rims = Curves(split, "DAC");
+            var rims = All<Curve>(split, "DAC");
             Assert.Equal(2, rims.Count);
             Assert.Equal(new[] { 0.0, 10.0 }, rims.Select(c => c.PointAtStart.Z).OrderBy(z => z));
             Assert.Equal(3, Out(split, "SB").Count); // top, sides, bottom
@@ -206,7 +203,7 @@ namespace TordeTro.Tests
         public void ToolpathOptimizerChainsNearestEnds()
         {
             var tpo = Run(C("Toolpath Optimizer", "C=20,0,0;30,0,0|10,0,0;0,0,0|31,0,0;40,0,0")).Placed[0];
-            var order = Curves(tpo, "OT").Select(c => c.PointAtStart.X).ToArray();
+            var order = All<Curve>(tpo, "OT").Select(c => c.PointAtStart.X).ToArray();
             Assert.Equal(new[] { 20.0, 31, 10 }, order);
         }
 
@@ -214,7 +211,7 @@ namespace TordeTro.Tests
         public void SafeheightInjectorLinksLayersAtSafeHeight()
         {
             var inj = Run(C("Safeheight Injector", "C=20,0,-2;30,0,-2|0,0,-1;10,0,-1", "SH=10")).Placed[0];
-            var combined = Curves(inj, "CT");
+            var combined = All<Curve>(inj, "CT");
             Assert.Equal(6, combined.Count);
             // The higher layer first, entered at the end nearest the first input's start (20, 0).
             Assert.Equal(new Point3d(10, 0, -1), combined[1].PointAtStart);
@@ -258,7 +255,7 @@ namespace TordeTro.Tests
         public void LeadInjectorBuildsRampsArcsAndHelices()
         {
             var path = "TP=0,0,-1;40,0,-1;40,20,-1;0,20,-1;0,0,-1";
-            var ramps = Curves(Run(C("Flat Endmill", "D=6"), C("Lead Presets", "Tool=@1.Tool", "Mat=Steel"), C("Lead-In/Out Injector", path, "Lead=@2.Lead")).Placed[2], "C");
+            var ramps = All<Curve>(Run(C("Flat Endmill", "D=6"), C("Lead Presets", "Tool=@1.Tool", "Mat=Steel"), C("Lead-In/Out Injector", path, "Lead=@2.Lead")).Placed[2], "C");
             Assert.Equal(3, ramps.Count);
             Assert.Equal(new Point3d(-30, 0, 2), ramps[0].PointAtStart);
             Assert.Equal(new Point3d(0, -12, 2), ramps[2].PointAtEnd);
@@ -282,7 +279,7 @@ namespace TordeTro.Tests
                 PlaceLead(runner, options);
                 var inj = runner.Place("Lead-In/Out Injector", path, "Lead=@1.Lead Options");
                 runner.Solve();
-                check(Curves(inj, "C"));
+                check(All<Curve>(inj, "C"));
             }
         }
 
@@ -303,7 +300,7 @@ namespace TordeTro.Tests
                 PlaceLead(runner, new LeadInOutOptions { EntryArcRadius = 3, ExitType = ExitStrategyType.None });
                 var inj = runner.Place("Lead-In/Out Injector", new[] { "TP=0,0,0;40,0,0", "Lead=@1.Lead Options" }.Concat(extra).ToArray());
                 runner.Solve();
-                return Curves(inj, "C")[0];
+                return All<Curve>(inj, "C")[0];
             }
             Assert.True(Entry().PointAtStart.Y > 0);
             Assert.True(Entry("B=-50,2,0;50,2,0", "Cl=1").PointAtStart.Y < 0);

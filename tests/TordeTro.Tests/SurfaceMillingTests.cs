@@ -15,9 +15,6 @@ namespace TordeTro.Tests
         private const string Box = "box:0,0,0,40,20,10";
         private const string Plate = "0,0,5;40,0,5;40,20,5;0,20,5;0,0,5";
 
-        private static List<Curve> Curves(IGH_DocumentObject obj, string output) =>
-            Out(obj, output).Select(g => { GH_Convert.CastGoo(g, out Curve c); return c; }).ToList();
-
         private static double[] Lengths(IEnumerable<Curve> curves) => curves.Select(c => Math.Round(c.GetLength(), 3)).ToArray();
 
         private static IGH_DocumentObject One(params string[] nameAndArgs) => Run(C(nameAndArgs)).Placed[0];
@@ -27,7 +24,7 @@ namespace TordeTro.Tests
         {
             var tp = One("Brep Clearing Toolpath", "B=" + Box, "D=6", "SO=0.5", "SD=5");
             // Slices at Z 10 and 5, inset by 3 (not output), then rings every 3: 28x8 and 22x2.
-            Assert.Equal(new[] { 72.0, 72, 48, 48 }, Lengths(Curves(tp, "TP")));
+            Assert.Equal(new[] { 72.0, 72, 48, 48 }, Lengths(All<Curve>(tp, "TP")));
             Assert.Contains("Step Over must be between .1 and 1", Messages(One("TPGen", "B=" + Box, "D=6", "SO=2", "SD=5"), GH_RuntimeMessageLevel.Error));
         }
 
@@ -36,15 +33,15 @@ namespace TordeTro.Tests
         {
             var rtg = One("Roughing Toolpath Generator", "B=" + Box, "D=6", "SO=0.5", "SD=4");
             Assert.Equal(new[] { 10.0, 6, 2, 0 }, Out(rtg, "Z").Select(g => ((GH_Number)g).Value).Distinct());
-            Assert.Equal(new[] { 96.0, 72, 48 }, Lengths(Curves(rtg, "TP")).Take(3));
-            Assert.All(Curves(rtg, "TP"), c => Assert.True(c.IsClosed));
+            Assert.Equal(new[] { 96.0, 72, 48 }, Lengths(All<Curve>(rtg, "TP")).Take(3));
+            Assert.All(All<Curve>(rtg, "TP"), c => Assert.True(c.IsClosed));
         }
 
         [Fact]
         public void SteppedRoughingOutputsOneRingSetPerLevelAndOnlyWhenAsked()
         {
             var srtg = One("Stepped Roughing Toolpath Generator", "B=" + Box, "D=6", "SO=0.5", "SD=5", "P=true");
-            Assert.Equal(new[] { 96.0, 72, 48, 96, 72, 48, 96, 72, 48 }, Lengths(Curves(srtg, "TP")));
+            Assert.Equal(new[] { 96.0, 72, 48, 96, 72, 48, 96, 72, 48 }, Lengths(All<Curve>(srtg, "TP")));
             Assert.Empty(Out(One("SRTG", "B=" + Box, "D=6", "SO=0.5", "SD=5", "P=false"), "TP"));
         }
 
@@ -53,7 +50,7 @@ namespace TordeTro.Tests
         {
             // A negative threshold makes every region steep: vertical slices every 0.5 x 6 = 3 along X.
             var ad = One("Adaptive Toolpath", "Br=" + Box, "A.Th=-45", "SD=5", "SO=0.5", "TD=6");
-            var slices = Curves(ad, "TPs");
+            var slices = All<Curve>(ad, "TPs");
             Assert.Equal(14, slices.Select(c => Math.Round(c.PointAtStart.X, 6)).Distinct().Count());
             Assert.Equal(13, slices.Count(c => Math.Abs(c.GetLength() - 40) < 1e-6));
             Assert.Contains("Regions: 2 (2 high, 0 low)", Text(ad, "S"));
@@ -66,10 +63,10 @@ namespace TordeTro.Tests
         public void FinishingProjectsParallelPassesAndLinksThemWithHalfCircles()
         {
             var fin = One("Finishing Toolpath", "B=" + Box, "SO=0.8", "D=6", "V=1,0,0", "O=false", "C=false", "A=true");
-            var passes = Curves(fin, "T");
+            var passes = All<Curve>(fin, "T");
             Assert.Equal(8, passes.Count);
             Assert.All(passes, c => Assert.Equal(40, c.GetLength(), 6));
-            var linked = Curves(One("Finishing", "B=" + Box, "SO=0.8", "D=6", "V=1,0,0", "O=false", "C=true", "A=true"), "T");
+            var linked = All<Curve>(One("Finishing", "B=" + Box, "SO=0.8", "D=6", "V=1,0,0", "O=false", "C=true", "A=true"), "T");
             Assert.True(linked.Count > passes.Count);
             Assert.All(linked, c => Assert.True(c.GetLength() > 1));
             Assert.Contains("Stepover must be between 0.1 and 1.0.", Messages(One("Finishing", "B=" + Box, "SO=0", "D=6"), GH_RuntimeMessageLevel.Error));
@@ -79,7 +76,7 @@ namespace TordeTro.Tests
         public void RadialFansLinesFromTheCenterOverThePlate()
         {
             var rad = One("Radial Toolpath", "Srf=" + Plate, "TD=6", "SO=0.8");
-            var lines = Curves(rad, "RadTp");
+            var lines = All<Curve>(rad, "RadTp");
             Assert.Equal(34, lines.Count);
             Assert.Equal(17, lines[0].GetLength(), 3);
             Assert.All(lines, c => Assert.Equal(5, c.PointAtStart.Z, 6));
@@ -92,7 +89,7 @@ namespace TordeTro.Tests
         public void SpiralIsTrimmedToThePlate()
         {
             var sp = One("SpiralToolpath", "Srf=" + Plate, "CPt=20,10,0", "TD=6", "SO=0.8");
-            var pieces = Curves(sp, "SpTp");
+            var pieces = All<Curve>(sp, "SpTp");
             Assert.Equal(6, pieces.Count);
             var box = new BoundingBox(pieces.SelectMany(c => new[] { c.PointAtStart, c.PointAtEnd }));
             Assert.True(box.Min.X >= -1e-6 && box.Max.X <= 40 + 1e-6 && box.Min.Y >= -1e-6 && box.Max.Y <= 20 + 1e-6);
@@ -103,10 +100,10 @@ namespace TordeTro.Tests
         public void IsocurvesRunAcrossTheSurfaceInTheChosenDirection()
         {
             var u = One("Isocurve Toolpath", "S=" + Plate, "TD=6", "SO=0.8");
-            Assert.Equal(Enumerable.Repeat(20.0, 6), Lengths(Curves(u, "IT")));
+            Assert.Equal(Enumerable.Repeat(20.0, 6), Lengths(All<Curve>(u, "IT")));
             Assert.Equal("Closed Brep", Text(u, "Cut"));
             var v = One("Isopaths", "S=" + Plate, "TD=6", "SO=0.8", "D=false");
-            Assert.Equal(Enumerable.Repeat(40.0, 10), Lengths(Curves(v, "IT")));
+            Assert.Equal(Enumerable.Repeat(40.0, 10), Lengths(All<Curve>(v, "IT")));
         }
 
         [Fact]
@@ -123,7 +120,7 @@ namespace TordeTro.Tests
         [Fact]
         public void SilhouetteMillingOffsetsAndStepsTheBoundary()
         {
-            var inside = Curves(One("Silhouette Milling", "C=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0", "TD=6", "O=0", "CD=5", "SD=2"), "TPC");
+            var inside = All<Curve>(One("Silhouette Milling", "C=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0", "TD=6", "O=0", "CD=5", "SD=2"), "TPC");
             Assert.Equal(new[] { 96.0, 96, 96 }, Lengths(inside));
             Assert.Equal(new[] { -2.0, -4, -5 }, inside.Select(c => Math.Round(c.PointAtStart.Z, 6)));
             var round = Value<Curve>(One("SilMilling", "C=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0", "TD=6", "O=2", "menu=Offset Type>Round"), "TPC");
@@ -135,7 +132,7 @@ namespace TordeTro.Tests
         [Fact]
         public void SilhouetteBrepMillingOffsetsTheTopViewOutline()
         {
-            var passes = Curves(One("Silhouette Brep Milling", "B=" + Box, "TD=6", "O=2", "CD=6", "SD=2.5"), "TPC");
+            var passes = All<Curve>(One("Silhouette Brep Milling", "B=" + Box, "TD=6", "O=2", "CD=6", "SD=2.5"), "TPC");
             Assert.Equal(new[] { 144.0, 144, 144 }, Lengths(passes));
             Assert.Equal(new[] { -2.5, -5, -6 }, passes.Select(c => Math.Round(c.PointAtStart.Z, 6)));
         }
