@@ -94,7 +94,7 @@ namespace Rhino.Geometry
         public Point3d PointAtStart => P.Length > 0 ? P[0] : Point3d.Unset;
         public Point3d PointAtEnd => P.Length > 0 ? P[P.Length - 1] : Point3d.Unset;
         public bool IsClosed => P.Length >= 3 && P[0].DistanceTo(P[P.Length - 1]) <= RhinoMath.ZeroTolerance;
-        public override bool IsValid => P.Length >= 2;
+        public override bool IsValid => P.Length >= 2 && GetLength() > RhinoMath.ZeroTolerance; // a curve with no length is not valid
 
         public double GetLength()
         {

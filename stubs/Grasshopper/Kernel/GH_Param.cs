@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows.Forms;
 using Grasshopper.Kernel.Attributes;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -144,6 +145,7 @@ namespace Grasshopper.Kernel
     public abstract class GH_PersistentParam<T> : GH_Param<T> where T : class, IGH_Goo
     {
         private readonly GH_Structure<T> m_persistent = new GH_Structure<T>();
+        private string m_conversionError; // a value that could not be stored: kept out, reported on every solution
 
         protected GH_PersistentParam(GH_InstanceDescription tag) : base(tag) { }
         protected GH_PersistentParam(string name, string nickname, string description, string category, string subcategory)
@@ -157,18 +159,50 @@ namespace Grasshopper.Kernel
         public void SetPersistentData(params object[] values)
         {
             m_persistent.Clear();
-            foreach (var v in values) m_persistent.Append(ConvertOutput(v));
+            m_conversionError = null;
+            foreach (var v in values)
+            {
+                try { m_persistent.Append(ConvertOutput(v)); }
+                catch (InvalidCastException) { m_conversionError = $"Data conversion failed from {GH_Convert.ToGoo(v)?.TypeName ?? v.GetType().Name} to {InstantiateT().TypeName}"; }
+            }
         }
 
         public override void CollectData()
         {
             if (SourceCount > 0) { base.CollectData(); return; }
             m_data.Clear();
+            if (m_conversionError != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, m_conversionError);
             foreach (var path in m_persistent.Paths)
                 m_data.AppendRange(m_persistent.get_Branch(path).Select(g => (T)g?.Duplicate()), path);
         }
 
         protected abstract GH_GetterResult Prompt_Singular(ref T value);
         protected abstract GH_GetterResult Prompt_Plural(ref List<T> values);
+
+        /// <summary>The host's menu: the parameter's items, then "Set one" and "Set Multiple", which prompt and store what the prompt gives.</summary>
+        public override bool AppendMenuItems(ToolStripDropDown menu)
+        {
+            base.AppendMenuItems(menu);
+            string type = InstantiateT().TypeName;
+            Menu_AppendItem(menu, "Set one " + type, (s, e) =>
+            {
+                T value = null;
+                if (Prompt_Singular(ref value) == GH_GetterResult.success) SetPromptedData(new List<T> { value });
+            });
+            Menu_AppendItem(menu, "Set Multiple " + type + "s", (s, e) =>
+            {
+                var values = new List<T>();
+                if (Prompt_Plural(ref values) == GH_GetterResult.success) SetPromptedData(values);
+            });
+            return true;
+        }
+
+        private void SetPromptedData(List<T> values)
+        {
+            m_persistent.Clear();
+            m_conversionError = null;
+            m_persistent.AppendRange(values, new GH_Path(0));
+            ExpireSolution(true);
+        }
     }
 }
