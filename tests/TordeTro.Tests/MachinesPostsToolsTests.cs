@@ -254,8 +254,10 @@ namespace TordeTro.Tests
             Assert.Equal(PostCommentStyle.Parentheses, post.CommentStyle);
             Assert.Equal("G00", post.CommandReplacements.Single().Replace);
             Assert.EndsWith("Profiles loaded: 2", Text(runner.Placed[0], "S"));
-            var shipped = Run(C("LoadPost", "Path=" + file + ".none")).Placed[0];
+            // No path and no library yet in the application-data folder: the shipped post, and no file is made.
+            var shipped = Run(C("LoadPost")).Placed[0];
             Assert.Equal("Generic (GRBL)", Value<PostProfile>(shipped, "Post").Name);
+            Assert.False(File.Exists(Path.Combine(m_config, "TordeTro", "PostLibrary.json")));
         }
 
         // ---- tools ----
@@ -297,6 +299,10 @@ namespace TordeTro.Tests
             // Square tip: tip disc, flank, top disc.
             Assert.Equal(1 + Math.Sqrt(16 + rise * rise) + 5, Value<Curve>(tapered, "Pr").GetLength(), 3);
             Assert.Equal(rise, Value<Brep>(tapered, "B").GetBoundingBox(true).Max.Z, 3);
+            // A tip wider than Dmax is clamped to it and leaves no flank: ball tip, straight shank, top disc.
+            var straight = Run(C("Tapered", "Dmax=6", "Dtip=8", "L=40")).Placed[0];
+            Assert.Equal(6, Value<EndmillTool>(straight, "T").TipDiameter);
+            Assert.Equal(1.5 * Math.PI + 37 + 3, Value<Curve>(straight, "Pr").GetLength(), 3);
         }
 
         [Fact]

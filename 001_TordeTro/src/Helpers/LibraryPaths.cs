@@ -5,8 +5,8 @@ namespace TordeTro.Helpers
 {
     /// <summary>
     /// Default locations of the JSON libraries: MachineLibrary.json, PostLibrary.json and
-    /// ToolLibrary.json in a TordeTro folder under the user's application-data folder. The folder,
-    /// and an empty library ("[]", which every library reader accepts), are created when missing.
+    /// ToolLibrary.json in a TordeTro folder under the user's application-data folder. The folder
+    /// is created when missing; a missing library file is left to its reader.
     /// </summary>
     public static class LibraryPaths
     {
@@ -23,10 +23,7 @@ namespace TordeTro.Helpers
                 roaming = Path.GetTempPath();
 
             string folder = Directory.CreateDirectory(Path.Combine(roaming, "TordeTro")).FullName;
-            string path = Path.Combine(folder, fileName);
-            if (!File.Exists(path))
-                File.WriteAllText(path, "[]");
-            return path;
+            return Path.Combine(folder, fileName);
         }
     }
 }

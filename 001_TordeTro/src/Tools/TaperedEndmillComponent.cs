@@ -213,9 +213,10 @@ namespace TordeTro.Tools
             // the profile onto the revolve axis.
             shankTopEdge.Reverse();
 
-            // Compose & join profile (from axis to top, then back)
-            Curve[] parts = _ballPointTip
-                ? new Curve[] { tipCurve!, diag }
+            // Compose & join profile (from axis to top, then back). A tip as wide as the shank
+            // leaves no taper: the zero-length diagonal gives no curve and is left out.
+            Curve[] parts = diag == null
+                ? new Curve[] { tipCurve! }
                 : new Curve[] { tipCurve!, diag };
 
             if (vertExtendSeg != null)
