@@ -208,6 +208,9 @@ namespace TordeTro.Tests
             var grey = 1 - (0.2126 + 0.7152 + 0.0722) * 128 / 255.0;
             Assert.Equal(new[] { 1, 1, grey, grey }, All<double>(weighted, "V").Take(4), new Near(1e-6));
             Assert.Equal(new[] { "ImageScanline-0", "ImageScanline-1", "ImageScanline-2" }, cells.Select(c => (string)Meta(c, "ContinuousGroup")).Distinct());
+            // The image and its boundary moved to 100,100 give the same cells.
+            var moved = Run(C("FDM Image Scanlines", "Path=" + png, "B=100,100.25,0.2;104,100.25,0.2;104,101.75,0.2;100,101.75,0.2;100,100.25,0.2", "O=100,100,0", "Px=1", "S=0.5", "Step=1", "M=Weighted")).Placed[0];
+            Assert.Equal(All<double>(weighted, "V"), All<double>(moved, "V"));
             // Density dithers the grey half through the Bayer matrix: only some of its cells print.
             var density = Run(C("FDM Image Scanlines", "Path=" + png, box, "Px=1", "S=0.5", "Step=1", "M=Density")).Placed[0];
             var values = All<double>(density, "V");

@@ -293,6 +293,7 @@ namespace TordeTro.Tests
             var preset = Run(C("FDM Experimental Preset", "W=Image", "Noz=0.6")).Placed[0];
             Assert.Equal(new[] { 1.2, 0.45, 1.35, 0.51, 0.87, 0.55, 1.0 }, new[] { "L", "Fmin", "Fmax", "Wmin", "Wmax", "Vmin", "Vmax" }.Select(o => Math.Round(Value<double>(preset, o), 9)));
             Assert.Contains("Workflow: Image / tone mapping", Text(preset, "S"));
+            Assert.Contains("Workflow: Variable bead fill", Text(Run(C("FDM Experimental Preset", "W=BeadFill")).Placed[0], "S"));
         }
 
         [Fact]

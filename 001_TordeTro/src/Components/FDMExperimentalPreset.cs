@@ -62,7 +62,7 @@ namespace TordeTro.Components
             {
                 sample = nozzle * 2.5; flowMin = 0.6; flowMax = 1.4; widthMin = nozzle; widthMax = nozzle * 1.6; speedMin = 0.6; speedMax = 1.0; label = "Attractor path painting";
             }
-            else if (mode.StartsWith("pulse") || mode.StartsWith("bead"))
+            else if (mode.StartsWith("pulse") || (mode.StartsWith("bead") && !mode.Contains("fill")))
             {
                 sample = nozzle * 1.5; flowMin = 0.25; flowMax = 1.6; widthMin = nozzle * 0.8; widthMax = nozzle * 1.8; speedMin = 0.45; speedMax = 1.0; label = "Pulse / bead deposition";
             }

@@ -169,7 +169,7 @@ namespace TordeTro.Components
                     continue;
 
                 BoundingBox bbox = boundary.GetBoundingBox(true);
-                if (!GetProjectedRange(bbox, v, out double minProj, out double maxProj))
+                if (!GetProjectedRange(bbox, origin, v, out double minProj, out double maxProj))
                     continue;
 
                 // The range is padded by one spacing on each side so that edge lines of the region
@@ -331,16 +331,16 @@ namespace TordeTro.Components
             return new Rectangle3d(plane, width, height);
         }
 
-        private static bool GetProjectedRange(BoundingBox bbox, Vector2d axis, out double min, out double max)
+        private static bool GetProjectedRange(BoundingBox bbox, Point3d origin, Vector2d axis, out double min, out double max)
         {
             min = double.PositiveInfinity;
             max = double.NegativeInfinity;
 
             foreach (var corner in bbox.GetCorners())
             {
-                // Only X and Y are projected, since the scan plane is horizontal and Z plays no
-                // part.
-                double dot = corner.X * axis.X + corner.Y * axis.Y;
+                // Only X and Y are projected, measured from the image origin as MakeLine offsets
+                // them, since the scan plane is horizontal and Z plays no part.
+                double dot = (corner.X - origin.X) * axis.X + (corner.Y - origin.Y) * axis.Y;
                 min = Math.Min(min, dot);
                 max = Math.Max(max, dot);
             }
