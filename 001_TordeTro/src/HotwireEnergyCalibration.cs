@@ -218,9 +218,10 @@ namespace TordeTro
                     string txt = File.ReadAllText(path);
                     cfg = JsonConvert.DeserializeObject<HotwireMaterialsConfig>(txt);
                 }
+                else Helpers.HotwireMaterialLibrary.TryLoad(out cfg, out _);
 
-                // A missing or unparseable file starts a fresh config. Writing it back replaces
-                // whatever the file held.
+                // A missing file starts from the library the readers load; an unparseable one
+                // starts a fresh config. Writing it back replaces whatever the file held.
                 if (cfg == null) cfg = new HotwireMaterialsConfig { materials = new List<HotwireMaterial>() };
                 // Matches names case-insensitively, so "XPS" updates an existing "xps" entry and
                 // keeps its stored spelling.

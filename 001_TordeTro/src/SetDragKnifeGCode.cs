@@ -37,7 +37,7 @@ namespace TordeTro
             pManager.AddNumberParameter("Feed Rate", "FR", "Feed rate", GH_ParamAccess.item);
             pManager.AddNumberParameter("Knife Offset", "KO", "Knife offset", GH_ParamAccess.item);
             pManager.AddNumberParameter("Safe Height", "SH", "Safe height", GH_ParamAccess.item);
-            // Optional so that a machine setup alone can supply them; without one, SolveInstance stops when they are missing.
+            // Optional so that a machine setup alone can supply them; without one, SolveInstance names each missing one and stops.
             pManager[0].Optional = pManager[1].Optional = pManager[2].Optional = true;
             // Index 3; the optional inputs from here on are addressed by position in
             // SolveInstance, so reordering registrations breaks those lookups.
@@ -92,16 +92,19 @@ namespace TordeTro
             }
 
             // With a machine profile attached, an unwired input keeps the profile value instead of
-            // its default; a wired input always overrides the profile. Without a profile, a
-            // missing required input stops the solve here.
+            // its default; a wired input always overrides the profile. An input read here that
+            // gives nothing is named, as the host does for a required input, and the solve stops.
+            bool missing = false;
             if ((machineProfile == null || Params.Input[0].SourceCount > 0) &&
                 !DA.GetData(0, ref feedRate))
-                return;
+                missing = MissingInput(0);
             if ((machineProfile == null || Params.Input[1].SourceCount > 0) &&
                 !DA.GetData(1, ref knifeOffset))
-                return;
+                missing = MissingInput(1);
             if ((machineProfile == null || Params.Input[2].SourceCount > 0) &&
                 !DA.GetData(2, ref safeHeight))
+                missing = MissingInput(2);
+            if (missing)
                 return;
 
             // Cut depth and the oscillation commands are optional, so a failed read leaves the
@@ -146,6 +149,12 @@ namespace TordeTro
             settings.InitializeGCodeStream();
 
             DA.SetData(0, new GH_GCodeSettings(settings));
+        }
+
+        private bool MissingInput(int index)
+        {
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {Params.Input[index].NickName} failed to collect data");
+            return true;
         }
 
         protected override void AppendAdditionalComponentMenuItems(System.Windows.Forms.ToolStripDropDown menu)

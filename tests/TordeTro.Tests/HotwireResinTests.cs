@@ -18,8 +18,8 @@ namespace TordeTro.Tests
         public void FeedRateComesFromTheMaterialLibraryAndThePowerCap()
         {
             var runner = Run(C("Hotwire Feed Rate", "FT=EPS", "TH=50.8"), C("Hotwire Feed Rate", "FT=xps", "TH=25.4", "Pavail=0.01"), C("Hotwire Feed Rate", "FT=Balsa", "TH=10"));
-            Assert.Equal(3.18, Value<double>(runner.Placed[0], "FR")); // 0.25 * 25.4 / 2 in
-            Assert.Equal(0.75, Value<double>(runner.Placed[1], "FR")); // 0.01 W * 60 / 0.8 J/mm caps 4.32
+            Assert.Equal(190.5, Value<double>(runner.Placed[0], "FR")); // 0.25 in/s * 25.4 * 60 / 2 in
+            Assert.Equal(0.75, Value<double>(runner.Placed[1], "FR")); // 0.01 W * 60 / 0.8 J/mm caps 259.08
             Assert.Contains("Foam type 'Balsa' was not found in hotwire_materials.json.", Messages(runner.Placed[2], GH_RuntimeMessageLevel.Error));
         }
 
@@ -39,6 +39,8 @@ namespace TordeTro.Tests
             Assert.True(current > 0);
             Assert.Equal(voltage, current * Value<double>(calc, "Rtot"), 9);
             Assert.Equal(voltage * current, Value<double>(calc, "P"), 6);
+            // No planned feed: EPP's base feed, 0.12 in/s = 182.88 mm/min at 1 J/mm, heats 3.048 W into 23.706 ohm of AWG30 over 1 m.
+            Assert.Equal(0.35857, Value<double>(Run(C("Hotwire Current & Voltage Calculator", "FT=EPP", "WG=30", "HL=1000")).Placed[0], "I"), 5);
 
             var bad = Run(C("Hotwire Current & Voltage Calculator", "FT=EPS", "WG=99", "HL=600")).Placed[0];
             Assert.Contains("Invalid wire gauge '99'.", Messages(bad, GH_RuntimeMessageLevel.Error));
@@ -47,14 +49,17 @@ namespace TordeTro.Tests
         [Fact]
         public void EnergyCalibrationTakesFeedsOrDistancesAndTimesAndSaves()
         {
-            var json = Path.Combine(Path.GetTempPath(), "hotwire-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(json, "{\"materials\":[{\"name\":\"EPS\",\"baseFeedRate\":0.25,\"energyPerMM\":0.5}]}");
+            var json = Path.Combine(Path.GetTempPath(), "hotwire-" + Guid.NewGuid().ToString("N") + ".json"); // no file yet
             var runner = Run(
                 C("Hotwire Energy Calibration", "F=1000|500", "P=50|30", "Pt=40", "Mat=EPS", "Save=true", "Path=" + json),
                 C("Hotwire Energy Calibration", "D=500|600", "T=30|60", "P=50|20"));
             Assert.Equal(3.3, Value<double>(runner.Placed[0], "E'"), 9);      // mean of 3 and 3.6 J/mm
             Assert.Equal(40 * 60 / 3.3, Value<double>(runner.Placed[0], "Frec"), 9);
-            Assert.Equal(3.3, (double)JObject.Parse(File.ReadAllText(json))["materials"][0]["energyPerMM"], 9);
+            // The new file starts from the shipped library, so EPS keeps its base feed and the other foams stay.
+            var saved = JObject.Parse(File.ReadAllText(json))["materials"];
+            Assert.Equal(new[] { "EPS", "XPS", "EPP" }, saved.Select(m => (string)m["name"]));
+            Assert.Equal(3.3, (double)saved[0]["energyPerMM"], 9);
+            Assert.Equal(0.25, (double)saved[0]["baseFeedRate"]);
             Assert.Equal(2.5, Value<double>(runner.Placed[1], "E'"), 9);      // 1000 and 600 mm/min
         }
 

@@ -199,10 +199,13 @@ namespace TordeTro.Tests
             var tangential = Value<TangentialKnifeGCodeSettings>(runner.Placed[2], "Stream");
             Assert.Equal(new object[] { 700.0, 12.0, "A", 90.0, "M10" },
                          new object[] { tangential.FeedRate, tangential.SafeHeight, tangential.RotationAxisLetter, tangential.AngleOffsetDegrees, tangential.OscillationOnCommand });
+            Assert.Empty(Messages(runner.Placed[1], GH_RuntimeMessageLevel.Warning));
             Assert.Empty(Messages(runner.Placed[2], GH_RuntimeMessageLevel.Warning));
 
+            // No machine: each missing input is named, as the host does, and there is no stream.
             var alone = Run(C("Set Drag Knife GCode Stream", "KO=0.3")).Placed[0];
-            Assert.Empty(Out(alone, "Stream")); // no machine and no feed rate: no stream
+            Assert.Empty(Out(alone, "Stream"));
+            Assert.Equal(new[] { "Input parameter FR failed to collect data", "Input parameter SH failed to collect data" }, Messages(alone, GH_RuntimeMessageLevel.Warning));
         }
 
         [Fact]

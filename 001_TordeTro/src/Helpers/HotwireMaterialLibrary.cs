@@ -59,10 +59,10 @@ namespace TordeTro.Helpers
 
         public static double GetBaseFeedRateMmPerMin(HotwireMaterial material)
         {
-            // baseFeedRate is read as inches per second and scaled by 25.4, which the electrical
-            // model then treats as mm/min; negatives and null clamp to 0.
+            // baseFeedRate is read as inches per second: 25.4 mm per inch and 60 s per minute give
+            // mm/min; negatives and null clamp to 0.
             double inchesPerSecond = Math.Max(0.0, material?.baseFeedRate ?? 0.0);
-            return inchesPerSecond * 25.4;
+            return inchesPerSecond * 25.4 * 60.0;
         }
 
         private static string LoadEmbeddedResource(string resourceName)
