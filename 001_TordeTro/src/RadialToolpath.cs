@@ -268,9 +268,9 @@ namespace TordeTro
                     parameters.Add(e.ParameterA);
                 }
 
-                // With no intersections, Split on an empty list leaves the whole line as one
-                // segment, which is then kept or dropped by its midpoint.
-                Curve[] segments = curve.Split(parameters);
+                // With no intersections the whole line is one segment, which is then kept or
+                // dropped by its midpoint.
+                Curve[] segments = parameters.Count > 0 ? curve.Split(parameters) : new[] { curve };
                 if (segments != null)
                 {
                     foreach (Curve segment in segments)

@@ -51,7 +51,7 @@ namespace TordeTro
             pManager[4].Optional = true;
 
             // NEW optional inputs for arc fitting on output settings
-            pManager.AddNumberParameter("Arc Tolerance", "ATol", "Max radial deviation for arc fitting (units)", GH_ParamAccess.item, 0.05);
+            pManager.AddNumberParameter("Arc Tolerance", "ATol", "Max radial deviation for arc fitting (units)", GH_ParamAccess.item);
             pManager[5].Optional = true;
 
             // NEW optional inputs for engagement modifier

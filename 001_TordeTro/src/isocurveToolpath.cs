@@ -215,8 +215,8 @@ namespace TordeTro
             List<Curve> toolpaths = new List<Curve>();
             Interval domain = direction ? surface.Domain(0) : surface.Domain(1);
 
-            // Find the longest isocurve to determine the step size
-            double longestIsocurveLength = FindLongestIsocurve(surface, direction);
+            // Find the longest isocurve across the passes to determine the step size
+            double longestIsocurveLength = FindLongestIsocurve(surface, !direction);
             // Pass count comes from the longest sampled isocurve in world units but is applied
             // evenly in parameter space, so spacing varies on non-uniform surfaces. Example: 100
             // mm length with a 10 mm tool at 0.8 gives ceil(12.5) = 13 steps, or 14 curves.

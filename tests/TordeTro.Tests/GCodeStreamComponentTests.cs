@@ -202,6 +202,9 @@ namespace TordeTro.Tests
             var bounds = Value<Rectangle3d>(stats, "B");
             Assert.Equal(new Interval(10, 30), bounds.X);
             Assert.Equal(new Interval(10, 20), bounds.Y);
+            var shifted = Run(C("GCode Stats", "G=G1 X10\nG92 X0 Y0\nG1 X5")).Placed[0];
+            Assert.Equal(15, Value<double>(shifted, "FL"), 6);
+            Assert.Contains("Moves: G0 0, G1 2,", Text(shifted, "S"));
             var empty = Run(C("GCode Stats", "G= ")).Placed[0];
             Assert.Contains("No valid G-code text found.", Messages(empty, GH_RuntimeMessageLevel.Warning));
             Assert.False(Value<Rectangle3d>(empty, "B").IsValid);
@@ -310,6 +313,8 @@ namespace TordeTro.Tests
             Assert.True(Value<bool>(check, "V"));
             Assert.Equal("OK: No G-code text issues found.", Text(check, "I"));
             Assert.Equal("Status: Valid\nLines Checked: 10\nRapid Moves: 2\nFeed Moves: 2\nErrors: 0\nWarnings: 0", Text(check, "S"));
+            var shifted = Run(C("Validate GCode Text", "G=" + Complete.Replace("G1 X10", "G1 X10\nG92 X0 Y0"), "SZ=2")).Placed[0];
+            Assert.Contains("Feed Moves: 2\n", Text(shifted, "S"));
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace TordeTro.Tests
         [Fact]
         public void SetMillingOptionsRoundTripThroughWriteAndRead()
         {
-            var set = Run(C("Set Milling GCode Stream", "menu=Coordinate Mode>Incremental", "menu=Plane>ZX", "menu=Enable Arc Fitting (G2/G3)")).Placed[0];
+            var set = Run(C("Set Milling GCode Stream", "menu=Coordinate Mode>Incremental", "menu=Plane>ZX", "menu=Enable Arc Fitting (G2/G3)", "menu=Arc Tolerance")).Placed[0];
             var chunk = new GH_LooseChunk("component");
             set.Write(chunk);
             var runner = new Runner();
@@ -103,6 +103,7 @@ namespace TordeTro.Tests
             Assert.Equal(CoordinateMode.Incremental, settings.CoordMode);
             Assert.Equal(PlaneSelection.ZX, settings.Plane);
             Assert.True(settings.EnableArcFitting);
+            Assert.Equal(0.1, settings.ArcFitTolerance); // the menu's value, ATol being unwired
         }
 
         [Fact]

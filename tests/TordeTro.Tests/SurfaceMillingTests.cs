@@ -81,6 +81,8 @@ namespace TordeTro.Tests
             Assert.Equal(17, lines[0].GetLength(), 3);
             Assert.All(lines, c => Assert.Equal(5, c.PointAtStart.Z, 6));
             Assert.Equal(34, Out(rad, "OpTp").Count);
+            // With TD 4 the lines toward the corners end inside the offset outline; all 77 are kept.
+            Assert.Equal(77, Out(One("Radial", "Srf=" + Plate, "TD=4", "SO=0.5"), "RadTp").Count);
             Assert.Contains("Failed to prepare the offset boundary curve.", Messages(One("Radial", "Srf=" + Box, "TD=6"), GH_RuntimeMessageLevel.Error));
             Assert.Contains("Step over must be between 0.1 and 1.0.", Messages(One("Radial", "Srf=" + Plate, "TD=6", "SO=2"), GH_RuntimeMessageLevel.Error));
         }
@@ -99,11 +101,14 @@ namespace TordeTro.Tests
         [Fact]
         public void IsocurvesRunAcrossTheSurfaceInTheChosenDirection()
         {
-            var u = One("Isocurve Toolpath", "S=" + Plate, "TD=6", "SO=0.8");
-            Assert.Equal(Enumerable.Repeat(20.0, 6), Lengths(All<Curve>(u, "IT")));
+            // Passes are spaced TD x SO = 2 across the plate: 21 along Y over its 40 width, 11 along X over its 20.
+            var u = One("Isocurve Toolpath", "S=" + Plate, "TD=4", "SO=0.5");
+            Assert.Equal(Enumerable.Repeat(20.0, 21), Lengths(All<Curve>(u, "IT")));
+            Assert.Equal(Enumerable.Range(0, 21).Select(i => 2.0 * i), All<Curve>(u, "IT").Select(c => Math.Round(c.PointAtStart.X, 6)).OrderBy(x => x));
             Assert.Equal("Closed Brep", Text(u, "Cut"));
-            var v = One("Isopaths", "S=" + Plate, "TD=6", "SO=0.8", "D=false");
-            Assert.Equal(Enumerable.Repeat(40.0, 10), Lengths(All<Curve>(v, "IT")));
+            var v = One("Isopaths", "S=" + Plate, "TD=4", "SO=0.5", "D=false");
+            Assert.Equal(Enumerable.Repeat(40.0, 11), Lengths(All<Curve>(v, "IT")));
+            Assert.Equal(Enumerable.Range(0, 11).Select(i => 2.0 * i), All<Curve>(v, "IT").Select(c => Math.Round(c.PointAtStart.Y, 6)).OrderBy(y => y));
         }
 
         [Fact]
@@ -140,11 +145,16 @@ namespace TordeTro.Tests
         [Fact]
         public void IndexingPlaneTransformsTheFollowingMoves()
         {
-            var end = Run(C("Flat Endmill", "D=6"), C("Set Milling GCode Stream", "FR=1000", "Tool=@1.Tool"), C("Set Indexing Plane", "G=@2.Stream", "Pln=10,20,5"),
-                          C("Append Milling Toolpaths", "Stream=@3.Stream", "TP=10,20,4;20,20,4"), C("End Milling GCode", "GCode=@4.Stream")).Placed[4];
-            var gcode = Text(end, "GCode");
+            var runner = Run(C("Flat Endmill", "D=6"), C("Set Milling GCode Stream", "FR=1000", "Tool=@1.Tool"), C("Set Indexing Plane", "G=@2.Stream", "Pln=10,20,5"),
+                             C("Append Milling Toolpaths", "Stream=@3.Stream", "TP=10,20,4;20,20,4"), C("End Milling GCode", "GCode=@4.Stream"),
+                             C("Append Milling Toolpaths", "Stream=@2.Stream", "TP=10,20,4;20,20,4"));
+            var gcode = Text(runner.Placed[4], "GCode");
             Assert.Contains("; INDEX 3+2 plane: O=(10,20,5)", gcode);
             Assert.Contains("G1 X10.00 Y0.00 Z-1.00", gcode);
+            // A sibling branch of the same Set Milling stream is neither indexed nor commented.
+            var sibling = Value<BaseGCodeSettings>(runner.Placed[5], "Stream").GCode.ToString();
+            Assert.DoesNotContain("; INDEX", sibling);
+            Assert.Contains("G1 X20.00 Y20.00 Z4.00", sibling);
             var index = Run(C("Flat Endmill", "D=6"), C("Set Milling GCode Stream", "Tool=@1.Tool"), C("Index3+2", "G=@2.Stream", "Pln=10,20,5", "On=false")).Placed[2];
             Assert.Equal("Indexing transform disabled. Plane origin: 10, 20, 5", Text(index, "S"));
         }

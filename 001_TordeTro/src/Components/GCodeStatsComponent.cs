@@ -180,6 +180,13 @@ namespace TordeTro.Components
                 if (x == null && y == null && z == null)
                     continue;
 
+                // G92 sets the position without moving, and the motion mode stays as it was.
+                if (words.Any(w => w.Letter == 'G' && (int)Math.Round(w.Value) == 92))
+                {
+                    current = new Point3d(x ?? current.X, y ?? current.Y, z ?? current.Z);
+                    continue;
+                }
+
                 if (activeMotionCommand < 0)
                     continue;
 

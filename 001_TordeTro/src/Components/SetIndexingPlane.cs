@@ -48,9 +48,9 @@ public class SetIndexingPlane : GH_Component
         DA.GetData(1, ref pln);
         DA.GetData(2, ref enable);
 
-        var settings = (MillingGCodeSettings)ms;
-        // The plane and flag are set on the incoming settings object, not a duplicate, so upstream
-        // holders of the same stream see the change.
+        // Working on a duplicate keeps other components wired to the same upstream stream from
+        // seeing the plane, the flag and the comment.
+        var settings = (MillingGCodeSettings)ms.Duplicate();
         settings.IndexingPlane = pln;
         settings.UseIndexingTransform = enable;
 

@@ -244,6 +244,12 @@ namespace TordeTro.Components
                 var x = LastValue(words, 'X');
                 var y = LastValue(words, 'Y');
                 var z = LastValue(words, 'Z');
+                // G92 sets the position without moving, and the motion mode stays as it was.
+                if (words.Any(w => w.Letter == 'G' && (int)Math.Round(w.Value) == 92))
+                {
+                    current = new Point3d(x ?? current.X, y ?? current.Y, z ?? current.Z);
+                    continue;
+                }
                 // The move is skipped when the line has no X, Y or Z, or when no G0 to G3 has been
                 // seen yet. In that second case the position stays at Start, so the first move is
                 // measured from Start.
