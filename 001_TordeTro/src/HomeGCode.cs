@@ -9,8 +9,8 @@ namespace TordeTro
     public class HomeGCode : GH_Component
     {
         /// <summary>
-        /// Appends G28 directly to the incoming settings object, so the upstream stream is modified
-        /// as well.
+        /// Appends G28 to a duplicate of the incoming settings, so the upstream stream is left
+        /// unchanged.
         /// </summary>
         public HomeGCode() : base("Add Homing Command", "AddG28", "Adds a G28 homing command to the G-code stream.", "TordeTro", "01 Stream") { }
 

@@ -13,7 +13,7 @@ namespace TordeTro
 {
     /// <summary>
     /// Grasshopper component for layered roughing: it contours the Brep at each step-down level and
-    /// repeatedly offsets each contour inward. The computed curves are not written to any output.
+    /// repeatedly offsets each contour inward.
     /// </summary>
     public class SteppedRoughingComponent : GH_Component
     {
@@ -50,7 +50,7 @@ namespace TordeTro
         }
 
         /// <summary>
-        /// Nothing is computed unless Proceed is true, and the output then stays empty.
+        /// Nothing is computed unless Proceed is true; until then the output stays empty.
         /// </summary>
         protected override void SolveInstance(IGH_DataAccess DA)
         {
