@@ -121,10 +121,13 @@ namespace TordeTro.Tests
         public void PeckCycleWritesItsPecksToTheStream()
         {
             var r = Run(C("Flat Endmill", "D=6"), C("Set Milling GCode Stream", "FR=1000", "SS=12000", "Tool=@1.Tool"),
-                        C("Peck Cycle", "GCS=@2.Stream", "P=10,5,0", "DD=2.5", "RH=2", "PD=-1", "D=0.5"));
+                        C("Peck Cycle", "GCS=@2.Stream", "P=10,5,0", "DD=2.5", "RH=2", "PD=-1", "D=0.5"),
+                        C("End Milling GCode", "GCode=@3.Stream"), C("End Milling GCode", "GCode=@2.Stream"));
             var lines = Text(r.Placed[2], "GCode").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
             Assert.Equal(new[] { "G1 X10.00 Y5.00 Z-1.00", "G1 X10.00 Y5.00 Z-2.00", "G1 X10.00 Y5.00 Z-2.50" }, lines.Where(l => l.StartsWith("G1")));
             Assert.Equal(3, lines.Count(l => l == "G4 P0.50"));
+            Assert.Contains("G1 X10.00 Y5.00 Z-2.50", Text(r.Placed[3], "GCode"));
+            Assert.DoesNotContain("G1 X10.00", Text(r.Placed[4], "GCode")); // a sibling of the stream Peck was given
         }
 
         [Theory]
@@ -148,7 +151,8 @@ namespace TordeTro.Tests
             Assert.Equal(35, end.Center.X, 6);
             var cut = Value<Brep>(r.Placed[2], "TC").GetBoundingBox(true);
             Assert.Equal(new Point3d(2, 7, -2), cut.Min);
-            Assert.NotNull(Value<Brep>(r.Placed[2], "RS"));
+            var floor = new Point3d(20, 10, -2);
+            Assert.Equal(0, Value<Brep>(r.Placed[2], "RS").ClosestPoint(floor).DistanceTo(floor), 3); // the slot's floor is now a face of the stock
             Assert.Empty(Messages(r.Placed[2], GH_RuntimeMessageLevel.Error));
         }
     }

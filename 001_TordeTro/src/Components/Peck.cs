@@ -46,7 +46,7 @@ namespace TordeTro.Components
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "G-code stream input is required.");
                 return;
             }
-            var settings = gcsInput.Value;
+            var settings = gcsInput.Value.Duplicate();
 
             var points = new List<Point3d>();
             if (!DA.GetDataList(1, points)) return;
@@ -105,11 +105,8 @@ namespace TordeTro.Components
                 gcodeBuilder.AppendLine($"G0 X{point.X:F2} Y{point.Y:F2} Z{safeHeight:F2}");
             }
 
-            // The stream's own G-code is appended in place, so the upstream settings object also
-            // changes.
             settings.GCode.AppendLine(gcodeBuilder.ToString());
 
-            // The output wraps the same settings object that was just modified.
             DA.SetData(0, new GH_GCodeSettings(settings));
             DA.SetData(1, gcodeBuilder.ToString());
         }
