@@ -122,7 +122,9 @@ namespace TordeTro
 
             // --- Process Each Character Serially ---
             // This loop collects the outlines of each character (ignoring whitespace); fragments
-            // (for example, the dot of an "i") are regrouped into full characters below.
+            // (for example, the dot of an "i") are regrouped into full characters below. Each
+            // character is outlined on world XY where the previous one ends, so totalWidth is
+            // their extent along X.
             double totalWidth = 0.0;
             List<Curve> allCharacterOutlines = new List<Curve>();
             string textInput = textToEngrave;
@@ -133,9 +135,13 @@ namespace TordeTro
                 if (char.IsWhiteSpace(c))
                     continue;
                 string charStr = c.ToString();
-                Curve[] rawOutlines = Curve.CreateTextOutlines(charStr, fontName, fontSize, fontStyle, smoothSplines, textPlane, smallCapsScale, tolerance);
+                Plane charPlane = Plane.WorldXY;
+                charPlane.Origin = new Point3d(totalWidth, 0, 0);
+                Curve[] rawOutlines = Curve.CreateTextOutlines(charStr, fontName, fontSize, fontStyle, smoothSplines, charPlane, smallCapsScale, tolerance);
                 if (rawOutlines == null || rawOutlines.Length == 0)
                     continue;
+                foreach (Curve raw in rawOutlines)
+                    totalWidth = Math.Max(totalWidth, raw.GetBoundingBox(true).Max.X);
                 // Joining merges the glyph's segments into closed loops; the raw pieces are kept
                 // when the join returns nothing.
                 Curve[] joinedChar = Curve.JoinCurves(rawOutlines, tolerance);
@@ -144,6 +150,11 @@ namespace TordeTro
                 else
                     allCharacterOutlines.AddRange(rawOutlines);
             }
+            // Alignment 0, 1 or 2 moves the line back by none, half or all of its width before it
+            // is placed on the text plane.
+            Transform toTextPlane = Transform.PlaneToPlane(Plane.WorldXY, textPlane) * Transform.Translation(-totalWidth * alignment / 2.0, 0, 0);
+            foreach (Curve outline in allCharacterOutlines)
+                outline.Transform(toTextPlane);
 
             if (allCharacterOutlines.Count == 0)
             {
@@ -217,13 +228,13 @@ namespace TordeTro
                         nonSubmerged.Add(frag);
                 }
 
-                Curve plateCurve = null;
+                List<Curve> plateCurves = new List<Curve>();
                 if (nonSubmerged.Count > 0)
                 {
                     Curve[] joinedNonSub = Curve.JoinCurves(nonSubmerged, tolerance);
-                    // Only the first joined curve becomes the plate; any other curves left from
-                    // the join are not offset.
-                    plateCurve = (joinedNonSub != null && joinedNonSub.Length > 0) ? joinedNonSub.First() : nonSubmerged[0];
+                    // Every joined curve becomes a plate, so a letter close enough to share the
+                    // group of the one before it is offset too.
+                    plateCurves.AddRange((joinedNonSub != null && joinedNonSub.Length > 0) ? joinedNonSub : nonSubmerged.ToArray());
                 }
 
                 // Join submerged fragments (if any) for hole generation.
@@ -239,11 +250,11 @@ namespace TordeTro
 
                 // A group whose fragments are all inside others has no plate and produces no
                 // toolpath.
-                if (plateCurve == null)
+                if (plateCurves.Count == 0)
                     continue;
 
-                // Convert the plate curve to a scaled PathD.
-                PathD plateScaled = ConvertCurveToPathD(plateCurve, globalScale);
+                // Convert the plate curves to scaled PathD objects.
+                List<PathD> platePaths = plateCurves.Select(p => ConvertCurveToPathD(p, globalScale)).Where(p => p != null).ToList();
                 // Convert submerged curves into PathD objects.
                 List<PathD> holePaths = new List<PathD>();
                 foreach (Curve holeCurve in holeCurves)
@@ -255,8 +266,8 @@ namespace TordeTro
 
                 // Use Clipper to offset the plate and holes inward by the tool radius.
                 Paths64 subject = new Paths64();
-                if (plateScaled != null)
-                    subject.Add(ConvertPathDToPath64(plateScaled));
+                foreach (PathD p in platePaths)
+                    subject.Add(ConvertPathDToPath64(p));
                 foreach (PathD h in holePaths)
                 {
                     subject.Add(ConvertPathDToPath64(h));

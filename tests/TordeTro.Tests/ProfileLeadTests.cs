@@ -43,10 +43,12 @@ namespace TordeTro.Tests
             Assert.Contains("Both input curves must be linear.", Messages(single, GH_RuntimeMessageLevel.Error));
         }
 
-        [Fact]
-        public void SingleDogBoneRunsTheReliefThroughTheCorner()
+        [Theory]
+        [InlineData("line:0,0,0;0,20,0")]
+        [InlineData("line:0,20,0;0,0,0")] // drawn toward the corner
+        public void SingleDogBoneRunsTheReliefThroughTheCorner(string b)
         {
-            var bone = Run(C("Single Dog Bone", "A=line:0,0,0;20,0,0", "B=line:0,0,0;0,20,0", "D=6")).Placed[0];
+            var bone = Run(C("Single Dog Bone", "A=line:0,0,0;20,0,0", "B=" + b, "D=6")).Placed[0];
             var curve = Value<Curve>(bone, "DB");
             double r = 3.0005, leg = r * Math.Sqrt(2);
             Assert.Equal(Math.PI * r + 2 * (20 - leg), curve.GetLength(), 2);
@@ -79,6 +81,7 @@ namespace TordeTro.Tests
             var circle = Run(C("Corner Loop", "C=" + Rectangle, "R=2", "menu=Radius Loop Type>Full Circle")).Placed[0];
             double a = Length(plain, "O"), f = Length(fillet, "O"), c = Length(circle, "O");
             Assert.True(a > 128 && a < 140); // 120 of edges, 8 of extensions, 4 arcs
+            Assert.Equal(120 + 4 * (2 + 2 + 1.5 * Math.PI * 2), f, 1); // past each corner by R, three quarters round, back by R
             Assert.Equal(4 * 2 * Math.PI * 2, c - f, 1); // four full circles of radius 2 more
             var sharp = Run(C("Corner Loop", "C=" + Rectangle, "T=95")).Placed[0];
             Assert.Equal(120, Length(sharp, "O"), 6); // right angles under the tolerance stay sharp
@@ -127,11 +130,15 @@ namespace TordeTro.Tests
         [Fact]
         public void EngravingStyleAndSmallCapsComeFromTheirOwnInputs()
         {
-            double Width(params string[] extra) =>
-                All<Curve>(Run(C(new[] { "EngravingToolpath", "T=Ox", "S=" + Box, "FS=20", "ED=1" }.Concat(extra).ToArray())).Placed[0], "ETP")
-                    .Select(c => c.GetBoundingBox(true)).Aggregate((a, b) => BoundingBox.Union(a, b)).Max.Y;
+            BoundingBox Bounds(string text, params string[] extra) =>
+                All<Curve>(Run(C(new[] { "EngravingToolpath", "T=" + text, "S=" + Box, "FS=20", "ED=1" }.Concat(extra).ToArray())).Placed[0], "ETP")
+                    .Select(c => c.GetBoundingBox(true)).Aggregate((a, b) => BoundingBox.Union(a, b));
+            double Width(params string[] extra) => Bounds("Ox", extra).Diagonal.X;
             double regular = Width();
-            Assert.True(Width("SCS=50") < regular + 1e-6);
+            Assert.True(regular > Bounds("O").Diagonal.X + 5); // the x goes after the O, not inside it
+            Assert.True(Width("SCS=50") < regular - 1);        // a half-size capital X
+            Assert.True(Width("ST=1") > regular + 1);          // bold
+            Assert.True(Bounds("Ox", "A=2").Max.X < 0);        // right-aligned on the offset point
             var missing = Run(C("EngravingToolpath", "T= ", "S=" + Box)).Placed[0];
             Assert.Contains("Text input is missing or invalid.", Messages(missing, GH_RuntimeMessageLevel.Error));
         }

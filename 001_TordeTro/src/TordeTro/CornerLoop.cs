@@ -504,10 +504,12 @@ namespace TordeTro
                 return false;
             }
 
-            // Both directions between the tangent points are tried, and the one whose end tangents
-            // best follow the incoming and outgoing edges wins.
-            Arc option1 = new Arc(circle, new Interval(tA, tB));
-            Arc option2 = new Arc(circle, new Interval(tB, tA));
+            // Both directions between the tangent points are tried, each through its own midpoint
+            // on the circle, and the one whose end tangents best follow the incoming and outgoing
+            // edges wins.
+            double tMid = (tA + tB) / 2.0;
+            Arc option1 = new Arc(start, circle.PointAt(tMid), end);
+            Arc option2 = new Arc(start, circle.PointAt(tMid + Math.PI), end);
 
             if (!option1.IsValid && !option2.IsValid)
             {
@@ -528,7 +530,7 @@ namespace TordeTro
 
             double score1 = ArcTangentMismatchScore(option1, desiredStartTangent, desiredEndTangent);
             double score2 = ArcTangentMismatchScore(option2, desiredStartTangent, desiredEndTangent);
-            // On equal scores the first option, from tA to tB, is kept.
+            // On equal scores the first option, through the midpoint of tA and tB, is kept.
             arc = score1 <= score2 ? option1 : option2;
             return true;
         }

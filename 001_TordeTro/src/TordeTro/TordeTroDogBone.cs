@@ -171,9 +171,9 @@ namespace TordeTro
                 return;
             }
 
-            // Choose the relevant parts of the split lines
-            Curve aOut = ChooseRelevantSegment(lineAs, dogBone.PointAtStart);
-            Curve bOut = ChooseRelevantSegment(lineBs, dogBone.PointAtEnd);
+            // Choose the relevant parts of the split lines, the ones away from the corner
+            Curve aOut = ChooseRelevantSegment(lineAs, lineA.From);
+            Curve bOut = ChooseRelevantSegment(lineBs, lineA.From);
 
             if (aOut == null || bOut == null)
             {
@@ -410,19 +410,19 @@ namespace TordeTro
         }
 
 
-        // Function to choose the relevant segment from split curves based on proximity to a specific point
-        private Curve ChooseRelevantSegment(Curve[] segments, Point3d nearPoint)
+        // Function to choose the split piece lying away from the corner, whichever way its line runs
+        private Curve ChooseRelevantSegment(Curve[] segments, Point3d corner)
         {
             // Returns null only when the array is empty.
             Curve relevantSegment = null;
-            double minDistance = double.MaxValue;
+            double maxDistance = -1.0;
 
             foreach (var segment in segments)
             {
-                double distance = segment.PointAtStart.DistanceTo(nearPoint);
-                if (distance < minDistance)
+                double distance = segment.PointAtNormalizedLength(0.5).DistanceTo(corner);
+                if (distance > maxDistance)
                 {
-                    minDistance = distance;
+                    maxDistance = distance;
                     relevantSegment = segment;
                 }
             }
