@@ -81,6 +81,7 @@ namespace TordeTro.Tests
         {
             var grain = Run(C("Noise Grain Milling", Region)).Placed[0];
             var paths = All<Curve>(grain, "P");
+            Assert.NotEmpty(paths);
             Assert.Equal(All<Point3d>(grain, "S").Count, paths.Count);
             Assert.Contains($"Accepted Seeds: {paths.Count}", Text(grain, "Sum"));
             Assert.True(AllAtZ(paths, -0.5));
@@ -89,11 +90,18 @@ namespace TordeTro.Tests
         [Fact]
         public void FieldLinesLieAtCutZOrOnTheTargetSurface()
         {
-            var flat = Run(C("Field Line Milling", Region, "A=20,10,0")).Placed[0];
-            Assert.True(AllAtZ(All<Curve>(flat, "P"), -0.5));
+            var flat = All<Curve>(Run(C("Field Line Milling", Region, "A=20,10,0")).Placed[0], "P");
+            Assert.NotEmpty(flat);
+            Assert.True(AllAtZ(flat, -0.5));
+            // With no attractor every seed's line runs once across the region, open and 40 long,
+            // the seeds on the far edge too: 9 x 5 seeds at the default spacing of 5.
+            var straight = All<Curve>(Run(C("Field Line Milling", Region)).Placed[0], "P");
+            Assert.Equal(45, straight.Count);
+            Assert.All(straight, p => { Assert.False(p.IsClosed); Assert.Equal(40, p.GetLength(), 6); });
 
             var draped = Run(C("Field Line Milling", Region, "Srf=box:-5,-5,-10,45,25,2", "Off=1", "Max=10")).Placed[0];
             var paths = All<Curve>(draped, "P");
+            Assert.NotEmpty(paths);
             Assert.True(AllAtZ(paths, 3)); // top face at 2, offset 1 along its normal
             Assert.All(paths, p => Assert.True((bool)p.UserDictionary["SurfaceProjected"]));
             Assert.Contains("Surface Projection: True", Text(draped, "Sum"));

@@ -291,9 +291,9 @@ namespace TordeTro.Components
         {
             var path = new List<Point3d> { seed };
             var current = seed;
-            // Smoothing starts from the unsigned base direction, so the first backward step is
-            // pulled toward the forward base direction by inertia.
-            var previous = BaseDirection(baseAngle);
+            // Smoothing starts from the base direction signed like the field, so the backward
+            // trace starts backward.
+            var previous = BaseDirection(baseAngle) * directionSign;
             for (int i = 0; i < maxSteps; i++)
             {
                 var field = EvaluateField(current, attractors, repellors, baseAngle, influenceRadius,
