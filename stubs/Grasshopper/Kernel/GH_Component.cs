@@ -68,10 +68,14 @@ namespace Grasshopper.Kernel
         {
             ClearRuntimeMessages();
             foreach (var p in Params.Output) p.ClearData();
-            foreach (var p in Params.Input) { ((GH_ActiveObject)p).ClearRuntimeMessages(); p.CollectData(); }
-            // An input's conversion errors show on its component, as the host shows them.
             foreach (var p in Params.Input)
-                foreach (var m in ((GH_ActiveObject)p).RuntimeMessages(GH_RuntimeMessageLevel.Error)) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, m);
+            {
+                var param = (GH_ActiveObject)p;
+                param.ClearRuntimeMessages();
+                p.CollectData();
+                // An input's conversion errors show on its component, as the host shows them.
+                foreach (var m in param.RuntimeMessages(GH_RuntimeMessageLevel.Error)) AddRuntimeMessage(GH_RuntimeMessageLevel.Error, m);
+            }
             Expired = false;
 
             bool missing = false;

@@ -118,9 +118,11 @@ namespace Grasshopper.Kernel
             if (goo == null || goo is T) return goo as T;
             var t = InstantiateT();
             if (t.CastFrom(goo) || t.CastFrom(goo.ScriptVariable())) return t;
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Data conversion failed from {goo.TypeName} to {t.TypeName}");
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, ConversionFailed(goo.TypeName));
             return null;
         }
+
+        protected string ConversionFailed(string from) => $"Data conversion failed from {from} to {InstantiateT().TypeName}";
 
         /// <summary>Turns a value a component sets into this parameter's goo.</summary>
         protected virtual T ConvertOutput(object value)
@@ -163,7 +165,7 @@ namespace Grasshopper.Kernel
             foreach (var v in values)
             {
                 try { m_persistent.Append(ConvertOutput(v)); }
-                catch (InvalidCastException) { m_conversionError = $"Data conversion failed from {GH_Convert.ToGoo(v)?.TypeName ?? v.GetType().Name} to {InstantiateT().TypeName}"; }
+                catch (InvalidCastException) { m_conversionError = ConversionFailed(GH_Convert.ToGoo(v)?.TypeName ?? v.GetType().Name); }
             }
         }
 
@@ -187,22 +189,14 @@ namespace Grasshopper.Kernel
             Menu_AppendItem(menu, "Set one " + type, (s, e) =>
             {
                 T value = null;
-                if (Prompt_Singular(ref value) == GH_GetterResult.success) SetPromptedData(new List<T> { value });
+                if (Prompt_Singular(ref value) == GH_GetterResult.success) { SetPersistentData(value); ExpireSolution(true); }
             });
             Menu_AppendItem(menu, "Set Multiple " + type + "s", (s, e) =>
             {
                 var values = new List<T>();
-                if (Prompt_Plural(ref values) == GH_GetterResult.success) SetPromptedData(values);
+                if (Prompt_Plural(ref values) == GH_GetterResult.success) { SetPersistentData(values.ToArray()); ExpireSolution(true); }
             });
             return true;
-        }
-
-        private void SetPromptedData(List<T> values)
-        {
-            m_persistent.Clear();
-            m_conversionError = null;
-            m_persistent.AppendRange(values, new GH_Path(0));
-            ExpireSolution(true);
         }
     }
 }
