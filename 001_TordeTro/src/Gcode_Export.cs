@@ -328,14 +328,28 @@ namespace TordeTro
         private RectangleF _buttonBounds;
         private bool _wasClicked = false;
 
+        private readonly Func<bool> _savedRecently;
+        private readonly Action _triggerSave;
+
         public ExportGCodeAttributes(ExportGCode owner)
-            : base(owner)
+            : this(owner, () => owner.SavedRecently, owner.TriggerSave)
         {
         }
 
         /// <summary>
-        /// Hides the base property with a typed one. The constructor only accepts ExportGCode, so
-        /// this is not null.
+        /// The same Save button under another exporter, read and answered through its own saved
+        /// flag and save call.
+        /// </summary>
+        protected ExportGCodeAttributes(GH_Component owner, Func<bool> savedRecently, Action triggerSave)
+            : base(owner)
+        {
+            _savedRecently = savedRecently;
+            _triggerSave = triggerSave;
+        }
+
+        /// <summary>
+        /// Hides the base property with a typed one. The public constructor only accepts
+        /// ExportGCode; under another exporter this is null.
         /// </summary>
         public new ExportGCode Owner => base.Owner as ExportGCode;
 
@@ -376,7 +390,7 @@ namespace TordeTro
                 Color border = Color.FromArgb(255, 255, 105, 180);
 
                 // After a successful save, the button is colored green.
-                if (Owner.SavedRecently)
+                if (_savedRecently())
                 {
                     fill = Color.FromArgb(200, 200, 255, 200);
                     border = Color.DarkGreen;
@@ -428,7 +442,7 @@ namespace TordeTro
                     new Action(() =>
                     {
                         // Write the cached G-code to disk.
-                        Owner.TriggerSave();
+                        _triggerSave();
 
                         // Cleared only after TriggerSave has run, so the pressed shade lasts
                         // through the queued save.
