@@ -65,6 +65,12 @@ namespace TordeTro
                 return;
             }
 
+            if (stepDown <= 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Step Down must be greater than 0");
+                return;
+            }
+
             // Generate Contours
             List<Curve> contours = GenerateContours(brep, toolDiameter, stepDown);
 
@@ -141,7 +147,7 @@ namespace TordeTro
                         // Check the primary offset curve (the one returned with the lowest index)
                         Curve primaryOffsetCurve = offsetResult[0];
 
-                        // Compare the lengths: valid offsets must be shorter than the original curve length (with tolerance)
+                        // Compare the lengths: valid offsets must be shorter than the original curve length
                         if (IsCurveShorter(primaryOffsetCurve, curve))
                         {
                             offsetCurves.Add(primaryOffsetCurve);
@@ -182,18 +188,15 @@ namespace TordeTro
             return allToolpaths;
         }
 
-        // Helper method to determine if the new offset curve is shorter than the original curve with a 1% tolerance
+        // Helper method to determine if the new offset curve is strictly shorter than the original curve
         private bool IsCurveShorter(Curve newCurve, Curve originalCurve)
         {
             // Lengths only are compared; orientation and position play no part in the test.
             double newLength = newCurve.GetLength();
             double originalLength = originalCurve.GetLength();
 
-            // Define a 1% tolerance for the length comparison
-            double tolerance = 0.01 * originalLength; // 1% of the original curve's length
-
-            // Return true if the new curve is shorter than the original (with tolerance)
-            return newLength < originalLength + tolerance;
+            // Return true if the new curve is shorter than the original
+            return newLength < originalLength;
         }
 
 
