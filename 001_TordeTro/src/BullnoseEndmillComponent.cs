@@ -70,15 +70,17 @@ namespace TordeTro
             double sweepAngle = 1.5708;
 
             Arc arc = new Arc(plane, fillet, sweepAngle);
-            NurbsCurve bullnose = arc.ToNurbsCurve();
+            NurbsCurve bullnose = fillet > 0 ? arc.ToNurbsCurve() : null;
+            Point3d arcStart = bullnose != null ? bullnose.PointAtStart : pointC;
+            Point3d arcEnd = bullnose != null ? bullnose.PointAtEnd : pointC;
 
             // The bottom flat runs from the arc end at (0, radius-fillet, 0) to the axis; with
             // fillet equal to the radius this line shrinks to a point.
-            Line line1 = new Line(bullnose.PointAtEnd, pointA);
+            Line line1 = new Line(arcEnd, pointA);
             Line line3 = new Line(pointD, pointB);
 
             Curve curve1 = line1.ToNurbsCurve();
-            Line line2 = new Line(pointB, bullnose.PointAtStart);
+            Line line2 = new Line(pointB, arcStart);
             Curve curve2 = line2.ToNurbsCurve();
             Curve curve3 = line3.ToNurbsCurve();
 
@@ -88,7 +90,13 @@ namespace TordeTro
             Curve[] combinedCrvs = { curve3, curve2, bullnose, curve1 };
             // Uses the active document tolerance, so the result depends on which Rhino document is
             // open; an empty join leaves profile null.
-            Curve profile = Curve.JoinCurves(combinedCrvs, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance).FirstOrDefault();
+            double tol = Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
+            Curve profile = Curve.JoinCurves(combinedCrvs.Where(c => c != null && c.IsValid && c.GetLength() > tol), tol).FirstOrDefault();
+            if (profile == null)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Could not build the endmill profile.");
+                return;
+            }
 
             Line axis = new Line(new Point3d(0, 0, 0), new Point3d(0, 0, 1));
             // Revolving the open half profile about Z closes the solid, because both ends of the
