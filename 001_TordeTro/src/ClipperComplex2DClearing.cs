@@ -73,10 +73,14 @@ namespace TordeTro
 			List<PathD> holes = holeCurves.Select(curve => ConvertCurveToPathD(curve, scaleFactor)).Where(p => p != null).ToList();
 
 			Paths64 allPaths = new Paths64();
-			allPaths.Add(ConvertPathDToPath64(boundary));
+			Path64 boundary64 = ConvertPathDToPath64(boundary);
+			if (!Clipper.IsPositive(boundary64)) boundary64.Reverse();
+			allPaths.Add(boundary64);
 			foreach (var hole in holes)
 			{
-				allPaths.Add(ConvertPathDToPath64(hole));
+				Path64 hole64 = ConvertPathDToPath64(hole);
+				if (Clipper.IsPositive(hole64)) hole64.Reverse();
+				allPaths.Add(hole64);
 			}
 
 			// Arguments are miter limit 2.0, arc tolerance 0 (library default), and no orientation
