@@ -177,7 +177,7 @@ namespace TordeTro
         }
 
         /// <summary>
-        /// Check for collision between two Breps using a bounding box check followed by a Brep/Brep intersection.
+        /// Check for collision between two Breps using a bounding box check followed by a Brep/Brep intersection and a containment test.
         /// </summary>
         private bool CheckForCollision(Brep brep1, Brep brep2, double tolerance)
         {
@@ -189,8 +189,9 @@ namespace TordeTro
                 return false;
 
             // Then do the precise intersection check using BrepBrep
-            return Intersection.BrepBrep(brep1, brep2, tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints) &&
-                   (intersectionCurves.Length > 0 || intersectionPoints.Length > 0);
+            return (Intersection.BrepBrep(brep1, brep2, tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints) &&
+                   (intersectionCurves.Length > 0 || intersectionPoints.Length > 0)) ||
+                   brep2.IsPointInside(brep1.ClosestPoint(bbox1.Center), tolerance, false);
         }
 
         /// <summary>
