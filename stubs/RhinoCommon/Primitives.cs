@@ -356,6 +356,14 @@ namespace Rhino.Collections
             value = b;
             return true;
         }
+        /// <summary>True when the key holds an int.</summary>
+        public bool TryGetInteger(string key, out int value)
+        {
+            value = 0;
+            if (key == null || !_items.TryGetValue(key, out object o) || !(o is int i)) return false;
+            value = i;
+            return true;
+        }
         public bool Remove(string key) => _items.Remove(key);
         public void Clear() => _items.Clear();
 

@@ -156,8 +156,9 @@ influences.Add(influenceValue);
 }
 }
 var ordered = OrderNearest(results, out var links);
+var orderedInfluences = ordered.Select(c => c.UserDictionary.TryGetInteger("MarkIndex", out var index) && index >= 0 && index < influences.Count ? influences[index] : 0.0).ToList();
 DA.SetDataList(0, ordered);
-DA.SetDataList(1, influences);
+DA.SetDataList(1, orderedInfluences);
 DA.SetDataList(2, links);
 DA.SetData(3, $"Input Regions: {regions.Count}\nSkipped Regions: {skipped}\nAttractors: {attractors.Count}\nRepellors: {repellors.Count}\nCandidate Rows: {rows}\nClipped Runs: {clippedCandidates}\nCandidate Strokes: {candidates}\nRejected By Density: {rejected}\nOutput Strokes: {ordered.Count}\nStream Tool Diameter: {(toolDiameter > 0.0 ? toolDiameter.ToString("0.###") : "Unset")}\nSpacing: {spacing:0.###}\nStroke Length: {length:0.###}\nInfluence Radius: {influence:0.###}\nCut Z: {cutZ:0.###}");
 if (ordered.Count == 0) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Attractor Hatch Milling generated no strokes. Check regions, spacing, density, and influence settings.");

@@ -142,11 +142,11 @@ namespace TordeTro.Components
                 }
             }
 
-            // Scores stay in generation order, but the paths are reordered and may be reversed
-            // here, so score index i need not match output path i.
+            // The paths are reordered and may be reversed here, so each score is looked up by the
+            // MarkIndex stored on its path to keep score index i matching output path i.
             var ordered = OrderNearest(paths, out var links);
             DA.SetDataList(0, ordered);
-            DA.SetDataList(1, scores);
+            DA.SetDataList(1, ordered.ConvertAll(c => c.UserDictionary.TryGetInteger("MarkIndex", out var index) && index >= 0 && index < scores.Count ? scores[index] : 0.0));
             DA.SetDataList(2, links);
             DA.SetData(3,
                 $"Faces: {surface.Faces.Count}\n" +
