@@ -166,12 +166,12 @@ namespace TordeTro.Components
                 mesh.Vertices.Add(b - halfSide + heightVec);
 
                 // Faces in order: start cap, end cap, bottom, side, top, other side.
-                mesh.Faces.AddFace(basePoint + 0, basePoint + 1, basePoint + 2, basePoint + 3);
-                mesh.Faces.AddFace(basePoint + 4, basePoint + 7, basePoint + 6, basePoint + 5);
-                mesh.Faces.AddFace(basePoint + 0, basePoint + 4, basePoint + 5, basePoint + 1);
-                mesh.Faces.AddFace(basePoint + 1, basePoint + 5, basePoint + 6, basePoint + 2);
-                mesh.Faces.AddFace(basePoint + 2, basePoint + 6, basePoint + 7, basePoint + 3);
-                mesh.Faces.AddFace(basePoint + 3, basePoint + 7, basePoint + 4, basePoint + 0);
+                mesh.Faces.AddFace(basePoint + 0, basePoint + 3, basePoint + 2, basePoint + 1);
+                mesh.Faces.AddFace(basePoint + 4, basePoint + 5, basePoint + 6, basePoint + 7);
+                mesh.Faces.AddFace(basePoint + 0, basePoint + 1, basePoint + 5, basePoint + 4);
+                mesh.Faces.AddFace(basePoint + 1, basePoint + 2, basePoint + 6, basePoint + 5);
+                mesh.Faces.AddFace(basePoint + 2, basePoint + 3, basePoint + 7, basePoint + 6);
+                mesh.Faces.AddFace(basePoint + 3, basePoint + 0, basePoint + 4, basePoint + 7);
                 segmentCount++;
             }
 
