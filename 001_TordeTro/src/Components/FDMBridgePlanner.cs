@@ -76,9 +76,12 @@ namespace TordeTro.Components
             // to X so the unitize below never divides by zero.
             if (!dir.IsValid || dir.Length < 1e-9) dir = Vector3d.XAxis;
             dir.Unitize();
-            // Spacing is floored at a tiny positive value so the line count division stays finite
-            // and the line offsets keep moving forward.
-            spacing = Math.Max(1e-6, spacing);
+            // A spacing that is not positive would give no finite line count.
+            if (!(spacing > 0))
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Spacing must be greater than zero.");
+                return;
+            }
 
             // Build two-perpendicular basis in plane: n = dir (to travel), t = perpendicular
             Vector2d n2 = new Vector2d(dir.X, dir.Y);
