@@ -143,9 +143,9 @@ namespace TordeTro.Components
                     Sample b = samples[j];
                     // Self-overlap within one path is never reported.
                     if (a.PathIndex == b.PathIndex) continue;
-                    // The effective Z window is the larger of the Z tolerance and the thinner bead
-                    // height, so stacked layers exactly one layer height apart are still compared.
-                    if ((a.Point.Z - b.Point.Z) is var dz && Math.Abs(dz) > Math.Max(zTolerance, Math.Min(a.Height, b.Height))) continue;
+                    // The effective Z window is the Z tolerance, so stacked layers further apart
+                    // than that are treated as different layers and are not compared.
+                    if ((a.Point.Z - b.Point.Z) is var dz && Math.Abs(dz) > zTolerance) continue;
                     // Requires a non-blank group, so ungrouped paths are never exempted.
                     // Neighbouring indices within one group are treated as intended contact.
                     if (ignoreAdjacent && !string.IsNullOrWhiteSpace(a.Group) && a.Group == b.Group && Math.Abs(a.PathIndex - b.PathIndex) <= 1) continue;
