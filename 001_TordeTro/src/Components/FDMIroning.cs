@@ -52,7 +52,7 @@ namespace TordeTro.Components
 				// the full region is ironed.
 				if (overlap > tol)
 				{
-					var inner = rgn.Offset(Plane.WorldXY, -overlap, tol, CurveOffsetCornerStyle.Sharp);
+					var inner = rgn.Offset(Plane.WorldXY, rgn.ClosedCurveOrientation(Vector3d.ZAxis) == CurveOrientation.Clockwise ? overlap : -overlap, tol, CurveOffsetCornerStyle.Sharp);
 					if (inner != null && inner.Length > 0) clip = PickLargest(inner);
 				}
 				var bb = clip.GetBoundingBox(true);
