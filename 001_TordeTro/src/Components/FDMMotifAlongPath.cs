@@ -72,6 +72,7 @@ namespace TordeTro.Components
                 // exceeds 1e-6; in the example the tail of 2 adds a fourth at 12. Closed guides
                 // skip this because their end coincides with the start.
                 if (includeEnd && !guide.IsClosed && length - (count - 1) * spacing > 1e-6) count++;
+                if (guide.IsClosed && count > 1 && length - (count - 1) * spacing <= 1e-6) count--;
                 for (int i = 0; i < count; i++)
                 {
                     // The clamp keeps the extra end placement exactly at the guide length.
