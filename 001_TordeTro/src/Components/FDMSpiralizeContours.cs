@@ -91,8 +91,11 @@ namespace TordeTro.Components
             for (int k = 0; k < loops.Count; k++)
             {
                 Curve loop = loops[k];
-                double z0 = loop.PointAtStart.Z;
-                // Each loop rises linearly from its own start Z to the next loop's start Z. The
+                // With a positive rise, loops stack from the bottom loop's Z so the path stays continuous.
+                double z0 = riseOverride > 0
+                    ? loops[0].PointAtStart.Z + k * riseOverride
+                    : loop.PointAtStart.Z;
+                // Each loop rises linearly from its start Z to the next loop's start Z. The
                 // last loop uses the forced rise, so with rise 0 it stays flat.
                 double z1 = k + 1 < loops.Count
                     ? loops[k + 1].PointAtStart.Z
