@@ -248,9 +248,9 @@ namespace TordeTro.Components
             // The offset grows with the pass index: with O = 0.5, passes 1 and 2 are offset 0.5
             // and 1.0 from the original, not from each other.
             double signedOffset = passOffset * passIndex;
-            // If no offset can be found, the pass falls back to the unchanged curve and is not
-            // counted as failed.
-            return OffsetClosedCurve(baseCurve, signedOffset, tolerance) ?? baseCurve.DuplicateCurve();
+            // If no offset can be found at all, the pass falls back to the unchanged curve and is
+            // not counted as failed; an offset only to the wrong side is a failed pass.
+            return OffsetClosedCurve(baseCurve, signedOffset, tolerance);
         }
 
         private static Curve OffsetClosedCurve(Curve curve, double signedOffset, double tolerance)
@@ -267,10 +267,10 @@ namespace TordeTro.Components
             AppendOffsets(candidates, curve.Offset(Plane.WorldXY, -absOffset, tolerance, CurveOffsetCornerStyle.Sharp));
 
             if (candidates.Count == 0)
-                return null;
+                return curve.DuplicateCurve();
 
             Curve bestClosed = null;
-            double bestSignedAreaDelta = double.NegativeInfinity;
+            double bestSignedAreaDelta = 0.0;
             bool positive = signedOffset > 0.0;
 
             foreach (var candidate in candidates)
@@ -292,6 +292,9 @@ namespace TordeTro.Components
 
             if (bestClosed != null)
                 return bestClosed;
+
+            if (candidates.Any(candidate => candidate.IsClosed))
+                return null;
 
             // When no closed candidate exists, the longest open piece is returned, so a pass can
             // become an open curve even though its base was closed.
