@@ -174,7 +174,7 @@ namespace TordeTro.Components
             // Pixels are decoded into a fixed BGRA, premultiplied format so GetPixel reads
             // consistent channels whatever the source encoding.
             var bitmap = new SKBitmap(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Premul);
-            codec.GetPixels(bitmap.Info, bitmap.GetPixels());
+            if (codec.GetPixels(bitmap.Info, bitmap.GetPixels()) != SKCodecResult.Success) return null;
             return bitmap;
         }
 

@@ -319,7 +319,8 @@ namespace TordeTro.Components
             // Decoding into a fixed RGBA8888 layout means GetPixel sees one known format whatever
             // the file's own encoding.
             var bitmap = new SKBitmap(codec.Info.Width, codec.Info.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
-            codec.GetPixels(bitmap.Info, bitmap.GetPixels());
+            if (codec.GetPixels(bitmap.Info, bitmap.GetPixels()) != SKCodecResult.Success)
+                return null;
             return bitmap;
         }
 

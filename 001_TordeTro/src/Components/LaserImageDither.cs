@@ -71,7 +71,12 @@ namespace TordeTro.Components
                 // The decode target is fixed to Rgba8888 premultiplied whatever the source format
                 // is. Luminance reads its channels from this bitmap.
                 bmp = new SkiaSharp.SKBitmap(info.Width, info.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
-                codec.GetPixels(bmp.Info, bmp.GetPixels());
+                var decodeResult = codec.GetPixels(bmp.Info, bmp.GetPixels());
+                if (decodeResult != SKCodecResult.Success)
+                {
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Failed to load image: {decodeResult}");
+                    return;
+                }
             }
             catch (Exception ex)
             {
