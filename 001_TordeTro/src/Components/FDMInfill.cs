@@ -63,7 +63,7 @@ namespace TordeTro.Components
 				// then uses an unmodified copy of the boundary.
 				if (overlap > tol)
 				{
-					var inner = rgn.Offset(plane, -overlap, tol, CurveOffsetCornerStyle.Sharp);
+					var inner = rgn.Offset(plane, rgn.ClosedCurveOrientation(plane.ZAxis) == CurveOrientation.Clockwise ? overlap : -overlap, tol, CurveOffsetCornerStyle.Sharp);
 					// An offset can split into several loops or fail; only the longest loop is
 					// filled, and on failure the original outline is kept.
 					if (inner != null && inner.Length > 0) clipRegion = PickLargest(inner);

@@ -59,11 +59,11 @@ namespace TordeTro.Components
                 var cur = b.DuplicateCurve();
                 for (int i = 0; i < count; i++)
                 {
-                    // Offsets are in the world XY plane, so boundaries are assumed planar in XY. A
-                    // negative distance is taken as inward here, but this depends on the curve's
-                    // orientation. The loop stops early once an offset fails, for example when the
-                    // region has collapsed.
-                    var offsets = cur.Offset(plane, -lineWidth, tol, CurveOffsetCornerStyle.Round);
+                    // Offsets are in the world XY plane, so boundaries are assumed planar in XY.
+                    // The sign follows the curve's orientation so the offset moves inward. The loop
+                    // stops early once an offset fails, for example when the region has collapsed.
+                    double insetDistance = cur.ClosedCurveOrientation(plane.ZAxis) == CurveOrientation.Clockwise ? lineWidth : -lineWidth;
+                    var offsets = cur.Offset(plane, insetDistance, tol, CurveOffsetCornerStyle.Round);
                     if (offsets == null || offsets.Length == 0) break;
 
                     // Take the largest offset curve

@@ -92,7 +92,8 @@ namespace TordeTro.Components
                 // acts as no inset, not an outset.
                 if (inset > tol)
                 {
-                    var offsetCurves = sourceRegion.Offset(Plane.WorldXY, -inset, tol, CurveOffsetCornerStyle.Sharp);
+                    double insetDistance = sourceRegion.ClosedCurveOrientation(Plane.WorldXY) == CurveOrientation.Clockwise ? inset : -inset;
+                    var offsetCurves = sourceRegion.Offset(Plane.WorldXY, insetDistance, tol, CurveOffsetCornerStyle.Sharp);
                     // If the inset gives no curves, the region is hatched uninset and counted as a
                     // fallback, not skipped.
                     if (offsetCurves is null || offsetCurves.Length == 0)

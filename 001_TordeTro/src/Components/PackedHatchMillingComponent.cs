@@ -135,10 +135,10 @@ namespace TordeTro.Components
 
                 if (inset > tolerance)
                 {
-                    // The offset is taken from the source curve, not the copy. A negative distance
-                    // is meant to move it inward, though offset side depends on curve orientation
-                    // in the plane.
-                    var insetCurves = sourceRegion.Offset(plane, -inset, tolerance, CurveOffsetCornerStyle.Sharp);
+                    // The offset is taken from the source curve, not the copy. The sign follows
+                    // the curve's orientation in the plane so the offset moves inward.
+                    double insetDistance = sourceRegion.ClosedCurveOrientation(plane.ZAxis) == CurveOrientation.Clockwise ? inset : -inset;
+                    var insetCurves = sourceRegion.Offset(plane, insetDistance, tolerance, CurveOffsetCornerStyle.Sharp);
                     if (insetCurves != null && insetCurves.Length > 0)
                     {
                         // An offset can split into several loops; only the longest is filled and

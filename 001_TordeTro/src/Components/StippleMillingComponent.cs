@@ -119,9 +119,10 @@ namespace TordeTro.Components
                 // Optional inset. If inset collapses geometry, fall back to the original region.
                 if (inset > tol)
                 {
-                    // A negative distance is meant to offset inward; if it yields nothing, the
-                    // uninset region is used and counted as a fallback.
-                    var insetted = closed.Offset(plane, -inset, tol, CurveOffsetCornerStyle.Sharp);
+                    // The sign follows the curve's orientation so the offset moves inward; if it
+                    // yields nothing, the uninset region is used and counted as a fallback.
+                    double insetDistance = closed.ClosedCurveOrientation(plane.ZAxis) == CurveOrientation.Clockwise ? inset : -inset;
+                    var insetted = closed.Offset(plane, insetDistance, tol, CurveOffsetCornerStyle.Sharp);
                     if (insetted != null && insetted.Length > 0)
                     {
                         // When the offset splits the region, only the longest piece is filled.
