@@ -289,10 +289,9 @@ namespace TordeTro.Components
             // An invalid current point scores every curve as zero, so the first remaining curve
             // wins.
             if (!currentPoint.IsValid) return 0.0;
-            // ClosestPoint with a maximum distance fails when the curve is farther than the
-            // tolerance, so a far closed curve is scored by its start and end points instead of
-            // its nearest point.
-            if (curve.IsClosed && curve.ClosestPoint(currentPoint, out double t, tolerance))
+            // ClosestPoint is searched without a maximum distance, so a far closed curve is still
+            // scored by its nearest point; only a failed search falls back to its start and end.
+            if (curve.IsClosed && curve.ClosestPoint(currentPoint, out double t))
             {
                 // Closed curves are scored by their nearest point because PrepareCurve later moves
                 // the seam toward that point.

@@ -296,10 +296,9 @@ namespace TordeTro.Components
                 return 0.0;
             }
 
-            // The closest-point call with a distance limit succeeds only within tolerance. A
-            // closed loop that far from the current point counts as distance 0 to it. Farther
-            // loops, like open curves, are measured to the nearer of their two ends.
-            if (curve.IsClosed && curve.ClosestPoint(currentPoint, out double t, tolerance))
+            // ClosestPoint is searched without a maximum distance, so a far closed curve is still
+            // scored by its nearest point; only a failed search falls back to its start and end.
+            if (curve.IsClosed && curve.ClosestPoint(currentPoint, out double t))
             {
                 return currentPoint.DistanceTo(curve.PointAt(t));
             }
