@@ -1,6 +1,7 @@
 using Grasshopper.Kernel;
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -64,10 +65,10 @@ public class SetG92PositionComponent : GH_Component
             var sb = new StringBuilder();
             sb.Append("G92");
 
-            if (!double.IsNaN(x)) sb.AppendFormat(" X{0:0.###}", x);
-            if (!double.IsNaN(y)) sb.AppendFormat(" Y{0:0.###}", y);
-            if (!double.IsNaN(z)) sb.AppendFormat(" Z{0:0.###}", z);
-            if (!double.IsNaN(e)) sb.AppendFormat(" E{0:0.###}", e);
+            if (!double.IsNaN(x)) sb.AppendFormat(CultureInfo.InvariantCulture, " X{0:0.###}", x);
+            if (!double.IsNaN(y)) sb.AppendFormat(CultureInfo.InvariantCulture, " Y{0:0.###}", y);
+            if (!double.IsNaN(z)) sb.AppendFormat(CultureInfo.InvariantCulture, " Z{0:0.###}", z);
+            if (!double.IsNaN(e)) sb.AppendFormat(CultureInfo.InvariantCulture, " E{0:0.###}", e);
 
             // A length of 3 means only "G92" was written, i.e. no axis was supplied, so nothing is
             // appended.
