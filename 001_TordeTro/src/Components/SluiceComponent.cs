@@ -148,8 +148,8 @@ namespace TordeTro.Components
         }
 
         /// <summary>
-        /// Deep copy that keeps every branch path; items that are not IGH_Goo are dropped, and a
-        /// null source gives an empty tree.
+        /// Deep copy that keeps every branch path, including empty ones; null items stay in place,
+        /// and a null source gives an empty tree.
         /// </summary>
         private static GH_Structure<IGH_Goo> DuplicateTree(GH_Structure<IGH_Goo> source)
         {
@@ -160,10 +160,10 @@ namespace TordeTro.Components
             foreach (var path in source.Paths)
             {
                 var branch = source.get_Branch(path);
+                target.EnsurePath(path);
                 foreach (var item in branch)
                 {
-                    if (item is IGH_Goo goo)
-                        target.Append(goo.Duplicate(), path);
+                    target.Append(item is IGH_Goo goo ? goo.Duplicate() : null, path);
                 }
             }
 
