@@ -108,7 +108,7 @@ namespace TordeTro.Components
             {
                 // The retract comes before M0 and M6 so the spindle clears the part before
                 // stopping or swapping.
-                sb.AppendLine($"G0 Z{retractZ:0.###} ; Retract before tool change");
+                sb.AppendLine(FormattableString.Invariant($"G0 Z{retractZ:0.###} ; Retract before tool change"));
             }
 
             // Pause for manual tool change
@@ -126,7 +126,7 @@ namespace TordeTro.Components
             sb.AppendLine("M6");
             // The spindle restarts at the stream's speed after M6. The new tool's own speed is not
             // used.
-            sb.AppendLine($"S{updatedStream.SpindleSpeed:0.###} M3 ; Spindle on");
+            sb.AppendLine(FormattableString.Invariant($"S{updatedStream.SpindleSpeed:0.###} M3 ; Spindle on"));
 
             // Track in G-code log
             updatedStream.GCode.AppendLine(sb.ToString());
