@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Rhino.Geometry;
 
@@ -50,7 +51,7 @@ namespace TordeTro
                 _ => "G19 ; Select YZ Plane"
             });
             // Feed rate is written with two decimals, for example 1500 becomes F1500.00.
-            initialCommands.AppendLine($"F{this.FeedRate.ToString("F2")} ; Set feed rate");
+            initialCommands.AppendLine($"F{this.FeedRate.ToString("F2", CultureInfo.InvariantCulture)} ; Set feed rate");
 
             this.GCode.Append(initialCommands.ToString());
         }
