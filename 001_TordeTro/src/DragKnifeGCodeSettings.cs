@@ -69,7 +69,7 @@ namespace TordeTro
                 PlaneSelection.ZX => "G18 ; Select ZX Plane",
                 _ => "G19 ; Select YZ Plane"
             });
-            initialCommands.AppendLine($"F{this.FeedRate.ToString("F2")} ; Set feed rate");
+            initialCommands.AppendLine($"F{this.FeedRate.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)} ; Set feed rate");
 
             this.GCode.Append(initialCommands.ToString());
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Rhino;
 using Rhino.Geometry;
 
@@ -24,7 +25,7 @@ namespace TordeTro
 
         private void AddLinearMove(Point3d endPoint)
         {
-            gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat)} Y{endPoint.Y.ToString(NumberFormat)} Z{endPoint.Z.ToString(NumberFormat)}");
+            gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{endPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{endPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             machineSettings.CurrentPosition = endPoint;
         }
 
@@ -103,7 +104,7 @@ namespace TordeTro
             // point, which avoids zero-length G0 lines on chained paths.
             if (!currentPosition.IsValid || currentPosition.DistanceTo(rapidTarget) > tolerance)
             {
-                gcodeLines.Add($"G0 X{rapidTarget.X.ToString(NumberFormat)} Y{rapidTarget.Y.ToString(NumberFormat)} Z{rapidTarget.Z.ToString(NumberFormat)}");
+                gcodeLines.Add($"G0 X{rapidTarget.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{rapidTarget.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{rapidTarget.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                 machineSettings.CurrentPosition = rapidTarget;
             }
 
@@ -123,7 +124,7 @@ namespace TordeTro
                 return;
 
             var plungeTarget = new Point3d(currentPosition.X, currentPosition.Y, DragKnifeSettings.CutDepth);
-            gcodeLines.Add($"G1 X{plungeTarget.X.ToString(NumberFormat)} Y{plungeTarget.Y.ToString(NumberFormat)} Z{plungeTarget.Z.ToString(NumberFormat)}");
+            gcodeLines.Add($"G1 X{plungeTarget.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{plungeTarget.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{plungeTarget.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             machineSettings.CurrentPosition = plungeTarget;
         }
 
@@ -142,7 +143,7 @@ namespace TordeTro
                 return;
 
             var retractTarget = new Point3d(currentPosition.X, currentPosition.Y, machineSettings.SafeHeight);
-            gcodeLines.Add($"G0 X{retractTarget.X.ToString(NumberFormat)} Y{retractTarget.Y.ToString(NumberFormat)} Z{retractTarget.Z.ToString(NumberFormat)}");
+            gcodeLines.Add($"G0 X{retractTarget.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{retractTarget.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{retractTarget.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             machineSettings.CurrentPosition = retractTarget;
         }
 
