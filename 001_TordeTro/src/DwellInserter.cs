@@ -55,7 +55,7 @@ namespace TordeTro
             }
 
             // S is seconds with three decimals, for example 1.5 becomes G4 S1.500.
-            string dwellCommand = $"G4 S{dwellTime:F3}";
+            string dwellCommand = FormattableString.Invariant($"G4 S{dwellTime:F3}");
             gcodeStream.GCode.AppendLine($"{dwellCommand} ; Dwell for {dwellTime} seconds");
 
             DA.SetData(0, new GH_GCodeSettings(gcodeStream));
