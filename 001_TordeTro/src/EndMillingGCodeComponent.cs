@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using Grasshopper.Kernel;
+using GH_IO.Serialization;
 using System.Drawing;
 using System.IO;
 using System.Text;
@@ -15,8 +16,8 @@ namespace TordeTro
     public class EndMillingGCodeComponent : GH_Component
     {
         /// <summary>
-        /// Unlike the FDM component, these flags have no Write or Read overrides, so they return to
-        /// true when a file is reopened.
+        /// These flags are stored by the Write and Read overrides, so they keep their state when a
+        /// file is reopened.
         /// </summary>
         private bool _spindleOff = true;
         private bool _coolantOff = true;
@@ -77,7 +78,7 @@ namespace TordeTro
             if (_coolantOff) settings.GCode.AppendLine("M9 ; Coolant off");
             // F2 rounds the height to two decimals, so 12.345 is written as Z12.35 while the
             // summary shows 12.345.
-            if (_moveToSafeZ) settings.GCode.AppendLine($"G0 Z{settings.SafeHeight:F2} ; Move to safe height");
+            if (_moveToSafeZ) settings.GCode.AppendLine(FormattableString.Invariant($"G0 Z{settings.SafeHeight:F2} ; Move to safe height"));
             if (_homeAxes) settings.GCode.AppendLine("G28 ; Home all axes");
             if (_addM30) settings.GCode.AppendLine("M30 ; Program end");
 
@@ -118,6 +119,26 @@ namespace TordeTro
         private void ToggleSafeZ(object sender, EventArgs e) { _moveToSafeZ = !_moveToSafeZ; ExpireSolution(true); }
         private void ToggleHome(object sender, EventArgs e) { _homeAxes = !_homeAxes; ExpireSolution(true); }
         private void ToggleM30(object sender, EventArgs e) { _addM30 = !_addM30; ExpireSolution(true); }
+
+        public override bool Write(GH_IWriter writer)
+        {
+            writer.SetBoolean("SpindleOff", _spindleOff);
+            writer.SetBoolean("CoolantOff", _coolantOff);
+            writer.SetBoolean("MoveToSafeZ", _moveToSafeZ);
+            writer.SetBoolean("HomeAxes", _homeAxes);
+            writer.SetBoolean("AddM30", _addM30);
+            return base.Write(writer);
+        }
+
+        public override bool Read(GH_IReader reader)
+        {
+            reader.TryGetBoolean("SpindleOff", ref _spindleOff);
+            reader.TryGetBoolean("CoolantOff", ref _coolantOff);
+            reader.TryGetBoolean("MoveToSafeZ", ref _moveToSafeZ);
+            reader.TryGetBoolean("HomeAxes", ref _homeAxes);
+            reader.TryGetBoolean("AddM30", ref _addM30);
+            return base.Read(reader);
+        }
 
         /// <summary>
         /// The icon is read from an embedded resource; when the resource name does not resolve, no
