@@ -66,7 +66,7 @@ namespace TordeTro
                 // Calculate amount of filament to be extruded
                 double extrusionAmount = volumeToExtrude / filamentArea;
 
-                gcode.AppendLine($"G1 X{endPoint.X:F2} Y{endPoint.Y:F2} Z{endPoint.Z:F2} E{extrusionAmount:F3}");
+                gcode.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, "G1 X{0:F2} Y{1:F2} Z{2:F2} E{3:F3}", endPoint.X, endPoint.Y, endPoint.Z, extrusionAmount));
             }
         }
     }
