@@ -56,7 +56,7 @@ namespace TordeTro
             gcodeStreamData.FeedRate = feedRate;
             // F2 formatting fixes two decimals in the emitted word, e.g. 1200 becomes "F1200.00",
             // while the summary uses up to three decimals.
-            string feedCommand = $"F{feedRate:F2}";
+            string feedCommand = FormattableString.Invariant($"F{feedRate:F2}");
             bool gcodeReset = false;
             // A blank stream is initialized instead of receiving the F word, so nothing is
             // appended on that run even though the summary still reports the command as appended.
