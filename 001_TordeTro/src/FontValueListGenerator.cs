@@ -70,13 +70,16 @@ namespace TordeTro
             {
                 // The list goes last in the document's object order. It is offset 120 canvas units
                 // to the right of this component.
-                doc.AddObject(valueList, false, int.MaxValue);
-                var pivot = new Point3d(Attributes.Pivot.X, Attributes.Pivot.Y, 0);
-                var newLocation = pivot + new Vector3d(120, 0, 0);
-                valueList.Attributes.Pivot = new PointF((float)newLocation.X, (float)newLocation.Y);
-                // The new list has to be recomputed before its selected value flows to anything
-                // wired to it.
-                valueList.ExpireSolution(true);
+                doc.ScheduleSolution(1, d =>
+                {
+                    d.AddObject(valueList, false, int.MaxValue);
+                    var pivot = new Point3d(Attributes.Pivot.X, Attributes.Pivot.Y, 0);
+                    var newLocation = pivot + new Vector3d(120, 0, 0);
+                    valueList.Attributes.Pivot = new PointF((float)newLocation.X, (float)newLocation.Y);
+                    // The new list has to be recomputed before its selected value flows to anything
+                    // wired to it.
+                    valueList.ExpireSolution(false);
+                });
             }
         }
 
