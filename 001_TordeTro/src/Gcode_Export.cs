@@ -151,10 +151,11 @@ namespace TordeTro
                 gCodeText.EndsWith("...") ||
                 gCodeText.EndsWith("…");
 
-            // On macOS and Linux, any text over 50,000 characters is refused, whichever input type
-            // supplied it. .NET reports macOS as Unix, so both platform values are tested.
+            // On macOS and Linux, text over 50,000 characters is refused unless it came from the
+            // full G-code stream. .NET reports macOS as Unix, so both platform values are tested.
             if (
                 isUnixLike
+                && !(input is GH_GCodeSettings)
                 && (gCodeText.Length > 50_000 || looksTruncated)
             )
             {
