@@ -50,6 +50,18 @@ namespace TordeTro
 				return;
 			}
 
+			if (stepDown <= 0)
+			{
+				AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Step Down must be greater than 0");
+				return;
+			}
+
+			if (toolDiameter <= 0)
+			{
+				AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Tool Diameter must be greater than 0");
+				return;
+			}
+
 			// Generate contours by slicing the Brep
 			List<Curve> contours = GenerateContours(brep, toolDiameter, stepDown);
 
@@ -153,12 +165,9 @@ namespace TordeTro
 			double newLength = newCurve.GetLength();
 			double originalLength = originalCurve.GetLength();
 
-			// Introduce tolerance level (1% of the original curve length)
-			double tolerance = 0.01 * originalLength;
-
-			// Accepts the new curve unless it is at least 1% longer than the original, e.g. an
-			// original of 100 accepts anything under 101.
-			return newLength < originalLength + tolerance;
+			// Accepts the new curve only if it is strictly shorter than the original, e.g. an
+			// original of 100 accepts anything under 100.
+			return newLength < originalLength;
 		}
 
 		private DataTree<Curve> CreateOutputDataTree(List<List<Curve>> toolpaths)
