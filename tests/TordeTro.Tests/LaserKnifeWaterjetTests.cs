@@ -166,8 +166,8 @@ namespace TordeTro.Tests
             Assert.All(arcs, l => Assert.Equal(Math.PI / 2 * 0.3, l, 3));
             Assert.Equal(121, ((Curve)Out(path, "CP").Single().ScriptVariable()).GetLength(), 6); // 1 mm overcut
             var lines = Lines(runner.Placed[2], "GCode");
-            Assert.Contains("G1 X-0.30 Y0.00 Z0.00", lines);
-            Assert.Contains("G1 X39.70 Y0.00 Z0.00", lines);
+            Assert.Contains("G1 X0.30 Y0.00 Z0.00", lines);
+            Assert.Contains("G1 X40.30 Y0.00 Z0.00", lines);
             var validate = runner.Placed[3];
             Assert.Contains("Error: Job width 40.6 exceeds work area X 30.", Out(validate, "Issues").Select(g => g.ToString()));
             Assert.Contains("Stream Type: Drag Knife", Text(validate, "S"));

@@ -8,7 +8,7 @@ namespace TordeTro.Helpers
 {
   /// <summary>
   /// Turns curves into drag-knife paths. The blade tip trails the tool centre by the blade offset,
-  /// so each cut line is shifted back along its direction, and sharp corners get a swivel arc
+  /// so each cut line is shifted forward along its direction, and sharp corners get a swivel arc
   /// around the cut corner.
   /// </summary>
   public static class DragKnifeToolpathBuilder
@@ -302,10 +302,10 @@ namespace TordeTro.Helpers
         return cutPathCurve.DuplicateCurve();
       }
 
-      // The centre starts one offset behind the first point, so the tip lands exactly on the first
+      // The centre starts one offset ahead of the first point, so the tip lands exactly on the first
       // cut point. For example, with an offset of 0.25 heading +X from (0,0), the start is
-      // (-0.25,0).
-      startPoint = cutPathPoints[0] - (segmentVectors[0] * bladeOffset);
+      // (0.25,0).
+      startPoint = cutPathPoints[0] + (segmentVectors[0] * bladeOffset);
       var toolpath = new PolyCurve();
       Point3d currentPoint = startPoint;
 
@@ -313,7 +313,7 @@ namespace TordeTro.Helpers
       {
         Vector3d dir = segmentVectors[i];
         Point3d segmentEnd = cutPathPoints[i + 1];
-        Point3d offsetEnd = segmentEnd - (dir * bladeOffset);
+        Point3d offsetEnd = segmentEnd + (dir * bladeOffset);
 
         AppendLineIfLong(toolpath, currentPoint, offsetEnd, tolerance);
         currentPoint = offsetEnd;
@@ -325,10 +325,10 @@ namespace TordeTro.Helpers
 
         Vector3d nextDir = segmentVectors[i + 1];
         Point3d pivotPoint = segmentEnd;
-        // The next segment's centre line starts one offset behind the corner along the new
+        // The next segment's centre line starts one offset ahead of the corner along the new
         // direction. Both the end of the current line and this start lie at radius bladeOffset
         // from the corner.
-        Point3d nextLineStart = pivotPoint - (nextDir * bladeOffset);
+        Point3d nextLineStart = pivotPoint + (nextDir * bladeOffset);
         double turnAngle = Vector3d.VectorAngle(dir, nextDir);
 
         // Turns at or below the swivel threshold, and arcs that fail to build, are bridged with a
