@@ -155,12 +155,12 @@ namespace TordeTro.Helpers
         lines.Add("G92 E0 ; Reset extrusion distance");
         // Negative lengths clamp to a zero retract, and the feed rate is floored at 1. For
         // example, 3 at 3000 gives "G1 E-3 F3000".
-        lines.Add($"G1 E-{Math.Max(0.0, options.RetractLength):0.###} F{Math.Max(1.0, options.RetractFeedRate):0.##} ; Retract filament");
+        lines.Add(FormattableString.Invariant($"G1 E-{Math.Max(0.0, options.RetractLength):0.###} F{Math.Max(1.0, options.RetractFeedRate):0.##} ; Retract filament"));
       }
 
-      // SafeHeight is formatted with the current culture, unlike a fixed invariant format.
+      // SafeHeight is formatted with a fixed invariant format.
       if (options.MoveToSafeZ)
-        lines.Add($"G0 Z{settings.SafeHeight:F2} ; Move to safe height");
+        lines.Add(FormattableString.Invariant($"G0 Z{settings.SafeHeight:F2} ; Move to safe height"));
 
       if (options.HomeAxes)
         lines.Add("G28 ; Home all axes");
