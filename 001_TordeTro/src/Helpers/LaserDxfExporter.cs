@@ -51,7 +51,7 @@ namespace TordeTro.Helpers
             // Layer names are sorted case-insensitively so the summary and the export list layers
             // in the same order.
             var grouped = prepared
-                .GroupBy(curve => curve.LayerName)
+                .GroupBy(curve => curve.LayerName, StringComparer.OrdinalIgnoreCase)
                 .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
@@ -87,7 +87,7 @@ namespace TordeTro.Helpers
 
             var layerIndexMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (var group in preparation.Curves
-                .GroupBy(curve => curve.LayerName)
+                .GroupBy(curve => curve.LayerName, StringComparer.OrdinalIgnoreCase)
                 .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase))
             {
                 var first = group.First();
@@ -211,7 +211,7 @@ namespace TordeTro.Helpers
                     builder.AppendLine($"Mixed-lineweight layers: {MixedLineWeightLayerCount}");
 
                 foreach (var group in Curves
-                    .GroupBy(curve => curve.LayerName)
+                    .GroupBy(curve => curve.LayerName, StringComparer.OrdinalIgnoreCase)
                     .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase))
                 {
                     var operationLabels = group
