@@ -114,8 +114,8 @@ namespace TordeTro
 
                     // Both lines get the same feed and index, so the two carriages take the same
                     // number of steps and stay in step with each other.
-                    var lx = $"G01 X{pL.X:F2} Y{pL.Y:F2} Z{pL.Z:F2} F{feed}";
-                    var rx = $"G01 X{pR.X:F2} Y{pR.Y:F2} Z{pR.Z:F2} F{feed}";
+                    var lx = FormattableString.Invariant($"G01 X{pL.X:F2} Y{pL.Y:F2} Z{pL.Z:F2} F{feed}");
+                    var rx = FormattableString.Invariant($"G01 X{pR.X:F2} Y{pR.Y:F2} Z{pR.Z:F2} F{feed}");
 
                     gL.AppendLine(lx);
                     gR.AppendLine(rx);
