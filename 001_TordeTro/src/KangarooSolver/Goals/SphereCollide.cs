@@ -73,10 +73,18 @@ namespace KangarooSolver.Goals
 
                     if (dist < radius)
                     {
-                        // This assumes the closest point lies on a face, so that ci.Index is a
-                        // face index.
-                        BrepFace face = obs.Faces[ci.Index];
-                        Vector3d normalAtPoint = face.NormalAt(s, t);
+                        // When the closest point lies on a face, ci.Index is a face index;
+                        // otherwise the push runs along the line from the closest point.
+                        Vector3d normalAtPoint;
+                        if (ci.ComponentIndexType == ComponentIndexType.BrepFace)
+                        {
+                            BrepFace face = obs.Faces[ci.Index];
+                            normalAtPoint = face.NormalAt(s, t);
+                        }
+                        else
+                        {
+                            normalAtPoint = pos - closestPt;
+                        }
 
                         normalAtPoint.Unitize();
 
