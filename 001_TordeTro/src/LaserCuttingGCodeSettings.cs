@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using Rhino.Geometry;
 
@@ -93,7 +94,7 @@ namespace TordeTro
             sb.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : (Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane"));
             // Laser is forced off before any motion so the first rapid cannot burn.
             sb.AppendLine("M5 ; Laser off");
-            sb.AppendLine($"F{FeedRate.ToString("F2")} ; Set feed rate");
+            sb.AppendLine($"F{FeedRate.ToString("F2", CultureInfo.InvariantCulture)} ; Set feed rate");
             GCode.Append(sb.ToString());
         }
 

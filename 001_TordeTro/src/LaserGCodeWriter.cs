@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Rhino;
 using Rhino.Collections;
 using Rhino.Geometry;
@@ -20,7 +21,7 @@ namespace TordeTro
 
         public void AddLine(Point3d endPoint)
         {
-            gcodeLines.Add("G1 X" + endPoint.X.ToString(NumberFormat) + " Y" + endPoint.Y.ToString(NumberFormat));
+            gcodeLines.Add("G1 X" + endPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture) + " Y" + endPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture));
             machineSettings.CurrentPosition = endPoint;
         }
 
@@ -172,7 +173,7 @@ namespace TordeTro
             if (!_laserEnabled || double.IsNaN(_lastPower) || Math.Abs(s - _lastPower) > 1e-9)
             {
                 // Assume modal M3 until M5 is issued.
-                gcodeLines.Add("M3 S" + s.ToString(NumberFormat));
+                gcodeLines.Add("M3 S" + s.ToString(NumberFormat, CultureInfo.InvariantCulture));
                 _lastPower = s;
                 _laserEnabled = true;
             }
@@ -183,7 +184,7 @@ namespace TordeTro
             // The cached feed survives M5, so a repeated feed is never rewritten across paths.
             if (double.IsNaN(_lastFeed) || Math.Abs(feed - _lastFeed) > 1e-9)
             {
-                gcodeLines.Add("F" + feed.ToString(NumberFormat));
+                gcodeLines.Add("F" + feed.ToString(NumberFormat, CultureInfo.InvariantCulture));
                 _lastFeed = feed;
             }
         }
@@ -214,7 +215,7 @@ namespace TordeTro
             if (!currentPoint.IsValid || currentPoint.DistanceTo(startPoint) > tolerance)
             {
                 EmitLaserOff();
-                gcodeLines.Add($"G0 X{startPoint.X.ToString(NumberFormat)} Y{startPoint.Y.ToString(NumberFormat)} Z{startPoint.Z.ToString(NumberFormat)}");
+                gcodeLines.Add($"G0 X{startPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{startPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{startPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                 machineSettings.CurrentPosition = startPoint;
             }
         }
