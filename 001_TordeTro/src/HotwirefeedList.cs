@@ -56,7 +56,14 @@ namespace TordeTro
             }
             // An embedded resource that cannot be found makes LoadEmbeddedResource throw, so this
             // line is never reached in that case.
-            materialsConfig = JsonConvert.DeserializeObject<HotwireMaterialsConfig>(jsonContent);
+            try
+            {
+                materialsConfig = JsonConvert.DeserializeObject<HotwireMaterialsConfig>(jsonContent);
+            }
+            catch (JsonException)
+            {
+                materialsConfig = null;
+            }
 
             if (materialsConfig == null)
             {

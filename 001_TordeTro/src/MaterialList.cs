@@ -40,9 +40,16 @@ namespace TordeTro
                 json = LoadEmbeddedResource("TordeTro.materials.json");
             }
 
-            materialsConfig = !string.IsNullOrWhiteSpace(json)
-                ? JsonConvert.DeserializeObject<MaterialsConfig>(json)
-                : null;
+            try
+            {
+                materialsConfig = !string.IsNullOrWhiteSpace(json)
+                    ? JsonConvert.DeserializeObject<MaterialsConfig>(json)
+                    : null;
+            }
+            catch (JsonException)
+            {
+                materialsConfig = null;
+            }
 
             // Validate and populate
             if (materialsConfig == null || materialsConfig.materials == null || materialsConfig.materials.Count == 0)
