@@ -1,4 +1,5 @@
 using Rhino.Geometry;
+using System.Globalization;
 using System.Text;
 using TordeTro.Tools;
 using TordeTro.Machines;
@@ -95,10 +96,10 @@ namespace TordeTro
             setupCode.AppendLine(CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             setupCode.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : (Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane"));
             // Spindle and initial feed
-            setupCode.AppendLine($"M3 S{SpindleSpeed:0.###} ; Spindle on");
+            setupCode.AppendLine($"M3 S{SpindleSpeed.ToString("0.###", CultureInfo.InvariantCulture)} ; Spindle on");
             // Here the feed uses up to 2 decimals and drops trailing zeros, unlike the laser
             // preamble's fixed F2.
-            setupCode.AppendLine($"F{FeedRate:0.##} ; Set feed rate");
+            setupCode.AppendLine($"F{FeedRate.ToString("0.##", CultureInfo.InvariantCulture)} ; Set feed rate");
             // Coolant selection (M7 mist, M8 flood, M9 off)
             switch (CoolantState)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -39,7 +40,7 @@ namespace TordeTro
             // Stores the speed as well as emitting M3, so a later SetInitialConditions re-emits
             // the most recent speed.
             MillingSettings.SpindleSpeed = spindleSpeed;
-            gcodeLines.Add($"M3 S{spindleSpeed.ToString(NumberFormat)} ; Spindle on");
+            gcodeLines.Add($"M3 S{spindleSpeed.ToString(NumberFormat, CultureInfo.InvariantCulture)} ; Spindle on");
         }
 
         public override void SetInitialConditions(Point3d startPosition)
@@ -155,7 +156,7 @@ namespace TordeTro
                         double J = center.Y - prevPoint.Y;
                         string cmd = ccw ? "G3" : "G2";
 
-                        gcodeLines.Add($"{cmd} X{end.X.ToString(NumberFormat)} Y{end.Y.ToString(NumberFormat)} Z{prevPoint.Z.ToString(NumberFormat)} I{I.ToString(NumberFormat)} J{J.ToString(NumberFormat)}");
+                        gcodeLines.Add($"{cmd} X{end.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{end.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{prevPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)} I{I.ToString(NumberFormat, CultureInfo.InvariantCulture)} J{J.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
 
                         // Update tracking
                         lastDir = curDir;
@@ -192,7 +193,7 @@ namespace TordeTro
                 }
 
                 EmitFeedIfChanged(newFeed);
-                gcodeLines.Add($"G1 X{currentPoint.X.ToString(NumberFormat)} Y{currentPoint.Y.ToString(NumberFormat)} Z{currentPoint.Z.ToString(NumberFormat)}");
+                gcodeLines.Add($"G1 X{currentPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{currentPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{currentPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                 prevPoint = currentPoint;
 
                 i++;
@@ -208,7 +209,7 @@ namespace TordeTro
             // The 1e-9 band stops repeated F words caused by tiny floating differences.
             if (double.IsNaN(_lastFeedEmitted) || Math.Abs(newFeed - _lastFeedEmitted) > 1e-9)
             {
-                gcodeLines.Add($"F{newFeed.ToString(NumberFormat)}");
+                gcodeLines.Add($"F{newFeed.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                 _lastFeedEmitted = newFeed;
             }
         }
