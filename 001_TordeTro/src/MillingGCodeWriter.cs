@@ -415,10 +415,9 @@ namespace TordeTro
             if (!bbox.IsValid)
                 return;
 
-            // Moves the curve as a whole so its bounding-box centre sits at z; any Z variation
-            // within the curve stays.
-            double dz = z - bbox.Center.Z;
-            curve.Transform(Transform.Translation(0, 0, dz));
+            // Projects every point of the curve onto the plane at z, so no Z variation remains.
+            Plane zPlane = new Plane(new Point3d(0, 0, z), Vector3d.ZAxis);
+            curve.Transform(Transform.PlanarProjection(zPlane));
         }
 
         private static double ScaleDepth(double z, double referenceZ, double depthScale)

@@ -180,6 +180,18 @@ namespace Rhino.Geometry
             return FixPoint(t, mirrorPlane.Origin);
         }
 
+        /// <summary>Projection onto the plane along its normal: p goes to p - ((p - origin)·n) n.</summary>
+        public static Transform PlanarProjection(Plane plane)
+        {
+            Vector3d n = plane.ZAxis;
+            if (!n.Unitize()) return Identity;
+            var t = Identity;
+            t.M00 = 1 - n.X * n.X; t.M01 = -n.X * n.Y; t.M02 = -n.X * n.Z;
+            t.M10 = -n.Y * n.X; t.M11 = 1 - n.Y * n.Y; t.M12 = -n.Y * n.Z;
+            t.M20 = -n.Z * n.X; t.M21 = -n.Z * n.Y; t.M22 = 1 - n.Z * n.Z;
+            return FixPoint(t, plane.Origin);
+        }
+
         /// <summary>Maps plane0 onto plane1: a point with coordinates (u,v,w) in plane0 goes to (u,v,w) in plane1.</summary>
         public static Transform PlaneToPlane(Plane plane0, Plane plane1)
         {
