@@ -281,7 +281,8 @@ namespace TordeTro.Posts
             string trimmed = code.Trim();
             // A line that is wholly one parenthesized comment is parsed into comment text only, so
             // CommentStyle can restyle it or remove it.
-            if (trimmed.StartsWith("(", StringComparison.Ordinal) && trimmed.EndsWith(")", StringComparison.Ordinal) && trimmed.Length >= 2)
+            if (trimmed.StartsWith("(", StringComparison.Ordinal) && trimmed.EndsWith(")", StringComparison.Ordinal) && trimmed.Length >= 2
+                && trimmed.IndexOf(')') == trimmed.Length - 1)
             {
                 code = string.Empty;
                 comment = trimmed.Substring(1, trimmed.Length - 2).Trim();
