@@ -135,9 +135,9 @@ namespace TordeTro
                                                       /* YZ */ "G19 ; Select YZ Plane");
 
             // Temps
-            startGCode.AppendLine($"M140 S{BedTemp} ; Set bed temperature");
+            startGCode.AppendLine(FormattableString.Invariant($"M140 S{BedTemp} ; Set bed temperature"));
             // Only the M104 target is sent, with no wait for the nozzle to heat.
-            startGCode.AppendLine($"M104 S{ExtruderTemp} ; Set extruder temperature");
+            startGCode.AppendLine(FormattableString.Invariant($"M104 S{ExtruderTemp} ; Set extruder temperature"));
 
             // Fan default (optional)
             if (ActiveFanPwm >= 0)
@@ -151,7 +151,7 @@ namespace TordeTro
             }
 
             // Feed rate
-            startGCode.AppendLine($"F{FeedRate.ToString("F2")} ; Set feed rate");
+            startGCode.AppendLine(FormattableString.Invariant($"F{FeedRate:F2} ; Set feed rate"));
 
             // Header comments
             startGCode.AppendLine($"; Filament Diameter: {FilamentDiameter}mm");

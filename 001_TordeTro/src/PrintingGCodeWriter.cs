@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Rhino.Collections;
 using Rhino.Geometry;
 
@@ -53,19 +54,19 @@ namespace TordeTro
 
                 if (PrintingSettings.UseRelativeExtrusion)
                 {
-                    gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat)} Y{endPoint.Y.ToString(NumberFormat)} Z{endPoint.Z.ToString(NumberFormat)} E{extrusionAmount.ToString(NumberFormat)}");
+                    gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{endPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{endPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)} E{extrusionAmount.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                 }
                 else
                 {
                     // In absolute mode the running total is advanced first, and E carries the
                     // cumulative value rather than this segment's amount.
                     PrintingSettings.UpdateExtrusion(extrusionAmount);
-                    gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat)} Y{endPoint.Y.ToString(NumberFormat)} Z{endPoint.Z.ToString(NumberFormat)} E{PrintingSettings.ExtrusionAmount.ToString(NumberFormat)}");
+                    gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{endPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{endPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)} E{PrintingSettings.ExtrusionAmount.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                 }
             }
             else
             {
-                gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat)} Y{endPoint.Y.ToString(NumberFormat)} Z{endPoint.Z.ToString(NumberFormat)}");
+                gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{endPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{endPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             }
 
             machineSettings.CurrentPosition = endPoint;
@@ -128,8 +129,8 @@ namespace TordeTro
             PrintingSettings.ActiveExtruderTemp = extruderTemp;
             _lastExtruderTemp = extruderTemp;
 
-            gcodeLines.Add("M140 S" + bedTemp.ToString(NumberFormat));
-            gcodeLines.Add("M104 S" + extruderTemp.ToString(NumberFormat));
+            gcodeLines.Add("M140 S" + bedTemp.ToString(NumberFormat, CultureInfo.InvariantCulture));
+            gcodeLines.Add("M104 S" + extruderTemp.ToString(NumberFormat, CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -246,7 +247,7 @@ namespace TordeTro
                 }
 
                 // Lateral travel (clean, no extrusion)
-                gcodeLines.Add("G0 X" + firstPoint.X.ToString(NumberFormat) + " Y" + firstPoint.Y.ToString(NumberFormat));
+                gcodeLines.Add("G0 X" + firstPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture) + " Y" + firstPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture));
                 machineSettings.CurrentPosition = new Point3d(firstPoint.X, firstPoint.Y, machineSettings.CurrentPosition.Z);
 
                 // Z drop to print height if hop is still active
@@ -337,13 +338,13 @@ namespace TordeTro
                         if (PrintingSettings.UseRelativeExtrusion)
                         {
                             gcodeLines.Add(
-                                $"{arcCmd} X{arcEnd.X.ToString(NumberFormat)} Y{arcEnd.Y.ToString(NumberFormat)} Z{prevPoint.Z.ToString(NumberFormat)} I{i.ToString(NumberFormat)} J{j.ToString(NumberFormat)} E{extrusion.ToString(NumberFormat)}");
+                                $"{arcCmd} X{arcEnd.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{arcEnd.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{prevPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)} I{i.ToString(NumberFormat, CultureInfo.InvariantCulture)} J{j.ToString(NumberFormat, CultureInfo.InvariantCulture)} E{extrusion.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                         }
                         else
                         {
                             PrintingSettings.UpdateExtrusion(extrusion);
                             gcodeLines.Add(
-                                $"{arcCmd} X{arcEnd.X.ToString(NumberFormat)} Y{arcEnd.Y.ToString(NumberFormat)} Z{prevPoint.Z.ToString(NumberFormat)} I{i.ToString(NumberFormat)} J{j.ToString(NumberFormat)} E{PrintingSettings.ExtrusionAmount.ToString(NumberFormat)}");
+                                $"{arcCmd} X{arcEnd.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{arcEnd.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{prevPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)} I{i.ToString(NumberFormat, CultureInfo.InvariantCulture)} J{j.ToString(NumberFormat, CultureInfo.InvariantCulture)} E{PrintingSettings.ExtrusionAmount.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                         }
 
                         machineSettings.CurrentPosition = arcEnd;
@@ -426,7 +427,7 @@ namespace TordeTro
         {
             if (double.IsNaN(_lastFeed) || Math.Abs(f - _lastFeed) > 1e-9)
             {
-                gcodeLines.Add("F" + f.ToString(NumberFormat));
+                gcodeLines.Add("F" + f.ToString(NumberFormat, CultureInfo.InvariantCulture));
                 _lastFeed = f;
             }
         }
@@ -632,12 +633,12 @@ namespace TordeTro
             if (amt <= 1e-9) return;
             if (PrintingSettings.UseRelativeExtrusion)
             {
-                gcodeLines.Add("G1 E" + (-amt).ToString(NumberFormat) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat));
+                gcodeLines.Add("G1 E" + (-amt).ToString(NumberFormat, CultureInfo.InvariantCulture) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat, CultureInfo.InvariantCulture));
             }
             else
             {
                 PrintingSettings.UpdateExtrusion(-amt);
-                gcodeLines.Add("G1 E" + PrintingSettings.ExtrusionAmount.ToString(NumberFormat) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat));
+                gcodeLines.Add("G1 E" + PrintingSettings.ExtrusionAmount.ToString(NumberFormat, CultureInfo.InvariantCulture) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat, CultureInfo.InvariantCulture));
             }
             // The retract carries its own F, so the cached feed is updated to stop the next print
             // move from skipping its F token.
@@ -652,12 +653,12 @@ namespace TordeTro
             if (amt <= 1e-9) { _isRetracted = false; return; }
             if (PrintingSettings.UseRelativeExtrusion)
             {
-                gcodeLines.Add("G1 E" + amt.ToString(NumberFormat) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat));
+                gcodeLines.Add("G1 E" + amt.ToString(NumberFormat, CultureInfo.InvariantCulture) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat, CultureInfo.InvariantCulture));
             }
             else
             {
                 PrintingSettings.UpdateExtrusion(amt);
-                gcodeLines.Add("G1 E" + PrintingSettings.ExtrusionAmount.ToString(NumberFormat) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat));
+                gcodeLines.Add("G1 E" + PrintingSettings.ExtrusionAmount.ToString(NumberFormat, CultureInfo.InvariantCulture) + " F" + PrintingSettings.RetractionSpeed.ToString(NumberFormat, CultureInfo.InvariantCulture));
             }
             _lastFeed = PrintingSettings.RetractionSpeed;
             _isRetracted = false;
@@ -689,7 +690,7 @@ namespace TordeTro
         private void MoveZRapid(double z)
         {
             if (Math.Abs(machineSettings.CurrentPosition.Z - z) <= 1e-9) return;
-            gcodeLines.Add("G0 Z" + z.ToString(NumberFormat) + " F" + PrintingSettings.ZHopSpeed.ToString(NumberFormat));
+            gcodeLines.Add("G0 Z" + z.ToString(NumberFormat, CultureInfo.InvariantCulture) + " F" + PrintingSettings.ZHopSpeed.ToString(NumberFormat, CultureInfo.InvariantCulture));
             machineSettings.CurrentPosition = new Point3d(machineSettings.CurrentPosition.X,
                                                          machineSettings.CurrentPosition.Y, z);
             _lastFeed = PrintingSettings.ZHopSpeed;
@@ -720,7 +721,7 @@ namespace TordeTro
             if (!double.IsNaN(_lastExtruderTemp) && Math.Abs(_lastExtruderTemp - extruderTemp) <= 1e-9)
                 return;
 
-            gcodeLines.Add("M104 S" + extruderTemp.ToString(NumberFormat));
+            gcodeLines.Add("M104 S" + extruderTemp.ToString(NumberFormat, CultureInfo.InvariantCulture));
             _lastExtruderTemp = extruderTemp;
             PrintingSettings.ActiveExtruderTemp = extruderTemp;
         }
