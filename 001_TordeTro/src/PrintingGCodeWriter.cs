@@ -309,13 +309,21 @@ namespace TordeTro
                         double r = Distance2D(center, prevPoint);
                         double a0 = Math.Atan2(prevPoint.Y - center.Y, prevPoint.X - center.X);
                         double a1 = Math.Atan2(arcEnd.Y - center.Y, arcEnd.X - center.X);
-                        // Atan2 gives angles in (-π, π], so the raw difference is wrapped first,
+                        // The sweep is summed point by point, each step wrapped into (-π, π], so a
+                        // fit that runs a full loop back to its start keeps its whole turn. It is
                         // then pushed onto the fitted turn direction; a CW arc must have a
                         // negative sweep and a CCW arc a positive one, or the arc length would be
                         // that of the complementary arc.
-                        double da = NormalizeDelta(a1 - a0);
-                        // Example: a CW arc from 170° to -170° wraps to +20°, which is shifted to
-                        // -340°; with r = 5 that gives an arc length of about 29.7 mm.
+                        double da = 0.0;
+                        double prevAng = a0;
+                        for (int k = i2; k <= arcEndIdx; k++)
+                        {
+                            double ak = AngleAround(center, polyline[k]);
+                            da += NormalizeDelta(ak - prevAng);
+                            prevAng = ak;
+                        }
+                        // Example: a CW arc from 170° to -170° sums to -340°; with r = 5 that
+                        // gives an arc length of about 29.7 mm.
                         if (!ccw && da > 0) da -= 2 * Math.PI;
                         if (ccw && da < 0) da += 2 * Math.PI;
                         // The arc length stands in for the polyline length, so the E value matches
