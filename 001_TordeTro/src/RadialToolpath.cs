@@ -205,9 +205,9 @@ namespace TordeTro
                 return null;
 
             double offsetDistance = toolDiameter / 2.0;
-            // The offset sign follows the signed area, so the offset comes out on the same side
+            // The offset sign follows the outline orientation, so the offset comes out on the same side
             // whichever way the outline runs.
-            if (amp.Area < 0)
+            if (projectedOriginal.ClosedCurveOrientation(Plane.WorldXY) == CurveOrientation.Clockwise)
                 offsetDistance *= -1;
 
             Curve[] offsetCurves = projectedOriginal.Offset(Plane.WorldXY, offsetDistance, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, CurveOffsetCornerStyle.Sharp);

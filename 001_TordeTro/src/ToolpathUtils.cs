@@ -125,12 +125,11 @@ namespace TordeTro
                 return null;
             }
 
-            // AreaMassProperties reports a signed area here, and the code reads its sign as
-            // orientation. It flips the offset so that the tool-radius offset goes to the side the
-            // code expects.
-            if (massProperties.Area < 0)
+            // The curve orientation in basePlane flips the offset so that the tool-radius offset
+            // goes to the side the code expects.
+            if (projectedCurve.ClosedCurveOrientation(basePlane) == CurveOrientation.Clockwise)
             {
-                // If the curve has a negative area, it's oriented clockwise, so we reverse the offset direction
+                // If the curve is oriented clockwise, we reverse the offset direction
                 offsetDistance *= -1;
             }
 
@@ -191,9 +190,9 @@ namespace TordeTro
             // the offset goes to the other side.
             double offsetDistance = -toolDiameter / 2;
 
-            if (massProperties.Area < 0)
+            if (projectedCurve.ClosedCurveOrientation(basePlane) == CurveOrientation.Clockwise)
             {
-                // If the curve has a negative area, it's oriented clockwise, so we reverse the offset direction
+                // If the curve is oriented clockwise, we reverse the offset direction
                 offsetDistance *= -1;
             }
 
