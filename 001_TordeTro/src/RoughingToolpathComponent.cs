@@ -299,10 +299,13 @@ namespace TordeTro
                             // 1) Boundaries around holes: offset OUTWARD for each hole if present
                             if (fill.Count > 0)
                             {
-                                // This is the same outward offset as above, but taken per hole
-                                // without the union. Each result is emitted as a contour ring
-                                // around its island.
-                                var offHolesBoundaries = OffsetOutward(fill, delta, JoinType.Miter, EndType.Polygon);
+                                // These are the grown holes above, kept within the area the
+                                // cutter centre may reach inside the outer boundary. Each result
+                                // is emitted as a contour ring around its island.
+                                var offHolesBoundaries = Clipper.Intersect(
+                                    inflateHoles,
+                                    OffsetInward(new Paths64 { outer }, delta, JoinType.Miter, EndType.Polygon),
+                                    FillRule.NonZero);
                                 foreach (var hp in offHolesBoundaries)
                                 {
                                     var hc = Path64ToRhinoCurve(hp, scale, zPlane);
