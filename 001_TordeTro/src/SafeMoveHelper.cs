@@ -1,6 +1,7 @@
 // --- SafeMoveHelper.cs ---
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Rhino;
 using Rhino.Geometry;
@@ -157,13 +158,13 @@ namespace TordeTro
 
             // 1) Start at first point (lift) rapid
             var a = poly[0];
-            sb.AppendLine($"G0 X{a.X.ToString(NumFmt)} Y{a.Y.ToString(NumFmt)} Z{a.Z.ToString(NumFmt)}");
+            sb.AppendLine($"G0 X{a.X.ToString(NumFmt, CultureInfo.InvariantCulture)} Y{a.Y.ToString(NumFmt, CultureInfo.InvariantCulture)} Z{a.Z.ToString(NumFmt, CultureInfo.InvariantCulture)}");
 
             // 2) Intermediate pivots (rare for safe-height travels) rapid
             for (int i = 1; i < poly.Count - 1; i++)
             {
                 var p = poly[i];
-                sb.AppendLine($"G0 X{p.X.ToString(NumFmt)} Y{p.Y.ToString(NumFmt)} Z{p.Z.ToString(NumFmt)}");
+                sb.AppendLine($"G0 X{p.X.ToString(NumFmt, CultureInfo.InvariantCulture)} Y{p.Y.ToString(NumFmt, CultureInfo.InvariantCulture)} Z{p.Z.ToString(NumFmt, CultureInfo.InvariantCulture)}");
             }
 
             // 3) End point with feed semantics:
@@ -184,16 +185,16 @@ namespace TordeTro
                     // regular feed.
                     if (settings is MillingGCodeSettings ms) plunge = ms.PlungeFeedRate;
 
-                    sb.AppendLine($"F{plunge.ToString(NumFmt)}");
-                    sb.AppendLine($"G1 X{last.X.ToString(NumFmt)} Y{last.Y.ToString(NumFmt)} Z{last.Z.ToString(NumFmt)}");
+                    sb.AppendLine($"F{plunge.ToString(NumFmt, CultureInfo.InvariantCulture)}");
+                    sb.AppendLine($"G1 X{last.X.ToString(NumFmt, CultureInfo.InvariantCulture)} Y{last.Y.ToString(NumFmt, CultureInfo.InvariantCulture)} Z{last.Z.ToString(NumFmt, CultureInfo.InvariantCulture)}");
                     // The regular feed is restored so the next cutting move does not run at plunge
                     // speed.
-                    sb.AppendLine($"F{settings.FeedRate.ToString(NumFmt)}"); // restore milling feed
+                    sb.AppendLine($"F{settings.FeedRate.ToString(NumFmt, CultureInfo.InvariantCulture)}"); // restore milling feed
                 }
                 else
                 {
                     // Transit segment should already be rapid
-                    sb.AppendLine($"G0 X{last.X.ToString(NumFmt)} Y{last.Y.ToString(NumFmt)} Z{last.Z.ToString(NumFmt)}");
+                    sb.AppendLine($"G0 X{last.X.ToString(NumFmt, CultureInfo.InvariantCulture)} Y{last.Y.ToString(NumFmt, CultureInfo.InvariantCulture)} Z{last.Z.ToString(NumFmt, CultureInfo.InvariantCulture)}");
                 }
 
                 // The position is updated only for polylines with at least 2 points; a
