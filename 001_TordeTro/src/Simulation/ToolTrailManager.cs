@@ -42,9 +42,10 @@ namespace TordeTro.Simulation
                 // Alpha falls linearly from 1 at age 0 to 0 at _maxAge. Example: age 0.5 gives
                 // 0.75, which maps to alpha 191.
                 double alpha = 1.0 - (age / _maxAge);
+                if (alpha > 1.0) alpha = 1.0;
 
                 // This also skips expired points that CullOld has not removed yet. A time earlier
-                // than the timestamp gives alpha > 1, which FromArgb rejects.
+                // than the timestamp gives alpha > 1, which is clamped to 1 above.
                 if (alpha <= 0) continue;
 
                 yield return (
