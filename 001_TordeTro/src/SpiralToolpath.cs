@@ -130,6 +130,13 @@ namespace TordeTro
             // Extrude the offset boundary curve to create the cutter brep
             Brep offsetBoundaryBrep = ExtrudeOffsetBoundary(offsetBoundaryCurve, extrusionDepth, spiralPlane);
 
+            // if the cutter brep could not be created, add a warning
+            if (offsetBoundaryBrep == null)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Failed to extrude the offset boundary curve.");
+                return;
+            }
+
             // Project both the spiral curve and the offset boundary curve to the surface
             List<Curve> projectedCurves = ProjectCurvesOntoBrep(new List<Curve> { spiralCurve }, brep, Vector3d.ZAxis);
 
@@ -256,12 +263,12 @@ namespace TordeTro
                 return null;
             }
 
-            // if area is negative then set offset to negative direction
+            // if the boundary runs clockwise then set offset to negative direction
             double offsetDistance = toolDiameter / 2;
 
-            // The sign of the area is used as an orientation cue to flip the offset side, so the
+            // The curve orientation is used as a cue to flip the offset side, so the
             // boundary is pushed outward by half the tool diameter.
-            if (areaProps.Area < 0)
+            if (projectedBoundary.ClosedCurveOrientation(Vector3d.ZAxis) == CurveOrientation.Clockwise)
                 offsetDistance *= -1;
 
             // Offset the boundary to create a safety area around it
