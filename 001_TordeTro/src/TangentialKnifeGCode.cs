@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Rhino;
 using Rhino.Geometry;
@@ -71,7 +72,7 @@ namespace TordeTro
             prefix.AppendLine(Unit == Units.Metric ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
             prefix.AppendLine(CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             prefix.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : (Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane"));
-            prefix.AppendLine($"F{FeedRate.ToString("F2")} ; Set feed rate");
+            prefix.AppendLine($"F{FeedRate.ToString("F2", CultureInfo.InvariantCulture)} ; Set feed rate");
             GCode.Append(prefix.ToString());
         }
     }
@@ -119,14 +120,8 @@ namespace TordeTro
                 return;
             }
 
-            // Headings are measured in the curve's own plane, falling back to world XY for
-            // non-planar curves.
-            if (!toolpath.TryGetPlane(out Plane planarPlane, tolerance))
-            {
-                planarPlane = Plane.WorldXY;
-            }
-
-            List<double> segmentHeadings = BuildSegmentHeadings(points, planarPlane);
+            // Headings are measured in world XY, matching the X and Y coordinates of the moves.
+            List<double> segmentHeadings = BuildSegmentHeadings(points, Plane.WorldXY);
             if (segmentHeadings.Count == 0)
             {
                 return;
@@ -213,7 +208,7 @@ namespace TordeTro
             Point3d target = new Point3d(startPoint.X, startPoint.Y, current.IsValid ? current.Z : machineSettings.SafeHeight);
             if (!current.IsValid || current.DistanceTo(target) > tolerance)
             {
-                gcodeLines.Add($"G0 X{target.X.ToString(NumberFormat)} Y{target.Y.ToString(NumberFormat)} Z{target.Z.ToString(NumberFormat)}");
+                gcodeLines.Add($"G0 X{target.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{target.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{target.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
                 machineSettings.CurrentPosition = target;
             }
 
@@ -234,7 +229,7 @@ namespace TordeTro
             }
 
             Point3d target = new Point3d(current.X, current.Y, TangentialSettings.CutDepth);
-            gcodeLines.Add($"G1 X{target.X.ToString(NumberFormat)} Y{target.Y.ToString(NumberFormat)} Z{target.Z.ToString(NumberFormat)}");
+            gcodeLines.Add($"G1 X{target.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{target.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{target.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             machineSettings.CurrentPosition = target;
         }
 
@@ -255,7 +250,7 @@ namespace TordeTro
             }
 
             Point3d target = new Point3d(current.X, current.Y, machineSettings.SafeHeight);
-            gcodeLines.Add($"G0 X{target.X.ToString(NumberFormat)} Y{target.Y.ToString(NumberFormat)} Z{target.Z.ToString(NumberFormat)}");
+            gcodeLines.Add($"G0 X{target.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{target.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{target.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             machineSettings.CurrentPosition = target;
         }
 
@@ -270,13 +265,13 @@ namespace TordeTro
             }
 
             string command = rapid ? "G0" : "G1";
-            gcodeLines.Add($"{command} {_rotationAxis}{controllerAngle.ToString(NumberFormat)}");
+            gcodeLines.Add($"{command} {_rotationAxis}{controllerAngle.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             _currentAngle = controllerAngle;
         }
 
         private void AddLinearMove(Point3d endPoint)
         {
-            gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat)} Y{endPoint.Y.ToString(NumberFormat)} Z{endPoint.Z.ToString(NumberFormat)}");
+            gcodeLines.Add($"G1 X{endPoint.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{endPoint.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{endPoint.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
             machineSettings.CurrentPosition = endPoint;
         }
 
