@@ -128,11 +128,11 @@ namespace TordeTro.Tools
                     // error.
                     arr = string.IsNullOrWhiteSpace(text) ? new JArray() : JArray.Parse(text);
                 }
-                catch
+                catch (Exception readEx)
                 {
-                    // Unparseable JSON is treated as empty, so the write below replaces the whole
-                    // file with just this tool.
-                    arr = new JArray();
+                    // Unparseable JSON stops the export, so the existing file is left untouched.
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Could not read tool library: " + readEx.Message);
+                    return;
                 }
 
                 JObject toolObj = SerializeTool(tool);
@@ -249,9 +249,9 @@ namespace TordeTro.Tools
         protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
         {
             base.Render(canvas, graphics, channel);
-            // Drawn only on the Wires channel so the button sits over the component body after it
+            // Drawn only on the Objects channel so the button sits over the component body after it
             // is painted.
-            if (channel != GH_CanvasChannel.Wires) return;
+            if (channel != GH_CanvasChannel.Objects) return;
 
             string text = _savedRecently ? "Saved" : "Save";
             var fill = _savedRecently ? Color.LightGreen : Color.FromArgb(255, 200, 200);
