@@ -229,7 +229,7 @@ namespace TordeTro
                     }
 
                     // Loop pieces can leave small gaps, so closure is forced at model tolerance.
-                    loopedCurve.MakeClosed(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                    loopedCurve.MakeClosed(tol);
                     outputCurves.Add(loopedCurve);
                 }
                 else
@@ -284,6 +284,7 @@ namespace TordeTro
             // overshoots with a straight line.
             if (!arc.IsValid)
             {
+                AppendLineIfLong(loopedCurve, P, extPQ);
                 loopedCurve.Append(new LineCurve(extPQ, extQR));
                 AppendLineIfLong(loopedCurve, extQR, Q);
                 return;
