@@ -29,8 +29,8 @@ namespace TordeTro.Tests
             var bone = Run(C("Dog Bone", "C=" + Rectangle, "D=6")).Placed[0];
             var curve = Value<Curve>(bone, "OC");
             Assert.True(curve.IsClosed);
-            // 96 of connectors plus four half circles through the corners on chords of 3·√2.
-            Assert.Equal(96 + 4 * Math.PI * 3 / Math.Sqrt(2), curve.GetLength(), 2);
+            // 96 of connectors plus four three-quarter circles of the tool radius about the corners.
+            Assert.Equal(96 + 4 * 1.5 * Math.PI * 3, curve.GetLength(), 2);
             Assert.StartsWith("Corners: 4\nDogbone Arcs: 4\nLine Fallbacks: 0\nConnectors: 4", Text(bone, "S"));
         }
 

@@ -122,16 +122,20 @@ namespace TordeTro
                     double insideDist = insideCenter.DistanceTo(curveCenter);
                     double outsideDist = outsideCenter.DistanceTo(curveCenter);
 
-                    // Despite its name, mid2 is used as the arc's middle point: the candidate
+                    // mid2 is the arc's middle point: one tool radius beyond the candidate centre
                     // farther from the vertex average, so the notch bulges outward past the
                     // corner.
-                    Point3d mid2 = insideDist > outsideDist ? insideCenter : outsideCenter;
+                    Point3d notchCenter = insideDist > outsideDist ? insideCenter : outsideCenter;
+                    Vector3d outward = notchCenter - mid;
+                    outward.Unitize();
+                    Point3d mid2 = notchCenter + outward * toolRadius;
 
                     // An Arc built from three collinear points is invalid rather than throwing, so
-                    // this catch may not cover that case.
+                    // validity is checked to reach this catch in that case.
                     try
                     {
                         Arc arc = new Arc(arcStart, mid2, arcEnd);
+                        if (!arc.IsValid) throw new InvalidOperationException();
                         segments.Add(new ArcCurve(arc));
                     }
                     catch
