@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Grasshopper.Kernel;
@@ -190,7 +191,7 @@ namespace TordeTro
                 }
               }
               // Coordinates use two decimals, but the feed is written unformatted.
-              gline = $"G01 X{moveVector.X:F2} Y{moveVector.Y:F2} Z{moveZ:F2} F{speedToUse}";
+              gline = string.Format(CultureInfo.InvariantCulture, "G01 X{0:F2} Y{1:F2} Z{2:F2} F{3}", moveVector.X, moveVector.Y, moveZ, speedToUse);
             }
             else
             {
@@ -215,7 +216,7 @@ namespace TordeTro
                   if (angleDeg >= cornerDeg) slowedCorners++;
                 }
               }
-              gline = $"G01 X{pt.X:F2} Y{pt.Y:F2} Z{z:F2} F{speedToUse}";
+              gline = string.Format(CultureInfo.InvariantCulture, "G01 X{0:F2} Y{1:F2} Z{2:F2} F{3}", pt.X, pt.Y, z, speedToUse);
             }
             
             sb.AppendLine(gline);
