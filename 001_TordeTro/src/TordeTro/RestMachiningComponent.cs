@@ -130,7 +130,7 @@ namespace TordeTro
                 Plane tangentPlane = new Plane(pointOnToolpath, planar_tangent, crossTangent);
 
                 // Create transformation to align the profile curve with the tangent plane
-                Transform xform = Transform.PlaneToPlane(Plane.WorldXY, tangentPlane);
+                Transform xform = Transform.PlaneToPlane(new Plane(cuttingTipPoint, Vector3d.XAxis, Vector3d.YAxis), tangentPlane);
 
                 // Duplicate the joined profile curve and apply the transformation
                 Curve alignedProfileCurve = profileCurves[0].DuplicateCurve();
