@@ -51,7 +51,7 @@ namespace TordeTro.Utilities
                 // Positions are captured once; the merge loop below compares against these
                 // originals, not against updated vertices.
                 Point3d[] verts = clean.Vertices.ToPoint3dArray();
-                Polyline[] nakedEdges = clean.GetNakedEdges();
+                Polyline[] nakedEdges = clean.GetNakedEdges() ?? new Polyline[0];
                 HashSet<int> edgeIndices = new HashSet<int>();
 
                 // Find vertices close to naked edges
