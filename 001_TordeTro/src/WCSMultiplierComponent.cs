@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
+using System.Globalization;
 using System.Reflection;
 using System.IO;
 using System.Windows.Forms;
@@ -93,7 +94,7 @@ namespace TordeTro
                 string adjustedSnippet = snippet;
                 // With injection off this is an empty string, so each block still starts with a
                 // blank line.
-                string safeHeightMove = injectSafeHeight ? $"G90{Environment.NewLine}G0 Z{safeHeight:F2}" : "";
+                string safeHeightMove = injectSafeHeight ? $"G90{Environment.NewLine}G0 Z{safeHeight.ToString("F2", CultureInfo.InvariantCulture)}" : "";
 
                 // Bake mode writes the safe move and the rewritten snippet but no G90 after it, so
                 // the snippet's own mode carries over.
@@ -115,7 +116,7 @@ namespace TordeTro
                     relBlock.AppendLine("G90");
                     // The move to the offset is G1, so it runs at the active feed rate and is
                     // written with two decimals.
-                    relBlock.AppendLine($"G1 X{offsetPoint.X:F2} Y{offsetPoint.Y:F2} Z{offsetPoint.Z:F2};");
+                    relBlock.AppendLine(FormattableString.Invariant($"G1 X{offsetPoint.X:F2} Y{offsetPoint.Y:F2} Z{offsetPoint.Z:F2};"));
                     // Switch to relative mode.
                     relBlock.AppendLine("G91");
                     // Insert the snippet unchanged.
@@ -131,7 +132,7 @@ namespace TordeTro
             if (injectSafeHeight)
             {
                 // A closing retract after the last copy, written only while injection is on.
-                multipliedGCode.AppendLine($"G90{Environment.NewLine}G0 Z{safeHeight:F2}"); // Add final safe height move
+                multipliedGCode.AppendLine($"G90{Environment.NewLine}G0 Z{safeHeight.ToString("F2", CultureInfo.InvariantCulture)}"); // Add final safe height move
             }
 
             // The appended text is the same string given on output 1.
@@ -197,13 +198,13 @@ namespace TordeTro
                     end++;
                 }
                 string numStr = line.Substring(start, end - start);
-                // TryParse uses the current culture, so under a comma-decimal culture "1.5" is not
-                // read the same way and output may contain commas.
-                if (double.TryParse(numStr, out double value))
+                // TryParse uses the invariant culture, so "1.5" is read the same way on every
+                // machine and output always uses a dot.
+                if (double.TryParse(numStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                 {
                     double newValue = value + offset;
                     // Format new value with two decimals.
-                    string newValueStr = newValue.ToString("F2");
+                    string newValueStr = newValue.ToString("F2", CultureInfo.InvariantCulture);
                     // Only the number is replaced; the axis letter and the rest of the line are
                     // kept, for example X10 with offset 5 becomes X15.00.
                     line = line.Substring(0, start) + newValueStr + line.Substring(end);
