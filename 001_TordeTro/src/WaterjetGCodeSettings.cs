@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Text;
 using Rhino.Geometry;
@@ -116,8 +117,8 @@ namespace TordeTro
             initialCommands.AppendLine(Unit == Units.Metric ? "G21 ; Set units to millimeters" : "G20 ; Set units to inches");
             initialCommands.AppendLine(CoordMode == CoordinateMode.Absolute ? "G90 ; Set to Absolute Positioning" : "G91 ; Set to Incremental Positioning");
             initialCommands.AppendLine(Plane == PlaneSelection.XY ? "G17 ; Select XY Plane" : Plane == PlaneSelection.ZX ? "G18 ; Select ZX Plane" : "G19 ; Select YZ Plane");
-            initialCommands.AppendLine($"{JetOnCommand} S{WaterPressure.ToString("F2")} ; Jet on, set pressure");
-            initialCommands.AppendLine($"F{FeedRate.ToString("F2")} ; Set feed rate");
+            initialCommands.AppendLine($"{JetOnCommand} S{WaterPressure.ToString("F2", CultureInfo.InvariantCulture)} ; Jet on, set pressure");
+            initialCommands.AppendLine($"F{FeedRate.ToString("F2", CultureInfo.InvariantCulture)} ; Set feed rate");
             GCode.Append(initialCommands.ToString());
         }
     }
@@ -134,9 +135,9 @@ namespace TordeTro
         public override void SetInitialConditions(Rhino.Geometry.Point3d startPosition)
         {
             machineSettings.CurrentPosition = startPosition;
-            gcodeLines.Add("G0 Z" + machineSettings.SafeHeight.ToString(NumberFormat));
-            gcodeLines.Add($"G0 X{startPosition.X.ToString(NumberFormat)} Y{startPosition.Y.ToString(NumberFormat)} Z{startPosition.Z.ToString(NumberFormat)}");
-            gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat) + " ; Jet on, set pressure");
+            gcodeLines.Add("G0 Z" + machineSettings.SafeHeight.ToString(NumberFormat, CultureInfo.InvariantCulture));
+            gcodeLines.Add($"G0 X{startPosition.X.ToString(NumberFormat, CultureInfo.InvariantCulture)} Y{startPosition.Y.ToString(NumberFormat, CultureInfo.InvariantCulture)} Z{startPosition.Z.ToString(NumberFormat, CultureInfo.InvariantCulture)}");
+            gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat, CultureInfo.InvariantCulture) + " ; Jet on, set pressure");
             // Seeds the last-emitted feed, so a first toolpath at the full feed does not emit a
             // duplicate F word.
             _lastFeed = machineSettings.FeedRate;
@@ -189,7 +190,17 @@ namespace TordeTro
             if (pl.Count > 0)
             {
                 var start = pl[0];
-                gcodeLines.Add($"G0 X{start.X:F3} Y{start.Y:F3} Z{start.Z:F3}");
+                var current = machineSettings.CurrentPosition;
+                // A toolpath that starts where the last one ended is cut on without a traverse.
+                if (!current.IsValid || current.DistanceTo(start) > tolerance)
+                {
+                    gcodeLines.Add(WaterjetSettings.JetOffCommand + " ; Jet off for traverse");
+                    gcodeLines.Add("G0 Z" + machineSettings.SafeHeight.ToString(NumberFormat, CultureInfo.InvariantCulture));
+                    gcodeLines.Add(FormattableString.Invariant($"G0 X{start.X:F3} Y{start.Y:F3}"));
+                    gcodeLines.Add(FormattableString.Invariant($"G0 X{start.X:F3} Y{start.Y:F3} Z{start.Z:F3}"));
+                    if (WaterjetSettings.PierceType != WaterjetPierceType.Tap)
+                        gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat, CultureInfo.InvariantCulture) + " ; Jet on, set pressure");
+                }
                 // The pierce sequence runs at the start point after the rapid move, before any G1
                 // cut.
                 EmitPierceSequence();
@@ -229,13 +240,13 @@ namespace TordeTro
                     double nextEventPos = Math.Min(nextTab, tabEnd);
                     if (nextEventPos > endTotal || !WaterjetSettings.EnableAutoTabs)
                     {
-                        gcodeLines.Add($"G1 X{p1.X:F3} Y{p1.Y:F3} Z{p1.Z:F3}");
+                        gcodeLines.Add(FormattableString.Invariant($"G1 X{p1.X:F3} Y{p1.Y:F3} Z{p1.Z:F3}"));
                         break;
                     }
                     // segment split at event
                     double t = (nextEventPos - startTotal) / Math.Max(1e-9, segLen);
                     Rhino.Geometry.Point3d cut = Lerp(p0, p1, t);
-                    gcodeLines.Add($"G1 X{cut.X:F3} Y{cut.Y:F3} Z{cut.Z:F3}");
+                    gcodeLines.Add(FormattableString.Invariant($"G1 X{cut.X:F3} Y{cut.Y:F3} Z{cut.Z:F3}"));
 
                     // Toggle tab
                     if (nextEventPos == nextTab)
@@ -254,7 +265,7 @@ namespace TordeTro
                     {
                         if (inTab)
                         {
-                            gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat) + " ; Tab end");
+                            gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat, CultureInfo.InvariantCulture) + " ; Tab end");
                             // Taper scaling may have changed the feed before the tab, so the base
                             // feed is re-emitted when cutting resumes.
                             EmitFeedIfChanged(baseFeed);
@@ -271,6 +282,7 @@ namespace TordeTro
 
                 totalTravel = endTotal;
             }
+            if (pl.Count > 0) machineSettings.CurrentPosition = pl[pl.Count - 1];
         }
 
         private double _lastFeed = double.NaN;
@@ -282,7 +294,7 @@ namespace TordeTro
         {
             if (double.IsNaN(_lastFeed) || Math.Abs(newFeed - _lastFeed) > 1e-9)
             {
-                gcodeLines.Add("F" + newFeed.ToString(NumberFormat));
+                gcodeLines.Add("F" + newFeed.ToString(NumberFormat, CultureInfo.InvariantCulture));
                 _lastFeed = newFeed;
             }
         }
@@ -293,11 +305,11 @@ namespace TordeTro
             {
                 case WaterjetPierceType.Drill:
                     // Seconds are converted to milliseconds: 0.5 becomes P500.
-                    gcodeLines.Add($"G4 P{WaterjetSettings.PierceDwellSeconds * 1000.0:F0} ; Pierce dwell ms");
+                    gcodeLines.Add(FormattableString.Invariant($"G4 P{WaterjetSettings.PierceDwellSeconds * 1000.0:F0} ; Pierce dwell ms"));
                     break;
                 case WaterjetPierceType.LowPressure:
                     gcodeLines.Add(WaterjetSettings.LowPressureOnCommand + " ; Low pressure on");
-                    gcodeLines.Add($"G4 P{WaterjetSettings.PierceDwellSeconds * 1000.0:F0} ; LP dwell");
+                    gcodeLines.Add(FormattableString.Invariant($"G4 P{WaterjetSettings.PierceDwellSeconds * 1000.0:F0} ; LP dwell"));
                     gcodeLines.Add(WaterjetSettings.LowPressureOffCommand + " ; Low pressure off");
                     break;
                 case WaterjetPierceType.Tap:
@@ -311,7 +323,7 @@ namespace TordeTro
                     }
                     // Tapping leaves the jet off, so it is switched back on at cutting pressure
                     // here. The other branches add no jet-on line.
-                    gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat) + " ; Cut on");
+                    gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat, CultureInfo.InvariantCulture) + " ; Cut on");
                     break;
             }
         }
