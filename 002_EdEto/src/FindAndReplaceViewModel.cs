@@ -16,12 +16,13 @@ namespace Ed.Eto
     internal class FindAndReplaceViewModel : INotifyPropertyChanged
     {
         /// <summary>
-        /// Takes the search text, a regex flag, a match-case flag and a fourth flag. Each result
+        /// Takes the search text, a regex flag, a match-case flag, a match-whole-word flag and a
+        /// fifth flag, true when searching backwards. Each result
         /// holds groups, start and end line, start and end column, and an IsMatch flag.
         /// </summary>
-        private readonly Func<string, bool, bool, bool, Task<IList<(IList<string>, int, int, int, int, bool)>>> findMatches;
-        private readonly Func<string, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>> findNextMatch;
-        private readonly Func<string, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>> findPreviousMatch;
+        private readonly Func<string, bool, bool, bool, bool, Task<IList<(IList<string>, int, int, int, int, bool)>>> findMatches;
+        private readonly Func<string, bool, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>> findNextMatch;
+        private readonly Func<string, bool, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>> findPreviousMatch;
         private readonly Func<string, Task> replaceFindMatches;
         private readonly Func<string, Task> replaceFindMatch;
         private readonly Func<Task> clearFindMatches;
@@ -46,11 +47,11 @@ namespace Ed.Eto
         private IList<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn, bool IsMatch)> matches;
 
         public FindAndReplaceViewModel(
-            Func<string, bool, bool, bool, Task<IList<(IList<string>, int, int, int, int, bool)>>>
+            Func<string, bool, bool, bool, bool, Task<IList<(IList<string>, int, int, int, int, bool)>>>
             findMatches,
-            Func<string, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>>
+            Func<string, bool, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>>
             findNextMatch,
-            Func<string, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>>
+            Func<string, bool, bool, bool, Task<(IList<string> Groups, int StartLineNumber, int EndLineNumber, int StartColumn, int EndColumn)>>
             findPreviousMatch,
             Func<string, Task>
             replaceFindMatches,
@@ -219,9 +220,9 @@ namespace Ed.Eto
 
         public async Task FindInAllAsync()
         {
-            // The fourth argument is true when searching backwards, which is any SearchDirection
+            // The fifth argument is true when searching backwards, which is any SearchDirection
             // other than 1.
-            matches = await findMatches(SearchText, SearchWithRegex, MatchCase, !SearchAscending);
+            matches = await findMatches(SearchText, SearchWithRegex, MatchCase, MatchWholeWord, !SearchAscending);
             if (MatchesExist)
             {
                 // FirstOrDefault yields an all-default tuple when no entry has IsMatch set. The
@@ -255,11 +256,11 @@ namespace Ed.Eto
         {
             if (SearchAscending)
             {
-                SelectedMatch = await findNextMatch(SearchText, SearchWithRegex, MatchCase);
+                SelectedMatch = await findNextMatch(SearchText, SearchWithRegex, MatchCase, MatchWholeWord);
             }
             else
             {
-                SelectedMatch = await findPreviousMatch(SearchText, SearchWithRegex, MatchCase);
+                SelectedMatch = await findPreviousMatch(SearchText, SearchWithRegex, MatchCase, MatchWholeWord);
             }
         }
 
