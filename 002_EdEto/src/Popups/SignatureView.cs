@@ -148,9 +148,9 @@ namespace Ed.Eto.Popups
 
             m_runs.Clear();
 
-            // Wrapping uses the larger of MaxWidth and the available width, less padding and the
-            // overload counter that sits to its left.
-            var wrapAt = Math.Max(MaxWidth, m_availableWidth) - 2 * PopupTheme.Padding - m_overloadsWidth;
+            // Wrapping uses the smaller of MaxWidth and the available width (MaxWidth while no
+            // available width is set), less padding and the overload counter that sits to its left.
+            var wrapAt = (m_availableWidth > 0 ? Math.Min(MaxWidth, m_availableWidth) : MaxWidth) - 2 * PopupTheme.Padding - m_overloadsWidth;
             var indent = 2f * t.CharWidth;
             var x = 0f;
             var line = 0;
