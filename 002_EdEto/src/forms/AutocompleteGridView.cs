@@ -32,7 +32,10 @@ namespace Ed.Eto.forms
             }
 
             // Selects the first row, or none when the list is empty.
-            this.SelectRow((completionItems?.Count ?? 0) > 0 ? 0 : -1);
+            if ((completionItems?.Count ?? 0) > 0)
+                this.SelectRow(0);
+            else
+                this.UnselectAll();
         }
 
         public void FilterCompletionItems(string startWithText, bool resetFilter)
@@ -64,18 +67,24 @@ namespace Ed.Eto.forms
 
         public void NextSelectedItem()
         {
+            if (filteredCompletionItems.Count == 0)
+                return;
             var selectedRow = base.SelectedRow + 1;
-            base.SelectedRow = selectedRow;
             // Moving past the last row wraps to the first.
-            SelectRow(selectedRow == filteredCompletionItems.Count ? 0 : selectedRow);
+            selectedRow = selectedRow >= filteredCompletionItems.Count ? 0 : selectedRow;
+            base.SelectedRow = selectedRow;
+            SelectRow(selectedRow);
         }
 
         public void PreviousSelectedItem()
         {
+            if (filteredCompletionItems.Count == 0)
+                return;
             var selectedRow = base.SelectedRow - 1;
-            base.SelectedRow = selectedRow;
             // Moving before the first row wraps to the last.
-            SelectRow(selectedRow == -1 ? filteredCompletionItems.Count - 1 : selectedRow);
+            selectedRow = selectedRow < 0 ? filteredCompletionItems.Count - 1 : selectedRow;
+            base.SelectedRow = selectedRow;
+            SelectRow(selectedRow);
         }
 
         public CompletionItem SelectedCompletionItem => base.SelectedItem as CompletionItem;
