@@ -333,6 +333,8 @@ namespace TordeTro.Tests
             // Bead radii 0.225 each less the 0.05 tolerance allow 0.4; the centres are 0.3 apart.
             Assert.Equal(new[] { 0.1, 0.1 }, All<double>(overlap, "Sev"), new Near(1e-9));
             Assert.Contains("2 deposition overlap risk(s) found.", Messages(overlap, GH_RuntimeMessageLevel.Warning));
+            // A bead one layer above another lies outside the layer Z tolerance and is not compared.
+            Assert.True(Value<bool>(Run(C("FDM Deposition Overlap Preview", "TP=0,0,0.2;2,0,0.2|0,0,0.4;2,0,0.4")).Placed[0], "OK"));
             // Pulse pieces of one path touch end to end: neighbours in one group are exempt unless asked.
             var grouped = Run(C("FDM Pulse Extrusion", "P=" + Line8, "L=2"), C("FDM Deposition Overlap Preview", "TP=@1.A", "Step=0.3"),
                 C("FDM Deposition Overlap Preview", "TP=@1.A", "Step=0.3", "Adj=false"));

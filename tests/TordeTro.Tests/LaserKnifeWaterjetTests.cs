@@ -220,6 +220,10 @@ namespace TordeTro.Tests
             Assert.Contains("G4 P500 ; Pierce dwell ms", lines);
             Assert.Contains("G1 X40.000 Y20.000 Z0.000", lines);
             Assert.True(Value<bool>(runner.Placed[2], "Valid"));
+            // The jet is switched off and raised before the traverse to a second contour.
+            var two = Lines(Run(C("Set Waterjet GCode Stream", "FR=300", "WP=3000", "SH=10"), C("Generate GCode", "Stream=@1.Stream", "TP=" + Outer + "|" + Inner)).Placed[1], "GCode").ToList();
+            int traverse = two.IndexOf("G0 X10.000 Y5.000");
+            Assert.Equal(new[] { "M5 ; Jet off for traverse", "G0 Z10.00" }, two.Skip(traverse - 2).Take(2));
 
             var wrong = Run(C("Set Laser GCode Stream"), C("Validate Waterjet Job", "C=" + Outer, "WS=@1.Stream")).Placed[1];
             Assert.Contains("Error: Connected stream is LaserCuttingGCodeSettings, not WaterjetGCodeSettings.", Out(wrong, "Issues").Select(g => g.ToString()));

@@ -61,6 +61,10 @@ namespace TordeTro.Tests
             Assert.True(strokes.Count > 20);
             Assert.True(AllAtZ(strokes, -1));
             Assert.All(strokes, s => Assert.True(s.GetBoundingBox(true).Min.X >= -1e-6 && s.GetBoundingBox(true).Max.X <= 40 + 1e-6));
+            // A clockwise region is inset inward as well.
+            var clockwise = All<Curve>(Run(C("Packed Hatch Milling", "R=0,0,0;0,20,0;40,20,0;40,0,0;0,0,0", "I=2", "Z=-1")).Placed[0], "S");
+            Assert.NotEmpty(clockwise);
+            Assert.All(clockwise, s => Assert.True(s.GetBoundingBox(true).Min.X >= 2 - 1e-6 && s.GetBoundingBox(true).Max.X <= 38 + 1e-6));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GH_IO.Serialization;
@@ -134,6 +135,12 @@ namespace TordeTro.Tests
             Assert.Contains("F500.00", block);
             Assert.Contains("Feed-Scaled Paths: 1", Text(append, "S"));
             Assert.Contains("CutZ Paths: 1", Text(append, "S"));
+            // A sloped curve is flattened onto CutZ, not only moved there by its middle.
+            var sloped = (Curve)Runner.ParseValue("0,0,0;40,0,-2");
+            sloped.UserDictionary.Set("CutZ", -3.0);
+            ((Grasshopper.Kernel.Parameters.Param_Curve)Runner.Input(append, "TP")).SetPersistentData(sloped);
+            runner.Document.NewSolution(true);
+            Assert.Contains("G1 X40.00 Y0.00 Z-3.00", Text(append, "G"));
         }
 
         [Fact]
@@ -165,6 +172,12 @@ namespace TordeTro.Tests
             var gcode = Text(end, "GCode");
             Assert.EndsWith("M5 ; Stop spindle\r\nM9 ; Coolant off\r\nG0 Z12.00 ; Move to safe height\r\nG28 ; Home all axes\r\n".Replace("\r\n", Environment.NewLine), gcode);
             Assert.DoesNotContain("M30", gcode);
+            var chunk = new GH_LooseChunk("component");
+            end.Write(chunk);
+            var reopened = Run(C("Set Milling GCode Stream", "SH=12"), C("End Milling GCode", "GCode=@1.Stream"));
+            reopened.Placed[1].Read(chunk);
+            reopened.Solve();
+            Assert.DoesNotContain("M30", Text(reopened.Placed[1], "GCode"));
         }
 
         [Fact]
@@ -194,6 +207,30 @@ namespace TordeTro.Tests
             var text = File.ReadAllText(path);
             Assert.Contains("G1 X40.00 Y20.00 Z-1.00", text);
             Assert.Contains("M30 ; Program end", text);
+            // A stream longer than 50,000 characters is saved whole.
+            var zigzag = string.Join(";", Enumerable.Range(0, 3000).Select(i => i + "," + i % 2 + ",-1"));
+            Run(C("Set Milling GCode Stream"), C("Append Milling Toolpaths", "Stream=@1.Stream", "TP=" + zigzag),
+                C("Export GCode", "G=@2.Stream", "F=large", "D=" + dir, "Ext=nc", "click=60,115"));
+            Assert.True(File.ReadAllText(Path.Combine(dir, "large.nc")).Length > 50_000);
+        }
+
+        [Fact]
+        public void MillingGCodeWritesPointDecimalsUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var runner = Run(C("Set Milling GCode Stream", "FR=1000", "SH=12"), C("Append Milling Toolpaths", "Stream=@1.Stream", "TP=" + Rectangle),
+                    C("End Milling GCode", "GCode=@2.Stream"));
+                var gcode = Text(runner.Placed[2], "GCode");
+                Assert.Contains("G1 X40.00 Y20.00 Z-1.00", gcode);
+                Assert.DoesNotMatch(@"\d,\d", gcode);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -26,6 +26,9 @@ namespace TordeTro.Tests
             // Slices at Z 10 and 5, inset by 3 (not output), then rings every 3: 28x8 and 22x2.
             Assert.Equal(new[] { 72.0, 72, 48, 48 }, Lengths(All<Curve>(tp, "TP")));
             Assert.Contains("Step Over must be between .1 and 1", Messages(One("TPGen", "B=" + Box, "D=6", "SO=2", "SD=5"), GH_RuntimeMessageLevel.Error));
+            Assert.Contains("Step Down must be greater than 0", Messages(One("TPGen", "B=" + Box, "D=6", "SO=0.5", "SD=0"), GH_RuntimeMessageLevel.Error));
+            // A zero tool gives offsets no shorter than their slice, so none is taken.
+            Assert.Empty(Out(One("TPGen", "B=" + Box, "D=0", "SO=0.5", "SD=5"), "TP"));
         }
 
         [Fact]
@@ -167,6 +170,10 @@ namespace TordeTro.Tests
             poly.TryGetPolyline(out Polyline pl);
             // Samples every 10 from x=-20: those whose tool overlaps the box rise above its top, the others stay at 5.
             Assert.Equal(new[] { 5.0, 5, 11, 11, 11, 11, 11, 5, 5 }, pl.Select(p => Math.Round(p.Z, 6)));
+            // A tool wholly inside the model crosses none of its faces and still rises above it.
+            var buried = Run(C("Flat Endmill", "D=6", "L=20"), C("Collision Adjustment", "TG=@1.B", "TP=10,10,-40;30,10,-40", "M=box:0,0,-100,40,20,10", "SS=1", "WS=1", "DC=2")).Placed[1];
+            Value<Curve>(buried, "SP").TryGetPolyline(out Polyline lifted);
+            Assert.All(lifted, p => Assert.True(p.Z > 10));
             Assert.Contains("Step Size must be greater than zero.", Messages(Run(C("Flat Endmill"), C("Collision Adj", "TG=@1.B", "TP=0,0,0;1,0,0", "M=" + Box, "SS=0")).Placed[1], GH_RuntimeMessageLevel.Error));
         }
 
