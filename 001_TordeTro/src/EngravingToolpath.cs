@@ -467,7 +467,7 @@ namespace TordeTro
             {
                 // Passes are ordered by depth, so every curve is cut at one depth before any curve
                 // goes deeper.
-                gcodeBuilder.AppendLine($"; Starting pass at depth -{depth:F2}");
+                gcodeBuilder.AppendLine(FormattableString.Invariant($"; Starting pass at depth -{depth:F2}"));
                 foreach (Curve curve in baseCurves)
                 {
                     if (!curve.TryGetPolyline(out Polyline polyline))
@@ -488,14 +488,14 @@ namespace TordeTro
                     // Each curve is cut in the same order: retract, rapid to the start point,
                     // plunge to pass depth, feed along the polyline, then retract, so rapids never
                     // run at cutting depth.
-                    gcodeBuilder.AppendLine($"G0 Z{safeHeight:F2}");
-                    gcodeBuilder.AppendLine($"G0 X{polyline[0].X:F2} Y{polyline[0].Y:F2}");
-                    gcodeBuilder.AppendLine($"G1 Z-{depth:F2}");
+                    gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 Z{safeHeight:F2}"));
+                    gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 X{polyline[0].X:F2} Y{polyline[0].Y:F2}"));
+                    gcodeBuilder.AppendLine(FormattableString.Invariant($"G1 Z-{depth:F2}"));
                     for (int i = 1; i < polyline.Count; i++)
                     {
-                        gcodeBuilder.AppendLine($"G1 X{polyline[i].X:F2} Y{polyline[i].Y:F2}");
+                        gcodeBuilder.AppendLine(FormattableString.Invariant($"G1 X{polyline[i].X:F2} Y{polyline[i].Y:F2}"));
                     }
-                    gcodeBuilder.AppendLine($"G0 Z{safeHeight:F2}");
+                    gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 Z{safeHeight:F2}"));
                 }
             }
             gcodeBuilder.AppendLine("M30 ; Program end");

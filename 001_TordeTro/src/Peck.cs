@@ -75,12 +75,12 @@ namespace TordeTro
             double safeHeight = settings.SafeHeight;
 
             // Generate safe height
-            gcode.AppendLine($"G0 Z{safeHeight:F2}");
+            gcode.AppendLine(FormattableString.Invariant($"G0 Z{safeHeight:F2}"));
 
             foreach (var pt in points)
             {
-                gcode.AppendLine($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{safeHeight:F2}");
-                gcode.AppendLine($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{retractHeight:F2}");
+                gcode.AppendLine(FormattableString.Invariant($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{safeHeight:F2}"));
+                gcode.AppendLine(FormattableString.Invariant($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{retractHeight:F2}"));
 
                 List<double> intermediateDepths = new List<double>();
                 // Pecks step downward by peckDepth until they would pass the full depth; a zero or
@@ -101,18 +101,18 @@ namespace TordeTro
                 {
                     // A feed move down to each depth followed by a rapid move back out to the
                     // retract height, so chips clear between pecks.
-                    gcode.AppendLine($"G1 X{pt.X:F2} Y{pt.Y:F2} Z{depth:F2}");
-                    gcode.AppendLine($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{retractHeight:F2}");
+                    gcode.AppendLine(FormattableString.Invariant($"G1 X{pt.X:F2} Y{pt.Y:F2} Z{depth:F2}"));
+                    gcode.AppendLine(FormattableString.Invariant($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{retractHeight:F2}"));
 
                     // Add dwell time after each peck if specified
                     if (dwellTime > 0)
                     {
                         // G4 P with a value in seconds; some controllers read P as milliseconds.
-                        gcode.AppendLine($"G4 P{dwellTime.ToString("F2")}");
+                        gcode.AppendLine(FormattableString.Invariant($"G4 P{dwellTime:F2}"));
                     }
                 }
 
-                gcode.AppendLine($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{safeHeight:F2}");
+                gcode.AppendLine(FormattableString.Invariant($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{safeHeight:F2}"));
             }
 
             // Changes the incoming settings object in place, so the upstream stream also sees the

@@ -68,12 +68,12 @@ namespace TordeTro.Components
 
             double safeHeight = settings.SafeHeight;
 
-            gcodeBuilder.AppendLine($"G0 Z{safeHeight:F2}");
+            gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 Z{safeHeight:F2}"));
 
             foreach (Point3d point in points)
             {
-                gcodeBuilder.AppendLine($"G0 X{point.X:F2} Y{point.Y:F2} Z{safeHeight:F2}");
-                gcodeBuilder.AppendLine($"G0 X{point.X:F2} Y{point.Y:F2} Z{retractHeight:F2}");
+                gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 X{point.X:F2} Y{point.Y:F2} Z{safeHeight:F2}"));
+                gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 X{point.X:F2} Y{point.Y:F2} Z{retractHeight:F2}"));
 
                 var peckDepths = new List<double>();
                 // Depths step down from the first peck until they pass full depth. Depth 5 with
@@ -90,19 +90,19 @@ namespace TordeTro.Components
                 {
                     // Pecks are written as plain G1 and G0 moves, not a canned drilling cycle,
                     // with the same retract after every peck.
-                    gcodeBuilder.AppendLine($"G1 X{point.X:F2} Y{point.Y:F2} Z{currentDepth:F2}");
+                    gcodeBuilder.AppendLine(FormattableString.Invariant($"G1 X{point.X:F2} Y{point.Y:F2} Z{currentDepth:F2}"));
 
-                    gcodeBuilder.AppendLine($"G0 X{point.X:F2} Y{point.Y:F2} Z{retractHeight:F2}");
+                    gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 X{point.X:F2} Y{point.Y:F2} Z{retractHeight:F2}"));
 
                     if (dwellTime > 0)
                     {
                         // Dwell is written as seconds in P with two decimals; whether P is read as
                         // seconds depends on the controller.
-                        gcodeBuilder.AppendLine($"G4 P{dwellTime.ToString("F2")}");
+                        gcodeBuilder.AppendLine(FormattableString.Invariant($"G4 P{dwellTime:F2}"));
                     }
                 }
 
-                gcodeBuilder.AppendLine($"G0 X{point.X:F2} Y{point.Y:F2} Z{safeHeight:F2}");
+                gcodeBuilder.AppendLine(FormattableString.Invariant($"G0 X{point.X:F2} Y{point.Y:F2} Z{safeHeight:F2}"));
             }
 
             settings.GCode.AppendLine(gcodeBuilder.ToString());
