@@ -16,7 +16,7 @@ namespace TordeTro.Simulation
 
             var current = startPosition;
             double speed = 1000; // mm/min
-            double elapsedTimeMin = 0;
+            double elapsedSeconds = 0;
 
             foreach (var rawLine in gcodeLines)
             {
@@ -58,15 +58,14 @@ namespace TordeTro.Simulation
                 double speedMmPerSec = speed / 60.0;
                 // A feed of zero or less gives zero duration instead of a division by zero.
                 double durationSeconds = speedMmPerSec > 0 ? (distance / speedMmPerSec) : 0;
-                // Despite the name, this accumulates seconds. Example: 10 mm at F600 is 10 mm/s,
-                // which adds 1.0.
-                elapsedTimeMin += durationSeconds;
+                // Example: 10 mm at F600 is 10 mm/s, which adds 1.0.
+                elapsedSeconds += durationSeconds;
                 result.Add(new ToolStep
                 {
                     Position = target,
                     GCodeLine = line,
                     Color = color,
-                    Time = elapsedTimeMin
+                    Time = elapsedSeconds
                 });
 
                 current = target;
