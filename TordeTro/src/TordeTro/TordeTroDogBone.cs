@@ -375,38 +375,38 @@ namespace TordeTro
             // their length.
             tangentLine.Extend(10000, 10000);
             // Convert lines to Curves
-            var lineACurve = tangentLine.ToNurbsCurve();
-            var lineA1Curve = lineA.ToNurbsCurve();
-            var lineB1Curve = lineB.ToNurbsCurve();
+            var tangentCurve = tangentLine.ToNurbsCurve();
+            var lineACurve = lineA.ToNurbsCurve();
+            var lineBCurve = lineB.ToNurbsCurve();
 
-            Point3d farthestIntersection = Point3d.Unset;
-            // Despite the names, the loops keep the hit nearest to the extended line's start;
-            // Unset is returned if nothing is hit within the 0.1 tolerance.
-            double maxDistance = double.MaxValue;
+            Point3d nearestIntersection = Point3d.Unset;
+            // The loops keep the hit nearest to the extended line's start; Unset is returned if
+            // nothing is hit within the 0.1 tolerance.
+            double minDistance = double.MaxValue;
 
             // Find intersections between the line and lineA
-            var intersectionsWithLineA = Rhino.Geometry.Intersect.Intersection.CurveCurve(lineACurve, lineA1Curve, 0.1, 0.1);
+            var intersectionsWithLineA = Rhino.Geometry.Intersect.Intersection.CurveCurve(tangentCurve, lineACurve, 0.1, 0.1);
             foreach (var intersection in intersectionsWithLineA)
             {
-                if (tangentLine.From.DistanceTo(intersection.PointA) < maxDistance)
+                if (tangentLine.From.DistanceTo(intersection.PointA) < minDistance)
                 {
-                    maxDistance = tangentLine.From.DistanceTo(intersection.PointA);
-                    farthestIntersection = intersection.PointA;
+                    minDistance = tangentLine.From.DistanceTo(intersection.PointA);
+                    nearestIntersection = intersection.PointA;
                 }
             }
 
             // Find intersections between the line and lineB
-            var intersectionsWithLineB = Rhino.Geometry.Intersect.Intersection.CurveCurve(lineACurve, lineB1Curve, 0.1, 0.1);
+            var intersectionsWithLineB = Rhino.Geometry.Intersect.Intersection.CurveCurve(tangentCurve, lineBCurve, 0.1, 0.1);
             foreach (var intersection in intersectionsWithLineB)
             {
-                if (tangentLine.From.DistanceTo(intersection.PointA) < maxDistance)
+                if (tangentLine.From.DistanceTo(intersection.PointA) < minDistance)
                 {
-                    maxDistance = tangentLine.From.DistanceTo(intersection.PointA);
-                    farthestIntersection = intersection.PointA;
+                    minDistance = tangentLine.From.DistanceTo(intersection.PointA);
+                    nearestIntersection = intersection.PointA;
                 }
             }
 
-            return farthestIntersection;
+            return nearestIntersection;
         }
 
 
