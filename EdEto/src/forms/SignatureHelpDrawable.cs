@@ -9,13 +9,13 @@ namespace Ed.Eto.forms
     internal class SignatureHelpDrawable : Drawable
     {
         private Func<(ObservableCollection<SignatureHelpItem> signatureHelpItems, int activeSignatureHelpItem, int currentParameterIndex)> getSigDataFunc;
-        private Action<int, int> sch;
+        private Action<int, int> setClientSize;
 
-        public SignatureHelpDrawable(Func<(ObservableCollection<SignatureHelpItem> signatureHelpItems, int activeSignatureHelpItem, int currentParameterIndex)> getSigDataFunc, Action<int, int> sch)
+        public SignatureHelpDrawable(Func<(ObservableCollection<SignatureHelpItem> signatureHelpItems, int activeSignatureHelpItem, int currentParameterIndex)> getSigDataFunc, Action<int, int> setClientSize)
         {
             this.getSigDataFunc = getSigDataFunc;
             ClientSize = new Size(100, 20);
-            this.sch = sch;
+            this.setClientSize = setClientSize;
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -23,7 +23,7 @@ namespace Ed.Eto.forms
             // The fonts and texts are built anew on every paint.
             var sigHelpNormalFont = new Font(SystemFont.Default, 12);
             var sigHelpBoldFont = new Font(sigHelpNormalFont.Family, 12, FontStyle.Bold);
-            var fcb = new FormattedText()
+            var closeParenText = new FormattedText()
             {
                 Font = sigHelpNormalFont,
                 Text = ") "
@@ -40,38 +40,38 @@ namespace Ed.Eto.forms
             // The label must contain an open paren; IndexOf returning -1 would make Substring
             // throw.
             var methodName = helpItem.label.Substring(0, helpItem.label.IndexOf("("));
-            var ml = new FormattedText()
+            var methodText = new FormattedText()
             {
                 Font = sigHelpNormalFont,
                 Text = helpItemIndicator + methodName + "("
             };
-            var de = new FormattedText()
+            var descriptionText = new FormattedText()
             {
                 Font = sigHelpNormalFont,
                 Text = helpItem.description
             };
             var textX = 2f;
-            e.Graphics.DrawText(ml, new PointF(textX, textY));
-            textX += ml.Measure().Width;
+            e.Graphics.DrawText(methodText, new PointF(textX, textY));
+            textX += methodText.Measure().Width;
             var paramIndex = 0;
             // Parameters are drawn one by one so the current one alone is bold; a comma and space
             // go before every one except the first.
             foreach (var param in helpItem.parameters)
             {
-                var ft = new FormattedText()
+                var parameterText = new FormattedText()
                 {
                     Font = paramIndex == currentParameterIndex ? sigHelpBoldFont : sigHelpNormalFont,
                     Text = (paramIndex == 0 ? "" : ", ") + param.label
                 };
-                e.Graphics.DrawText(ft, new PointF(textX, textY));
-                textX += ft.Measure().Width;
+                e.Graphics.DrawText(parameterText, new PointF(textX, textY));
+                textX += parameterText.Measure().Width;
                 paramIndex++;
             }
-            e.Graphics.DrawText(fcb, new PointF(textX, textY));
+            e.Graphics.DrawText(closeParenText, new PointF(textX, textY));
             textX = 2f;
-            textY += ml.Measure().Height + 2f;
-            e.Graphics.DrawText(de, new PointF(textX, textY));
-            textY += ml.Measure().Height + 2f;
+            textY += methodText.Measure().Height + 2f;
+            e.Graphics.DrawText(descriptionText, new PointF(textX, textY));
+            textY += methodText.Measure().Height + 2f;
             if (helpItem.parameters.Count > 0)
             {
                 Func<string, string> labelConversionFunction = (lbl) =>
@@ -82,21 +82,21 @@ namespace Ed.Eto.forms
                     return parts.Length != 2 ? parts[0] : parts[1];
                 };
                 // Clamped so a cursor past the last parameter still shows the last one.
-                var cpi = Math.Min(currentParameterIndex, helpItem.parameters.Count - 1);
-                var fte = new FormattedText()
+                var shownParameterIndex = Math.Min(currentParameterIndex, helpItem.parameters.Count - 1);
+                var activeParameterText = new FormattedText()
                 {
                     Font = sigHelpBoldFont,
-                    Text = labelConversionFunction(helpItem.parameters[cpi].label)
+                    Text = labelConversionFunction(helpItem.parameters[shownParameterIndex].label)
                 };
-                e.Graphics.DrawText(fte, new PointF(textX, textY));
-                textX += fte.Measure().Width;
+                e.Graphics.DrawText(activeParameterText, new PointF(textX, textY));
+                textX += activeParameterText.Measure().Width;
                 Func<string, string> docConversionFunction = (doc) => doc;
-                var fed = new FormattedText()
+                var activeParameterDocText = new FormattedText()
                 {
                     Font = sigHelpNormalFont,
-                    Text = docConversionFunction(helpItem.parameters[cpi].documentation)
+                    Text = docConversionFunction(helpItem.parameters[shownParameterIndex].documentation)
                 };
-                e.Graphics.DrawText(fed, new PointF(textX, textY));
+                e.Graphics.DrawText(activeParameterDocText, new PointF(textX, textY));
             }
         }
     }
