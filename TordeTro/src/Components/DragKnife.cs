@@ -101,7 +101,7 @@ namespace TordeTro.Components
                 bladeOffset,
                 angleTolerance,
                 plane.IsValid ? plane : (Plane?)null,
-                hasStartDirection && startDirection.IsValid && startDirection.Length > 2.3283064365386963e-10 ? startDirection : (Vector3d?)null,
+                hasStartDirection && startDirection.IsValid && startDirection.Length > Rhino.RhinoMath.ZeroTolerance ? startDirection : (Vector3d?)null,
                 Math.Max(0.0, overcut),
                 polylineTolerance,
                 docTolerance);

@@ -26,9 +26,9 @@ namespace TordeTro.Tools
         protected override void RegisterInputParams(GH_InputParamManager p)
         {
             // Core geometry
-            p.AddNumberParameter("Diameter (mm)", "D", "Cutter diameter (mm)", GH_ParamAccess.item, 6.0);
+            p.AddNumberParameter("Diameter (mm)", "D", "Cutter diameter (mm)", GH_ParamAccess.item, DEF_DIAM);
             p.AddNumberParameter("Length (mm)", "L", "Overall length (mm)", GH_ParamAccess.item, DEF_LEN);
-            p.AddIntegerParameter("Flutes", "F", "Number of flutes", GH_ParamAccess.item, 2);
+            p.AddIntegerParameter("Flutes", "F", "Number of flutes", GH_ParamAccess.item, DEF_FLUT);
 
             // Identity / metadata
             p.AddTextParameter("Name", "N", "Tool name", GH_ParamAccess.item, DEF_NAME);
@@ -57,8 +57,8 @@ namespace TordeTro.Tools
         protected override void SolveInstance(IGH_DataAccess DA)
         {
             // --- read inputs (with defaults if not wired) -------------------------
-            double diameter = 6.0, length = DEF_LEN;
-            int flutes = 2;
+            double diameter = DEF_DIAM, length = DEF_LEN;
+            int flutes = DEF_FLUT;
             string name = DEF_NAME;
             int number = DEF_TNUM;
             string matStr = "Carbide";

@@ -209,19 +209,19 @@ namespace TordeTro
         // Ensure the lines share the same starting point
         public void AlignLines(ref Line lineA, ref Line lineB)
         {
-            if (lineA.From.DistanceTo(lineB.From) < 2.3283064365386963e-10)
+            if (lineA.From.DistanceTo(lineB.From) < RhinoMath.ZeroTolerance)
             {
                 return; // Lines already share the same start
             }
-            else if (lineA.From.DistanceTo(lineB.To) < 2.3283064365386963e-10)
+            else if (lineA.From.DistanceTo(lineB.To) < RhinoMath.ZeroTolerance)
             {
                 lineB.Flip(); // Flip lineB to align with lineA's start
             }
-            else if (lineA.To.DistanceTo(lineB.From) < 2.3283064365386963e-10)
+            else if (lineA.To.DistanceTo(lineB.From) < RhinoMath.ZeroTolerance)
             {
                 lineA.Flip(); // Flip lineA to align with lineB's start
             }
-            else if (lineA.To.DistanceTo(lineB.To) < 2.3283064365386963e-10)
+            else if (lineA.To.DistanceTo(lineB.To) < RhinoMath.ZeroTolerance)
             {
                 // After both are flipped, the shared end becomes the start of each line.
                 lineA.Flip(); // Flip lineA so its end becomes its start
@@ -306,7 +306,7 @@ namespace TordeTro
 
             // Calculate the intersection in the XY plane
             double det = extendedLine.Direction.Y * intersectingLine2.Direction.X - extendedLine.Direction.X * intersectingLine2.Direction.Y;
-            if (Math.Abs(det) < 2.3283064365386963e-10) throw new InvalidOperationException("Lines are parallel and do not intersect.");
+            if (Math.Abs(det) < RhinoMath.ZeroTolerance) throw new InvalidOperationException("Lines are parallel and do not intersect.");
 
             double t = ((intersectingLine2.From.Y - extendedLine.From.Y) * intersectingLine2.Direction.X - (intersectingLine2.From.X - extendedLine.From.X) * intersectingLine2.Direction.Y) / det;
             Point3d intersectionPoint = extendedLine.From + t * extendedLine.Direction;
