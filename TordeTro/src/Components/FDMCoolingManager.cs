@@ -112,7 +112,7 @@ namespace TordeTro.Components
                 {
                     // Annotation is written to a copy, so every output curve is new and carries
                     // the known metadata of its source.
-                    var c = (Curve)c0.DuplicateCurve();
+                    var c = c0.DuplicateCurve();
                     Helpers.FDMCurveMetadata.CopyKnown(c0, c, true);
                     bool isBridge = Helpers.FDMCurveMetadata.ReadInt(c, "IsBridge") == 1;
                     bool isTop = Helpers.FDMCurveMetadata.ReadInt(c, "IsTop") == 1;
