@@ -139,17 +139,17 @@ namespace TordeTro
         {
             base.AppendAdditionalComponentMenuItems(menu);
 
-            var t1 = Menu_AppendItem(menu, "Optimize Toolpath Order: " + (_optimizeOrder ? "On" : "Off"), (sender, e) =>
+            var optimizeOrderItem = Menu_AppendItem(menu, "Optimize Toolpath Order: " + (_optimizeOrder ? "On" : "Off"), (sender, e) =>
             {
                 _optimizeOrder = !_optimizeOrder; ExpireSolution(true);
             }, true, _optimizeOrder);
-            t1.ToolTipText = "Nearest-neighbor reordering (or Z-aware, if enabled below).";
+            optimizeOrderItem.ToolTipText = "Nearest-neighbor reordering (or Z-aware, if enabled below).";
 
-            var t1b = Menu_AppendItem(menu, "Z-aware sorting (finish Z layers first): " + (_zAwareSorting ? "On" : "Off"), (sender, e) =>
+            var zAwareItem = Menu_AppendItem(menu, "Z-aware sorting (finish Z layers first): " + (_zAwareSorting ? "On" : "Off"), (sender, e) =>
             {
                 _zAwareSorting = !_zAwareSorting; ExpireSolution(true);
             }, true, _zAwareSorting);
-            t1b.ToolTipText = "When ON, paths are grouped by Z (within tolerance) and linked in XY per layer. Turn OFF to use nearest-neighbor only.";
+            zAwareItem.ToolTipText = "When ON, paths are grouped by Z (within tolerance) and linked in XY per layer. Turn OFF to use nearest-neighbor only.";
 
             Menu_AppendItem(menu, "Prepend Lead-In: " + (_prependLeadIn ? "On" : "Off"), (sender, e) =>
             {

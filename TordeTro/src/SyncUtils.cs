@@ -324,10 +324,10 @@ namespace TordeTro
                     System.Diagnostics.Debug.WriteLine($"Total bytes received in response: {ms.Length}");
                     if (ms.Length > 0)
                     {
-                        string json2 = Encoding.UTF8.GetString(ms.ToArray());
-                        System.Diagnostics.Debug.WriteLine("Raw JSON response received: " + json2);
+                        string responseJson = Encoding.UTF8.GetString(ms.ToArray());
+                        System.Diagnostics.Debug.WriteLine("Raw JSON response received: " + responseJson);
 
-                        receivedMesh = DeserializeMesh(json2);
+                        receivedMesh = DeserializeMesh(responseJson);
                         if (receivedMesh != null)
                             System.Diagnostics.Debug.WriteLine($"Mesh response deserialized successfully. Vertices: {receivedMesh.Vertices.Count}, Faces: {receivedMesh.Faces.Count}");
                         else

@@ -250,8 +250,8 @@ namespace TordeTro.Components
             }
 
             // Accepted seeds keep their generation order; only the paths are reordered.
-            var ordered2 = OrderNearest(paths, out var links);
-            DA.SetDataList(0, ordered2);
+            var orderedPaths = OrderNearest(paths, out var links);
+            DA.SetDataList(0, orderedPaths);
             DA.SetDataList(1, accepted);
             DA.SetDataList(2, links);
             DA.SetData(3,
@@ -259,7 +259,7 @@ namespace TordeTro.Components
                 $"Skipped Regions: {skippedRegions}\n" +
                 $"Candidate Seeds: {candidateSeeds}\n" +
                 $"Accepted Seeds: {accepted.Count}\n" +
-                $"Field Paths: {ordered2.Count}\n" +
+                $"Field Paths: {orderedPaths.Count}\n" +
                 $"Short Traces: {shortTraces}\n" +
                 $"Attractors: {attractors.Count}\n" +
                 $"Repellors: {repellors.Count}\n" +
@@ -272,7 +272,7 @@ namespace TordeTro.Components
                 $"Stream Tool Diameter: {(stream?.Tool?.Diameter is double streamToolDiameter && streamToolDiameter > 0 ? streamToolDiameter.ToString("0.###") : "None")}\n" +
                 $"Cut Z: {cutZ:0.###}");
 
-            if (ordered2.Count == 0)
+            if (orderedPaths.Count == 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                     "Field Line Milling generated no paths. Check closed regions, seed spacing, field strengths, and influence radius.");

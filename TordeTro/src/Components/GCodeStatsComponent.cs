@@ -116,8 +116,8 @@ namespace TordeTro.Components
             {
                 if (goo.ScriptVariable() is string casted)
                     return casted;
-                if (goo.ScriptVariable() is GH_GCodeSettings cast2 && cast2.Value?.GCode != null)
-                    return cast2.Value.GCode.ToString();
+                if (goo.ScriptVariable() is GH_GCodeSettings settingsGoo && settingsGoo.Value?.GCode != null)
+                    return settingsGoo.Value.GCode.ToString();
             }
 
             return string.Empty;
