@@ -10,7 +10,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area D1: 2D milling clearing strategies, each given a counter-clockwise and a clockwise boundary.</summary>
+    /// <summary>2D milling clearing strategies, each given a counter-clockwise and a clockwise boundary.</summary>
     public class ClearingTests
     {
         private const string Ccw = "0,0,0;40,0,0;40,20,0;0,20,0;0,0,0";

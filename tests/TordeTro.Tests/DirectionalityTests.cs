@@ -12,7 +12,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area J: directionality analysis, setups and supports.</summary>
+    /// <summary>Directionality analysis, setups and supports.</summary>
     public class DirectionalityTests
     {
         private const string Box = "box:0,0,0,20,10,5";

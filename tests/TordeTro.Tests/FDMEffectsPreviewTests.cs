@@ -14,7 +14,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area G2: FDM effects, image paths, pressure tools and previews.</summary>
+    /// <summary>FDM effects, image paths, pressure tools and previews.</summary>
     public class FDMEffectsPreviewTests
     {
         private const string Line8 = "0,0,0.2;8,0,0.2";

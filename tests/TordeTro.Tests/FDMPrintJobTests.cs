@@ -12,7 +12,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area G1: the FDM stream, path generators and annotators, presets and the FDM print validation.</summary>
+    /// <summary>The FDM stream, path generators and annotators, presets and the FDM print validation.</summary>
     public class FDMPrintJobTests
     {
         private const string Rect = "0,0,0.2;40,0,0.2;40,20,0.2;0,20,0.2;0,0,0.2";

@@ -13,7 +13,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area B: components that edit, inspect, report on and validate a G-code stream.</summary>
+    /// <summary>Components that edit, inspect, report on and validate a G-code stream.</summary>
     public class GCodeStreamComponentTests
     {
         private const string Program = "G21\nG0 X10 Y10 Z5\nG1 Z-1 F300\nG1 X20\nG2 X30 Y20 I0 J10\nG0 Z5";

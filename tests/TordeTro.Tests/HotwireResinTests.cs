@@ -9,7 +9,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area I: hotwire feeds, electrics, calibration, paths and validation; resin settings and slicing.</summary>
+    /// <summary>Hotwire feeds, electrics, calibration, paths and validation; resin settings and slicing.</summary>
     public class HotwireResinTests
     {
         private const string Rectangle = "0,0,0;100,0,0;100,50,0;0,50,0;0,0,0";

@@ -12,7 +12,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area H: laser, drag knife, tangential knife and waterjet, each from its stream to G-code.</summary>
+    /// <summary>Laser, drag knife, tangential knife and waterjet, each from its stream to G-code.</summary>
     public class LaserKnifeWaterjetTests
     {
         private const string Outer = "0,0,0;40,0,0;40,20,0;0,20,0;0,0,0";

@@ -13,7 +13,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area C: machine profiles, post profiles, endmill tools, feeds and speeds, and their JSON libraries.</summary>
+    /// <summary>Machine profiles, post profiles, endmill tools, feeds and speeds, and their JSON libraries.</summary>
     public class MachinesPostsToolsTests : IDisposable
     {
         private const string Rectangle = "0,0,-1;40,0,-1;40,20,-1;0,20,-1;0,0,-1";

@@ -10,7 +10,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area K: the Blender mesh exchange (against the Blender stand-in) and Clean Mesh.</summary>
+    /// <summary>The Blender mesh exchange (against the Blender stand-in) and Clean Mesh.</summary>
     public class MeshExchangeTests
     {
         private const string SendButton = "40,160", FetchButton = "120,160";

@@ -11,7 +11,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area F: milling textures, toolmarks, painters, the simulator and milling validation.</summary>
+    /// <summary>Milling textures, toolmarks, painters, the simulator and milling validation.</summary>
     public class MillingTextureTests
     {
         private const string Region = "R=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0";

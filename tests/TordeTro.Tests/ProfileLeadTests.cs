@@ -13,7 +13,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area D2: 2D milling profiles, corners, engraving, linking and leads.</summary>
+    /// <summary>2D milling profiles, corners, engraving, linking and leads.</summary>
     public class ProfileLeadTests
     {
         private const string Rectangle = "0,0,0;40,0,0;40,20,0;0,20,0;0,0,0";

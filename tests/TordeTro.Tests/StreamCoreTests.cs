@@ -14,7 +14,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area A: plug-in load, the endmill tool and the milling stream from set-up to file.</summary>
+    /// <summary>Plug-in load, the endmill tool and the milling stream from set-up to file.</summary>
     public class StreamCoreTests
     {
         private const string Rectangle = "0,0,-1;40,0,-1;40,20,-1;0,20,-1;0,0,-1";

@@ -9,7 +9,7 @@ using static TordeTro.Tests.Host;
 
 namespace TordeTro.Tests
 {
-    /// <summary>Area E: 3D and surface milling, collision adjustment and kinematic retract, on boxes and planar surfaces.</summary>
+    /// <summary>3D and surface milling, collision adjustment and kinematic retract, on boxes and planar surfaces.</summary>
     public class SurfaceMillingTests
     {
         private const string Box = "box:0,0,0,40,20,10";
