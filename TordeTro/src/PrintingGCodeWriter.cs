@@ -308,7 +308,6 @@ namespace TordeTro
                         // Compute arc length and extrusion volume directly
                         double r = Distance2D(center, prevPoint);
                         double a0 = Math.Atan2(prevPoint.Y - center.Y, prevPoint.X - center.X);
-                        double a1 = Math.Atan2(arcEnd.Y - center.Y, arcEnd.X - center.X);
                         // The sweep is summed point by point, each step wrapped into (-π, π], so a
                         // fit that runs a full loop back to its start keeps its whole turn. It is
                         // then pushed onto the fitted turn direction; a CW arc must have a

@@ -232,7 +232,7 @@ namespace TordeTro.Components
                 double bestDistance = double.PositiveInfinity;
                 for (int i = 0; i < remaining.Count; i++)
                 {
-                    double distance = GetReachDistance(remaining[i], current, tolerance);
+                    double distance = GetReachDistance(remaining[i], current);
                     // The strict comparison keeps the lowest index among equal distances, so ties
                     // follow input order.
                     if (distance < bestDistance)
@@ -284,7 +284,7 @@ namespace TordeTro.Components
             }
         }
 
-        private static double GetReachDistance(Curve curve, Point3d currentPoint, double tolerance)
+        private static double GetReachDistance(Curve curve, Point3d currentPoint)
         {
             // An invalid current point scores every curve as zero, so the first remaining curve
             // wins.

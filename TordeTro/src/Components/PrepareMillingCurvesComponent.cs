@@ -237,7 +237,7 @@ namespace TordeTro.Components
                 {
                     // This is a greedy nearest-neighbour walk, quadratic in the curve count. Each
                     // pick is based only on the current end point, not on the whole path.
-                    double distance = GetReachDistance(remaining[i], currentPoint, tolerance);
+                    double distance = GetReachDistance(remaining[i], currentPoint);
                     if (distance < bestDistance)
                     {
                         bestDistance = distance;
@@ -287,7 +287,7 @@ namespace TordeTro.Components
             }
         }
 
-        private static double GetReachDistance(Curve curve, Point3d currentPoint, double tolerance)
+        private static double GetReachDistance(Curve curve, Point3d currentPoint)
         {
             // An unset current point makes every curve equally near, so the order falls back to
             // input order.
