@@ -1,4 +1,4 @@
-// Part of a stand-in for RhinoCommon (Rhino 3D SDK), written for the callers in this project: planar curve booleans (Clipper2) and the pieces of an open curve inside a region.
+// Part of a stand-in for RhinoCommon (Rhino 3D SDK), written for the callers in this project: planar curve booleans (Clipper2).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,41 +33,13 @@ namespace Rhino.Geometry
         }
 
         /// <summary>
-        /// Two closed planar curves: the regions both enclose (Clipper2, in the plane of curve A). A closed and an
-        /// open curve: the pieces of the open curve, taken onto the closed curve's plane, that lie inside the closed
-        /// one (split at the crossings, each piece kept when its middle is inside; pieces along the boundary are not).
+        /// Two closed planar curves: the regions both enclose (Clipper2, in the plane of curve A). As in the host,
+        /// an open curve gives no result.
         /// </summary>
         public static Curve[] CreateBooleanIntersection(Curve curveA, Curve curveB, double tolerance)
         {
-            if (curveA == null || curveB == null) return new Curve[0];
-            double tol = Math.Max(tolerance, RhinoMath.ZeroTolerance);
-            if (curveA.IsClosed && curveB.IsClosed) return ClosedIntersection(curveA, curveB, tol);
-            Curve region = curveA.IsClosed ? curveA : curveB.IsClosed ? curveB : null;
-            if (region == null || !region.TryGetPlane(out Plane plane, Math.Max(tol, 1e-6))) return new Curve[0];
-            // The open curve is taken onto the region's plane, so the pieces lie in that plane.
-            Curve open = (region == curveA ? curveB : curveA).DuplicateCurve();
-            for (int i = 0; i < open.P.Length; i++) open.P[i] = plane.ClosestPoint(open.P[i]);
-            var cuts = new List<double> { open.Domain.T0, open.Domain.T1 };
-            foreach (var e in Intersect.Intersection.CurveCurve(open, region, tol, tol))
-            {
-                if (e.IsPoint) cuts.Add(e.ParameterA);
-                else { cuts.Add(e.OverlapA.T0); cuts.Add(e.OverlapA.T1); }
-            }
-            cuts.Sort();
-            var result = new List<Curve>();
-            for (int i = 0; i + 1 < cuts.Count; i++)
-            {
-                if (cuts[i + 1] - cuts[i] <= 1e-12) continue;
-                var c = region.Contains(open.PointAt(0.5 * (cuts[i] + cuts[i + 1])), plane, tol);
-                if (c != PointContainment.Inside) continue;
-                var piece = open.Trim(cuts[i], cuts[i + 1]);
-                if (piece == null || piece.GetLength() <= tol) continue;
-                // Consecutive inside pieces (split at a touching point) are joined back into one.
-                if (result.Count > 0 && result[result.Count - 1].PointAtEnd.DistanceTo(piece.PointAtStart) <= 1e-12)
-                    result[result.Count - 1] = open.Trim(result[result.Count - 1].Domain.T0, cuts[i + 1]);
-                else result.Add(piece);
-            }
-            return result.ToArray();
+            if (curveA == null || curveB == null || !curveA.IsClosed || !curveB.IsClosed) return new Curve[0];
+            return ClosedIntersection(curveA, curveB, Math.Max(tolerance, RhinoMath.ZeroTolerance));
         }
 
         private static Curve[] ClosedIntersection(Curve a, Curve b, double tol)

@@ -174,6 +174,9 @@ namespace TordeTro.Tests
             Assert.All(infill, c => Assert.True(c.GetBoundingBox(true).Min.X >= 200 && c.GetBoundingBox(true).Max.X <= 240 && c.PointAtStart.Z == 0.2));
             Assert.Equal(3 * 40 + 7 * 20, infill.Sum(c => c.GetLength()), 6);
             Assert.All(infill, c => Assert.Equal("Grid", c.UserDictionary["Pattern"]));
+            var gyroid = All<Curve>(Run(C("FDM Infill", "B=" + FarRect, "P=Gyroid", "S=5")).Placed[0], "I");
+            Assert.NotEmpty(gyroid);
+            Assert.All(gyroid, c => Assert.True(c.GetBoundingBox(true).Min.X >= 200 - 1e-6 && c.GetBoundingBox(true).Max.Y <= 120 + 1e-6 && c.PointAtStart.Z == 0.2));
 
             var ironing = All<Curve>(Run(C("Ironing", "Top Regions=" + FarRect, "S=1", "Speed Scale=0.5")).Placed[0], "I");
             Assert.Equal(19, ironing.Count);

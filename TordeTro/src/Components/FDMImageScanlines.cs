@@ -186,7 +186,7 @@ namespace TordeTro.Components
                     var baseLine = MakeLine(origin, u, v, vProj, lineLength);
                     // A concave or holed region can return several pieces. Each one is handled as
                     // a separate run.
-                    Curve[] clipped = Curve.CreateBooleanIntersection(boundary, baseLine, tol);
+                    Curve[] clipped = FDMInfill.ClipToRegion(boundary, baseLine, tol);
 
                     if (clipped == null || clipped.Length == 0)
                         continue;

@@ -59,8 +59,8 @@ namespace TordeTro.Components
 				if (rgn == null || !rgn.IsClosed) continue;
 				// Apply inward overlap by offsetting inside then using the inner region
 				Curve clipRegion = rgn.DuplicateCurve();
-				// Offsets no larger than the model tolerance are skipped, and the boolean clip
-				// then uses an unmodified copy of the boundary.
+				// Offsets no larger than the model tolerance are skipped, and the clip then
+				// uses an unmodified copy of the boundary.
 				if (overlap > tol)
 				{
 					var inner = rgn.Offset(plane, rgn.ClosedCurveOrientation(plane.ZAxis) == CurveOrientation.Clockwise ? overlap : -overlap, tol, CurveOffsetCornerStyle.Sharp);
@@ -169,9 +169,9 @@ namespace TordeTro.Components
 		{
 			foreach (var ln in lines)
 			{
-				// A null result means there is no overlap and the line is skipped. Each returned
-				// piece becomes its own output segment.
-				var inter = Curve.CreateBooleanIntersection(region, ln, tol);
+				// A line with no overlap gives no pieces and is skipped. Each returned piece
+				// becomes its own output segment.
+				var inter = ClipToRegion(region, ln, tol);
 				if (inter == null) continue;
 				foreach (var seg in inter)
 				{
@@ -184,13 +184,39 @@ namespace TordeTro.Components
 		{
 			foreach (var c in curves)
 			{
-				var inter = Curve.CreateBooleanIntersection(region, c, tol);
+				var inter = ClipToRegion(region, c, tol);
 				if (inter == null) continue;
 				foreach (var seg in inter)
 				{
 					outCurves.Add(AnnotateSegment(seg, sourceRegion, pattern));
 				}
 			}
+		}
+
+		/// <summary>
+		/// The pieces of an open curve, taken onto the region's plane, that lie inside the closed
+		/// region. Curve booleans take closed curves only, so the curve is split where it crosses
+		/// the region and each span whose middle is inside is kept.
+		/// </summary>
+		internal static Curve[] ClipToRegion(Curve region, Curve open, double tol)
+		{
+			if (!region.TryGetPlane(out Plane plane, tol)) plane = Plane.WorldXY;
+			Curve flat = Curve.ProjectToPlane(open, plane);
+			var splitTs = new List<double> { flat.Domain.T0, flat.Domain.T1 };
+			foreach (var e in Rhino.Geometry.Intersect.Intersection.CurveCurve(flat, region, tol, tol))
+			{
+				if (e.IsPoint) splitTs.Add(e.ParameterA);
+				else { splitTs.Add(e.OverlapA.T0); splitTs.Add(e.OverlapA.T1); }
+			}
+			splitTs.Sort();
+			var pieces = new List<Curve>();
+			for (int i = 0; i + 1 < splitTs.Count; i++)
+			{
+				if (splitTs[i + 1] - splitTs[i] <= RhinoMath.ZeroTolerance) continue;
+				if (region.Contains(flat.PointAt(0.5 * (splitTs[i] + splitTs[i + 1])), plane, tol) == PointContainment.Inside)
+					pieces.Add(flat.Trim(splitTs[i], splitTs[i + 1]));
+			}
+			return pieces.ToArray();
 		}
 
 		private static Curve AnnotateSegment(Curve segment, Curve sourceRegion, string pattern)

@@ -44,8 +44,8 @@ namespace TordeTro.Components
 			var result = new List<Curve>();
 			foreach (var rgn in regions)
 			{
-				// Open or null curves are dropped without a message, because the boolean clip
-				// needs a closed region.
+				// Open or null curves are dropped without a message, because the clip needs a
+				// closed region.
 				if (rgn == null || !rgn.IsClosed) continue;
 				Curve clip = rgn.DuplicateCurve();
 				// The inward inset applies only above tolerance. If the offset returns nothing,
@@ -61,7 +61,7 @@ namespace TordeTro.Components
 				{
 					// Each stripe is cut to the region, and every resulting piece is annotated
 					// separately.
-					var inter = Curve.CreateBooleanIntersection(clip, ln, tol);
+					var inter = FDMInfill.ClipToRegion(clip, ln, tol);
 					if (inter == null) continue;
 					foreach (var seg in inter)
 					{
