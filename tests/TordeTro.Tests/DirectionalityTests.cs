@@ -186,6 +186,10 @@ namespace TordeTro.Tests
             var perimeters = Runner.Output(pads, "P").VolatileData;
             Assert.Equal(2, perimeters.PathCount);
             Assert.Equal(60 + Math.PI, ((GH_Curve)perimeters.get_Branch(perimeters.Paths[0])[0]).Value.GetLength(), 1);
+            // A hole in the footprint stays a hole: it shrinks as the pad grows, and its area is taken away.
+            var holed = Run(C("Generate Support Pad Toolpaths", "F=0,0,0;40,0,0;40,40,0;0,40,0;0,0,0|10,10,0;30,10,0;30,30,0;10,30,0;10,10,0", "P=0,0,0", "E=1", "W=0.5", "N=2")).Placed[0];
+            Assert.Equal(2, Out(holed, "B").Count);
+            Assert.Equal(1600 + 160 + Math.PI - 18 * 18, Value<double>(holed, "A"), 1);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -114,10 +115,12 @@ namespace TordeTro.Components
                 foreach (var curve in padBoundaries)
                 {
                     // Curves whose area cannot be computed are skipped rather than failing the
-                    // solve; the absolute value keeps clockwise loops from subtracting area.
+                    // solve; the absolute value keeps the winding from mattering, and a loop
+                    // inside an odd number of other loops is a hole, whose area is taken away.
                     var amp = AreaMassProperties.Compute(curve);
+                    bool isHole = padBoundaries.Count(other => other != curve && Curve.PlanarClosedCurveRelationship(curve, other, plane, tolerance) == RegionContainment.AInsideB) % 2 == 1;
                     if (amp != null)
-                        totalArea += Math.Abs(amp.Area);
+                        totalArea += isHole ? -Math.Abs(amp.Area) : Math.Abs(amp.Area);
                 }
 
                 DA.SetDataList(0, padBoundaries);

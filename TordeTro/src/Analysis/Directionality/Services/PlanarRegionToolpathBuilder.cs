@@ -31,11 +31,16 @@ public static class PlanarRegionToolpathBuilder
             return Array.Empty<Curve>();
         }
 
-        // Overlapping loops are merged so that nesting depth and offsets see disjoint regions. If
-        // the union returns nothing, the input copies are used unchanged.
-        Curve[] unioned = Curve.CreateBooleanUnion(sourceCurves, tolerance);
+        // Overlapping loops are merged so that nesting depth and offsets see disjoint regions.
+        // Loops inside another loop are holes or islands, which the union would absorb, so they
+        // are kept out of it as they are. If the union returns nothing, the input copies are used
+        // unchanged.
+        var nestedCurves = sourceCurves
+            .Where(curve => ComputeNestingDepth(curve, sourceCurves, plane, tolerance) > 0)
+            .ToList();
+        Curve[] unioned = Curve.CreateBooleanUnion(sourceCurves.Except(nestedCurves), tolerance);
         List<Curve> normalized = unioned != null && unioned.Length > 0
-            ? unioned.ToList()
+            ? unioned.Concat(nestedCurves).ToList()
             : sourceCurves;
 
         return normalized.Where(curve => curve != null && curve.IsValid && curve.IsClosed).ToList();
