@@ -169,13 +169,13 @@ namespace TordeTro
         private List<Point3d> SampleCurve(Curve c, double step)
         {
             // e.g. length 10.5 with step 1 gives 11 divisions and 12 candidate points;
-            // out-of-range lengths fail LengthParameter and are skipped.
+            // the last length, past the end, is taken at the end.
             int divisions = (int)Math.Ceiling(c.GetLength() / step);
             var pts = new List<Point3d>();
 
             for (int i = 0; i <= divisions; i++)
             {
-                if (c.LengthParameter(i * step, out double t))
+                if (c.LengthParameter(Math.Min(i * step, c.GetLength()), out double t))
                     pts.Add(c.PointAt(t));
             }
 

@@ -180,7 +180,7 @@ namespace TordeTro.Tests
         [Fact]
         public void KinematicRetractLiftsEveryCollidingSampleOfAClosedPath()
         {
-            string[] retract(bool run) => C("Kinematic Retract", "C=20,10,8;50,10,8;50,30,8;20,30,8;20,10,8", "O=" + Box, "EM=@1.B", "TP=@1.Tp", "S=5", "I=40", "R=" + run, "XY=false", "A=0");
+            string[] retract(bool run, int step = 5) => C("Kinematic Retract", "C=20,10,8;50,10,8;50,30,8;20,30,8;20,10,8", "O=" + Box, "EM=@1.B", "TP=@1.Tp", "S=" + step, "I=40", "R=" + run, "XY=false", "A=0");
             var kr = Run(C("Flat Endmill", "D=6", "L=20"), retract(true)).Placed[1];
             var pts = Out(kr, "P").Select(g => ((GH_Point)g).Value).ToList();
             Assert.Equal(21, pts.Count);
@@ -189,6 +189,10 @@ namespace TordeTro.Tests
             Assert.Equal(8, pts[10].Z, 6);
             Assert.Single(Out(kr, "AC"));
             Assert.Empty(Out(Run(C("Flat Endmill", "D=6", "L=20"), retract(false)).Placed[1], "AC"));
+            // A step that does not divide the length still samples the path's end: 100 / 7 gives 16 points.
+            var uneven = Out(Run(C("Flat Endmill", "D=6", "L=20"), retract(true, 7)).Placed[1], "P").Select(g => ((GH_Point)g).Value).ToList();
+            Assert.Equal(16, uneven.Count);
+            Assert.Equal(new Point3d(20, 10, 0), new Point3d(uneven[15].X, uneven[15].Y, 0));
         }
     }
 }
