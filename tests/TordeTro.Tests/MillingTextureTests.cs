@@ -137,9 +137,10 @@ namespace TordeTro.Tests
             Assert.Equal(10, strokes.Count); // five rows, two 10 mm strokes each
             Assert.All(strokes, s => Assert.True(s.GetBoundingBox(true).Min.X >= 20 - 1e-6));
 
-            // A region fully covered gives no difference, and the code keeps it as a fallback.
+            // A region fully covered gives no difference and has nothing left to fill.
             var covered = Run(C("Rest Texture Fill", "S=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0", "C=-5,-5,0;50,-5,0;50,25,0;-5,25,0;-5,-5,0")).Placed[0];
-            Assert.Contains("Boolean Fallbacks: 1", Text(covered, "S"));
+            Assert.StartsWith("Stock Regions: 1\nCleared Regions: 1\nSkipped Stock Regions: 0\nBoolean Fallbacks: 0\nRest Regions: 0", Text(covered, "S"));
+            Assert.Empty(Out(covered, "T"));
         }
 
         // ---- surface textures ----

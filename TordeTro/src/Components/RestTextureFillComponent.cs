@@ -115,9 +115,12 @@ namespace TordeTro.Components
                     {
                         Curve[] difference = Curve.CreateBooleanDifference(region, clear, tol);
                         // When the boolean returns nothing the region is kept unchanged and
-                        // counted as a fallback, so a fully covered region can survive here.
+                        // counted as a fallback, unless it lies wholly inside the cleared region
+                        // and so has nothing left to machine.
                         if (difference == null || difference.Length == 0)
                         {
+                            if (Curve.PlanarClosedCurveRelationship(region, clear, Plane.WorldXY, tol) == RegionContainment.AInsideB)
+                                continue;
                             next.Add(region);
                             booleanFallbacks++;
                             continue;
