@@ -44,11 +44,12 @@ namespace TordeTro.Tests
         }
 
         [Theory]
-        [InlineData("line:0,0,0;0,20,0")]
-        [InlineData("line:0,20,0;0,0,0")] // drawn toward the corner
-        public void SingleDogBoneRunsTheReliefThroughTheCorner(string b)
+        [InlineData("line:0,0,0;20,0,0", "line:0,0,0;0,20,0")]
+        [InlineData("line:0,0,0;20,0,0", "line:0,20,0;0,0,0")] // drawn toward the corner
+        [InlineData("line:0,0,0;0,20,0", "line:0,0,0;20,0,0")] // the angle order swaps the lines
+        public void SingleDogBoneRunsTheReliefThroughTheCorner(string a, string b)
         {
-            var bone = Run(C("Single Dog Bone", "A=line:0,0,0;20,0,0", "B=" + b, "D=6")).Placed[0];
+            var bone = Run(C("Single Dog Bone", "A=" + a, "B=" + b, "D=6")).Placed[0];
             var curve = Value<Curve>(bone, "DB");
             double r = 3.0005, leg = r * Math.Sqrt(2);
             Assert.Equal(Math.PI * r + 2 * (20 - leg), curve.GetLength(), 2);

@@ -156,10 +156,13 @@ namespace TordeTro
 
             // Find closest points on the input curves to the dog bone ends
             double dogBoneStart, dogBoneEnd;
-            curveA.ClosestPoint(dogBone.PointAtStart, out dogBoneStart);
-            // The start of the dogbone is matched to curve A and its end to curve B, so this
-            // depends on the join order placing A's side first.
-            curveB.ClosestPoint(dogBone.PointAtEnd, out dogBoneEnd);
+            // The angle order and the join can put either input's side first, so curve A takes
+            // the dogbone end nearer to its line and curve B the other.
+            Point3d endOnA = dogBone.PointAtStart, endOnB = dogBone.PointAtEnd;
+            if (((LineCurve)curveA).Line.DistanceTo(endOnB, true) < ((LineCurve)curveA).Line.DistanceTo(endOnA, true))
+                (endOnA, endOnB) = (endOnB, endOnA);
+            curveA.ClosestPoint(endOnA, out dogBoneStart);
+            curveB.ClosestPoint(endOnB, out dogBoneEnd);
 
             // Split the input curves
             var lineAs = curveA.Split(dogBoneStart);
