@@ -282,6 +282,9 @@ namespace TordeTro
 
                 totalTravel = endTotal;
             }
+            // A tab that runs past the path end ends there, so the jet is on for what follows.
+            if (inTab)
+                gcodeLines.Add(WaterjetSettings.JetOnCommand + " S" + WaterjetSettings.WaterPressure.ToString(NumberFormat, CultureInfo.InvariantCulture) + " ; Tab end");
             if (pl.Count > 0) machineSettings.CurrentPosition = pl[pl.Count - 1];
         }
 

@@ -224,6 +224,9 @@ namespace TordeTro.Tests
             var two = Lines(Run(C("Set Waterjet GCode Stream", "FR=300", "WP=3000", "SH=10"), C("Generate GCode", "Stream=@1.Stream", "TP=" + Outer + "|" + Inner)).Placed[1], "GCode").ToList();
             int traverse = two.IndexOf("G0 X10.000 Y5.000");
             Assert.Equal(new[] { "M5 ; Jet off for traverse", "G0 Z10.00" }, two.Skip(traverse - 2).Take(2));
+            // A tab that runs past the path end ends there, so a path cut on from that point has the jet on.
+            var tabbed = Lines(Run(C("Set Waterjet GCode Stream", "FR=300", "WP=3000", "SH=10", "TI=118", "TL=5", "menu=Auto Tabs"), C("Generate GCode", "Stream=@1.Stream", "TP=" + Outer + "|0,0,0;-10,0,0")).Placed[1], "GCode").ToList();
+            Assert.Equal("M3 S3000.00 ; Tab end", tabbed[tabbed.IndexOf("M5 ; Tab start") + 2]);
 
             var wrong = Run(C("Set Laser GCode Stream"), C("Validate Waterjet Job", "C=" + Outer, "WS=@1.Stream")).Placed[1];
             Assert.Contains("Error: Connected stream is LaserCuttingGCodeSettings, not WaterjetGCodeSettings.", Out(wrong, "Issues").Select(g => g.ToString()));
