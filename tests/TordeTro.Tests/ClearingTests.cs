@@ -45,6 +45,8 @@ namespace TordeTro.Tests
             Assert.StartsWith("Toolpaths: 6\nDepth Levels: 2", Text(r.Placed[1], "Summary"));
             Assert.Equal(rings, Lengths(r.Placed[3], "Passes"));
             Assert.Equal(rings, Lengths(r.Placed[4], "Offset Passes"));
+            // Alternate chips run back, so a link spans the gap and the chip: 1 + 8.
+            Assert.Contains(9.0, Lengths(r.Placed[4], "Preview Links"));
         }
 
         [Fact]

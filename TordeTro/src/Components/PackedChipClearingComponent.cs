@@ -190,9 +190,10 @@ namespace TordeTro.Components
                 }
             }
 
-            // Chips are reordered and reversed here only after all regions are processed, so the
-            // order in the output does not follow region or pass order.
-            var orderedChips = OrderNearest(allChips, out var links);
+            // Chips are reordered, and reversed unless they alternate direction, only after all
+            // regions are processed, so the order in the output does not follow region or pass
+            // order.
+            var orderedChips = OrderNearest(allChips, !alternateDirection, out var links);
             DA.SetDataList(0, orderedChips);
             DA.SetDataList(1, allOffsetPasses);
             DA.SetDataList(2, links);
@@ -300,10 +301,10 @@ namespace TordeTro.Components
 
         /// <summary>
         /// This is a greedy nearest-neighbour tour. Each step picks the closest start or end from
-        /// the current point, and reverses the chip when its end is closer. Cost is quadratic in
-        /// the chip count.
+        /// the current point, and reverses the chip when its end is closer, unless reversing is
+        /// off, as it is when the chips alternate direction. Cost is quadratic in the chip count.
         /// </summary>
-        private static List<Curve> OrderNearest(IEnumerable<Curve> source, out List<Curve> links)
+        private static List<Curve> OrderNearest(IEnumerable<Curve> source, bool allowReverse, out List<Curve> links)
         {
             links = new List<Curve>();
             var remaining = new List<Curve>();
@@ -340,7 +341,7 @@ namespace TordeTro.Components
 
                     // When start and end are equally close, the start wins because the comparison
                     // is strict.
-                    if (endDist < best)
+                    if (allowReverse && endDist < best)
                     {
                         best = endDist;
                         bestIndex = i;
