@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Grasshopper.Kernel;
 using Rhino;
 using Rhino.Geometry;
@@ -62,21 +63,19 @@ namespace TordeTro.Components
                 // For each current offset ring, subtract each previous ring
                 foreach (var c in offCurr)
                 {
-                    Curve cc = c;
+                    var pieces = new List<Curve> { c };
                     foreach (var p in offPrev)
                     {
-                        // The current ring is cut by each previous ring in turn. The first piece
-                        // carries on to the next cut, and any extra pieces go straight to the
-                        // output without further cuts.
-                        var parts = Curve.CreateBooleanDifference(cc, p, tol);
-                        if (parts != null && parts.Length > 0)
+                        // The current ring is cut by each previous ring in turn, and every piece
+                        // carries on to the next cut.
+                        pieces = pieces.SelectMany(cc =>
                         {
-                            cc = parts[0];
-                            for (int i = 1; i < parts.Length; i++) rests.Add(parts[i]);
-                        }
+                            var parts = Curve.CreateBooleanDifference(cc, p, tol);
+                            return parts != null && parts.Length > 0 ? parts : new[] { cc };
+                        }).ToList();
                     }
                     // A ring that no difference changed is output whole, as long as it is closed.
-                    if (cc != null && cc.IsClosed) rests.Add(cc);
+                    rests.AddRange(pieces.Where(cc => cc != null && cc.IsClosed));
                 }
             }
 
