@@ -283,7 +283,7 @@ namespace TordeTro.Parameters
 
         /// <summary>
         /// Every context-menu edit goes through here: duplicate, mutate, clamp, drop type-specific
-        /// fields, then store and record an undo event.
+        /// fields, then record an undo event and store.
         /// </summary>
         private void UpdateTool(Action<EndmillTool> mutator)
         {
@@ -327,10 +327,11 @@ namespace TordeTro.Parameters
             if (t.TipDiameter.HasValue)
                 t.TipDiameter = Math.Max(0.0, t.TipDiameter.Value);
 
+            // The undo record is taken before the store, so undo restores the previous tool.
+            RecordUndoEvent("Edit Endmill Tool");
             // Assigning through the Tool setter stores a further duplicate of t and expires the
             // solution, so the persistent data never shares an instance with this local copy.
             Tool = t;
-            RecordUndoEvent("Edit Endmill Tool");
             ExpireSolution(true);
         }
     }
