@@ -52,7 +52,7 @@ namespace TordeTro
                 return;
             }
 
-            BaseGCodeSettings settings = gcodeInput.Value;
+            BaseGCodeSettings settings = gcodeInput.Value.Duplicate();
 
             List<Point3d> points = new List<Point3d>();
             if (!DA.GetDataList(1, points)) return;
@@ -115,8 +115,7 @@ namespace TordeTro
                 gcode.AppendLine(FormattableString.Invariant($"G0 X{pt.X:F2} Y{pt.Y:F2} Z{safeHeight:F2}"));
             }
 
-            // Changes the incoming settings object in place, so the upstream stream also sees the
-            // added code.
+            // A copy of the incoming settings is changed, so the upstream stream keeps its text.
             settings.GCode.AppendLine(gcode.ToString());
             DA.SetData(0, new GH_GCodeSettings(settings));
             DA.SetData(1, gcode.ToString());

@@ -92,13 +92,13 @@ namespace TordeTro.TordeTro
                         // example, the default of 10 degrees is about 0.1745 radians.
                         if (angle > angleToleranceRadians)
                         {
-                            // A run holding only its start point is not kept, since a one-point
+                            // A run holding only its start point is dropped, since a one-point
                             // polyline is not a curve.
                             if (toolpath.Count > 1)
                             {
                                 toolpaths.Add(toolpath.ToPolylineCurve());
-                                toolpath = new Polyline();
                             }
+                            toolpath = new Polyline();
 
                             toolpaths.Add(CreateSwivelArc(vertex, tangents[i], tangents[i + 1], toolRadius).ToNurbsCurve());
                             toolpath.Add(vertex + tangents[i + 1] * toolRadius);
