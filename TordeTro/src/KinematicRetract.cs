@@ -170,12 +170,13 @@ namespace TordeTro
         {
             // e.g. length 10.5 with step 1 gives 11 divisions and 12 candidate points;
             // the last length, past the end, is taken at the end.
-            int divisions = (int)Math.Ceiling(c.GetLength() / step);
+            double length = c.GetLength();
+            int divisions = (int)Math.Ceiling(length / step);
             var pts = new List<Point3d>();
 
             for (int i = 0; i <= divisions; i++)
             {
-                if (c.LengthParameter(Math.Min(i * step, c.GetLength()), out double t))
+                if (c.LengthParameter(Math.Min(i * step, length), out double t))
                     pts.Add(c.PointAt(t));
             }
 

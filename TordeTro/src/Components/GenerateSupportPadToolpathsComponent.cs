@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
@@ -118,7 +117,7 @@ namespace TordeTro.Components
                     // solve; the absolute value keeps the winding from mattering, and a loop
                     // inside an odd number of other loops is a hole, whose area is taken away.
                     var amp = AreaMassProperties.Compute(curve);
-                    bool isHole = padBoundaries.Count(other => other != curve && Curve.PlanarClosedCurveRelationship(curve, other, plane, tolerance) == RegionContainment.AInsideB) % 2 == 1;
+                    bool isHole = PlanarRegionToolpathBuilder.ComputeNestingDepth(curve, padBoundaries, plane, tolerance) % 2 == 1;
                     if (amp != null)
                         totalArea += isHole ? -Math.Abs(amp.Area) : Math.Abs(amp.Area);
                 }

@@ -172,11 +172,12 @@ namespace TordeTro.Components
         {
             // For example, a length of 10.5 with step 1 gives 11 steps and i from 0 to 11. The
             // last station at 11 is past the end and is taken at the end, so the end is sampled.
-            int steps = (int)Math.Ceiling(c.GetLength() / step);
+            double length = c.GetLength();
+            int steps = (int)Math.Ceiling(length / step);
             var points = new List<Point3d>();
             for (int i = 0; i <= steps; i++)
             {
-                if (c.LengthParameter(Math.Min(i * step, c.GetLength()), out var t))
+                if (c.LengthParameter(Math.Min(i * step, length), out var t))
                     points.Add(c.PointAt(t));
             }
             return points;

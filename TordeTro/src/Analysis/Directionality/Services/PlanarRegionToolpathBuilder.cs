@@ -328,7 +328,7 @@ public static class PlanarRegionToolpathBuilder
     /// Counts the other loops that strictly contain this one. Loops that only touch or intersect
     /// add nothing.
     /// </summary>
-    private static int ComputeNestingDepth(Curve curve, IReadOnlyList<Curve> allCurves, Plane plane, double tolerance)
+    internal static int ComputeNestingDepth(Curve curve, IReadOnlyList<Curve> allCurves, Plane plane, double tolerance)
     {
         int depth = 0;
 
