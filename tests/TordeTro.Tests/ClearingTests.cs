@@ -149,8 +149,12 @@ namespace TordeTro.Tests
                         C("Rest Machining", "S=box:0,0,-10,40,20,0", "TP=5,10,-2;35,10,-2", "PC=@1.Profile", "CTP=@1.Tip"));
             var start = Value<Brep>(r.Placed[1], "SEC").GetBoundingBox(true);
             var end = Value<Brep>(r.Placed[1], "EEC").GetBoundingBox(true);
-            Assert.Equal(5, start.Center.X, 6);
-            Assert.Equal(35, end.Center.X, 6);
+            Assert.Equal(3.5, start.Center.X, 6); // each cap faces away from the path
+            Assert.Equal(36.5, end.Center.X, 6);
+            // The mirrored profile stands across the path: a slot 6 wide, its floor at the tip.
+            var slot = Value<Brep>(r.Placed[1], "TCB").GetBoundingBox(true);
+            Assert.Equal(new Point3d(5, 7, -2), slot.Min);
+            Assert.Equal(new Point3d(35, 13, 18), slot.Max);
             var cut = Value<Brep>(r.Placed[2], "TC").GetBoundingBox(true);
             Assert.Equal(new Point3d(2, 7, -2), cut.Min);
             var floor = new Point3d(20, 10, -2);

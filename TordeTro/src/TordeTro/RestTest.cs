@@ -98,7 +98,8 @@ namespace TordeTro
             }
 
             // Create the start and end caps
-            Brep startEndCap = CreateEndCap(toolProfileCurve, cuttingTipPoint, toolpath.PointAtStart, toolpath.TangentAtStart);
+            // The start cap faces back along the path, the end cap forward.
+            Brep startEndCap = CreateEndCap(toolProfileCurve, cuttingTipPoint, toolpath.PointAtStart, -toolpath.TangentAtStart);
             if (startEndCap == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to create start end cap.");
@@ -112,8 +113,13 @@ namespace TordeTro
                 return;
             }
 
-            // Combine the toolpath cut and caps into a single Brep
-            Brep cuttingBrep = Brep.JoinBreps(new Brep[] { toolpathCutBrep, startEndCap, endEndCap }, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)[0];
+            // Combine the toolpath cut and caps; every joined piece is part of the cutting volume
+            Brep[] cuttingBreps = Brep.JoinBreps(new Brep[] { toolpathCutBrep, startEndCap, endEndCap }, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+            if (cuttingBreps == null || cuttingBreps.Length == 0)
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Failed to join the toolpath cut and end caps.");
+                return;
+            }
 
             // Subtract the cutting volume from the stock material
             Brep remainingStock = stockMaterial.DuplicateBrep();
@@ -125,7 +131,7 @@ namespace TordeTro
                 return;
             }
 
-            Brep[] differenceResult = Brep.CreateBooleanDifference(new Brep[] { remainingStock }, new Brep[] { cuttingBrep }, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+            Brep[] differenceResult = Brep.CreateBooleanDifference(new Brep[] { remainingStock }, cuttingBreps, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
             if (differenceResult == null || differenceResult.Length == 0)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Boolean difference operation failed.");
@@ -153,14 +159,14 @@ namespace TordeTro
             Point3d start = halfProfileCurve.PointAtStart;
             Point3d end = halfProfileCurve.PointAtEnd;
 
-            // Create a mirroring plane along the Z-axis
-            Plane mirrorPlane = new Plane(start, Vector3d.ZAxis);
+            // The half profile lies in the tool's YZ plane, with the tool axis along Z. The
+            // mirroring plane is the ZX plane through the profile's start, which holds the axis.
+            Plane mirrorPlane = new Plane(start, Vector3d.YAxis);
 
             // Mirror the half profile curve to create the other half
             Curve mirroredCurve = halfProfileCurve.DuplicateCurve();
-            // Plane(start, ZAxis) is the horizontal plane through the profile's start point.
-            // Mirroring across it reflects the half profile in Z only, and leaves X and Y
-            // unchanged.
+            // Mirroring across it reflects the half profile in Y only, to the other side of the
+            // tool axis, and leaves X and Z unchanged.
             mirroredCurve.Transform(Transform.Mirror(mirrorPlane));
 
             // Join the original and mirrored curves
@@ -199,18 +205,20 @@ namespace TordeTro
                 // Duplicate the full profile curve
                 Curve profileInstance = fullProfileCurve.DuplicateCurve();
 
-                // Define source plane (cutting tip point and Z-axis)
-                Plane sourcePlane = new Plane(cuttingTipPoint, Vector3d.ZAxis);
+                // Define source plane (cutting tip point, tool X and Y axes)
+                Plane sourcePlane = new Plane(cuttingTipPoint, Vector3d.XAxis, Vector3d.YAxis);
 
                 // Define target plane at the toolpath point with orientation based on toolpath tangent
                 double paramAtPoint;
                 // DivideByCount returns points, not parameters. The parameter is recovered here so
                 // the tangent can be evaluated exactly at each division point.
                 toolpath.ClosestPoint(point, out paramAtPoint);
-                // The tangent is used as the plane normal. This maps the source Z axis onto the
-                // path direction, so each profile section stands perpendicular to the toolpath at
+                // The tangent is the plane's X axis and the horizontal across the path its Y axis.
+                // This maps the tool's YZ plane, where the profile lies, across the path with the
+                // tool axis up, so each profile section stands perpendicular to the toolpath at
                 // its point.
-                Plane targetPlane = new Plane(point, toolpath.TangentAt(paramAtPoint));
+                Vector3d tangentAtPoint = toolpath.TangentAt(paramAtPoint);
+                Plane targetPlane = new Plane(point, tangentAtPoint, Vector3d.CrossProduct(Vector3d.ZAxis, tangentAtPoint));
 
                 // Compute transformation from source plane to target plane
                 Transform transform = Transform.PlaneToPlane(sourcePlane, targetPlane);
@@ -253,8 +261,9 @@ namespace TordeTro
             {
                 // Duplicate the half profile curve
                 Curve rotatedCurve = halfProfileCurve.DuplicateCurve();
-                // Move the profile from tool space (tip point) to the path end.
-                rotatedCurve.Transform(Transform.Translation(targetPoint - cuttingTipPoint));
+                // Move the profile from tool space (tip point) to the path end, its radius (tool Y)
+                // along the tangent and the tool axis up.
+                rotatedCurve.Transform(Transform.PlaneToPlane(new Plane(cuttingTipPoint, Vector3d.YAxis, Vector3d.ZAxis), targetPlane));
 
                 // Apply rotation around the Z axis through the target point
                 rotatedCurve.Transform(Transform.Rotation(angle, Vector3d.ZAxis, targetPoint));
