@@ -101,13 +101,12 @@ namespace TordeTro
 
             Silhouette[] silhouettes = ComputeSilhouettes(inputBrep, angleThresholdDeg, pullDirection);
             var SplitingCurves = ExtractCurvesFromSilhouettes(silhouettes);
-            // Brep.Split can return null. The loop below would then throw, even though the summary
-            // copes with null.
+            // Brep.Split can return null; that counts as no regions, as in the summary.
             var splitResults = SplitBrepWithCurves(inputBrep, SplitingCurves, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
             var toolPaths = new List<Curve>();
             int highAngleRegions = 0;
             int lowAngleRegions = 0;
-            foreach (var split in splitResults)
+            foreach (var split in splitResults ?? new Brep[0])
             {
                 // The threshold input is in degrees. It is converted here, while
                 // ComputeSilhouettes converts its own copy.
@@ -173,7 +172,7 @@ namespace TordeTro
         {
             var curves = new List<Curve>();
 
-            foreach (var silhouette in silhouettes)
+            foreach (var silhouette in silhouettes ?? new Silhouette[0])
             {
                 // Check if the silhouette is not null
                 if (silhouette != null && silhouette.Curve != null)

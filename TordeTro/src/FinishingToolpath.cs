@@ -153,8 +153,9 @@ namespace TordeTro
                     {
                         Plane brepPlane;
                         // Only the first face's plane is used for the offset. If that face is not
-                        // planar, TryGetPlane fails and brepPlane stays at its default.
-                        brep.Faces[0].TryGetPlane(out brepPlane);
+                        // planar, World XY is used, the plane the passes are laid out in.
+                        if (!brep.Faces[0].TryGetPlane(out brepPlane))
+                            brepPlane = Plane.WorldXY;
                         // Only the first result of the offset is kept. If the offset fails, the
                         // pass is kept unoffset.
                         var offsetCurves = toolpath.Offset(brepPlane, toolDiameter / 2.0, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, CurveOffsetCornerStyle.Sharp);

@@ -95,7 +95,8 @@ namespace TordeTro
                     // A G word replaces the previous one, so only the last G on a line counts. A
                     // missing axis word carries over from the last move, so each move is absolute
                     // and unmentioned axes keep their position.
-                    if (part.StartsWith("G")) command.Movement = part.ToUpper();
+                    // Zero-padded codes such as G01 are read as G1.
+                    if (part.StartsWith("G")) command.Movement = part.Length > 2 && part[1] == '0' ? "G" + part.Substring(2) : part.ToUpper();
                     else if (part.StartsWith("X") && TryParseValue(part, out var x)) command.X = x;
                     else if (part.StartsWith("Y") && TryParseValue(part, out var y)) command.Y = y;
                     else if (part.StartsWith("Z") && TryParseValue(part, out var z)) command.Z = z;
@@ -126,8 +127,7 @@ namespace TordeTro
 
                 switch (cmd.Movement)
                 {
-                    // Only the two-character forms match. G00, G01 and G02, and any unknown code,
-                    // draw nothing, yet they still move previousPoint below.
+                    // An unknown code draws nothing, yet it still moves previousPoint below.
                     case "G0":
                         curves.Add(new ColoredCurve(new LineCurve(previousPoint, currentPoint), rapidColor));
                         break;

@@ -258,7 +258,8 @@ namespace TordeTro
             {
                 double t = domain.ParameterAt(i / 100.0);
                 Curve isocurve = direction ? surface.IsoCurve(1, t) : surface.IsoCurve(0, t);
-                double length = isocurve.GetLength();
+                // Where no isocurve can be extracted, as at a collapsed edge, the sample counts as 0.
+                double length = isocurve?.GetLength() ?? 0.0;
                 if (length > maxLength)
                 {
                     maxLength = length;

@@ -218,11 +218,11 @@ namespace TordeTro
         {
             double complexity = measureComplexity(curve);
             // Only contours shorter than the threshold are adjusted. Example: initialOffset = −3,
-            // length 40, threshold 100 gives −1.2. Math.Min with a negative maxOffset then picks
-            // the more negative value.
+            // length 40, threshold 100 gives −1.2. Both offsets are negative, so Math.Max keeps
+            // the one nearer zero and the step is capped at the max stepover.
             if (complexity < complexityThreshold)
             {
-                return Math.Min(initialOffset * (complexity / complexityThreshold), maxOffset); // Adjust offset, capped at max stepover
+                return Math.Max(initialOffset * (complexity / complexityThreshold), maxOffset); // Adjust offset, capped at max stepover
             }
             return initialOffset;
         }

@@ -160,8 +160,8 @@ namespace TordeTro
 
             foreach (var edge in brep.Edges)
             {
-                // Every Brep edge is flattened, including inner and seam edges. The boolean union
-                // then merges them into an outline.
+                // Every Brep edge is flattened, including inner and seam edges. They are joined
+                // into loops, which the boolean union then merges into an outline.
                 var projectedEdge = Curve.ProjectToPlane(edge.EdgeCurve, basePlane);
                 if (projectedEdge != null)
                 {
@@ -169,7 +169,7 @@ namespace TordeTro
                 }
             }
 
-            var union = Curve.CreateBooleanUnion(projectedCurves, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+            var union = Curve.CreateBooleanUnion(Curve.JoinCurves(projectedCurves, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance), RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
             if (union == null || union.Length == 0)
             {
                 // Handle the case where the union failed
@@ -317,22 +317,22 @@ namespace TordeTro
                 return null;
             }
 
-            // Join the two Breps
+            // Unite the two Breps: they are closed and overlap, so they have no open edges to join
             List<Brep> breps = new List<Brep>();
 
             // Both values are non-null at this point, because a failed extrusion already returned.
             if (topEnd != null) breps.Add(topEnd);
             if (botEnd != null) breps.Add(botEnd);
 
-            Brep[] resultBreps = Brep.JoinBreps(breps, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+            Brep[] resultBreps = Brep.CreateBooleanUnion(breps, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
             if (resultBreps != null && resultBreps.Length > 0)
             {
-                // Only the first joined Brep is returned.
+                // Only the first united Brep is returned.
                 return resultBreps[0];
             }
             else
             {
-                // Handle join failure
+                // Handle union failure
                 return null;
             }
         }

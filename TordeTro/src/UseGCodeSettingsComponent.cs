@@ -5,6 +5,7 @@ using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using TordeTro.Helpers;
 using System.Text;
+using System.Globalization;
 
 namespace TordeTro
 {
@@ -246,10 +247,10 @@ namespace TordeTro
                 string num = line.Substring(start, end - start);
                 // If the letter has no digits after it, or the text does not parse, the line is
                 // returned unchanged.
-                if (double.TryParse(num, out double val))
+                if (double.TryParse(num, NumberStyles.Float, CultureInfo.InvariantCulture, out double val))
                 {
                     double newVal = val + offset;
-                    string newNum = newVal.ToString("F2");
+                    string newNum = newVal.ToString("F2", CultureInfo.InvariantCulture);
                     line = line.Substring(0, start) + newNum + line.Substring(end);
                 }
             }

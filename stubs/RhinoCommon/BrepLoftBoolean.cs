@@ -114,6 +114,22 @@ namespace Rhino.Geometry
             return result.Count > 0 ? result.ToArray() : null;
         }
 
+        /// <summary>
+        /// Approximate union on the meshes, triangle by triangle: each Brep keeps its triangles whose centre
+        /// lies outside every other one, all as one Brep; null when nothing is given.
+        /// </summary>
+        public static Brep[] CreateBooleanUnion(IEnumerable<Brep> breps, double tolerance)
+        {
+            var list = breps?.Where(b => b != null).ToList() ?? new List<Brep>();
+            var mesh = new Mesh();
+            var grid = new Dictionary<(long, long, long), List<int>>();
+            double tol = Math.Max(tolerance, 1e-9);
+            foreach (var brep in list)
+                foreach (var t in Triangles(brep.Shape))
+                    if (!list.Any(o => o != brep && Inside(o.Shape, Centre(t)))) AddFace(mesh, Weld(mesh, grid, t[0], tol), Weld(mesh, grid, t[1], tol), Weld(mesh, grid, t[2], tol));
+            return mesh.Faces.Count > 0 ? new[] { new Brep(mesh) } : null;
+        }
+
         private static IEnumerable<Point3d[]> Triangles(Mesh m)
         {
             foreach (var f in m.Faces)

@@ -177,6 +177,16 @@ namespace TordeTro.Tests
             Assert.Contains("G21 ; Set units to millimeters", Text(use, "GCode"));
             var moved = Lines(Text(OnStream(new MillingGCodeSettings { GCode = new System.Text.StringBuilder("G1 X1.5 Y2 Z-1\n") }, "Use GCode Stream", "WCS=10,-2,0.5"), "GCode"));
             Assert.Equal("G1 X11.50 Y0.00 Z-0.50", moved[0]);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("G1 X11.50 Y0.00 Z-0.50", Lines(Text(OnStream(new MillingGCodeSettings { GCode = new System.Text.StringBuilder("G1 X1.5 Y2 Z-1\n") }, "Use GCode Stream", "WCS=10,-2,0.5"), "GCode"))[0]);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -188,6 +198,8 @@ namespace TordeTro.Tests
             Assert.True(curves.Last().PointAtEnd.DistanceTo(new Point3d(30, 20, 5)) < 1e-9);
             Assert.True(curves[3].PointAtEnd.DistanceTo(new Point3d(30, 20, -1)) < 1e-9);
             Assert.StartsWith("G-code Movement Legend:\nG0: RGB(0,0,255)", Text(vis, "L"));
+            var padded = Out(Run(C("GCode Visualizer", "G=" + Program.Replace("G0 ", "G00 ").Replace("G1 ", "G01 ").Replace("G2 ", "G02 "))).Placed[0], "V");
+            Assert.Equal(curves.Select(c => Math.Round(c.GetLength(), 2)), padded.Select(g => Math.Round(((Grasshopper.Kernel.Types.GH_Curve)g).Value.GetLength(), 2)));
         }
 
         [Fact]

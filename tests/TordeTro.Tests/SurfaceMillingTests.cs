@@ -46,6 +46,8 @@ namespace TordeTro.Tests
             var srtg = One("Stepped Roughing Toolpath Generator", "B=" + Box, "D=6", "SO=0.5", "SD=5", "P=true");
             Assert.Equal(new[] { 96.0, 72, 48, 96, 72, 48, 96, 72, 48 }, Lengths(All<Curve>(srtg, "TP")));
             Assert.Empty(Out(One("SRTG", "B=" + Box, "D=6", "SO=0.5", "SD=5", "P=false"), "TP"));
+            // An 80 contour is under the length threshold of 100, so its step shrinks to 3 x 0.8.
+            Assert.Equal(new[] { 60.8, 41.6, 22.4, 3.2 }, Lengths(All<Curve>(One("SRTG", "B=box:0,0,0,20,20,10", "D=6", "SO=0.5", "SD=10", "P=true"), "TP")).Take(4));
         }
 
         [Fact]
@@ -73,6 +75,10 @@ namespace TordeTro.Tests
             Assert.True(linked.Count > passes.Count);
             Assert.All(linked, c => Assert.True(c.GetLength() > 1));
             Assert.Contains("Stepover must be between 0.1 and 1.0.", Messages(One("Finishing", "B=" + Box, "SO=0", "D=6"), GH_RuntimeMessageLevel.Error));
+            // The chamfer endmill's first face is curved; the passes are still offset by the tool radius.
+            var plain = All<Curve>(Run(C("Chamfer Endmill"), C("Finishing", "B=@1.Endmill Brep", "SO=0.8", "D=1", "O=false")).Placed[1], "T");
+            var offset = All<Curve>(Run(C("Chamfer Endmill"), C("Finishing", "B=@1.Endmill Brep", "SO=0.8", "D=1", "O=true")).Placed[1], "T");
+            Assert.Equal(plain.Select(c => Math.Round(c.PointAtStart.Y - 0.5, 6)), offset.Select(c => Math.Round(c.PointAtStart.Y, 6)));
         }
 
         [Fact]
@@ -131,6 +137,7 @@ namespace TordeTro.Tests
             var inside = All<Curve>(One("Silhouette Milling", "C=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0", "TD=6", "O=0", "CD=5", "SD=2"), "TPC");
             Assert.Equal(new[] { 96.0, 96, 96 }, Lengths(inside));
             Assert.Equal(new[] { -2.0, -4, -5 }, inside.Select(c => Math.Round(c.PointAtStart.Z, 6)));
+            Assert.Equal(96, Value<Curve>(One("SilMilling", "C=0,0,0;0,20,0;40,20,0;40,0,0;0,0,0", "TD=6", "O=0"), "TPC").GetLength(), 6); // clockwise
             var round = Value<Curve>(One("SilMilling", "C=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0", "TD=6", "O=2", "menu=Offset Type>Round"), "TPC");
             Assert.Equal(120 + 6 * Math.PI, round.GetLength(), 2);
             var toInput = Value<Curve>(One("SilMilling", "C=0,0,0;40,0,0;40,20,0;0,20,0;0,0,0", "TD=6", "O=1", "CD=5", "menu=Cut Mode>To Input Crv"), "TPC");

@@ -100,8 +100,9 @@ namespace TordeTro.Components
             // iterate layers
             for (int layer = L0; layer <= L1; layer++)
             {
-                // Layer 0 slices exactly at the bottom of the bounding box, not half a layer up.
-                double z = bbox.Min.Z + layer * set.LayerHeight;
+                // Each layer slices half a layer above its bottom, so layer 0 does not lie on a flat
+                // bottom face.
+                double z = bbox.Min.Z + (layer + 0.5) * set.LayerHeight;
                 var plane = new Plane(new Point3d(0, 0, z), Vector3d.ZAxis);
 
                 // Only 2 and 4 are accepted as supersample factors; every other value renders at

@@ -182,6 +182,10 @@ namespace TordeTro.Components
                 // defined.
                 if (!boundaryCurve.TryGetPlane(out offsetPlane))
                     offsetPlane = plane;
+                // Inside and Outside are meant for a counter-clockwise outline; a clockwise one
+                // offsets to the other side, so the sign is flipped for it.
+                if (boundaryCurve.IsClosed && boundaryCurve.ClosedCurveOrientation(offsetPlane.ZAxis) == CurveOrientation.Clockwise)
+                    offsetDist = -offsetDist;
                 var offsetCurves = ToolpathUtils.OffsetCurve(boundaryCurve, offsetPlane, offsetDist, tol);
                 if (offsetCurves == null || offsetCurves.Count == 0)
                 {

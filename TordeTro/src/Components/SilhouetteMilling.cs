@@ -157,6 +157,10 @@ namespace TordeTro.Components
                 {
                     offsetPlane = Plane.WorldXY;
                 }
+                // Inside and Outside are meant for a counter-clockwise boundary; a clockwise one
+                // offsets to the other side, so the sign is flipped for it.
+                if (inputCurve.IsClosed && inputCurve.ClosedCurveOrientation(offsetPlane.ZAxis) == CurveOrientation.Clockwise)
+                    offsetDist = -offsetDist;
                 var offsetCurves = OffsetCurveLocal(inputCurve, offsetPlane, offsetDist, tol);
                 if (offsetCurves == null || offsetCurves.Count == 0)
                 {

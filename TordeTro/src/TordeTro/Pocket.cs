@@ -240,8 +240,8 @@ namespace TordeTro
             foreach (Curve curve in curves)
             {
                 // AreaMassProperties.Compute returns null for curves it cannot measure, such as
-                // open ones.
-                double area = AreaMassProperties.Compute(curve).Area;
+                // open ones; those count as no area and are skipped.
+                double area = AreaMassProperties.Compute(curve)?.Area ?? 0.0;
                 if (area > maxArea)
                 {
                     maxArea = area;
